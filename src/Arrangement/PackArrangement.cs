@@ -247,7 +247,7 @@ namespace CrowdControl.Arrangement
             var random = input.Rotation == RotationMode.Random ?
                 new Random(input.Seed) : null;
 
-            double radians = input.Rotation == RotationMode.Angle ?
+            double radians = input.Rotation == RotationMode.Fixed ?
                 RhinoMath.ToRadians(input.RotationAngle) : 0.0;
 
             // Order 1 gives no jitter and order 0 the full half step; values outside 0 to 1 are

@@ -178,7 +178,7 @@ namespace CrowdControl.Arrangement
             var frames = new List<Plane>();
             var near = new List<int>();
             // Both sides cast to int, so the mode is compared by its underlying value.
-            var spin = (int)input.Rotation == (int)RotationMode.Manual
+            var spin = (int)input.Rotation == (int)RotationMode.Fixed
                 ? RhinoMath.ToRadians(input.RotationAngle)
                 : 0.0;
 
@@ -345,7 +345,7 @@ namespace CrowdControl.Arrangement
             Random rng,
             List<Placement> result)
         {
-            var angle = (int)input.Rotation == (int)RotationMode.Manual
+            var angle = (int)input.Rotation == (int)RotationMode.Fixed
                 ? RhinoMath.ToRadians(input.RotationAngle)
                 : 0.0;
 

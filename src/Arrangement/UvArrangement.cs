@@ -166,7 +166,7 @@ namespace CrowdControl.Arrangement
                 orderRng = new System.Random(input.Seed);
             }
 
-            double fixedAngle = input.Rotation == RotationMode.SpecifiedAngle
+            double fixedAngle = input.Rotation == RotationMode.Fixed
                 ? RhinoMath.ToRadians(input.RotationAngle)
                 : 0.0;
 

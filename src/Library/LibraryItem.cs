@@ -85,7 +85,7 @@ public sealed class LibraryItem
   }
 
   /// <summary>Copies of the file's geometry and attributes, scaled into the given units.</summary>
-  public List<(GeometryBase, ObjectAttributes)> ReadGeometry(UnitSystem into = UnitSystem.Unset)
+  public List<(GeometryBase geo, ObjectAttributes attr)> ReadGeometry(UnitSystem into = UnitSystem.Unset)
   {
     var result = new List<(GeometryBase, ObjectAttributes)>();
     if (!File.Exists(FilePath))

@@ -112,7 +112,7 @@ namespace CrowdControl.UI
             {
                 PointF mouse = Mouse.Position;
                 // Offset 14 pixels down and right so the dialog does not sit under the cursor.
-                dialog.Location = new Point((int)mouse.X + 14, (int)mouse.Y + 14);
+                dialog.Location = new Eto.Drawing.Point((int)mouse.X + 14, (int)mouse.Y + 14);
             }
             catch { }
         }

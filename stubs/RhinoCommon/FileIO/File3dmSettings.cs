@@ -1,0 +1,8 @@
+// Stand-in for RhinoCommon (the CAD program's API): only the members the plug-in calls.
+
+namespace Rhino.FileIO;
+
+public partial class File3dmSettings
+{
+  public UnitSystem ModelUnitSystem { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
+}

@@ -1,0 +1,9 @@
+// Stand-in for RhinoCommon (the CAD program's API): only the members the plug-in calls.
+
+namespace Rhino.Geometry;
+
+public partial struct Box
+{
+  public Box(Plane basePlane, Interval xSize, Interval ySize, Interval zSize) { }
+  public Brep ToBrep() { throw new NotImplementedException(); }
+}

@@ -1,0 +1,9 @@
+// Stand-in for RhinoCommon (the CAD program's API): only the members the plug-in calls.
+
+namespace Rhino.Geometry.Collections;
+
+public partial class BrepEdgeList
+{
+  public int Count { get => throw new NotImplementedException(); }
+  public BrepEdge this[int index] { get => throw new NotImplementedException(); }
+}

@@ -1,0 +1,11 @@
+// Stand-in for RhinoCommon (the CAD program's API): only the members the plug-in calls.
+
+namespace Rhino.Geometry.Collections;
+
+public partial class MeshFaceNormalList
+{
+  public void Clear() { throw new NotImplementedException(); }
+  public bool ComputeFaceNormals() { throw new NotImplementedException(); }
+  public int Count { get => throw new NotImplementedException(); }
+  public Vector3f this[int index] { get => throw new NotImplementedException(); }
+}

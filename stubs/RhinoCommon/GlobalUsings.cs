@@ -1,0 +1,20 @@
+// Stand-in for RhinoCommon (the CAD program's API): the namespaces every file of the stand-in sees.
+global using System;
+global using System.Collections.Generic;
+global using System.Drawing;
+global using System.Linq;
+global using System.Reflection;
+global using Rhino.Geometry;
+global using Rhino.Geometry.Collections;
+global using Rhino.DocObjects;
+global using Rhino.DocObjects.Tables;
+global using Rhino.Display;
+global using Rhino.Commands;
+global using Rhino.FileIO;
+global using Rhino.Input;
+global using Rhino.Input.Custom;
+global using Rhino.PlugIns;
+global using Rhino.Render;
+global using Rhino.Runtime;
+global using Rhino.UI;
+global using Rhino.Collections;
