@@ -8,4 +8,6 @@ public abstract partial class Command
   public static bool InCommand() { throw new NotImplementedException(); }
   protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
   public abstract string EnglishName { get; }
+  // Host side: the program runs a command typed by its English name.
+  internal Result Run(RhinoDoc doc) { throw new NotImplementedException(); }
 }

@@ -16,4 +16,5 @@ public partial class RhinoObject : Rhino.DocObjects.ModelComponent
   public ObjectType ObjectType { get => throw new NotImplementedException(); }
   public uint RuntimeSerialNumber { get => throw new NotImplementedException(); }
   public bool Visible { get => throw new NotImplementedException(); }
+  public int SelectSubObject(ComponentIndex componentIndex, bool select, bool syncHighlight) { throw new NotImplementedException(); }
 }

@@ -7,4 +7,6 @@ public abstract partial class PlugIn
   protected PlugIn() { }
   protected virtual LoadReturnCode OnLoad(ref string errorMessage) { throw new NotImplementedException(); }
   public PersistentSettings Settings { get => throw new NotImplementedException(); }
+  // Host side: the program creates the plug-in and calls this, as the CAD program loads it.
+  internal LoadReturnCode Load(ref string errorMessage) { throw new NotImplementedException(); }
 }

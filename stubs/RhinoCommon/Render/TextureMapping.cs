@@ -8,4 +8,8 @@ public partial class TextureMapping : Rhino.DocObjects.ModelComponent
   public TextureMappingType MappingType { get => throw new NotImplementedException(); }
   public Transform PrimitiveTransform { get => throw new NotImplementedException(); }
   public Transform UvwTransform { get => throw new NotImplementedException(); }
+  public static TextureMapping CreatePlaneMapping(Plane plane, Interval dx, Interval dy, Interval dz) { throw new NotImplementedException(); }
+  public static TextureMapping CreateBoxMapping(Plane plane, Interval dx, Interval dy, Interval dz, bool capped) { throw new NotImplementedException(); }
+  public static TextureMapping CreateSphereMapping(Sphere sphere) { throw new NotImplementedException(); }
+  public static TextureMapping CreateSurfaceParameterMapping() { throw new NotImplementedException(); }
 }

@@ -9,4 +9,8 @@ public static partial class RhinoApp
   public static event System.EventHandler EscapeKeyPressed;
   public static event System.EventHandler Idle;
   public static event System.EventHandler Initialized;
+  // Host side: the program raises these where the CAD program would.
+  internal static void RaiseIdle() { throw new NotImplementedException(); }
+  internal static void RaiseInitialized() { throw new NotImplementedException(); }
+  internal static void RaiseEscapeKeyPressed() { throw new NotImplementedException(); }
 }

@@ -40,4 +40,10 @@ public sealed partial class RhinoDoc
   {
     public RhinoDoc Document { get => throw new NotImplementedException(); }
   }
+  // Host side: the program opens, saves and edits the document through these.
+  internal static RhinoDoc New() { throw new NotImplementedException(); }
+  internal static RhinoDoc OpenFile(string path) { throw new NotImplementedException(); }
+  public bool SaveAs(string path) { throw new NotImplementedException(); }
+  public bool Undo() { throw new NotImplementedException(); }
+  public bool Redo() { throw new NotImplementedException(); }
 }

@@ -15,4 +15,6 @@ public sealed partial class ObjectTable : System.Collections.Generic.IEnumerable
   public int UnselectAll() { throw new NotImplementedException(); }
   public IEnumerator<Rhino.DocObjects.RhinoObject> GetEnumerator() { throw new NotImplementedException(); }
   System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+  public Guid Transform(RhinoObject obj, Transform xform, bool deleteOriginal) { throw new NotImplementedException(); }
+  public bool ModifyTextureMapping(RhinoObject obj, int channel, TextureMapping mapping) { throw new NotImplementedException(); }
 }
