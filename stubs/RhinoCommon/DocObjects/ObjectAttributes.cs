@@ -14,4 +14,6 @@ public partial class ObjectAttributes : Rhino.Runtime.CommonObject
   public ActiveSpace Space { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
   public Guid ViewportId { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
   public bool Visible { set => throw new NotImplementedException(); }
+  internal override System.Text.Json.Nodes.JsonObject ToJsonNode() { throw new NotImplementedException(); }
+  internal static ObjectAttributes FromJsonNode(System.Text.Json.Nodes.JsonObject node) { throw new NotImplementedException(); }
 }

@@ -19,4 +19,6 @@ public partial class Brep : Rhino.Geometry.GeometryBase
   public bool IsSolid { get => throw new NotImplementedException(); }
   public BrepTrimList Trims { get => throw new NotImplementedException(); }
   public BrepVertexList Vertices { get => throw new NotImplementedException(); }
+  internal override System.Text.Json.Nodes.JsonObject ToJsonNode() { throw new NotImplementedException(); }
+  internal static Brep FromJsonNode(System.Text.Json.Nodes.JsonObject node) { throw new NotImplementedException(); }
 }

@@ -28,4 +28,6 @@ public partial class Mesh : Rhino.Geometry.GeometryBase
   public MeshTopologyEdgeList TopologyEdges { get => throw new NotImplementedException(); }
   public MeshTopologyVertexList TopologyVertices { get => throw new NotImplementedException(); }
   public MeshVertexList Vertices { get => throw new NotImplementedException(); }
+  internal override System.Text.Json.Nodes.JsonObject ToJsonNode() { throw new NotImplementedException(); }
+  internal static Mesh FromJsonNode(System.Text.Json.Nodes.JsonObject node) { throw new NotImplementedException(); }
 }

@@ -5,4 +5,6 @@ namespace Rhino.Geometry;
 public partial class NurbsCurve : Rhino.Geometry.Curve
 {
 
+  internal override System.Text.Json.Nodes.JsonObject ToJsonNode() { throw new NotImplementedException(); }
+  internal static NurbsCurve FromJsonNode(System.Text.Json.Nodes.JsonObject node) { throw new NotImplementedException(); }
 }

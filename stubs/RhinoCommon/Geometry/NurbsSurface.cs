@@ -5,4 +5,6 @@ namespace Rhino.Geometry;
 public partial class NurbsSurface : Rhino.Geometry.Surface
 {
 
+  internal override System.Text.Json.Nodes.JsonObject ToJsonNode() { throw new NotImplementedException(); }
+  internal static NurbsSurface FromJsonNode(System.Text.Json.Nodes.JsonObject node) { throw new NotImplementedException(); }
 }

@@ -5,4 +5,6 @@ namespace Rhino.Geometry;
 public partial class Point : Rhino.Geometry.GeometryBase
 {
   public Point3d Location { get => throw new NotImplementedException(); }
+  internal override System.Text.Json.Nodes.JsonObject ToJsonNode() { throw new NotImplementedException(); }
+  internal static Point FromJsonNode(System.Text.Json.Nodes.JsonObject node) { throw new NotImplementedException(); }
 }

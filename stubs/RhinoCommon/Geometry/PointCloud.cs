@@ -6,4 +6,6 @@ public partial class PointCloud : Rhino.Geometry.GeometryBase, System.Collection
 {
   public IEnumerator<Rhino.Geometry.PointCloudItem> GetEnumerator() { throw new NotImplementedException(); }
   System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+  internal override System.Text.Json.Nodes.JsonObject ToJsonNode() { throw new NotImplementedException(); }
+  internal static PointCloud FromJsonNode(System.Text.Json.Nodes.JsonObject node) { throw new NotImplementedException(); }
 }

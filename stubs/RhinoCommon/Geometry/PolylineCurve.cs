@@ -5,4 +5,6 @@ namespace Rhino.Geometry;
 public partial class PolylineCurve : Rhino.Geometry.Curve
 {
   public Polyline ToPolyline() { throw new NotImplementedException(); }
+  internal override System.Text.Json.Nodes.JsonObject ToJsonNode() { throw new NotImplementedException(); }
+  internal static PolylineCurve FromJsonNode(System.Text.Json.Nodes.JsonObject node) { throw new NotImplementedException(); }
 }

@@ -12,4 +12,6 @@ public partial class RevSurface : Rhino.Geometry.Surface
   public Interval Angle { get => throw new NotImplementedException(); }
   public Line Axis { get => throw new NotImplementedException(); }
   public Curve Curve { get => throw new NotImplementedException(); }
+  internal override System.Text.Json.Nodes.JsonObject ToJsonNode() { throw new NotImplementedException(); }
+  internal static RevSurface FromJsonNode(System.Text.Json.Nodes.JsonObject node) { throw new NotImplementedException(); }
 }

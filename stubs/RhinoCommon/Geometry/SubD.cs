@@ -12,4 +12,6 @@ public partial class SubD : Rhino.Geometry.GeometryBase
   public SubDFaceList Faces { get => throw new NotImplementedException(); }
   public bool IsSolid { get => throw new NotImplementedException(); }
   public SubDVertexList Vertices { get => throw new NotImplementedException(); }
+  internal override System.Text.Json.Nodes.JsonObject ToJsonNode() { throw new NotImplementedException(); }
+  internal static SubD FromJsonNode(System.Text.Json.Nodes.JsonObject node) { throw new NotImplementedException(); }
 }

@@ -7,4 +7,8 @@ public partial class CommonObject
   public static CommonObject FromJSON(string json) { throw new NotImplementedException(); }
   public string ToJSON(SerializationOptions options) { throw new NotImplementedException(); }
   public bool IsValid { get => throw new NotImplementedException(); }
+  // The stand-in's own JSON encoding, one hand-writable object per type with a "type" member;
+  // ToJSON/FromJSON and File3dm use it. FromJsonNode dispatches on "type" to the type's own reader.
+  internal virtual System.Text.Json.Nodes.JsonObject ToJsonNode() { throw new NotImplementedException(); }
+  internal static CommonObject FromJsonNode(System.Text.Json.Nodes.JsonObject node) { throw new NotImplementedException(); }
 }
