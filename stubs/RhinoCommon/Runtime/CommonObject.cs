@@ -11,4 +11,6 @@ public partial class CommonObject
   // ToJSON/FromJSON and File3dm use it. FromJsonNode dispatches on "type" to the type's own reader.
   internal virtual System.Text.Json.Nodes.JsonObject ToJsonNode() { throw new NotImplementedException(); }
   internal static CommonObject FromJsonNode(System.Text.Json.Nodes.JsonObject node) { throw new NotImplementedException(); }
+  // Overridden where a type can be invalid; IsValid reads it.
+  internal virtual bool CheckValid() { throw new NotImplementedException(); }
 }
