@@ -5,5 +5,4 @@ namespace Rhino.Geometry;
 public partial struct Box
 {
   public Box(Plane basePlane, Interval xSize, Interval ySize, Interval zSize) { }
-  public Brep ToBrep() { throw new NotImplementedException(); }
 }
