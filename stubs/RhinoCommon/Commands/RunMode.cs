@@ -4,5 +4,5 @@ namespace Rhino.Commands;
 
 public enum RunMode
 {
-
+  Interactive = 0,
 }

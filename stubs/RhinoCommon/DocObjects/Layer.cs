@@ -5,7 +5,7 @@ namespace Rhino.DocObjects;
 public partial class Layer : Rhino.DocObjects.ModelComponent
 {
   public Layer() { }
-  public Color Color { set => throw new NotImplementedException(); }
-  public bool IsDeleted { get => throw new NotImplementedException(); }
-  public bool IsVisible { get => throw new NotImplementedException(); }
+  public Color Color { internal get; set; } = Color.Black;
+  public bool IsDeleted { get; internal set; }
+  public bool IsVisible { get; internal set; } = true;
 }

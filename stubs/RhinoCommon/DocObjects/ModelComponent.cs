@@ -4,7 +4,7 @@ namespace Rhino.DocObjects;
 
 public abstract partial class ModelComponent : Rhino.Runtime.CommonObject
 {
-  public virtual Guid Id { get => throw new NotImplementedException(); }
-  public virtual int Index { get => throw new NotImplementedException(); }
-  public virtual string Name { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
+  public virtual Guid Id { get; internal set; } = Guid.NewGuid();
+  public virtual int Index { get; internal set; } = -1;
+  public virtual string Name { get; set; }
 }

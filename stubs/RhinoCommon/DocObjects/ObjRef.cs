@@ -2,10 +2,16 @@
 
 namespace Rhino.DocObjects;
 
+// A picked object, whole or one of its components.
 public partial class ObjRef
 {
-  public Curve Curve() { throw new NotImplementedException(); }
-  public RhinoObject Object() { throw new NotImplementedException(); }
-  public ComponentIndex GeometryComponentIndex { get => throw new NotImplementedException(); }
-  public Guid ObjectId { get => throw new NotImplementedException(); }
+  readonly RhinoObject _object;
+  internal ObjRef(RhinoObject obj, ComponentIndex component) { _object = obj; GeometryComponentIndex = component; }
+  public Curve Curve() =>
+    GeometryComponentIndex.ComponentIndexType == ComponentIndexType.BrepEdge && _object?.Geometry is Brep brep
+      ? GeometryComponentIndex.Index < brep.Edges.Count ? brep.Edges[GeometryComponentIndex.Index] : null
+      : _object?.Geometry as Curve;
+  public RhinoObject Object() => _object;
+  public ComponentIndex GeometryComponentIndex { get; }
+  public Guid ObjectId => _object?.Id ?? Guid.Empty;
 }

@@ -5,10 +5,10 @@ namespace Rhino.DocObjects;
 public partial class ObjectEnumeratorSettings
 {
   public ObjectEnumeratorSettings() { }
-  public bool DeletedObjects { set => throw new NotImplementedException(); }
-  public bool HiddenObjects { set => throw new NotImplementedException(); }
-  public bool IncludeGrips { set => throw new NotImplementedException(); }
-  public bool IncludeLights { set => throw new NotImplementedException(); }
-  public bool LockedObjects { set => throw new NotImplementedException(); }
-  public bool NormalObjects { set => throw new NotImplementedException(); }
+  public bool DeletedObjects { internal get; set; }
+  public bool HiddenObjects { internal get; set; }
+  public bool IncludeGrips { internal get; set; }
+  public bool IncludeLights { internal get; set; }
+  public bool LockedObjects { internal get; set; } = true;
+  public bool NormalObjects { internal get; set; } = true;
 }

@@ -4,12 +4,14 @@ namespace Rhino.DocObjects;
 
 public enum ObjectType
 {
+  None = 0,
   Point = 1,
   PointSet = 2,
   Curve = 4,
   Surface = 8,
   Brep = 16,
   Mesh = 32,
+  InstanceReference = 4096,
   SubD = 262144,
   EdgeFilter = 4194304,
   MeshEdge = 33554432,

@@ -4,5 +4,6 @@ namespace Rhino.DocObjects;
 
 public partial class RhinoAfterTransformObjectsEventArgs : System.EventArgs
 {
-  public uint TransformEventId { get => throw new NotImplementedException(); }
+  internal RhinoAfterTransformObjectsEventArgs(uint id) => TransformEventId = id;
+  public uint TransformEventId { get; }
 }

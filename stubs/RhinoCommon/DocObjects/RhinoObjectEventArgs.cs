@@ -4,6 +4,7 @@ namespace Rhino.DocObjects;
 
 public partial class RhinoObjectEventArgs : System.EventArgs
 {
-  public Guid ObjectId { get => throw new NotImplementedException(); }
-  public RhinoObject TheObject { get => throw new NotImplementedException(); }
+  internal RhinoObjectEventArgs(RhinoObject obj) => TheObject = obj;
+  public Guid ObjectId => TheObject.Id;
+  public RhinoObject TheObject { get; }
 }

@@ -4,6 +4,7 @@ namespace Rhino.DocObjects;
 
 public partial class RhinoReplaceObjectEventArgs : System.EventArgs
 {
-  public RhinoObject NewRhinoObject { get => throw new NotImplementedException(); }
-  public RhinoObject OldRhinoObject { get => throw new NotImplementedException(); }
+  internal RhinoReplaceObjectEventArgs(RhinoObject oldObject, RhinoObject newObject) { OldRhinoObject = oldObject; NewRhinoObject = newObject; }
+  public RhinoObject NewRhinoObject { get; }
+  public RhinoObject OldRhinoObject { get; }
 }

@@ -4,8 +4,12 @@ namespace Rhino.DocObjects;
 
 public partial class RhinoTransformObjectsEventArgs : System.EventArgs
 {
-  public RhinoObject[] Objects { get => throw new NotImplementedException(); }
-  public bool ObjectsWillBeCopied { get => throw new NotImplementedException(); }
-  public Transform Transform { get => throw new NotImplementedException(); }
-  public uint TransformEventId { get => throw new NotImplementedException(); }
+  internal RhinoTransformObjectsEventArgs(RhinoObject[] objects, bool copy, Transform xform, uint id)
+  {
+    Objects = objects; ObjectsWillBeCopied = copy; Transform = xform; TransformEventId = id;
+  }
+  public RhinoObject[] Objects { get; }
+  public bool ObjectsWillBeCopied { get; }
+  public Transform Transform { get; }
+  public uint TransformEventId { get; }
 }

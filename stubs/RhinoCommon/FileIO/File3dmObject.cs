@@ -4,6 +4,9 @@ namespace Rhino.FileIO;
 
 public partial class File3dmObject
 {
-  public ObjectAttributes Attributes { get => throw new NotImplementedException(); }
-  public GeometryBase Geometry { get => throw new NotImplementedException(); }
+  internal File3dmObject(GeometryBase geometry, ObjectAttributes attributes, Guid id) { Geometry = geometry; Attributes = attributes; Id = id; }
+  public ObjectAttributes Attributes { get; }
+  public GeometryBase Geometry { get; }
+  internal Guid Id { get; }
+  internal Dictionary<int, (TextureMapping Mapping, Transform Xform)> Mappings = new();
 }

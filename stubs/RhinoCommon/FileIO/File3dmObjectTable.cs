@@ -4,11 +4,30 @@ namespace Rhino.FileIO;
 
 public partial class File3dmObjectTable : System.Collections.Generic.IEnumerable<Rhino.FileIO.File3dmObject>
 {
-  public Guid Add(GeometryBase item, ObjectAttributes attributes) { throw new NotImplementedException(); }
-  public Guid AddBrep(Brep brep) { throw new NotImplementedException(); }
-  public Guid AddCurve(Curve curve) { throw new NotImplementedException(); }
-  public Guid AddSubD(SubD subd) { throw new NotImplementedException(); }
-  public int Count { get => throw new NotImplementedException(); }
-  public IEnumerator<Rhino.FileIO.File3dmObject> GetEnumerator() { throw new NotImplementedException(); }
+  internal readonly List<File3dmObject> Items = new();
+
+  // A block instance is stored as the pieces of its block, placed: the file keeps no blocks of its own for it.
+  public Guid Add(GeometryBase item, ObjectAttributes attributes)
+  {
+    if (item is InstanceReferenceGeometry reference)
+    {
+      foreach (var piece in reference.Definition.GetObjects())
+      {
+        var placed = piece.Geometry.Duplicate();
+        placed.Transform(reference.Xform);
+        Add(placed, attributes);
+      }
+      return Guid.NewGuid();
+    }
+    if (item == null) return Guid.Empty;
+    var added = new File3dmObject(item.Duplicate(), attributes?.Duplicate() ?? new ObjectAttributes(), Guid.NewGuid());
+    Items.Add(added);
+    return added.Id;
+  }
+  public Guid AddBrep(Brep brep) => Add(brep, null);
+  public Guid AddCurve(Curve curve) => Add(curve, null);
+  public Guid AddSubD(SubD subd) => Add(subd, null);
+  public int Count => Items.Count;
+  public IEnumerator<Rhino.FileIO.File3dmObject> GetEnumerator() => Items.GetEnumerator();
   System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }

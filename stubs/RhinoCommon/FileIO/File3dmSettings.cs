@@ -4,5 +4,6 @@ namespace Rhino.FileIO;
 
 public partial class File3dmSettings
 {
-  public UnitSystem ModelUnitSystem { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
+  public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
+  internal double ModelAbsoluteTolerance { get; set; } = 0.001;
 }

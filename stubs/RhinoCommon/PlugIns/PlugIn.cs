@@ -4,9 +4,11 @@ namespace Rhino.PlugIns;
 
 public abstract partial class PlugIn
 {
+  PersistentSettings _settings;
   protected PlugIn() { }
-  protected virtual LoadReturnCode OnLoad(ref string errorMessage) { throw new NotImplementedException(); }
-  public PersistentSettings Settings { get => throw new NotImplementedException(); }
+  protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
+  // Kept in a settings file named after the plug-in's class.
+  public PersistentSettings Settings => _settings ??= new PersistentSettings(GetType().Name);
   // Host side: the program creates the plug-in and calls this, as the CAD program loads it.
-  internal LoadReturnCode Load(ref string errorMessage) { throw new NotImplementedException(); }
+  internal LoadReturnCode Load(ref string errorMessage) => OnLoad(ref errorMessage);
 }

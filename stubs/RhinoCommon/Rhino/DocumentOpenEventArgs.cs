@@ -4,5 +4,6 @@ namespace Rhino;
 
 public partial class DocumentOpenEventArgs : System.EventArgs
 {
-  public bool Merge { get => throw new NotImplementedException(); }
+  internal DocumentOpenEventArgs(bool merge) => Merge = merge;
+  public bool Merge { get; }
 }

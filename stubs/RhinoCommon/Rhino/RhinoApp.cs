@@ -4,13 +4,18 @@ namespace Rhino;
 
 public static partial class RhinoApp
 {
-  public static void Wait() { throw new NotImplementedException(); }
-  public static void WriteLine(string message) { throw new NotImplementedException(); }
+  // Idle work runs between the program's commands, not inside one.
+  public static void Wait() { }
+  public static void WriteLine(string message) => Console.WriteLine(message);
   public static event System.EventHandler EscapeKeyPressed;
   public static event System.EventHandler Idle;
   public static event System.EventHandler Initialized;
-  // Host side: the program raises these where the CAD program would.
-  internal static void RaiseIdle() { throw new NotImplementedException(); }
-  internal static void RaiseInitialized() { throw new NotImplementedException(); }
-  internal static void RaiseEscapeKeyPressed() { throw new NotImplementedException(); }
+  // Host side: the program raises these where the CAD program would. An idle pass ends an act for undo.
+  internal static void RaiseIdle()
+  {
+    RhinoDoc.Act++;
+    Idle?.Invoke(null, EventArgs.Empty);
+  }
+  internal static void RaiseInitialized() => Initialized?.Invoke(null, EventArgs.Empty);
+  internal static void RaiseEscapeKeyPressed() => EscapeKeyPressed?.Invoke(null, EventArgs.Empty);
 }

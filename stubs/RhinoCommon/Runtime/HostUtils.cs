@@ -4,5 +4,5 @@ namespace Rhino.Runtime;
 
 public static partial class HostUtils
 {
-  public static bool RunningOnOSX { get => throw new NotImplementedException(); }
+  public static bool RunningOnOSX => false;
 }

@@ -4,5 +4,6 @@ namespace Rhino.DocObjects.Tables;
 
 public sealed partial class GroupTable
 {
-  public int Add() { throw new NotImplementedException(); }
+  public int Add() => Count++;
+  internal int Count { get; set; }
 }

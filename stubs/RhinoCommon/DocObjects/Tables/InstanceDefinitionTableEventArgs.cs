@@ -4,7 +4,11 @@ namespace Rhino.DocObjects.Tables;
 
 public partial class InstanceDefinitionTableEventArgs : System.EventArgs
 {
-  public RhinoDoc Document { get => throw new NotImplementedException(); }
-  public InstanceDefinitionTableEventType EventType { get => throw new NotImplementedException(); }
-  public InstanceDefinition NewState { get => throw new NotImplementedException(); }
+  internal InstanceDefinitionTableEventArgs(RhinoDoc doc, InstanceDefinitionTableEventType type, InstanceDefinition idef)
+  {
+    Document = doc; EventType = type; NewState = idef;
+  }
+  public RhinoDoc Document { get; }
+  public InstanceDefinitionTableEventType EventType { get; }
+  public InstanceDefinition NewState { get; }
 }

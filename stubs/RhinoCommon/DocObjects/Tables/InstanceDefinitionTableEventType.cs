@@ -4,5 +4,8 @@ namespace Rhino.DocObjects.Tables;
 
 public enum InstanceDefinitionTableEventType
 {
+  Added = 0,
+  Deleted = 1,
+  Undeleted = 2,
   Modified = 3,
 }
