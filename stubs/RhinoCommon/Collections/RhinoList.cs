@@ -2,11 +2,29 @@
 
 namespace Rhino.Collections;
 
-public partial class RhinoList<T> : System.Collections.Generic.IEnumerable<T>
+public partial class RhinoList<T> : IList<T>
 {
-  public void Reverse() { throw new NotImplementedException(); }
-  public int Count { get => throw new NotImplementedException(); }
-  public T this[int index] { get => throw new NotImplementedException(); }
-  public IEnumerator<T> GetEnumerator() { throw new NotImplementedException(); }
+  readonly List<T> items;
+  public RhinoList() => items = new List<T>();
+  public RhinoList(int initialCapacity) => items = new List<T>(initialCapacity);
+  public RhinoList(IEnumerable<T> collection) => items = new List<T>(collection ?? Array.Empty<T>());
+  public int Count => items.Count;
+  public int Capacity { get => items.Capacity; set => items.Capacity = value; }
+  public T this[int index] { get => items[index]; set => items[index] = value; }
+  public T First => items.Count > 0 ? items[0] : default;
+  public T Last => items.Count > 0 ? items[^1] : default;
+  bool ICollection<T>.IsReadOnly => false;
+  public void Add(T item) => items.Add(item);
+  public void AddRange(IEnumerable<T> collection) => items.AddRange(collection);
+  public void Insert(int index, T item) => items.Insert(index, item);
+  public void RemoveAt(int index) => items.RemoveAt(index);
+  public bool Remove(T item) => items.Remove(item);
+  public void Clear() => items.Clear();
+  public void Reverse() => items.Reverse();
+  public int IndexOf(T item) => items.IndexOf(item);
+  public bool Contains(T item) => items.Contains(item);
+  public void CopyTo(T[] array, int arrayIndex) => items.CopyTo(array, arrayIndex);
+  public T[] ToArray() => items.ToArray();
+  public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
   System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }

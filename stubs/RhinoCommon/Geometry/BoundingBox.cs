@@ -4,15 +4,68 @@ namespace Rhino.Geometry;
 
 public partial struct BoundingBox
 {
-  public bool Contains(Point3d point) { throw new NotImplementedException(); }
-  public void Inflate(double amount) { throw new NotImplementedException(); }
-  public void Union(BoundingBox other) { throw new NotImplementedException(); }
-  public void Union(Point3d point) { throw new NotImplementedException(); }
-  public Point3d Center { get => throw new NotImplementedException(); }
-  public Vector3d Diagonal { get => throw new NotImplementedException(); }
-  public static BoundingBox Empty { get => throw new NotImplementedException(); }
-  public bool IsValid { get => throw new NotImplementedException(); }
-  public Point3d Max { get => throw new NotImplementedException(); }
-  public Point3d Min { get => throw new NotImplementedException(); }
-  public static BoundingBox Unset { get => throw new NotImplementedException(); }
+  public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
+  public BoundingBox(double minX, double minY, double minZ, double maxX, double maxY, double maxZ) : this(new Point3d(minX, minY, minZ), new Point3d(maxX, maxY, maxZ)) { }
+
+  public BoundingBox(IEnumerable<Point3d> points)
+  {
+    this = Empty;
+    foreach (var p in points) Union(p);
+  }
+
+  public Point3d Min { get; set; }
+  public Point3d Max { get; set; }
+  public static BoundingBox Empty => new(new Point3d(1, 1, 1), new Point3d(-1, -1, -1));
+  public static BoundingBox Unset => new(Point3d.Unset, Point3d.Unset);
+  public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
+  public Point3d Center => (Min + Max) / 2;
+  public Vector3d Diagonal => Max - Min;
+  public double Volume => IsValid ? Diagonal.X * Diagonal.Y * Diagonal.Z : 0;
+
+  public bool Contains(Point3d point) => IsValid && point.IsValid &&
+    Min.X <= point.X && point.X <= Max.X && Min.Y <= point.Y && point.Y <= Max.Y && Min.Z <= point.Z && point.Z <= Max.Z;
+
+  public bool Contains(BoundingBox box) => box.IsValid && Contains(box.Min) && Contains(box.Max);
+
+  public Point3d ClosestPoint(Point3d point) => new(Math.Clamp(point.X, Min.X, Max.X), Math.Clamp(point.Y, Min.Y, Max.Y), Math.Clamp(point.Z, Min.Z, Max.Z));
+
+  public void Inflate(double amount)
+  {
+    if (!IsValid) return;
+    var d = new Vector3d(amount, amount, amount);
+    (Min, Max) = (Min - d, Max + d);
+  }
+
+  public void Union(Point3d point)
+  {
+    if (!point.IsValid) return;
+    if (!IsValid) { Min = Max = point; return; }
+    Min = new Point3d(Math.Min(Min.X, point.X), Math.Min(Min.Y, point.Y), Math.Min(Min.Z, point.Z));
+    Max = new Point3d(Math.Max(Max.X, point.X), Math.Max(Max.Y, point.Y), Math.Max(Max.Z, point.Z));
+  }
+
+  public void Union(BoundingBox other)
+  {
+    if (!other.IsValid) return;
+    if (!IsValid) { this = other; return; }
+    Union(other.Min);
+    Union(other.Max);
+  }
+
+  public static BoundingBox Union(BoundingBox a, BoundingBox b) { a.Union(b); return a; }
+
+  public Point3d[] GetCorners() => new[]
+  {
+    new Point3d(Min.X, Min.Y, Min.Z), new Point3d(Max.X, Min.Y, Min.Z), new Point3d(Max.X, Max.Y, Min.Z), new Point3d(Min.X, Max.Y, Min.Z),
+    new Point3d(Min.X, Min.Y, Max.Z), new Point3d(Max.X, Min.Y, Max.Z), new Point3d(Max.X, Max.Y, Max.Z), new Point3d(Min.X, Max.Y, Max.Z),
+  };
+
+  public bool Transform(Transform xform)
+  {
+    if (!IsValid) return false;
+    this = new BoundingBox(GetCorners().Select(p => { p.Transform(xform); return p; }));
+    return IsValid;
+  }
+
+  public override string ToString() => $"{Min} - {Max}";
 }

@@ -4,7 +4,11 @@ namespace Rhino.Geometry;
 
 public partial struct ComponentIndex
 {
-  public ComponentIndex(ComponentIndexType type, int index) { }
-  public ComponentIndexType ComponentIndexType { get => throw new NotImplementedException(); }
-  public int Index { get => throw new NotImplementedException(); }
+  public ComponentIndex() : this(ComponentIndexType.InvalidType, -1) { }
+  public ComponentIndex(ComponentIndexType type, int index) { ComponentIndexType = type; Index = index; }
+  public ComponentIndexType ComponentIndexType { get; }
+  public int Index { get; }
+  public static ComponentIndex Unset => new();
+  public bool IsUnset => ComponentIndexType == ComponentIndexType.InvalidType && Index == -1;
+  public override string ToString() => $"{ComponentIndexType}[{Index}]";
 }

@@ -4,12 +4,39 @@ namespace Rhino.Geometry;
 
 public partial struct Line
 {
-  public Line(Point3d from, Point3d to) { }
-  public Point3d ClosestPoint(Point3d testPoint, bool limitToFiniteSegment) { throw new NotImplementedException(); }
-  public Point3d PointAt(double t) { throw new NotImplementedException(); }
-  public Vector3d Direction { get => throw new NotImplementedException(); }
-  public Point3d From { get => throw new NotImplementedException(); }
-  public bool IsValid { get => throw new NotImplementedException(); }
-  public double Length { get => throw new NotImplementedException(); }
-  public Point3d To { get => throw new NotImplementedException(); }
+  public Line(Point3d from, Point3d to) { From = from; To = to; }
+  public Line(Point3d start, Vector3d span) : this(start, start + span) { }
+  public Point3d From { get; set; }
+  public Point3d To { get; set; }
+  public Vector3d Direction => To - From;
+  public double Length => From.DistanceTo(To);
+  public bool IsValid => From.IsValid && To.IsValid && From != To;
+  public Vector3d UnitTangent { get { var d = Direction; d.Unitize(); return d; } }
+  public BoundingBox BoundingBox => new(new[] { From, To });
+  public Point3d PointAt(double t) => From + (To - From) * t;
+
+  public double ClosestParameter(Point3d testPoint)
+  {
+    var d = Direction;
+    double dd = d * d;
+    return dd > 0 ? (testPoint - From) * d / dd : 0;
+  }
+
+  public Point3d ClosestPoint(Point3d testPoint, bool limitToFiniteSegment)
+  {
+    double t = ClosestParameter(testPoint);
+    return PointAt(limitToFiniteSegment ? Math.Clamp(t, 0, 1) : t);
+  }
+
+  public double DistanceTo(Point3d testPoint, bool limitToFiniteSegment) => ClosestPoint(testPoint, limitToFiniteSegment).DistanceTo(testPoint);
+
+  public bool Transform(Transform xform)
+  {
+    var a = From; var b = To;
+    a.Transform(xform); b.Transform(xform);
+    From = a; To = b;
+    return IsValid;
+  }
+
+  public void Flip() => (From, To) = (To, From);
 }

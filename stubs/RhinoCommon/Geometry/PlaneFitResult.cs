@@ -4,5 +4,7 @@ namespace Rhino.Geometry;
 
 public enum PlaneFitResult
 {
+  Failure = -1,
   Success = 0,
+  Inconclusive = 1,
 }

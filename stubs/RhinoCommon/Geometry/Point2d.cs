@@ -4,10 +4,14 @@ namespace Rhino.Geometry;
 
 public partial struct Point2d
 {
-  public Point2d(double x, double y) { }
-  public static Point2d Unset { get => throw new NotImplementedException(); }
-  public double X { get => throw new NotImplementedException(); }
-  public double Y { get => throw new NotImplementedException(); }
-  public static Point2d operator +(Point2d point, Vector2d vector) => throw new NotImplementedException();
-  public static Vector2d operator -(Point2d point1, Point2d point2) => throw new NotImplementedException();
+  public Point2d(double x, double y) { X = x; Y = y; }
+  public double X { get; set; }
+  public double Y { get; set; }
+  public static Point2d Unset => new(RhinoMath.UnsetValue, RhinoMath.UnsetValue);
+  public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y);
+  public double DistanceTo(Point2d other) => (this - other).Length;
+  public override string ToString() => FormattableString.Invariant($"{X},{Y}");
+  public static Point2d operator +(Point2d point, Vector2d vector) => new(point.X + vector.X, point.Y + vector.Y);
+  public static Point2d operator -(Point2d point, Vector2d vector) => new(point.X - vector.X, point.Y - vector.Y);
+  public static Vector2d operator -(Point2d point1, Point2d point2) => new(point1.X - point2.X, point1.Y - point2.Y);
 }

@@ -4,7 +4,9 @@ namespace Rhino.Geometry;
 
 public partial struct Point2f
 {
-  public Point2f(float x, float y) { }
-  public float X { get => throw new NotImplementedException(); }
-  public float Y { get => throw new NotImplementedException(); }
+  public Point2f(float x, float y) { X = x; Y = y; }
+  public float X { get; set; }
+  public float Y { get; set; }
+  public bool IsValid => RhinoMath.IsValidSingle(X) && RhinoMath.IsValidSingle(Y);
+  public override string ToString() => FormattableString.Invariant($"{X},{Y}");
 }

@@ -4,7 +4,11 @@ namespace Rhino.Geometry;
 
 public partial struct Point3f
 {
-  public float X { get => throw new NotImplementedException(); }
-  public float Y { get => throw new NotImplementedException(); }
-  public float Z { get => throw new NotImplementedException(); }
+  public Point3f(float x, float y, float z) { X = x; Y = y; Z = z; }
+  public float X { get; set; }
+  public float Y { get; set; }
+  public float Z { get; set; }
+  public static Point3f Unset => new(RhinoMath.UnsetSingle, RhinoMath.UnsetSingle, RhinoMath.UnsetSingle);
+  public bool IsValid => RhinoMath.IsValidSingle(X) && RhinoMath.IsValidSingle(Y) && RhinoMath.IsValidSingle(Z);
+  public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
 }

@@ -4,8 +4,37 @@ namespace Rhino.Geometry;
 
 public partial class Polyline : Rhino.Collections.Point3dList
 {
-  public Polyline(IEnumerable<Point3d> collection) { }
-  public Point3d ClosestPoint(Point3d testPoint) { throw new NotImplementedException(); }
-  public bool IsClosed { get => throw new NotImplementedException(); }
-  public double Length { get => throw new NotImplementedException(); }
+  public Polyline() { }
+  public Polyline(int initialCapacity) : base(initialCapacity) { }
+  public Polyline(IEnumerable<Point3d> collection) : base(collection) { }
+  public int SegmentCount => Math.Max(0, Count - 1);
+  public bool IsValid => Count >= 2 && this.All(p => p.IsValid) && Length > 0;
+  public bool IsClosed => Count >= 4 && this[0].DistanceTo(this[Count - 1]) <= RhinoMath.ZeroTolerance;
+  public double Length => Enumerable.Range(0, SegmentCount).Sum(i => this[i].DistanceTo(this[i + 1]));
+  public Line SegmentAt(int index) => new(this[index], this[index + 1]);
+  public Line[] GetSegments() => Enumerable.Range(0, SegmentCount).Select(SegmentAt).ToArray();
+
+  public Point3d PointAt(double t)
+  {
+    if (Count == 0) return Point3d.Unset;
+    int i = (int)Math.Clamp(Math.Floor(t), 0, Math.Max(0, SegmentCount - 1));
+    return SegmentCount == 0 ? this[0] : SegmentAt(i).PointAt(t - i);
+  }
+
+  public double ClosestParameter(Point3d testPoint)
+  {
+    if (SegmentCount == 0) return 0;
+    double best = 0, d = double.MaxValue;
+    for (int i = 0; i < SegmentCount; i++)
+    {
+      var line = SegmentAt(i);
+      double t = Math.Clamp(line.ClosestParameter(testPoint), 0, 1);
+      double e = line.PointAt(t).DistanceToSquared(testPoint);
+      if (e < d) (best, d) = (i + t, e);
+    }
+    return best;
+  }
+
+  public Point3d ClosestPoint(Point3d testPoint) => PointAt(ClosestParameter(testPoint));
+  public Polyline Duplicate() => new(this);
 }

@@ -4,5 +4,10 @@ namespace Rhino.Geometry;
 
 public partial struct Torus
 {
-
+  public Torus(Plane basePlane, double majorRadius, double minorRadius) { Plane = basePlane; MajorRadius = majorRadius; MinorRadius = minorRadius; }
+  public Plane Plane { get; set; }
+  public double MajorRadius { get; set; }
+  public double MinorRadius { get; set; }
+  public static Torus Unset => new(Plane.Unset, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
+  public bool IsValid => Plane.IsValid && RhinoMath.IsValidDouble(MajorRadius) && RhinoMath.IsValidDouble(MinorRadius) && MinorRadius > 0 && MajorRadius > 0;
 }

@@ -4,9 +4,12 @@ namespace Rhino.Geometry;
 
 public partial struct Vector2d
 {
-  public double Length { get => throw new NotImplementedException(); }
-  public static Vector2d operator +(Vector2d vector1, Vector2d vector2) => throw new NotImplementedException();
-  public static Vector2d operator /(Vector2d vector, double t) => throw new NotImplementedException();
-  public static Vector2d operator *(Vector2d vector, double t) => throw new NotImplementedException();
-  public static Vector2d operator -(Vector2d vector1, Vector2d vector2) => throw new NotImplementedException();
+  public Vector2d(double x, double y) { X = x; Y = y; }
+  public double X { get; set; }
+  public double Y { get; set; }
+  public double Length => Math.Sqrt(X * X + Y * Y);
+  public static Vector2d operator +(Vector2d vector1, Vector2d vector2) => new(vector1.X + vector2.X, vector1.Y + vector2.Y);
+  public static Vector2d operator -(Vector2d vector1, Vector2d vector2) => new(vector1.X - vector2.X, vector1.Y - vector2.Y);
+  public static Vector2d operator *(Vector2d vector, double t) => new(vector.X * t, vector.Y * t);
+  public static Vector2d operator /(Vector2d vector, double t) => new(vector.X / t, vector.Y / t);
 }
