@@ -5,5 +5,4 @@ namespace Rhino.Geometry;
 public partial struct Arc
 {
   public Arc(Point3d startPoint, Point3d pointOnInterior, Point3d endPoint) { }
-  public NurbsCurve ToNurbsCurve() { throw new NotImplementedException(); }
 }

@@ -5,5 +5,4 @@ namespace Rhino.Geometry;
 public partial struct Circle
 {
   public Circle(Plane plane, double radius) { }
-  public NurbsCurve ToNurbsCurve() { throw new NotImplementedException(); }
 }

@@ -1,10 +1,28 @@
 // Stand-in for RhinoCommon (the CAD program's API): only the members the plug-in calls.
+using System.Text.Json.Nodes;
 
 namespace Rhino.Geometry;
 
 public partial class Point : Rhino.Geometry.GeometryBase
 {
-  public Point3d Location { get => throw new NotImplementedException(); }
-  internal override System.Text.Json.Nodes.JsonObject ToJsonNode() { throw new NotImplementedException(); }
-  internal static Point FromJsonNode(System.Text.Json.Nodes.JsonObject node) { throw new NotImplementedException(); }
+  public Point(Point3d location) { Location = location; }
+  internal Point() { }
+  public Point3d Location { get; set; }
+  public override GeometryBase Duplicate() => new Point(Location);
+  internal override BoundingBox ComputeBoundingBox()
+  {
+    var box = BoundingBox.Empty;
+    box.Union(Location);
+    return box;
+  }
+  internal override bool ApplyTransform(Transform xform)
+  {
+    var p = Location;
+    p.Transform(xform);
+    Location = p;
+    return true;
+  }
+  internal override bool CheckValid() => Location.IsValid;
+  internal override JsonObject ToJsonNode() => new() { ["type"] = "Point", ["location"] = JsonPoint(Location) };
+  internal static Point FromJsonNode(JsonObject node) => new(PointFromJson(node["location"]));
 }

@@ -1,11 +1,32 @@
 // Stand-in for RhinoCommon (the CAD program's API): only the members the plug-in calls.
+using System.Text.Json.Nodes;
 
 namespace Rhino.Geometry;
 
 public partial class PointCloud : Rhino.Geometry.GeometryBase, System.Collections.Generic.IEnumerable<Rhino.Geometry.PointCloudItem>
 {
-  public IEnumerator<Rhino.Geometry.PointCloudItem> GetEnumerator() { throw new NotImplementedException(); }
+  List<Point3d> _points;
+
+  public PointCloud() : this(Array.Empty<Point3d>()) { }
+  public PointCloud(IEnumerable<Point3d> points) { _points = points.ToList(); }
+  public void Add(Point3d point) => _points.Add(point);
+  public int Count { get => _points.Count; }
+  public IEnumerator<Rhino.Geometry.PointCloudItem> GetEnumerator() => _points.Select(p => new PointCloudItem(p)).GetEnumerator();
   System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-  internal override System.Text.Json.Nodes.JsonObject ToJsonNode() { throw new NotImplementedException(); }
-  internal static PointCloud FromJsonNode(System.Text.Json.Nodes.JsonObject node) { throw new NotImplementedException(); }
+
+  public override GeometryBase Duplicate() => new PointCloud(_points);
+  internal override BoundingBox ComputeBoundingBox()
+  {
+    var box = BoundingBox.Empty;
+    foreach (var p in _points) box.Union(p);
+    return box;
+  }
+  internal override bool ApplyTransform(Transform xform)
+  {
+    _points = _points.Select(p => { p.Transform(xform); return p; }).ToList();
+    return true;
+  }
+  internal override bool CheckValid() => _points.Count > 0 && _points.All(p => p.IsValid);
+  internal override JsonObject ToJsonNode() => new() { ["type"] = "PointCloud", ["points"] = JsonPoints(_points) };
+  internal static PointCloud FromJsonNode(JsonObject node) => new(PointsFromJson(node["points"]));
 }

@@ -4,5 +4,6 @@ namespace Rhino.Geometry;
 
 public partial class PointCloudItem
 {
-  public Point3d Location { get => throw new NotImplementedException(); }
+  internal PointCloudItem(Point3d location) { Location = location; }
+  public Point3d Location { get; }
 }

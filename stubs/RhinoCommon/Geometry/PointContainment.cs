@@ -4,5 +4,8 @@ namespace Rhino.Geometry;
 
 public enum PointContainment
 {
+  Unset = 0,
   Inside = 1,
+  Outside = 2,
+  Coincident = 3,
 }

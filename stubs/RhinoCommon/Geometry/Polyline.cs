@@ -6,8 +6,6 @@ public partial class Polyline : Rhino.Collections.Point3dList
 {
   public Polyline(IEnumerable<Point3d> collection) { }
   public Point3d ClosestPoint(Point3d testPoint) { throw new NotImplementedException(); }
-  public NurbsCurve ToNurbsCurve() { throw new NotImplementedException(); }
-  public PolylineCurve ToPolylineCurve() { throw new NotImplementedException(); }
   public bool IsClosed { get => throw new NotImplementedException(); }
   public double Length { get => throw new NotImplementedException(); }
 }

@@ -4,5 +4,6 @@ namespace Rhino.Geometry;
 
 public partial class RTreeEventArgs : System.EventArgs
 {
-  public int Id { get => throw new NotImplementedException(); }
+  internal RTreeEventArgs(int id) { Id = id; }
+  public int Id { get; }
 }
