@@ -4,5 +4,6 @@ namespace Rhino.Display;
 
 public partial class DisplayBitmap
 {
-  public DisplayBitmap(Bitmap bitmap) { }
+  public DisplayBitmap(Bitmap bitmap) => Bitmap = bitmap;
+  internal Bitmap Bitmap { get; }
 }

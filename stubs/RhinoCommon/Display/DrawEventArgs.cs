@@ -4,5 +4,6 @@ namespace Rhino.Display;
 
 public partial class DrawEventArgs : System.EventArgs
 {
-  public DisplayPipeline Display { get => throw new NotImplementedException(); }
+  internal DrawEventArgs(DisplayPipeline display) => Display = display;
+  public DisplayPipeline Display { get; }
 }

@@ -4,6 +4,7 @@ namespace Rhino.Input;
 
 public enum GetResult
 {
+  Cancel = 1,
   Nothing = 2,
   Option = 3,
   Point = 8,

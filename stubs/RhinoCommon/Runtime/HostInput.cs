@@ -7,5 +7,10 @@ internal static partial class HostInput
   // The next input line, or null at the end of input. An empty line is Enter, "Esc" is Escape.
   internal static Func<string> ReadLine;
   // Prints the prompt and its options, then returns the next input line (null at the end).
-  internal static string Ask(string prompt, IEnumerable<string> options) { throw new NotImplementedException(); }
+  internal static string Ask(string prompt, IEnumerable<string> options)
+  {
+    var listed = options?.Where(o => !string.IsNullOrEmpty(o)).ToList();
+    Console.WriteLine(listed is { Count: > 0 } ? $"{prompt} ( {string.Join(" ", listed)} ):" : prompt + ":");
+    return ReadLine?.Invoke();
+  }
 }

@@ -4,5 +4,13 @@ namespace Rhino.UI;
 
 public static partial class Dialogs
 {
-  public static bool ShowEditBox(string title, string message, string defaultText, bool multiline, out string text) { throw new NotImplementedException(); }
+  // Asks the program's input: an empty answer keeps the default, Esc or the end of input cancels.
+  public static bool ShowEditBox(string title, string message, string defaultText, bool multiline, out string text)
+  {
+    text = defaultText;
+    string answer = HostInput.Ask($"{title}: {message} <{defaultText}>", null);
+    if (answer == null || answer.Trim().Equals("Esc", StringComparison.OrdinalIgnoreCase)) return false;
+    if (answer.Length > 0) text = multiline ? answer.Replace("\\n", "\n") : answer;
+    return true;
+  }
 }

@@ -2,8 +2,11 @@
 
 namespace Rhino.UI;
 
+[Flags]
 public enum MouseButton
 {
+  None = 0,
+  Left = 1,
   Right = 2,
   Middle = 4,
 }

@@ -4,7 +4,17 @@ namespace Rhino.UI;
 
 public partial class MouseState : System.EventArgs
 {
-  public MouseButton Button { get => throw new NotImplementedException(); }
-  public Line FrustumLine { get => throw new NotImplementedException(); }
-  public RhinoView View { get => throw new NotImplementedException(); }
+  internal MouseState(RhinoView view, System.Drawing.Point point, MouseButton button)
+  {
+    View = view;
+    Point = point;
+    Button = button;
+    view.ActiveViewport.GetFrustumLine(point.X, point.Y, out Line line);
+    FrustumLine = line;
+  }
+  public MouseButton Button { get; }
+  public Line FrustumLine { get; }
+  public RhinoView View { get; }
+  // The cursor in the view's client pixels.
+  internal System.Drawing.Point Point { get; }
 }

@@ -4,5 +4,7 @@ namespace Rhino.UI;
 
 public static partial class RhinoEtoApp
 {
-  public static Eto.Forms.Window MainWindow { get => throw new NotImplementedException(); }
+  static Eto.Forms.Form _main;
+  // The program's main window, created on first use.
+  public static Eto.Forms.Window MainWindow => _main ??= new Eto.Forms.Form { Title = "Rhino" };
 }

@@ -2,8 +2,10 @@
 
 namespace Rhino.DocObjects.Tables;
 
+// One perspective view, always the active one.
 public sealed partial class ViewTable
 {
-  public void Redraw() { throw new NotImplementedException(); }
-  public RhinoView ActiveView { get => throw new NotImplementedException(); }
+  internal ViewTable(RhinoDoc doc) => ActiveView = new RhinoView(DefinedViewportProjection.Perspective);
+  public void Redraw() => ActiveView.Redraw();
+  public RhinoView ActiveView { get; }
 }

@@ -4,5 +4,7 @@ namespace Rhino.Input.Custom;
 
 public partial class CommandLineOption
 {
-  public int Index { get => throw new NotImplementedException(); }
+  internal CommandLineOption(int index, string englishName) => (Index, EnglishName) = (index, englishName);
+  public int Index { get; }
+  internal string EnglishName { get; }
 }

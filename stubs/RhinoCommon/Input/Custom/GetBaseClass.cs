@@ -2,11 +2,37 @@
 
 namespace Rhino.Input.Custom;
 
+// A prompt on the program's command line, with its options (numbered from 1).
 public abstract partial class GetBaseClass : System.IDisposable
 {
-  public void AcceptNothing(bool enable) { throw new NotImplementedException(); }
-  public int AddOption(string englishOption) { throw new NotImplementedException(); }
-  public CommandLineOption Option() { throw new NotImplementedException(); }
-  public void SetCommandPrompt(string prompt) { throw new NotImplementedException(); }
+  string _prompt = "";
+  bool _acceptNothing;
+  readonly List<CommandLineOption> _options = new();
+  CommandLineOption _picked;
+
+  public void AcceptNothing(bool enable) => _acceptNothing = enable;
+  public int AddOption(string englishOption)
+  {
+    _options.Add(new CommandLineOption(_options.Count + 1, englishOption));
+    return _options.Count;
+  }
+  public CommandLineOption Option() => _picked;
+  public void SetCommandPrompt(string prompt) => _prompt = prompt;
   public void Dispose() { }
+
+  // Asks until parse takes the answer. Enter gives Nothing when accepted, otherwise Cancel, as do
+  // Esc and the end of input; an option's name picks it.
+  private protected GetResult Ask(Func<string, GetResult?> parse)
+  {
+    while (true)
+    {
+      string answer = HostInput.Ask(_prompt, _options.Select(o => o.EnglishName))?.Trim();
+      if (answer == null || answer.Equals("Esc", StringComparison.OrdinalIgnoreCase)) return GetResult.Cancel;
+      if (answer.Length == 0) return _acceptNothing ? GetResult.Nothing : GetResult.Cancel;
+      _picked = _options.FirstOrDefault(o => o.EnglishName.Equals(answer, StringComparison.OrdinalIgnoreCase));
+      if (_picked != null) return GetResult.Option;
+      if (parse(answer) is { } result) return result;
+      Console.WriteLine($"Not understood: {answer}");
+    }
+  }
 }

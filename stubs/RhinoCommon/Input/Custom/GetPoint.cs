@@ -2,10 +2,29 @@
 
 namespace Rhino.Input.Custom;
 
+// Takes a typed point "x,y,z"; held to the constraining mesh, it lands on the mesh's closest point.
 public partial class GetPoint : Rhino.Input.Custom.GetBaseClass
 {
+  Mesh _mesh;
+  bool _allowOff;
+  Point3d _point = Point3d.Unset;
+
   public GetPoint() { }
-  public bool Constrain(Mesh mesh, bool allowPickingPointOffObject) { throw new NotImplementedException(); }
-  public GetResult Get() { throw new NotImplementedException(); }
-  public Point3d Point() { throw new NotImplementedException(); }
+  public bool Constrain(Mesh mesh, bool allowPickingPointOffObject)
+  {
+    (_mesh, _allowOff) = (mesh, allowPickingPointOffObject);
+    return mesh != null;
+  }
+  public GetResult Get() => Ask(answer =>
+  {
+    var parts = answer.Split(',');
+    var xyz = new double[3];
+    if (parts.Length != 3) return null;
+    for (int i = 0; i < 3; i++)
+      if (!double.TryParse(parts[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out xyz[i])) return null;
+    _point = new Point3d(xyz[0], xyz[1], xyz[2]);
+    if (_mesh != null && !_allowOff) _point = _mesh.ClosestPoint(_point);
+    return _point.IsValid ? GetResult.Point : null;
+  });
+  public Point3d Point() => _point;
 }
