@@ -54,7 +54,7 @@ public partial class ObjectAttributes : Rhino.Runtime.CommonObject
       LayerIndex = (int?)node["layer"] ?? 0,
       Visible = (bool?)node["visible"] ?? true,
       Space = (ActiveSpace)((int?)node["space"] ?? 1),
-      ViewportId = node["viewport"] is JsonNode v ? Guid.Parse((string)v) : Guid.Empty,
+      ViewportId = node["viewport"] is JsonNode id ? Guid.Parse((string)id) : Guid.Empty,
     };
     if (node["groups"] is JsonArray groups) foreach (var g in groups) a.AddToGroup((int)g);
     if (node["strings"] is JsonObject strings) foreach (var (k, v) in strings) a._strings[k] = (string)v;

@@ -61,7 +61,7 @@ public partial class RhinoObject : Rhino.DocObjects.ModelComponent
   public bool IsInstanceDefinitionGeometry => Owner != null;
   public ObjectType ObjectType => Geometry switch
   {
-    Point => ObjectType.Point,
+    Rhino.Geometry.Point => ObjectType.Point,
     PointCloud => ObjectType.PointSet,
     Curve => ObjectType.Curve,
     Brep brep => brep.Faces.Count == 1 ? ObjectType.Surface : ObjectType.Brep,

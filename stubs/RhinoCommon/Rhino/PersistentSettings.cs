@@ -10,7 +10,7 @@ public partial class PersistentSettings
   readonly string _name;
   internal PersistentSettings(string name) => _name = name;
 
-  string Path => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "StandInHost", "PlugIns", _name + ".json");
+  string Path => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "StandInHost", "PlugIns", _name + ".json");
   JsonObject Read()
   {
     try { return JsonNode.Parse(System.IO.File.ReadAllText(Path)) as JsonObject ?? new JsonObject(); }
