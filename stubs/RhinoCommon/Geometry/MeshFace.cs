@@ -4,9 +4,15 @@ namespace Rhino.Geometry;
 
 public partial struct MeshFace
 {
-  public int A { get => throw new NotImplementedException(); }
-  public int B { get => throw new NotImplementedException(); }
-  public int C { get => throw new NotImplementedException(); }
-  public int D { get => throw new NotImplementedException(); }
-  public bool IsQuad { get => throw new NotImplementedException(); }
+  public MeshFace(int a, int b, int c) : this(a, b, c, c) { }
+  public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
+  public int A { get; set; }
+  public int B { get; set; }
+  public int C { get; set; }
+  public int D { get; set; }
+  public bool IsQuad { get => C != D; }
+  public bool IsTriangle { get => C == D; }
+  internal int[] Corners => IsQuad ? new[] { A, B, C, D } : new[] { A, B, C };
+  internal MeshFace Flipped => IsQuad ? new(A, D, C, B) : new(A, C, B);
+  internal MeshFace Map(int[] map) => new(map[A], map[B], map[C], map[D]);
 }

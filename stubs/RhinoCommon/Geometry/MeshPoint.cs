@@ -4,7 +4,9 @@ namespace Rhino.Geometry;
 
 public partial class MeshPoint
 {
-  public int FaceIndex { get => throw new NotImplementedException(); }
-  public Point3d Point { get => throw new NotImplementedException(); }
-  public double[] T { get => throw new NotImplementedException(); }
+  internal MeshPoint(int face, Point3d point, double[] t) { FaceIndex = face; Point = point; T = t; }
+  public int FaceIndex { get; }
+  public Point3d Point { get; }
+  // Weights of the face's corners A, B, C, D; a quad's point lies in ABC or ACD, so one weight is 0.
+  public double[] T { get; }
 }

@@ -4,5 +4,6 @@ namespace Rhino.Geometry;
 
 public partial class SubDComponent
 {
-  public uint Id { get => throw new NotImplementedException(); }
+  internal SubDComponent(uint id) { Id = id; }
+  public uint Id { get; }
 }

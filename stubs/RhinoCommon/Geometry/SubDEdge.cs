@@ -4,7 +4,12 @@ namespace Rhino.Geometry;
 
 public partial class SubDEdge : Rhino.Geometry.SubDComponent
 {
-  public NurbsCurve ToNurbsCurve(bool clampEnds) { throw new NotImplementedException(); }
-  public Line ControlNetLine { get => throw new NotImplementedException(); }
-  public SubDEdgeTag Tag { set => throw new NotImplementedException(); }
+  readonly SubD _subd;
+  internal SubDEdge(SubD subd, uint id, int a, int b) : base(id) { _subd = subd; A = a; B = b; }
+  internal int A { get; }
+  internal int B { get; }
+  internal int FaceCount;
+  public NurbsCurve ToNurbsCurve(bool clampEnds) => new Polyline(new[] { ControlNetLine.From, ControlNetLine.To }).ToNurbsCurve();
+  public Line ControlNetLine { get => new(_subd.Points[A], _subd.Points[B]); }
+  public SubDEdgeTag Tag { get; set; }
 }

@@ -4,5 +4,7 @@ namespace Rhino.Geometry;
 
 public enum SubDEdgeTag
 {
+  Unset = 0,
+  Smooth = 1,
   Crease = 2,
 }

@@ -4,5 +4,7 @@ namespace Rhino.Geometry;
 
 public partial class SubDFace : Rhino.Geometry.SubDComponent
 {
-
+  internal SubDFace(uint id, int[] corners) : base(id) { Corners = corners; }
+  // Indices of its control vertices, in order around the face.
+  internal int[] Corners { get; }
 }

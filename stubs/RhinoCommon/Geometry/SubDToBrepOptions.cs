@@ -4,5 +4,5 @@ namespace Rhino.Geometry;
 
 public partial class SubDToBrepOptions
 {
-  public static SubDToBrepOptions Default { get => throw new NotImplementedException(); }
+  public static SubDToBrepOptions Default { get => new(); }
 }

@@ -4,8 +4,15 @@ namespace Rhino.Geometry.Collections;
 
 public partial class MeshFaceNormalList
 {
-  public void Clear() { throw new NotImplementedException(); }
-  public bool ComputeFaceNormals() { throw new NotImplementedException(); }
-  public int Count { get => throw new NotImplementedException(); }
-  public Vector3f this[int index] { get => throw new NotImplementedException(); }
+  readonly Mesh _m;
+  internal MeshFaceNormalList(Mesh mesh) { _m = mesh; }
+  public void Clear() => _m.FN.Clear();
+  public bool ComputeFaceNormals()
+  {
+    _m.FN.Clear();
+    foreach (var f in _m.F) { var n = _m.AreaNormal(f); n.Unitize(); _m.FN.Add(Mesh.Vf(n)); }
+    return _m.F.Count > 0;
+  }
+  public int Count { get => _m.FN.Count; }
+  public Vector3f this[int index] { get => _m.FN[index]; set => _m.FN[index] = value; }
 }

@@ -4,7 +4,13 @@ namespace Rhino.Geometry.Collections;
 
 public partial class MeshTopologyEdgeList
 {
-  public Line EdgeLine(int topologyEdgeIndex) { throw new NotImplementedException(); }
-  public int[] GetConnectedFaces(int topologyEdgeIndex) { throw new NotImplementedException(); }
-  public int Count { get => throw new NotImplementedException(); }
+  readonly Mesh _m;
+  internal MeshTopologyEdgeList(Mesh mesh) { _m = mesh; }
+  public Line EdgeLine(int topologyEdgeIndex)
+  {
+    var t = _m.Topology;
+    return new(t.Points[t.Edges[topologyEdgeIndex].A], t.Points[t.Edges[topologyEdgeIndex].B]);
+  }
+  public int[] GetConnectedFaces(int topologyEdgeIndex) => _m.Topology.EdgeFaces[topologyEdgeIndex].ToArray();
+  public int Count { get => _m.Topology.Edges.Count; }
 }

@@ -4,6 +4,9 @@ namespace Rhino.Geometry.Collections;
 
 public partial class MeshTopologyVertexList
 {
-  public int[] ConnectedFaces(int topologyVertexIndex) { throw new NotImplementedException(); }
-  public int TopologyVertexIndex(int vertexIndex) { throw new NotImplementedException(); }
+  readonly Mesh _m;
+  internal MeshTopologyVertexList(Mesh mesh) { _m = mesh; }
+  public int[] ConnectedFaces(int topologyVertexIndex) => _m.Topology.VertexFaces[topologyVertexIndex].ToArray();
+  public int TopologyVertexIndex(int vertexIndex) => vertexIndex >= 0 && vertexIndex < _m.V.Count ? _m.Topology.VertexToTop[vertexIndex] : -1;
+  public int Count { get => _m.Topology.Points.Count; }
 }

@@ -4,7 +4,10 @@ namespace Rhino.Geometry.Collections;
 
 public partial class SubDEdgeList : System.Collections.Generic.IEnumerable<Rhino.Geometry.SubDEdge>
 {
-  public SubDEdge Find(int id) { throw new NotImplementedException(); }
-  public IEnumerator<Rhino.Geometry.SubDEdge> GetEnumerator() { throw new NotImplementedException(); }
+  readonly SubD _subd;
+  internal SubDEdgeList(SubD subd) { _subd = subd; }
+  public SubDEdge Find(int id) => _subd.EdgeList.FirstOrDefault(e => e.Id == id);
+  public int Count { get => _subd.EdgeList.Count; }
+  public IEnumerator<Rhino.Geometry.SubDEdge> GetEnumerator() => _subd.EdgeList.GetEnumerator();
   System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -4,7 +4,9 @@ namespace Rhino.Geometry.Collections;
 
 public partial class SubDFaceList : System.Collections.Generic.IEnumerable<Rhino.Geometry.SubDFace>
 {
-  public int Count { get => throw new NotImplementedException(); }
-  public IEnumerator<Rhino.Geometry.SubDFace> GetEnumerator() { throw new NotImplementedException(); }
+  readonly SubD _subd;
+  internal SubDFaceList(SubD subd) { _subd = subd; }
+  public int Count { get => _subd.FaceList.Count; }
+  public IEnumerator<Rhino.Geometry.SubDFace> GetEnumerator() => _subd.FaceList.GetEnumerator();
   System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -4,5 +4,7 @@ namespace Rhino.Geometry.Collections;
 
 public partial class SubDVertexList
 {
-  public int Count { get => throw new NotImplementedException(); }
+  readonly SubD _subd;
+  internal SubDVertexList(SubD subd) { _subd = subd; }
+  public int Count { get => _subd.Points.Count; }
 }
