@@ -31,7 +31,10 @@ public partial class File3dm
   {
     try
     {
-      File.WriteAllText(path, ToJson().ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+      // One member a line, and one line for each item of a list.
+      var members = ToJson().Select(m => $"  \"{m.Key}\": " + (m.Value is JsonArray { Count: > 0 } list
+        ? "[\n    " + string.Join(",\n    ", list.Select(n => n.ToJsonString())) + "\n  ]" : m.Value.ToJsonString()));
+      File.WriteAllText(path, "{\n" + string.Join(",\n", members) + "\n}\n");
       return true;
     }
     catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
@@ -40,7 +43,7 @@ public partial class File3dm
   public File3dmSettings Settings { get; } = new();
 
   internal static JsonArray XformJson(Transform x) => new(Enumerable.Range(0, 16).Select(i => (JsonNode)x[i / 4, i % 4]).ToArray());
-  static Transform XformFrom(JsonNode node)
+  internal static Transform XformFrom(JsonNode node)
   {
     var x = Transform.Identity;
     for (int i = 0; i < 16; i++) x[i / 4, i % 4] = (double)node[i];
@@ -116,7 +119,7 @@ public partial class File3dm
     var o = new File3dmObject(geometry, attributes, node["id"] is JsonNode id ? Guid.Parse((string)id) : Guid.NewGuid());
     if (node["mappings"] is JsonObject mappings)
       foreach (var (channel, m) in mappings)
-        o.Mappings[int.Parse(channel)] = ((TextureMapping)CommonObject.FromJsonNode(m["mapping"].AsObject()), XformFrom(m["xform"]));
+        o.Mappings[int.Parse(channel)] = (TextureMapping.FromJsonNode(m["mapping"].AsObject()), XformFrom(m["xform"]));
     return o;
   }
 
