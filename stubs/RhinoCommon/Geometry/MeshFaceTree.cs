@@ -17,11 +17,12 @@ internal sealed class MeshFaceTree
     _ids = Enumerable.Range(0, n).ToArray();
     _lo = new double[3 * n]; _hi = new double[3 * n]; _key = new double[n];
     for (int f = 0; f < n; f++)
-      for (int k = 0; k < 3; k++)
-      {
-        var v = m.F[f].Corners.Select(c => k == 0 ? m.V[c].X : k == 1 ? m.V[c].Y : (double)m.V[c].Z).ToArray();
-        _lo[3 * f + k] = v.Min(); _hi[3 * f + k] = v.Max();
-      }
+    {
+      var face = m.F[f];
+      var p = new[] { m.V[face.A], m.V[face.B], m.V[face.C], m.V[face.D] };
+      _lo[3 * f] = p.Min(q => q.X); _lo[3 * f + 1] = p.Min(q => q.Y); _lo[3 * f + 2] = p.Min(q => q.Z);
+      _hi[3 * f] = p.Max(q => q.X); _hi[3 * f + 1] = p.Max(q => q.Y); _hi[3 * f + 2] = p.Max(q => q.Z);
+    }
     Build(0, n);
   }
 

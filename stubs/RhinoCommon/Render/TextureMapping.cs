@@ -1,10 +1,11 @@
 // Stand-in for RhinoCommon (the CAD program's API): only the members the plug-in calls.
+using System.Text.Json.Nodes;
 
 namespace Rhino.Render;
 
 public partial class TextureMapping : Rhino.DocObjects.ModelComponent
 {
-  readonly Guid _id = Guid.NewGuid();
+  Guid _id = Guid.NewGuid();
   // The mapping's frame: a plane with its extents for planar and box mappings; the centre and axis for a sphere.
   Plane _plane = Plane.WorldXY;
   Interval _dx = new(0, 1), _dy = new(0, 1), _dz = new(0, 1);
@@ -83,5 +84,33 @@ public partial class TextureMapping : Rhino.DocObjects.ModelComponent
     }
     for (int i = 0; i < uvw.Length; i++)
       if (uses[i] > 0 && want[i] == uses[i]) uvw[i] = new Point3d(uvw[i].X + 1, uvw[i].Y, uvw[i].Z);
+  }
+
+  // {"type":"TextureMapping","mapping":"PlaneMapping","origin":[x,y,z],"xaxis":[..],"yaxis":[..],"dx":[t0,t1],"dy":..,"dz":..}
+  // with an optional "id" and "uvw" (16 numbers, row by row).
+  internal override JsonObject ToJsonNode()
+  {
+    JsonArray Pair(Interval i) => new(i.T0, i.T1);
+    var node = new JsonObject
+    {
+      ["type"] = "TextureMapping", ["mapping"] = MappingType.ToString(), ["id"] = _id.ToString(),
+      ["origin"] = JsonPoint(_plane.Origin), ["xaxis"] = JsonPoint((Point3d)_plane.XAxis), ["yaxis"] = JsonPoint((Point3d)_plane.YAxis),
+      ["dx"] = Pair(_dx), ["dy"] = Pair(_dy), ["dz"] = Pair(_dz),
+    };
+    if (!UvwTransform.IsIdentity) node["uvw"] = new JsonArray(Enumerable.Range(0, 16).Select(i => (JsonNode)UvwTransform[i / 4, i % 4]).ToArray());
+    return node;
+  }
+  internal static TextureMapping FromJsonNode(JsonObject node)
+  {
+    Interval Pair(string key) => node[key] is JsonArray a ? new((double)a[0], (double)a[1]) : new(0, 1);
+    var uvw = Transform.Identity;
+    if (node["uvw"] is JsonArray m) for (int i = 0; i < 16; i++) uvw[i / 4, i % 4] = (double)m[i];
+    return new()
+    {
+      MappingType = Enum.Parse<TextureMappingType>((string)node["mapping"]),
+      _id = node["id"] is JsonNode id ? Guid.Parse((string)id) : Guid.NewGuid(),
+      _plane = node["origin"] is null ? Plane.WorldXY : new Plane(PointFromJson(node["origin"]), (Vector3d)PointFromJson(node["xaxis"]), (Vector3d)PointFromJson(node["yaxis"])),
+      _dx = Pair("dx"), _dy = Pair("dy"), _dz = Pair("dz"), UvwTransform = uvw,
+    };
   }
 }

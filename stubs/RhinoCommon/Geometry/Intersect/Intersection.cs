@@ -18,7 +18,7 @@ public static partial class Intersection
         Point3d p0 = mesh.P(a);
         Vector3d e1 = mesh.P(b) - p0, e2 = mesh.P(c) - p0, h = Vector3d.CrossProduct(d, e2);
         double det = e1 * h;
-        if (Math.Abs(det) < 1e-15 * Math.Max(1, e1.Length * e2.Length * d.Length)) continue;
+        if (Math.Abs(det) <= 1e-12 * e1.Length * e2.Length * d.Length) continue;
         Vector3d s = line.From - p0, q = Vector3d.CrossProduct(s, e1);
         double u = s * h / det, v = d * q / det, t = e2 * q / det;
         const double eps = 1e-12;
