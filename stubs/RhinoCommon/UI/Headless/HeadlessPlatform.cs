@@ -1,15 +1,158 @@
 // Stand-in for the CAD program's Eto platform: a headless one whose handlers keep their state in
 // memory and raise the events the plug-in listens to. Nothing is drawn.
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using Eto;
+using Eto.Drawing;
+using Eto.Forms;
+using Bitmap = Eto.Drawing.Bitmap;
+using Font = Eto.Drawing.Font;
+using PointF = Eto.Drawing.PointF;
+using SystemColors = Eto.Drawing.SystemColors;
+
 namespace Rhino.UI.Headless;
 
 public partial class HeadlessPlatform : Eto.Platform
 {
   public override string ID => "Headless";
   public override bool IsDesktop => true;
-  // Host side: sets up the platform and its Application once.
-  internal static void Start() { throw new NotImplementedException(); }
+
+  public HeadlessPlatform()
+  {
+    Add<Application.IHandler>(() => new HApplication());
+    Add<Panel.IHandler>(() => new HPanel<Panel>());
+    Add<Drawable.IHandler>(() => new HDrawable());
+    Add<Scrollable.IHandler>(() => new HScrollable());
+    Add<Expander.IHandler>(() => new HExpander());
+    Add<Splitter.IHandler>(() => new HSplitter());
+    Add<TableLayout.IHandler>(() => new HTableLayout());
+    Add<PixelLayout.IHandler>(() => new HPixelLayout());
+    Add<Label.IHandler>(() => new HLabel());
+    Add<Button.IHandler>(() => new HButton());
+    Add<CheckBox.IHandler>(() => new HCheckBox());
+    Add<TextBox.IHandler>(() => new HTextBox());
+    Add<DropDown.IHandler>(() => new HDropDown());
+    Add<ListBox.IHandler>(() => new HListBox());
+    Add<TreeGridView.IHandler>(() => new HTreeGridView());
+    Add<GridColumn.IHandler>(() => new HGridColumn());
+    Add<TextBoxCell.IHandler>(() => new HTextBoxCell());
+    Add<NumericStepper.IHandler>(() => new HNumericStepper());
+    Add<ColorPicker.IHandler>(() => new HColorPicker());
+    Add<ImageView.IHandler>(() => new HImageView());
+    Add<ContextMenu.IHandler>(() => new HContextMenu());
+    Add<ButtonMenuItem.IHandler>(() => new HButtonMenuItem());
+    Add<CheckMenuItem.IHandler>(() => new HCheckMenuItem());
+    Add<SeparatorMenuItem.IHandler>(() => new HSeparatorMenuItem());
+    Add<Dialog.IHandler>(() => new HDialog());
+    Add<Form.IHandler>(() => new HForm());
+    Add<MessageBox.IHandler>(() => new HMessageBox());
+    Add<SelectFolderDialog.IHandler>(() => new HSelectFolderDialog());
+    Add<UITimer.IHandler>(() => new HUITimer());
+    Add<Cursor.IHandler>(() => new HCursor());
+    Add<Mouse.IHandler>(() => new HMouse());
+    Add<Screen.IScreensHandler>(() => new HScreens());
+    Add<Screen.IHandler>(() => new HScreen());
+    Add<SystemColors.IHandler>(() => new HSystemColors());
+    Add<Font.IHandler>(() => new HFont());
+    Add<Bitmap.IHandler>(() => new HBitmap());
+  }
+
+  static readonly object s_lock = new();
+  static HeadlessPlatform s_platform;
+  static readonly ConcurrentQueue<Action> s_queue = new();
+  static readonly Stopwatch s_clock = Stopwatch.StartNew();
+  internal static readonly List<HUITimer> Timers = new();
+  // The control that has the keyboard focus; one for the whole platform.
+  internal static Control Focused;
+  // Forms shown and not yet closed, for the program and the tests to reach.
+  internal static readonly List<Form> OpenForms = new();
+  // Where the mouse is, in screen space, and which buttons are down.
+  internal static PointF MousePosition;
+  internal static MouseButtons MouseButtons;
+
+  // Host side: sets up the platform and its Application once; a thread that calls it later joins it.
+  internal static void Start()
+  {
+    lock (s_lock)
+    {
+      if (s_platform == null)
+      {
+        s_platform = new HeadlessPlatform();
+        new Application(s_platform) { UIThreadCheckMode = UIThreadCheckMode.None };
+      }
+      Platform.Initialize(s_platform);
+    }
+  }
+
+  internal static double Now => s_clock.Elapsed.TotalSeconds;
+  internal static void Enqueue(Action action) => s_queue.Enqueue(action);
+
   // Host side: runs the work queued with Application.AsyncInvoke and due UITimers.
-  internal static void RunPending() { throw new NotImplementedException(); }
+  internal static void RunPending()
+  {
+    for (int n = s_queue.Count; n > 0 && s_queue.TryDequeue(out var action); n--) action();
+    HUITimer[] timers;
+    lock (Timers) timers = Timers.ToArray();
+    foreach (var t in timers) t.Tick(Now);
+  }
+
   // Host side: the context menu shown last, for the program's Menu command.
-  internal static Eto.Forms.ContextMenu LastShownMenu { get => throw new NotImplementedException(); }
+  internal static ContextMenu LastShownMenu { get; set; }
+
+  // Host side: a control shown in its host: PreLoad, Load, then LoadComplete from the queue.
+  internal static void Load(Control control)
+  {
+    control.AttachNative();
+    RunPending();
+  }
+
+  internal static void Unload(Control control)
+  {
+    if (control.Loaded) control.DetachNative();
+  }
+
+  internal static Control.ICallback Callback(Control c) => (Control.ICallback)((ICallbackSource)c).Callback;
+
+  internal static void Focus(Control c)
+  {
+    var old = Focused;
+    if (old == c) return;
+    Focused = c;
+    if (old != null) Callback(old).OnLostFocus(old, EventArgs.Empty);
+    if (c != null) Callback(c).OnGotFocus(c, EventArgs.Empty);
+  }
+
+  // A key pressed on a control; true when a listener handled it.
+  internal static bool Key(Control c, Keys key)
+  {
+    var e = new KeyEventArgs(key, KeyEventType.KeyDown);
+    Callback(c).OnKeyDown(c, e);
+    return e.Handled;
+  }
+
+  // A mouse button pressed (down) or released on a control, at a point in its own space.
+  internal static bool Mouse(Control c, MouseButtons buttons, PointF at, bool down)
+  {
+    MouseButtons = down ? buttons : MouseButtons.None;
+    var e = new MouseEventArgs(buttons, Keys.None, at);
+    if (down) Callback(c).OnMouseDown(c, e); else Callback(c).OnMouseUp(c, e);
+    return e.Handled;
+  }
+
+  // A drop-down pick as a user makes it: open, choose, close.
+  internal static void Pick(DropDown d, int index)
+  {
+    var cb = (DropDown.ICallback)((ICallbackSource)d).Callback;
+    cb.OnDropDownOpening(d, EventArgs.Empty);
+    d.SelectedIndex = index;
+    cb.OnDropDownClosed(d, EventArgs.Empty);
+  }
+
+  // A menu item clicked: nothing when disabled; a check item flips first.
+  internal static void Click(MenuItem item)
+  {
+    if (!item.Enabled) return;
+    if (item is CheckMenuItem check) check.Checked = !check.Checked;
+    item.PerformClick();
+  }
 }
