@@ -9,7 +9,7 @@ namespace Rhino.FileIO;
 // {"units":"Millimeters","tolerance":0.001,"layers":[{"name":"Default","color":"#FF000000","visible":true}],
 //  "definitions":[{"name":"Block","description":"","objects":[{"attributes":{..},"geometry":{..}}]}],
 //  "objects":[{"id":"<guid>","attributes":{"type":"ObjectAttributes","layer":0,..},"geometry":{"type":..},
-//    "mappings":{"1":{"mapping":{..},"xform":[16 numbers, row by row]}}}],
+//    "mappings":{"1":{"mapping":{"type":"TextureMapping",..},"xform":[16 numbers, row by row; what the object went through since]}}}],
 //  "strings":{"section":{"entry":"value"}}}
 // A block instance's geometry is {"type":"InstanceReference","definition":"Block","xform":[..]}.
 public partial class File3dm
@@ -72,8 +72,12 @@ public partial class File3dm
     {
       var entry = new JsonObject { ["id"] = o.Id.ToString(), ["attributes"] = o.Attributes.ToJsonNode(), ["geometry"] = o.Geometry.ToJsonNode() };
       if (o.Mappings.Count > 0)
-        entry["mappings"] = new JsonObject(o.Mappings.Select(m => KeyValuePair.Create(m.Key.ToString(),
-          (JsonNode)new JsonObject { ["mapping"] = m.Value.Mapping.ToJsonNode(), ["xform"] = XformJson(m.Value.Xform) })));
+        entry["mappings"] = new JsonObject(o.Mappings.Select(m =>
+        {
+          var mapping = new JsonObject { ["mapping"] = m.Value.Mapping.ToJsonNode() };
+          if (!m.Value.Xform.IsIdentity) mapping["xform"] = XformJson(m.Value.Xform);
+          return KeyValuePair.Create(m.Key.ToString(), (JsonNode)mapping);
+        }));
       return entry;
     }));
     if (Strings.Count > 0)
@@ -119,7 +123,8 @@ public partial class File3dm
     var o = new File3dmObject(geometry, attributes, node["id"] is JsonNode id ? Guid.Parse((string)id) : Guid.NewGuid());
     if (node["mappings"] is JsonObject mappings)
       foreach (var (channel, m) in mappings)
-        o.Mappings[int.Parse(channel)] = (TextureMapping.FromJsonNode(m["mapping"].AsObject()), XformFrom(m["xform"]));
+        o.Mappings[int.Parse(channel)] = (TextureMapping.FromJsonNode(m["mapping"].AsObject()),
+          m["xform"] is JsonNode x ? XformFrom(x) : Transform.Identity);
     return o;
   }
 
