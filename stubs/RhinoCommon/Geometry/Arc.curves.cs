@@ -4,7 +4,7 @@ namespace Rhino.Geometry;
 
 public partial struct Arc
 {
-  public NurbsCurve ToNurbsCurve() { throw new NotImplementedException(); }
+  public NurbsCurve ToNurbsCurve() => IsValid ? RationalArc(Plane, Radius, AngleDomain.Min, AngleDomain.Max) : null;
 
   // Rational quadratic pieces of at most 90 degrees; the knots are the angles.
   internal static NurbsCurve RationalArc(Plane plane, double radius, double a0, double a1)

@@ -38,5 +38,5 @@ public partial class LineCurve : Rhino.Geometry.Curve
   }
 
   internal override JsonObject ToJsonNode() => new() { ["type"] = "LineCurve", ["from"] = JsonPoint(_from), ["to"] = JsonPoint(_to) };
-  internal static LineCurve FromJsonNode(JsonObject node) => new(PointFromJson(node["from"]), PointFromJson(node["to"]));
+  internal static new LineCurve FromJsonNode(JsonObject node) => new(PointFromJson(node["from"]), PointFromJson(node["to"]));
 }

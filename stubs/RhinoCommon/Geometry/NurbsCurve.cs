@@ -110,7 +110,7 @@ public partial class NurbsCurve : Rhino.Geometry.Curve
     ["points"] = new JsonArray(_points.Select((p, i) => (JsonNode)(_weights[i] == 1 ? JsonPoint(p) : new JsonArray(p.X, p.Y, p.Z, _weights[i]))).ToArray()),
     ["knots"] = new JsonArray(_knots.Select(k => (JsonNode)k).ToArray()),
   };
-  internal static NurbsCurve FromJsonNode(JsonObject node)
+  internal static new NurbsCurve FromJsonNode(JsonObject node)
   {
     var nodes = node["points"].AsArray();
     var points = nodes.Select(PointFromJson).ToList();

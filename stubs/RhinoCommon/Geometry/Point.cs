@@ -24,5 +24,5 @@ public partial class Point : Rhino.Geometry.GeometryBase
   }
   internal override bool CheckValid() => Location.IsValid;
   internal override JsonObject ToJsonNode() => new() { ["type"] = "Point", ["location"] = JsonPoint(Location) };
-  internal static Point FromJsonNode(JsonObject node) => new(PointFromJson(node["location"]));
+  internal static new Point FromJsonNode(JsonObject node) => new(PointFromJson(node["location"]));
 }

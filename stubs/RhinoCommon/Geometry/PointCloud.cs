@@ -28,5 +28,5 @@ public partial class PointCloud : Rhino.Geometry.GeometryBase, System.Collection
   }
   internal override bool CheckValid() => _points.Count > 0 && _points.All(p => p.IsValid);
   internal override JsonObject ToJsonNode() => new() { ["type"] = "PointCloud", ["points"] = JsonPoints(_points) };
-  internal static PointCloud FromJsonNode(JsonObject node) => new(PointsFromJson(node["points"]));
+  internal static new PointCloud FromJsonNode(JsonObject node) => new(PointsFromJson(node["points"]));
 }

@@ -59,6 +59,6 @@ internal sealed class PolyCurve : Curve
     if (_closed) o["closed"] = true;
     return o;
   }
-  internal static PolyCurve FromJsonNode(JsonObject node) =>
+  internal static new PolyCurve FromJsonNode(JsonObject node) =>
     new(node["segments"].AsArray().Select(s => (Curve)CommonObject.FromJsonNode(s.AsObject())), (bool?)node["closed"] ?? false);
 }

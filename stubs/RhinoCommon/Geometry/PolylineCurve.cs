@@ -40,5 +40,5 @@ public partial class PolylineCurve : Rhino.Geometry.Curve
   }
 
   internal override JsonObject ToJsonNode() => new() { ["type"] = "PolylineCurve", ["points"] = JsonPoints(_points) };
-  internal static PolylineCurve FromJsonNode(JsonObject node) => new(PointsFromJson(node["points"]));
+  internal static new PolylineCurve FromJsonNode(JsonObject node) => new(PointsFromJson(node["points"]));
 }
