@@ -1,0 +1,287 @@
+// Stands in for the CAD program: loads the plug-in, then runs one typed command per line.
+using System.Diagnostics;
+using System.Globalization;
+using System.Reflection;
+using Rhino.Commands;
+using Rhino.Display;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Rhino.PlugIns;
+using Rhino.Render;
+using Rhino.Runtime;
+using Rhino.UI;
+using Rhino.UI.Headless;
+
+namespace Rhino;
+
+public sealed partial class Host
+{
+  readonly TextReader _in;
+  readonly TextWriter _out;
+  readonly bool _echo;
+  readonly Dictionary<string, Command> _commands = new(StringComparer.OrdinalIgnoreCase);
+
+  Host(TextReader input, TextWriter output)
+  {
+    _in = input;
+    _out = output;
+    _echo = input != Console.In || Console.IsInputRedirected;
+  }
+
+  // Runs the program on these lines until Exit or the end of input; prompts, messages and answers go
+  // to output. The model is opened first, or a new document started.
+  public static void Run(TextReader input, TextWriter output, string model)
+  {
+    var console = Console.Out;
+    Console.SetOut(output);
+    try { new Host(input, output).Session(model); }
+    finally
+    {
+      HostInput.ReadLine = null;
+      output.Flush();
+      Console.SetOut(console);
+    }
+  }
+
+  static RhinoDoc Doc => RhinoDoc.ActiveDoc;
+
+  void Session(string model)
+  {
+    HeadlessPlatform.Start();
+    HostInput.ReadLine = () =>
+    {
+      var line = _in.ReadLine();
+      if (_echo && line != null) _out.WriteLine("> " + line);
+      return line;
+    };
+    if (model == null || RhinoDoc.OpenFile(model) == null)
+    {
+      if (model != null) _out.WriteLine($"Could not open {model}; a new document is open.");
+      RhinoDoc.New();
+    }
+    LoadPlugIn();
+    RhinoApp.RaiseInitialized();
+    Idle(500);
+    for (string line; (line = Prompt()) != null;)
+    {
+      line = line.Trim();
+      if (line.Length == 0) continue;
+      if (line.Equals("Exit", StringComparison.OrdinalIgnoreCase)) break;
+      int wait = 500;
+      try { wait = Do(line); }
+      catch (Exception ex) { _out.WriteLine($"{line}: {ex.GetType().Name}: {ex.Message}"); }
+      Idle(wait);
+    }
+    // Leaving the program closes its panels, as the CAD program does when it quits.
+    foreach (var panel in Panels.OpenPanels.ToList()) Panels.ClosePanel(panel.GetType());
+  }
+
+  string Prompt()
+  {
+    _out.Write("Command: ");
+    var line = _in.ReadLine();
+    _out.WriteLine(_echo ? line ?? "Exit" : "");
+    return line;
+  }
+
+  // The plug-in's assembly beside the program, its PlugIn class and its Command classes, made as the
+  // CAD program makes them.
+  void LoadPlugIn()
+  {
+    var asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "CrowdControl")
+      ?? Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "CrowdControl.dll"));
+    var types = asm.GetTypes().Where(t => !t.IsAbstract).ToList();
+    var plugIn = (PlugIn)Activator.CreateInstance(types.First(t => t.IsSubclassOf(typeof(PlugIn))));
+    foreach (var t in types.Where(t => t.IsSubclassOf(typeof(Command))))
+    {
+      var command = (Command)Activator.CreateInstance(t);
+      _commands[command.EnglishName] = command;
+    }
+    string error = "";
+    var loaded = plugIn.Load(ref error);
+    _out.WriteLine($"{asm.GetName().Name} loaded: {loaded}{(string.IsNullOrEmpty(error) ? "" : " " + error)}.");
+  }
+
+  // Raises Idle for this long and runs the platform's queued work and timers between.
+  void Idle(int ms)
+  {
+    var clock = Stopwatch.StartNew();
+    do
+    {
+      try
+      {
+        HeadlessPlatform.RunPending();
+        RhinoApp.RaiseIdle();
+      }
+      catch (Exception ex)
+      {
+        _out.WriteLine($"Idle: {ex.GetType().Name}: {ex.Message}");
+        return;
+      }
+      Thread.Sleep(10);
+    } while (clock.ElapsedMilliseconds < ms);
+  }
+
+  // Runs one line; returns how long to idle afterwards.
+  int Do(string line)
+  {
+    int space = line.IndexOf(' ');
+    string verb = space < 0 ? line : line[..space], rest = space < 0 ? "" : line[(space + 1)..].Trim();
+    switch (verb.ToLowerInvariant())
+    {
+      case "open":
+        if (RhinoDoc.OpenFile(rest) == null) _out.WriteLine($"Could not open {rest}.");
+        break;
+      case "save": _out.WriteLine(Doc.SaveAs(rest) ? $"Saved {rest}." : $"Could not save {rest}."); break;
+      case "selname": SelectNamed(rest); break;
+      case "selid": Select(rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(id => Doc.Objects.FindId(Guid.Parse(id))).Where(o => o != null).ToList()); break;
+      case "selnone": Doc.Objects.UnselectAll(); break;
+      case "what": What(); break;
+      case "move": Transform(rest, false); break;
+      case "copy": Transform(rest, true); break;
+      case "delete": Delete(); break;
+      case "undo": if (!Doc.Undo()) _out.WriteLine("Nothing to undo."); break;
+      case "redo": if (!Doc.Redo()) _out.WriteLine("Nothing to redo."); break;
+      case "mapping": Mapping(rest); break;
+      case "blockedit": BlockEdit(rest); break;
+      case "panel": PrintPanel(); break;
+      case "click": Click(rest); break;
+      case "check": Check(rest); break;
+      case "choose": Choose(rest); break;
+      case "type": Type(rest); break;
+      case "tree": Tree(rest); break;
+      case "menu": Menu(rest); break;
+      case "mouse":
+        var a = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        RhinoView.SendMouse(a[0].ToLowerInvariant(), int.Parse(a[1]), int.Parse(a[2]), a.Length > 3 && a[3].Equals("right", StringComparison.OrdinalIgnoreCase));
+        break;
+      case "redraw": foreach (var drawn in RhinoView.RedrawAndReport()) _out.WriteLine(drawn); break;
+      case "wait": return int.Parse(rest);
+      default:
+        if (!_commands.TryGetValue(line, out var command)) { _out.WriteLine($"Unknown command: {line}"); break; }
+        _out.WriteLine($"{command.EnglishName}: {command.Run(Doc)}");
+        break;
+    }
+    return 500;
+  }
+
+  static IEnumerable<RhinoObject> Named(string name) =>
+    Doc.Objects.Where(o => string.Equals(o.Name, name, StringComparison.OrdinalIgnoreCase));
+
+  static List<RhinoObject> Selected() => Doc.Objects.GetSelectedObjects(false, false).ToList();
+
+  void Select(List<RhinoObject> objects)
+  {
+    foreach (var o in objects) o.Select(true);
+    _out.WriteLine($"{objects.Count} object(s) selected.");
+  }
+
+  // SelName <name> [face indices]: the named objects, or those faces of the named object.
+  void SelectNamed(string args)
+  {
+    var words = args.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    var found = Named(words[0]).ToList();
+    if (words.Length == 1) { Select(found); return; }
+    var o = found.FirstOrDefault() ?? throw new ArgumentException($"no object named {words[0]}");
+    var type = o.Geometry switch
+    {
+      Mesh => ComponentIndexType.MeshFace,
+      SubD => ComponentIndexType.SubdFace,
+      _ => ComponentIndexType.BrepFace,
+    };
+    foreach (var i in words.Skip(1)) o.SelectSubObject(new ComponentIndex(type, int.Parse(i)), true, true);
+    _out.WriteLine($"{words.Length - 1} face(s) of {o.Name} selected.");
+  }
+
+  // One line per object: id, name, kind, layer, bounding box and user strings; * marks the selection.
+  void What()
+  {
+    int n = 0;
+    var selected = Selected().Select(o => o.Id).ToHashSet();
+    foreach (var o in Doc.Objects)
+    {
+      var box = o.Geometry.GetBoundingBox(true);
+      var layer = o.Attributes.LayerIndex >= 0 ? Doc.Layers[o.Attributes.LayerIndex].Name : "";
+      var strings = string.Concat(UserStrings(o.Attributes).Select(p => $" {p.Key}={p.Value}"));
+      _out.WriteLine($"{(selected.Contains(o.Id) ? "*" : " ")}{o.Id} {(string.IsNullOrEmpty(o.Name) ? "-" : o.Name)} {Kind(o)} layer={layer} box={Text(box.Min)}..{Text(box.Max)}{strings}");
+      n++;
+    }
+    _out.WriteLine($"{n} object(s).");
+  }
+
+  static string Kind(RhinoObject o) => o is InstanceObject ? "block" : o.Geometry.GetType().Name;
+
+  static IEnumerable<KeyValuePair<string, string>> UserStrings(ObjectAttributes a) =>
+    new[] { "CrowdControl_Crowd" }.Select(k => KeyValuePair.Create(k, a.GetUserString(k))).Where(p => !string.IsNullOrEmpty(p.Value));
+
+  void TransformAll(List<RhinoObject> objects, Transform xform, bool copy)
+  {
+    foreach (var o in objects) Doc.Objects.Transform(o, xform, !copy);
+  }
+
+  static string Text(Point3d p) => string.Join(",", new[] { p.X, p.Y, p.Z }.Select(v => Math.Round(v, 3).ToString(CultureInfo.InvariantCulture)));
+
+  static Vector3d ParseVector(string text)
+  {
+    var v = text.Split(',').Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+    return new Vector3d(v[0], v[1], v.Length > 2 ? v[2] : 0);
+  }
+
+  // Move or Copy the selection by x,y,z, one undo step, as the CAD program's commands do.
+  void Transform(string by, bool copy)
+  {
+    var objects = Selected();
+    var xform = Geometry.Transform.Translation(ParseVector(by));
+    var undo = Doc.BeginUndoRecord(copy ? "Copy" : "Move");
+    TransformAll(objects, xform, copy);
+    Doc.EndUndoRecord(undo);
+    _out.WriteLine($"{objects.Count} object(s) {(copy ? "copied" : "moved")}.");
+  }
+
+  void Delete()
+  {
+    var objects = Selected();
+    var undo = Doc.BeginUndoRecord("Delete");
+    foreach (var o in objects) Doc.Objects.Delete(o.Id, true);
+    Doc.EndUndoRecord(undo);
+    _out.WriteLine($"{objects.Count} object(s) deleted.");
+  }
+
+  // Mapping <name> planar|box|sphere|surface: the object's texture mapping, sized to its box.
+  void Mapping(string args)
+  {
+    var words = args.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    var o = Named(words[0]).First();
+    var box = o.Geometry.GetBoundingBox(true);
+    var plane = Plane.WorldXY;
+    plane.Origin = box.Min;
+    var d = box.Diagonal;
+    Interval Span(double size) => new(0, size > 0 ? size : 1);
+    var mapping = words[1].ToLowerInvariant() switch
+    {
+      "planar" => TextureMapping.CreatePlaneMapping(plane, Span(d.X), Span(d.Y), Span(d.Z)),
+      "box" => TextureMapping.CreateBoxMapping(plane, Span(d.X), Span(d.Y), Span(d.Z), true),
+      "sphere" => TextureMapping.CreateSphereMapping(new Sphere(box.Center, Math.Max(d.X, Math.Max(d.Y, d.Z)) / 2)),
+      "surface" => TextureMapping.CreateSurfaceParameterMapping(),
+      _ => throw new ArgumentException("planar, box, sphere or surface"),
+    };
+    var undo = Doc.BeginUndoRecord("Mapping");
+    Doc.Objects.ModifyTextureMapping(o, 1, mapping);
+    Doc.EndUndoRecord(undo);
+    _out.WriteLine($"{o.Name} has a {words[1].ToLowerInvariant()} mapping.");
+  }
+
+  // BlockEdit <definition> x,y,z: moves the geometry inside a block definition.
+  void BlockEdit(string args)
+  {
+    int last = args.LastIndexOf(' ');
+    var idef = Doc.InstanceDefinitions.Find(args[..last].Trim()) ?? throw new ArgumentException($"no block {args[..last]}");
+    var xform = Geometry.Transform.Translation(ParseVector(args[(last + 1)..]));
+    var parts = idef.GetObjects();
+    var geometry = parts.Select(p => { var g = p.Geometry.Duplicate(); g.Transform(xform); return g; }).ToList();
+    var undo = Doc.BeginUndoRecord("Block edit");
+    bool done = Doc.InstanceDefinitions.ModifyGeometry(idef.Index, geometry, parts.Select(p => p.Attributes.Duplicate()).ToList());
+    Doc.EndUndoRecord(undo);
+    _out.WriteLine(done ? $"Block {idef.Name} edited." : $"Block {idef.Name} not edited.");
+  }
+}
