@@ -162,11 +162,12 @@ public partial class Curve : Rhino.Geometry.GeometryBase
         n = fit.ZAxis;
         n.Unitize();
         origin = fit.ClosestPoint(a);
-        x = x - n * (x * n);
-        x.Unitize();
       }
     }
+    // The frame faces up and keeps its X axis as near the world's as the plane allows.
     if (n.Z < 0 || n.Z == 0 && (n.Y < 0 || n.Y == 0 && n.X < 0)) n = -n;
+    x = Vector3d.XAxis - n * n.X;
+    if (!x.Unitize()) x = Vector3d.YAxis;
     plane = new Plane(origin, x, Vector3d.CrossProduct(n, x));
     return true;
   }
