@@ -2,7 +2,8 @@
 
 namespace Rhino.Geometry;
 
+// Where edges meet.
 public partial class BrepVertex : Rhino.Geometry.Point
 {
-
+  internal BrepVertex(Point3d location) : base(location) { }
 }

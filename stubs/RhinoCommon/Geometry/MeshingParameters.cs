@@ -2,13 +2,18 @@
 
 namespace Rhino.Geometry;
 
+// How finely a brep face is meshed: a grid over its domain whose cells keep the normal from turning
+// more than Angle, no longer than MaximumEdgeLength and no shorter than MinimumEdgeLength where those
+// are set, and no more out of square than GridAspectRatio. With SimplePlanes, or no maximum edge, a
+// planar face is triangulated from its loop alone.
 public partial class MeshingParameters
 {
   public MeshingParameters() { }
-  public static MeshingParameters Default { get => throw new NotImplementedException(); }
-  public static MeshingParameters FastRenderMesh { get => throw new NotImplementedException(); }
-  public double GridAspectRatio { set => throw new NotImplementedException(); }
-  public double MaximumEdgeLength { set => throw new NotImplementedException(); }
-  public double MinimumEdgeLength { set => throw new NotImplementedException(); }
-  public bool SimplePlanes { set => throw new NotImplementedException(); }
+  public static MeshingParameters Default { get => new(); }
+  public static MeshingParameters FastRenderMesh { get => new() { Angle = Math.PI / 6, GridAspectRatio = 0 }; }
+  public double GridAspectRatio { internal get; set; } = 6;
+  public double MaximumEdgeLength { internal get; set; }
+  public double MinimumEdgeLength { internal get; set; } = 0.0001;
+  public bool SimplePlanes { internal get; set; }
+  internal double Angle = Math.PI / 9;
 }

@@ -4,6 +4,7 @@ namespace Rhino.Geometry.Collections;
 
 public partial class BrepEdgeList
 {
-  public int Count { get => throw new NotImplementedException(); }
-  public BrepEdge this[int index] { get => throw new NotImplementedException(); }
+  internal readonly List<BrepEdge> Items = new();
+  public int Count { get => Items.Count; }
+  public BrepEdge this[int index] { get => Items[index]; }
 }

@@ -4,9 +4,12 @@ namespace Rhino.Geometry.Collections;
 
 public partial class BrepFaceList : System.Collections.Generic.IEnumerable<Rhino.Geometry.BrepFace>
 {
-  public bool ShrinkFaces() { throw new NotImplementedException(); }
-  public int Count { get => throw new NotImplementedException(); }
-  public BrepFace this[int index] { get => throw new NotImplementedException(); }
-  public IEnumerator<Rhino.Geometry.BrepFace> GetEnumerator() { throw new NotImplementedException(); }
+  readonly Brep _brep;
+  internal readonly List<BrepFace> Items = new();
+  internal BrepFaceList(Brep brep) => _brep = brep;
+  public bool ShrinkFaces() => _brep.Shrink();
+  public int Count { get => Items.Count; }
+  public BrepFace this[int index] { get => Items[index]; }
+  public IEnumerator<Rhino.Geometry.BrepFace> GetEnumerator() => Items.GetEnumerator();
   System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -4,6 +4,7 @@ namespace Rhino.Geometry.Collections;
 
 public partial class BrepTrimList
 {
-  public int Count { get => throw new NotImplementedException(); }
-  public BrepTrim this[int index] { get => throw new NotImplementedException(); }
+  internal readonly List<BrepTrim> Items = new();
+  public int Count { get => Items.Count; }
+  public BrepTrim this[int index] { get => Items[index]; }
 }

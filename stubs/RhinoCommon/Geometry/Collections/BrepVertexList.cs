@@ -4,6 +4,7 @@ namespace Rhino.Geometry.Collections;
 
 public partial class BrepVertexList
 {
-  public int Count { get => throw new NotImplementedException(); }
-  public BrepVertex this[int index] { get => throw new NotImplementedException(); }
+  internal readonly List<BrepVertex> Items = new();
+  public int Count { get => Items.Count; }
+  public BrepVertex this[int index] { get => Items[index]; }
 }
