@@ -467,7 +467,7 @@ public partial class Brep : Rhino.Geometry.GeometryBase
     var b = new Brep();
     foreach (var f in node["faces"].AsArray())
     {
-      var s = (Surface)FromJsonNode(f["surface"].AsObject());
+      var s = (Surface)CommonObject.FromJsonNode(f["surface"].AsObject());
       if (f["loop"] is JsonArray loop) b.AddFace(b.AddSurface(s), Runs(loop.Select(p => new Point2d((double)p[0], (double)p[1])).ToList()));
       else b.AddFace(s);
     }

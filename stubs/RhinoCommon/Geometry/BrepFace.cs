@@ -13,6 +13,7 @@ public partial class BrepFace : Rhino.Geometry.Surface
   Point2d[] _poly;
   (Point2d uv, Point3d p)[] _rim;
   BoundingBox _box = BoundingBox.Unset;
+  (Interval, Interval)? _loopBox;
 
   internal BrepFace(Brep brep, int surface) => (Brep, SurfaceIndex) = (brep, surface);
 
@@ -40,7 +41,7 @@ public partial class BrepFace : Rhino.Geometry.Surface
   }
   internal override Brep BrepForm() => (Brep)Duplicate();
 
-  internal void Reset() => (_poly, _rim, _box) = (null, null, BoundingBox.Unset);
+  internal void Reset() => (_poly, _rim, _box, _loopBox) = (null, null, BoundingBox.Unset, null);
 
   // The loop as a polygon, without its closing point.
   internal Point2d[] Poly => _poly ??= Loop.SelectMany(t => t.Uv.SkipLast(1)).ToArray();
@@ -49,7 +50,7 @@ public partial class BrepFace : Rhino.Geometry.Surface
   internal (Interval u, Interval v) LoopBox()
   {
     var p = Poly;
-    return (new Interval(p.Min(q => q.X), p.Max(q => q.X)), new Interval(p.Min(q => q.Y), p.Max(q => q.Y)));
+    return _loopBox ??= (new Interval(p.Min(q => q.X), p.Max(q => q.X)), new Interval(p.Min(q => q.Y), p.Max(q => q.Y)));
   }
 
   // Inside the loop, or on it within a hair.

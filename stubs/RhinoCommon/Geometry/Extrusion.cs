@@ -42,7 +42,7 @@ public partial class Extrusion : Rhino.Geometry.Surface
       for (int end = 0; end < 2; end++)
       {
         var cap = _profile.DuplicateCurve();
-        if (end == 1) cap.Transform(Transform.Translation(_direction));
+        if (end == 1) cap.Transform(Rhino.Geometry.Transform.Translation(_direction));
         brep.AddPlanarFace(new[] { cap }, end == 1 ? _direction : -_direction, 1e-6 * (1 + _direction.Length));
       }
     brep.Rebuild();
@@ -57,7 +57,7 @@ public partial class Extrusion : Rhino.Geometry.Surface
       return new LineCurve(p, p + _direction);
     }
     var c = _profile.DuplicateCurve();
-    if (side == 2) c.Transform(Transform.Translation(_direction));
+    if (side == 2) c.Transform(Rhino.Geometry.Transform.Translation(_direction));
     return c;
   }
 
@@ -86,6 +86,6 @@ public partial class Extrusion : Rhino.Geometry.Surface
   internal static Extrusion FromJsonNode(JsonObject node)
   {
     var d = PointFromJson(node["direction"]);
-    return new Extrusion((Curve)FromJsonNode(node["profile"].AsObject()), new Vector3d(d.X, d.Y, d.Z), (bool?)node["cap"] ?? true);
+    return new Extrusion((Curve)CommonObject.FromJsonNode(node["profile"].AsObject()), new Vector3d(d.X, d.Y, d.Z), (bool?)node["cap"] ?? true);
   }
 }

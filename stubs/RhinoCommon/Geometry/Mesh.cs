@@ -307,7 +307,6 @@ public partial class Mesh : Rhino.Geometry.GeometryBase
     return mesh;
   }
 
-  public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters) { throw new NotImplementedException(); }
   public static Mesh CreateFromSubD(SubD subd, int displayDensity) => subd?.ToMesh(Math.Max(0, displayDensity));
 
   public void SetTextureCoordinates(TextureMapping tm, Transform xf, bool lazy)

@@ -26,7 +26,7 @@ public partial class Mesh
       var n = face.NormalAt(p.X, p.Y);
       at.Add(q);
       mesh.Vertices.Add(q.X, q.Y, q.Z);
-      mesh.Normals.Add(n.X, n.Y, n.Z);
+      mesh.Normals.Add(n);
       mesh.TextureCoordinates.Add(du.NormalizedParameterAt(p.X), dv.NormalizedParameterAt(p.Y));
       return index[key] = at.Count - 1;
     }

@@ -87,7 +87,7 @@ public partial class RevSurface : Rhino.Geometry.Surface
   internal Curve Meridian(double angle)
   {
     var c = _curve.DuplicateCurve();
-    c.Transform(Transform.Rotation(angle, _axis.Direction, _axis.From));
+    c.Transform(Rhino.Geometry.Transform.Rotation(angle, _axis.Direction, _axis.From));
     return c;
   }
 
@@ -130,7 +130,7 @@ public partial class RevSurface : Rhino.Geometry.Surface
   internal static RevSurface FromJsonNode(JsonObject node)
   {
     var a = node["angle"]?.AsArray();
-    return Create((Curve)FromJsonNode(node["curve"].AsObject()), new Line(PointFromJson(node["axis"][0]), PointFromJson(node["axis"][1])),
+    return Create((Curve)CommonObject.FromJsonNode(node["curve"].AsObject()), new Line(PointFromJson(node["axis"][0]), PointFromJson(node["axis"][1])),
       a == null ? 0 : (double)a[0], a == null ? 2 * Math.PI : (double)a[1]);
   }
 }

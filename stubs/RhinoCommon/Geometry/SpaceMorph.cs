@@ -21,7 +21,11 @@ public abstract partial class SpaceMorph
         if (!c.ApplyMap(MorphPoint)) return false;
         break;
       case Mesh m:
-        for (int i = 0; i < m.Vertices.Count; i++) m.Vertices.SetVertex(i, MorphPoint(m.Vertices[i]));
+        for (int i = 0; i < m.Vertices.Count; i++)
+        {
+          var q = MorphPoint(m.Vertices[i]);
+          m.Vertices.SetVertex(i, q.X, q.Y, q.Z);
+        }
         if (m.Normals.Count > 0) m.Normals.ComputeNormals();
         m.FaceNormals.ComputeFaceNormals();
         break;

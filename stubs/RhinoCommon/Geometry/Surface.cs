@@ -15,9 +15,16 @@ public abstract partial class Surface : Rhino.Geometry.GeometryBase
   internal (Vector3d du, Vector3d dv) Derivatives(double u, double v)
   {
     Interval a = Domain(0), b = Domain(1);
-    double hu = a.Length * 1e-6, hv = b.Length * 1e-6;
-    double u0 = Math.Max(a.Min, u - hu), u1 = Math.Min(a.Max, u + hu), v0 = Math.Max(b.Min, v - hv), v1 = Math.Min(b.Max, v + hv);
-    return ((PointAt(u1, v) - PointAt(u0, v)) / (u1 - u0), (PointAt(u, v1) - PointAt(u, v0)) / (v1 - v0));
+    return (Difference(s => PointAt(s, v), u, a), Difference(t => PointAt(u, t), v, b));
+  }
+
+  // Central differences, one-sided (second order) at the ends of the domain.
+  static Vector3d Difference(Func<double, Point3d> f, double x, Interval d)
+  {
+    double h = d.Length * 1e-5;
+    if (x - h < d.Min) return (f(x + h) - f(x)) * 2 / h - (f(x + 2 * h) - f(x)) / (2 * h);
+    if (x + h > d.Max) return (f(x) - f(x - h)) * 2 / h - (f(x) - f(x - 2 * h)) / (2 * h);
+    return (f(x + h) - f(x - h)) / (2 * h);
   }
 
   // The unit normal; at a singular point, the normal a little way into the domain.
