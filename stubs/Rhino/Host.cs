@@ -54,12 +54,9 @@ public sealed partial class Host
       if (_echo && line != null) _out.WriteLine("> " + line);
       return line;
     };
-    if (model == null || RhinoDoc.OpenFile(model) == null)
-    {
-      if (model != null) _out.WriteLine($"Could not open {model}; a new document is open.");
-      RhinoDoc.New();
-    }
-    LoadPlugIn();
+    RhinoDoc.New();
+    if (model != null) Open(model);
+    Try("Loading the plug-in", LoadPlugIn);
     RhinoApp.RaiseInitialized();
     Idle(500);
     for (string line; (line = Prompt()) != null;)
@@ -68,12 +65,17 @@ public sealed partial class Host
       if (line.Length == 0) continue;
       if (line.Equals("Exit", StringComparison.OrdinalIgnoreCase)) break;
       int wait = 500;
-      try { wait = Do(line); }
-      catch (Exception ex) { _out.WriteLine($"{line}: {ex.GetType().Name}: {ex.Message}"); }
+      Try(line, () => wait = Do(line));
       Idle(wait);
     }
     // Leaving the program closes its panels, as the CAD program does when it quits.
-    foreach (var panel in Panels.OpenPanels.ToList()) Panels.ClosePanel(panel.GetType());
+    Try("Closing the panels", () => { foreach (var panel in Panels.OpenPanels.ToList()) Panels.ClosePanel(panel.GetType()); });
+  }
+
+  void Try(string what, Action act)
+  {
+    try { act(); }
+    catch (Exception ex) { _out.WriteLine($"{what}: {ex.GetType().Name}: {ex.Message}"); }
   }
 
   string Prompt()
@@ -129,9 +131,7 @@ public sealed partial class Host
     string verb = space < 0 ? line : line[..space], rest = space < 0 ? "" : line[(space + 1)..].Trim();
     switch (verb.ToLowerInvariant())
     {
-      case "open":
-        if (RhinoDoc.OpenFile(rest) == null) _out.WriteLine($"Could not open {rest}.");
-        break;
+      case "open": Open(rest); break;
       case "save": _out.WriteLine(Doc.SaveAs(rest) ? $"Saved {rest}." : $"Could not save {rest}."); break;
       case "selname": SelectNamed(rest); break;
       case "selid": Select(rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(id => Doc.Objects.FindId(Guid.Parse(id))).Where(o => o != null).ToList()); break;
@@ -165,8 +165,14 @@ public sealed partial class Host
     return 500;
   }
 
+  void Open(string path)
+  {
+    try { RhinoDoc.OpenFile(path); }
+    catch (Exception ex) { _out.WriteLine($"Could not open {path}: {ex.Message}"); }
+  }
+
   static IEnumerable<RhinoObject> Named(string name) =>
-    Doc.Objects.Where(o => string.Equals(o.Name, name, StringComparison.OrdinalIgnoreCase));
+    Doc.Objects.Where(o => string.Equals(o.Attributes.Name, name, StringComparison.OrdinalIgnoreCase));
 
   static List<RhinoObject> Selected() => Doc.Objects.GetSelectedObjects(false, false).ToList();
 
@@ -190,7 +196,7 @@ public sealed partial class Host
       _ => ComponentIndexType.BrepFace,
     };
     foreach (var i in words.Skip(1)) o.SelectSubObject(new ComponentIndex(type, int.Parse(i)), true, true);
-    _out.WriteLine($"{words.Length - 1} face(s) of {o.Name} selected.");
+    _out.WriteLine($"{words.Length - 1} face(s) of {o.Attributes.Name} selected.");
   }
 
   // One line per object: id, name, kind, layer, bounding box and user strings; * marks the selection.
@@ -202,22 +208,14 @@ public sealed partial class Host
     {
       var box = o.Geometry.GetBoundingBox(true);
       var layer = o.Attributes.LayerIndex >= 0 ? Doc.Layers[o.Attributes.LayerIndex].Name : "";
-      var strings = string.Concat(UserStrings(o.Attributes).Select(p => $" {p.Key}={p.Value}"));
-      _out.WriteLine($"{(selected.Contains(o.Id) ? "*" : " ")}{o.Id} {(string.IsNullOrEmpty(o.Name) ? "-" : o.Name)} {Kind(o)} layer={layer} box={Text(box.Min)}..{Text(box.Max)}{strings}");
+      var strings = string.Concat(o.Attributes.UserStrings.Select(p => $" {p.Key}={p.Value}"));
+      _out.WriteLine($"{(selected.Contains(o.Id) ? "*" : " ")}{o.Id} {(string.IsNullOrEmpty(o.Attributes.Name) ? "-" : o.Attributes.Name)} {Kind(o)} layer={layer} box={Text(box.Min)}..{Text(box.Max)}{strings}");
       n++;
     }
     _out.WriteLine($"{n} object(s).");
   }
 
-  static string Kind(RhinoObject o) => o is InstanceObject ? "block" : o.Geometry.GetType().Name;
-
-  static IEnumerable<KeyValuePair<string, string>> UserStrings(ObjectAttributes a) =>
-    new[] { "CrowdControl_Crowd" }.Select(k => KeyValuePair.Create(k, a.GetUserString(k))).Where(p => !string.IsNullOrEmpty(p.Value));
-
-  void TransformAll(List<RhinoObject> objects, Transform xform, bool copy)
-  {
-    foreach (var o in objects) Doc.Objects.Transform(o, xform, !copy);
-  }
+  static string Kind(RhinoObject o) => o.Geometry is InstanceReferenceGeometry i ? $"block {i.Definition.Name}" : o.Geometry.GetType().Name;
 
   static string Text(Point3d p) => string.Join(",", new[] { p.X, p.Y, p.Z }.Select(v => Math.Round(v, 3).ToString(CultureInfo.InvariantCulture)));
 
@@ -233,7 +231,7 @@ public sealed partial class Host
     var objects = Selected();
     var xform = Geometry.Transform.Translation(ParseVector(by));
     var undo = Doc.BeginUndoRecord(copy ? "Copy" : "Move");
-    TransformAll(objects, xform, copy);
+    Doc.Objects.Transform(objects, xform, !copy);
     Doc.EndUndoRecord(undo);
     _out.WriteLine($"{objects.Count} object(s) {(copy ? "copied" : "moved")}.");
   }
@@ -268,7 +266,7 @@ public sealed partial class Host
     var undo = Doc.BeginUndoRecord("Mapping");
     Doc.Objects.ModifyTextureMapping(o, 1, mapping);
     Doc.EndUndoRecord(undo);
-    _out.WriteLine($"{o.Name} has a {words[1].ToLowerInvariant()} mapping.");
+    _out.WriteLine($"{o.Attributes.Name} has a {words[1].ToLowerInvariant()} mapping.");
   }
 
   // BlockEdit <definition> x,y,z: moves the geometry inside a block definition.
