@@ -2,13 +2,36 @@
 
 namespace Rhino.UI;
 
+// Registered panel classes are created on first open, loaded when shown and unloaded when closed.
 public static partial class Panels
 {
-  public static void ClosePanel(Type panelType) { throw new NotImplementedException(); }
-  public static bool IsPanelVisible(Type panelType) { throw new NotImplementedException(); }
-  public static void OpenPanel(Guid panelId) { throw new NotImplementedException(); }
-  public static void OpenPanel(Type panelType) { throw new NotImplementedException(); }
-  public static void RegisterPanel(PlugIn plugIn, Type panelType, string caption, Assembly iconAssembly, string iconResourceId, PanelType panelType2) { throw new NotImplementedException(); }
+  static readonly Dictionary<Type, string> Registered = new();
+  static readonly Dictionary<Type, Eto.Forms.Panel> Created = new();
+  static readonly List<Type> Visible = new();
+
+  public static void ClosePanel(Type panelType)
+  {
+    if (!Visible.Remove(panelType)) return;
+    Rhino.UI.Headless.HeadlessPlatform.Unload(Created[panelType]);
+  }
+  public static bool IsPanelVisible(Type panelType) => Visible.Contains(panelType);
+  public static void OpenPanel(Guid panelId)
+  {
+    Type type = Registered.Keys.FirstOrDefault(t => t.GUID == panelId);
+    if (type != null) OpenPanel(type);
+  }
+  public static void OpenPanel(Type panelType)
+  {
+    if (!Registered.ContainsKey(panelType) || Visible.Contains(panelType)) return;
+    if (!Created.TryGetValue(panelType, out var panel))
+      Created[panelType] = panel = (Eto.Forms.Panel)Activator.CreateInstance(panelType);
+    Visible.Add(panelType);
+    Rhino.UI.Headless.HeadlessPlatform.Load(panel);
+  }
+  public static void RegisterPanel(PlugIn plugIn, Type panelType, string caption, Assembly iconAssembly, string iconResourceId, PanelType panelType2) =>
+    Registered[panelType] = caption;
   // Host side: the panels that are open now, for the program to print and click.
-  internal static IReadOnlyList<Eto.Forms.Panel> OpenPanels { get => throw new NotImplementedException(); }
+  internal static IReadOnlyList<Eto.Forms.Panel> OpenPanels => Visible.Select(t => Created[t]).ToList();
+  // Host side: the caption a panel was registered with.
+  internal static string Caption(Eto.Forms.Panel panel) => Registered.TryGetValue(panel.GetType(), out var caption) ? caption : null;
 }
