@@ -32,6 +32,4 @@ public static partial class Panels
     Registered[panelType] = caption;
   // Host side: the panels that are open now, for the program to print and click.
   internal static IReadOnlyList<Eto.Forms.Panel> OpenPanels => Visible.Select(t => Created[t]).ToList();
-  // Host side: the caption a panel was registered with.
-  internal static string Caption(Eto.Forms.Panel panel) => Registered.TryGetValue(panel.GetType(), out var caption) ? caption : null;
 }

@@ -38,9 +38,6 @@ public abstract partial class UserInterfaceObjectBase
   internal static IReadOnlyList<UserInterfaceObjectBase> Shown => Registry.Where(c => c.Visible).ToList();
   internal void Draw(DrawEventArgs args) => OnDraw(args);
 
-  // The mouse button held down now, for the platform's Mouse.Buttons.
-  internal static MouseButton Held => _held;
-
   internal static void Mouse(RhinoView view, string kind, System.Drawing.Point point, MouseButton button)
   {
     MouseState State(MouseButton b) => new(view, point, b);
@@ -53,6 +50,7 @@ public abstract partial class UserInterfaceObjectBase
         break;
       case "down":
         _held = button;
+        Headless.HeadlessPlatform.MouseButtons = button == MouseButton.Right ? Eto.Forms.MouseButtons.Alternate : Eto.Forms.MouseButtons.Primary;
         var pressed = State(button);
         Hover(pressed);
         _captured = _hover;
@@ -60,6 +58,7 @@ public abstract partial class UserInterfaceObjectBase
         break;
       case "up":
         _held = MouseButton.None;
+        Headless.HeadlessPlatform.MouseButtons = Eto.Forms.MouseButtons.None;
         var released = State(button);
         var target = _captured;
         _captured = null;

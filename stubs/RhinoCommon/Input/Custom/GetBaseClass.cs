@@ -20,8 +20,8 @@ public abstract partial class GetBaseClass : System.IDisposable
   public void SetCommandPrompt(string prompt) => _prompt = prompt;
   public void Dispose() { }
 
-  // Asks until parse takes the answer. Enter gives Nothing when accepted, otherwise Cancel, as do
-  // Esc and the end of input; an option's name picks it.
+  // Asks until parse takes the answer (parse says why when it can't). Enter gives Nothing when
+  // accepted, otherwise Cancel, as do Esc and the end of input; an option's name picks it.
   private protected GetResult Ask(Func<string, GetResult?> parse)
   {
     while (true)
@@ -32,7 +32,6 @@ public abstract partial class GetBaseClass : System.IDisposable
       _picked = _options.FirstOrDefault(o => o.EnglishName.Equals(answer, StringComparison.OrdinalIgnoreCase));
       if (_picked != null) return GetResult.Option;
       if (parse(answer) is { } result) return result;
-      Console.WriteLine($"Not understood: {answer}");
     }
   }
 }

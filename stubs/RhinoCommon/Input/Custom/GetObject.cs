@@ -41,7 +41,12 @@ public partial class GetObject : Rhino.Input.Custom.GetBaseClass
     return Ask(answer =>
     {
       var usable = Parse(doc, answer)?.Where(Accepts).ToList();
-      if (usable == null || usable.Count < min) return null;
+      if (usable == null) return null;
+      if (usable.Count < min)
+      {
+        Console.WriteLine(usable.Count == 0 ? "That can't be picked here." : $"Pick at least {min}.");
+        return null;
+      }
       if (_deselectAll) doc.Objects.UnselectAll();
       foreach (var (o, ci) in usable)
         if (ci.ComponentIndexType == ComponentIndexType.InvalidType) o.Select(true);
@@ -79,7 +84,11 @@ public partial class GetObject : Rhino.Input.Custom.GetBaseClass
       {
         foreach (var o in named)
         {
-          if (Part(o.Geometry, edge) is not { } kind) return null;
+          if (Part(o.Geometry, edge) is not { } kind)
+          {
+            Console.WriteLine($"That object has no {(edge ? "edges" : "faces")}.");
+            return null;
+          }
           picks.Add((o, new ComponentIndex(kind, index)));
         }
         parted = true;
@@ -88,7 +97,7 @@ public partial class GetObject : Rhino.Input.Custom.GetBaseClass
       if (named != null && !parted) picks.AddRange(named.Select(o => (o, Whole)));
       named = Guid.TryParse(token, out Guid id)
         ? new[] { doc.Objects.FindId(id) }.Where(o => o != null).ToList()
-        : doc.Objects.Where(o => string.Equals(o.Name, token, StringComparison.OrdinalIgnoreCase)).ToList();
+        : doc.Objects.Where(o => string.Equals(o.Attributes.Name, token, StringComparison.OrdinalIgnoreCase)).ToList();
       parted = false;
       if (named.Count == 0)
       {

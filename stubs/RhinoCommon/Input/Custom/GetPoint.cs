@@ -19,12 +19,15 @@ public partial class GetPoint : Rhino.Input.Custom.GetBaseClass
   {
     var parts = answer.Split(',');
     var xyz = new double[3];
-    if (parts.Length != 3) return null;
     for (int i = 0; i < 3; i++)
-      if (!double.TryParse(parts[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out xyz[i])) return null;
+      if (parts.Length != 3 || !double.TryParse(parts[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out xyz[i]))
+      {
+        Console.WriteLine("Type a point as x,y,z.");
+        return null;
+      }
     _point = new Point3d(xyz[0], xyz[1], xyz[2]);
-    if (_mesh != null && !_allowOff) _point = _mesh.ClosestPoint(_point);
-    return _point.IsValid ? GetResult.Point : null;
+    if (_mesh != null && !_allowOff && _mesh.ClosestPoint(_point) is { IsValid: true } onMesh) _point = onMesh;
+    return GetResult.Point;
   });
   public Point3d Point() => _point;
 }
