@@ -10,6 +10,7 @@ public partial class RhinoObject : Rhino.DocObjects.ModelComponent
   internal RhinoDoc Doc;
   internal InstanceDefinition Owner;
   internal bool IsDeleted, Selected;
+  internal int Slot;
   // Texture mapping per channel, with the transform the object went through since it was set.
   internal Dictionary<int, (TextureMapping Mapping, Transform Xform)> Mappings = new();
 

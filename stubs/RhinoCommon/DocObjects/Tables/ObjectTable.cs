@@ -24,10 +24,7 @@ public sealed partial class ObjectTable : System.Collections.Generic.IEnumerable
   Guid Added(RhinoObject o)
   {
     if (!_doc.Layers.Exists(o.Attributes.LayerIndex)) o.Attributes.LayerIndex = _doc.Layers.CurrentLayerIndex;
-    o.Doc = _doc;
-    _all.Add(o);
-    _live[o.Id] = o;
-    _doc.RaiseAdd(o);
+    Load(o);
     _doc.Record(() => Remove(o), () => Restore(o));
     return o.Id;
   }
@@ -35,6 +32,7 @@ public sealed partial class ObjectTable : System.Collections.Generic.IEnumerable
   internal void Load(RhinoObject o)
   {
     o.Doc = _doc;
+    o.Slot = _all.Count;
     _all.Add(o);
     _live[o.Id] = o;
     _doc.RaiseAdd(o);
@@ -55,7 +53,7 @@ public sealed partial class ObjectTable : System.Collections.Generic.IEnumerable
   }
   void Swap(RhinoObject from, RhinoObject to)
   {
-    _all[_all.IndexOf(from)] = to;
+    _all[to.Slot = from.Slot] = to;
     from.IsDeleted = true;
     to.IsDeleted = false;
     _live[to.Id] = to;
