@@ -6,5 +6,4 @@ public partial class InstanceObject : Rhino.DocObjects.RhinoObject
 {
   internal InstanceObject(InstanceReferenceGeometry geometry, ObjectAttributes attributes) : base(geometry, attributes) { }
   internal InstanceDefinition InstanceDefinition => ((InstanceReferenceGeometry)Geometry).Definition;
-  internal Transform InstanceXform => ((InstanceReferenceGeometry)Geometry).Xform;
 }
