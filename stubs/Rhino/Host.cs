@@ -47,6 +47,8 @@ public sealed partial class Host
 
   void Session(string model)
   {
+    // The user's application-data folder is there on any desktop; the plug-in's library goes in it.
+    Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify));
     HeadlessPlatform.Start();
     HostInput.ReadLine = () =>
     {

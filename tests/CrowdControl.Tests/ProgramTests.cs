@@ -1,0 +1,103 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
+using Xunit;
+
+// The plug-in and the stand-in keep static state (the active document, the panel, the watchers).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CrowdControl.Tests;
+
+// Issue 9: the jobs a user does first, typed into the program in-process as a user would type them.
+public class ProgramTests
+{
+    static readonly string Plan = Path.Combine(Root(), "stubs", "models", "plan.3dm");
+    static readonly string[] Populate = { "CrowdControl", "SelName Rectangle", "Tree Cube", "Click Populate" };
+
+    static string Root()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "CrowdControl.sln"))) dir = dir.Parent;
+        return dir.FullName;
+    }
+
+    // Runs the lines with an application-data folder of their own. "{member}" stands for a crowd
+    // member listed by the last What before it.
+    static string Run(string model, params string[] lines)
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(AppData.Folder, Guid.NewGuid().ToString())).FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
+        var output = new StringWriter();
+        try { Rhino.Host.Run(new Script(lines, output), output, model); }
+        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData.Folder); }
+        return output.ToString();
+    }
+
+    sealed class Script(string[] lines, StringWriter output) : TextReader
+    {
+        int _next;
+        public override string ReadLine() =>
+            _next < lines.Length ? lines[_next++].Replace("{member}", Members(output.ToString()).LastOrDefault().Id) : null;
+    }
+
+    // The crowd members the last What listed: id, crowd id and the lowest Y of its box.
+    static List<(string Id, string Crowd, double MinY)> Members(string output) =>
+        Regex.Matches(output[Math.Max(0, output.LastIndexOf("Command: What", StringComparison.Ordinal))..],
+                @"^[* ](\S+) .* box=[^,]+,([^,]+),\S+ .*CrowdControl_Crowd=(\S+)", RegexOptions.Multiline)
+            .Select(m => (m.Groups[1].Value, m.Groups[3].Value, double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)))
+            .ToList();
+
+    static string Before(string output, string line) => output[..output.LastIndexOf("Command: " + line, StringComparison.Ordinal)];
+
+    [Fact]
+    public void CommandOpensAndClosesThePanel()
+    {
+        var output = Run(null, "CrowdControl", "Panel", "CrowdControl", "Panel");
+        Assert.Contains("CrowdControl loaded: Success", output);
+        Assert.Contains("Crowd Control panel opened.", output);
+        Assert.Contains("[Populate]", output);
+        Assert.Contains("Crowd Control panel closed.", output);
+        Assert.EndsWith("No panel is open.", Before(output, "Exit").Trim());
+    }
+
+    [Fact]
+    public void SelectingAClosedCurveArmsTheRegionAndPopulateFillsIt()
+    {
+        var output = Run(Plan, [.. Populate, "Panel", "What"]);
+        Assert.Contains("Region: closed planar curve ✓ (from selection)", output);
+        Assert.Matches(@"Placed \d+ × 'Cube'\.", output);
+        Assert.True(Members(output).Count > 1);
+        Assert.Single(Members(output).Select(m => m.Crowd).Distinct());
+    }
+
+    [Fact]
+    public void UpdateRebuildsTheCrowdWithAnotherItem()
+    {
+        var output = Run(Plan, [.. Populate, "What", "Tree Pyramid", "Click Update", "Panel", "What"]);
+        Assert.Matches(@"Changed crowd to \d+ × 'Pyramid'\.", output);
+        Assert.Equal(Members(Before(output, "Tree Pyramid"))[0].Crowd, Assert.Single(Members(output).Select(m => m.Crowd).Distinct()));
+    }
+
+    [Fact]
+    public void UndoTakesTheCrowdAway()
+    {
+        var output = Run(Plan, [.. Populate, "What", "Undo", "What"]);
+        Assert.NotEmpty(Members(Before(output, "Undo")));
+        Assert.Empty(Members(output));
+    }
+
+    [Fact]
+    public void ACopiedMemberBecomesACrowdOfItsOwn()
+    {
+        var output = Run(Plan, [.. Populate, "SelNone", "What", "SelId {member}", "Copy 0,20,0", "What"]);
+        Assert.Contains("Crowd Control: the copy is its own crowd now", output);
+        Assert.Equal(2, Members(output).Select(m => m.Crowd).Distinct().Count());
+    }
+
+    [Fact]
+    public void MovingTheRegionRebuildsTheCrowd()
+    {
+        var output = Run(Plan, [.. Populate, "Panel", "SelName Rectangle", "Move 0,20,0", "Wait 2000", "Panel", "What"]);
+        Assert.Matches(@"Updated \d+ × 'Cube'\.", output[output.LastIndexOf("Command: Panel", StringComparison.Ordinal)..]);
+        Assert.All(Members(output), m => Assert.True(m.MinY > 19.9));
+    }
+}
