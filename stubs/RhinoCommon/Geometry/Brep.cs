@@ -84,13 +84,13 @@ public partial class Brep : Rhino.Geometry.GeometryBase
 
   static double Ends(Point3d[] run, Point3d p) => Math.Min(run[0].DistanceTo(p), run[^1].DistanceTo(p));
 
-  // Cuts a closed polygon in (u, v) into trims at its corners.
-  internal static IEnumerable<BrepTrim> Runs(IList<Point2d> loop)
+  // Cuts a closed polygon in (u, v) into trims at the corners given, or else at its sharp turns.
+  internal static IEnumerable<BrepTrim> Runs(IList<Point2d> loop, IList<int> corners = null)
   {
     var p = new List<Point2d>();
     foreach (var q in loop)
-      if (p.Count == 0 || p[^1].X != q.X || p[^1].Y != q.Y) p.Add(q);
-    while (p.Count > 1 && p[0].X == p[^1].X && p[0].Y == p[^1].Y) p.RemoveAt(p.Count - 1);
+      if (corners != null || p.Count == 0 || p[^1].X != q.X || p[^1].Y != q.Y) p.Add(q);
+    while (corners == null && p.Count > 1 && p[0].X == p[^1].X && p[0].Y == p[^1].Y) p.RemoveAt(p.Count - 1);
     int n = p.Count;
     double Turn(int i)
     {
@@ -98,8 +98,7 @@ public partial class Brep : Rhino.Geometry.GeometryBase
       double x0 = b.X - a.X, y0 = b.Y - a.Y, x1 = c.X - b.X, y1 = c.Y - b.Y;
       return Math.Abs(Math.Atan2(x0 * y1 - y0 * x1, x0 * x1 + y0 * y1));
     }
-    var corners = Enumerable.Range(0, n).Where(i => Turn(i) > Math.PI / 6).ToList();
-    if (corners.Count == 0) corners.Add(0);
+    corners ??= Enumerable.Range(0, n).Where(i => Turn(i) > Math.PI / 6).DefaultIfEmpty(0).ToList();
     for (int k = 0; k < corners.Count; k++)
     {
       int a = corners[k], b = corners[(k + 1) % corners.Count];
@@ -190,13 +189,15 @@ public partial class Brep : Rhino.Geometry.GeometryBase
   {
     if (inputLoop == null || !inputLoop.IsClosed) return null;
     var b = new Brep { JoinTolerance = Math.Max(tolerance, 1e-7) };
-    IList<Curve> pieces = inputLoop.TryGetPolyline(out var pl)
-      ? pl.Zip(pl.Skip(1)).Where(s => s.First.DistanceTo(s.Second) > 0).Select(s => (Curve)new LineCurve(s.First, s.Second)).ToList()
-      : new[] { inputLoop };
-    if (b.AddPlanarFace(pieces, null, Math.Max(tolerance, 1e-9)) == null) return null;
+    if (b.AddPlanarFace(Pieces(inputLoop), null, Math.Max(tolerance, 1e-9)) == null) return null;
     b.Rebuild();
     return new[] { b };
   }
+
+  // A polyline's straight pieces, or else the curve.
+  internal static IList<Curve> Pieces(Curve c) => c.TryGetPolyline(out var pl)
+    ? pl.Zip(pl.Skip(1)).Where(s => s.First.DistanceTo(s.Second) > 0).Select(s => (Curve)new LineCurve(s.First, s.Second)).ToList()
+    : new[] { c };
 
   // The revolved face, and planar caps closing the ends of a part turn.
   public static Brep CreateFromRevSurface(RevSurface surface, bool capStart, bool capEnd)
@@ -437,7 +438,7 @@ public partial class Brep : Rhino.Geometry.GeometryBase
   {
     for (int i = 0; i < Surfaces.Count; i++)
     {
-      var n = preserveStructure ? Surfaces[i].NurbsForm() : NurbsSurface.Through(Surfaces[i], 24, 24);
+      var n = preserveStructure ? Surfaces[i].NurbsForm() : NurbsSurface.Through(Surfaces[i], 12, 12);
       n.MapPoints(map);
       Surfaces[i] = n;
     }
@@ -447,14 +448,18 @@ public partial class Brep : Rhino.Geometry.GeometryBase
 
   internal override bool CheckValid() => _faces.Count > 0 && Surfaces.All(s => s.IsValid);
 
-  // Faces over a whole surface domain leave the loop out.
+  // Faces over a whole surface domain leave the loop out; "corners" says where each trim starts.
   internal override JsonObject ToJsonNode() => new()
   {
     ["type"] = "Brep",
     ["faces"] = new JsonArray(_faces.Items.Select(f =>
     {
       var o = new JsonObject { ["surface"] = f.UnderlyingSurface().ToJsonNode() };
-      if (!f.Whole) o["loop"] = new JsonArray(f.Poly.Select(p => (JsonNode)new JsonArray(p.X, p.Y)).ToArray());
+      if (!f.Whole)
+      {
+        o["loop"] = new JsonArray(f.Poly.Select(p => (JsonNode)new JsonArray(p.X, p.Y)).ToArray());
+        o["corners"] = new JsonArray(f.Loop.Select(t => t.Uv.Length - 1).SkipLast(1).Aggregate(new List<int> { 0 }, (l, k) => { l.Add(l[^1] + k); return l; }).Select(i => (JsonNode)i).ToArray());
+      }
       return (JsonNode)o;
     }).ToArray()),
   };
@@ -468,7 +473,8 @@ public partial class Brep : Rhino.Geometry.GeometryBase
     foreach (var f in node["faces"].AsArray())
     {
       var s = (Surface)CommonObject.FromJsonNode(f["surface"].AsObject());
-      if (f["loop"] is JsonArray loop) b.AddFace(b.AddSurface(s), Runs(loop.Select(p => new Point2d((double)p[0], (double)p[1])).ToList()));
+      if (f["loop"] is JsonArray loop)
+        b.AddFace(b.AddSurface(s), Runs(loop.Select(p => new Point2d((double)p[0], (double)p[1])).ToList(), f["corners"]?.AsArray().Select(i => (int)i).ToList()));
       else b.AddFace(s);
     }
     b.Rebuild();

@@ -43,7 +43,7 @@ public partial class Extrusion : Rhino.Geometry.Surface
       {
         var cap = _profile.DuplicateCurve();
         if (end == 1) cap.Transform(Rhino.Geometry.Transform.Translation(_direction));
-        brep.AddPlanarFace(new[] { cap }, end == 1 ? _direction : -_direction, 1e-6 * (1 + _direction.Length));
+        brep.AddPlanarFace(splitKinkyFaces ? Brep.Pieces(cap) : new[] { cap }, end == 1 ? _direction : -_direction, 1e-6 * (1 + _direction.Length));
       }
     brep.Rebuild();
     return brep;

@@ -111,7 +111,7 @@ public partial class NurbsSurface : Rhino.Geometry.Surface
     }
   }
 
-  internal override int SearchGrid => IsPlanePatch ? 1 : 16;
+  internal override int SearchGrid => IsPlanePatch ? 1 : 12;
   internal override NurbsSurface NurbsForm() => (NurbsSurface)Duplicate();
 
   internal override Curve SideCurve(int side)

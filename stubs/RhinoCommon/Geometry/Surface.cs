@@ -63,7 +63,7 @@ public abstract partial class Surface : Rhino.Geometry.GeometryBase
   }
 
   // Nodes per direction of the grid the closest point search starts from.
-  internal virtual int SearchGrid => 16;
+  internal virtual int SearchGrid => 12;
 
   public bool ClosestPoint(Point3d testPoint, out double u, out double v)
   {
