@@ -65,18 +65,26 @@ public abstract partial class Surface : Rhino.Geometry.GeometryBase
   // Nodes per direction of the grid the closest point search starts from.
   internal virtual int SearchGrid => 12;
 
+  // Gauss-Newton from the three nearest grid nodes (two of them may face each other across a seam).
   public bool ClosestPoint(Point3d testPoint, out double u, out double v)
   {
     Interval a = Domain(0), b = Domain(1);
     int n = SearchGrid;
-    u = a.Min; v = b.Min;
-    double best = double.MaxValue;
+    var nodes = new List<(double d, double u, double v)>();
     for (int i = 0; i <= n; i++)
       for (int j = 0; j <= n; j++)
       {
-        double s = a.ParameterAt((double)i / n), t = b.ParameterAt((double)j / n), d = PointAt(s, t).DistanceToSquared(testPoint);
-        if (d < best) (best, u, v) = (d, s, t);
+        double s = a.ParameterAt((double)i / n), t = b.ParameterAt((double)j / n);
+        nodes.Add((PointAt(s, t).DistanceToSquared(testPoint), s, t));
       }
+    var best = nodes.OrderBy(x => x.d).Take(3).Select(x => Refine(x, testPoint, a, b)).MinBy(x => x.d);
+    (u, v) = (best.u, best.v);
+    return true;
+  }
+
+  (double d, double u, double v) Refine((double d, double u, double v) at, Point3d testPoint, Interval a, Interval b)
+  {
+    var (best, u, v) = at;
     for (int k = 0; k < 40; k++)
     {
       var (su, sv) = Derivatives(u, v);
@@ -93,7 +101,7 @@ public abstract partial class Surface : Rhino.Geometry.GeometryBase
       }
       if (!moved || Math.Abs(du) <= 1e-13 * a.Length && Math.Abs(dv) <= 1e-13 * b.Length) break;
     }
-    return true;
+    return (best, u, v);
   }
 
   public Brep ToBrep() => BrepForm();
