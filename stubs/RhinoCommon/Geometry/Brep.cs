@@ -465,7 +465,7 @@ public partial class Brep : Rhino.Geometry.GeometryBase
   };
 
   // Also {"sphere":{"center":[x,y,z],"radius":r}} for a whole sphere.
-  internal static Brep FromJsonNode(JsonObject node)
+  internal static new Brep FromJsonNode(JsonObject node)
   {
     if (node["sphere"] is JsonObject sphere)
       return CreateFromRevSurface(RevSurface.CreateFromSphere(new Sphere(PointFromJson(sphere["center"]), (double)sphere["radius"])), false, false);

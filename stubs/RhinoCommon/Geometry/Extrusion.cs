@@ -83,7 +83,7 @@ public partial class Extrusion : Rhino.Geometry.Surface
     ["type"] = "Extrusion", ["profile"] = _profile.ToJsonNode(), ["direction"] = JsonPoint(new Point3d(_direction.X, _direction.Y, _direction.Z)), ["cap"] = _capped,
   };
 
-  internal static Extrusion FromJsonNode(JsonObject node)
+  internal static new Extrusion FromJsonNode(JsonObject node)
   {
     var d = PointFromJson(node["direction"]);
     return new Extrusion((Curve)CommonObject.FromJsonNode(node["profile"].AsObject()), new Vector3d(d.X, d.Y, d.Z), (bool?)node["cap"] ?? true);

@@ -10,10 +10,10 @@ public partial class MeshingParameters
 {
   public MeshingParameters() { }
   public static MeshingParameters Default { get => new(); }
-  public static MeshingParameters FastRenderMesh { get => new() { Angle = Math.PI / 6, GridAspectRatio = 0 }; }
+  public static MeshingParameters FastRenderMesh { get => new() { Angle = Math.PI / 9, GridAspectRatio = 0 }; }
   public double GridAspectRatio { internal get; set; } = 6;
   public double MaximumEdgeLength { internal get; set; }
   public double MinimumEdgeLength { internal get; set; } = 0.0001;
   public bool SimplePlanes { internal get; set; }
-  internal double Angle = Math.PI / 9;
+  internal double Angle = Math.PI / 18;
 }

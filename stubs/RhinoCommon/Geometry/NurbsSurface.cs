@@ -167,7 +167,7 @@ public partial class NurbsSurface : Rhino.Geometry.Surface
   }
 
   // Knots may be left out (clamped and uniform over 0..1) or given in full (count + degree + 1).
-  internal static NurbsSurface FromJsonNode(JsonObject node)
+  internal static new NurbsSurface FromJsonNode(JsonObject node)
   {
     int du = (int)node["degreeU"], dv = (int)node["degreeV"], cu = (int)node["countU"], cv = (int)node["countV"];
     var pts = node["points"].AsArray();

@@ -127,7 +127,7 @@ public partial class RevSurface : Rhino.Geometry.Surface
   };
 
   // The angle may be left out for a full turn.
-  internal static RevSurface FromJsonNode(JsonObject node)
+  internal static new RevSurface FromJsonNode(JsonObject node)
   {
     var a = node["angle"]?.AsArray();
     return Create((Curve)CommonObject.FromJsonNode(node["curve"].AsObject()), new Line(PointFromJson(node["axis"][0]), PointFromJson(node["axis"][1])),

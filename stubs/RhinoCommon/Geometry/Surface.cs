@@ -55,13 +55,6 @@ public abstract partial class Surface : Rhino.Geometry.GeometryBase
     return ps.All(p => p.DistanceTo(ps[0]) <= tiny);
   }
 
-  internal bool IsClosed(int direction)
-  {
-    var (a, b) = direction == 0 ? (Side(3, 9), Side(1, 9)) : (Side(0, 9), Side(2, 9));
-    var tiny = Tiny;
-    return a.Zip(b).All(p => p.First.DistanceTo(p.Second) <= tiny * 10);
-  }
-
   // Nodes per direction of the grid the closest point search starts from.
   internal virtual int SearchGrid => 12;
 
