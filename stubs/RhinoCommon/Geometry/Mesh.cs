@@ -121,7 +121,6 @@ public partial class Mesh : Rhino.Geometry.GeometryBase
     Remap(map);
     return true;
   }
-  internal static (float, float, float) Key(Point3f p) => (p.X, p.Y, p.Z);
 
   public bool Compact()
   {

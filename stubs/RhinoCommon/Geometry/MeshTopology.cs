@@ -6,7 +6,7 @@ internal sealed class MeshTopology
 {
   internal readonly int[] VertexToTop;
   internal readonly List<Point3d> Points = new();
-  internal readonly List<List<int>> TopVertices = new(), VertexFaces = new(), EdgeFaces = new();
+  internal readonly List<List<int>> VertexFaces = new(), EdgeFaces = new();
   internal readonly List<(int A, int B)> Edges = new();
   internal readonly Dictionary<(int, int), int> EdgeIndex = new();
   internal readonly int[][] FaceEdges;
@@ -31,11 +31,10 @@ internal sealed class MeshTopology
       if (t < 0)
       {
         t = Points.Count;
-        Points.Add(p); TopVertices.Add(new()); VertexFaces.Add(new());
+        Points.Add(p); VertexFaces.Add(new());
         (cells.TryGetValue(cell, out var list) ? list : cells[cell] = new()).Add(t);
       }
       VertexToTop[i] = t;
-      TopVertices[t].Add(i);
     }
     FaceEdges = new int[m.F.Count][];
     for (int f = 0; f < m.F.Count; f++)

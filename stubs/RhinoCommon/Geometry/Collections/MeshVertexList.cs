@@ -14,7 +14,7 @@ public partial class MeshVertexList : System.Collections.Generic.IEnumerable<Rhi
   public bool CombineIdentical(bool ignoreNormals, bool ignoreAdditional)
   {
     bool normals = !ignoreNormals && _m.N.Count == Count, uv = !ignoreAdditional && _m.TC.Count == Count;
-    return _m.Merge(i => (Mesh.Key(_m.V[i]), normals ? _m.N[i] : default, uv ? _m.TC[i] : default));
+    return _m.Merge(i => (_m.V[i].X, _m.V[i].Y, _m.V[i].Z, normals ? _m.N[i] : default, uv ? _m.TC[i] : default));
   }
   public bool SetVertex(int index, double x, double y, double z)
   {
