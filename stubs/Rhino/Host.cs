@@ -84,7 +84,7 @@ public sealed partial class Host
   {
     _out.Write("Command: ");
     var line = _in.ReadLine();
-    _out.WriteLine(_echo ? line ?? "Exit" : "");
+    if (_echo || line == null) _out.WriteLine(line ?? "Exit");
     return line;
   }
 

@@ -125,14 +125,21 @@ public sealed partial class Host
     else _out.WriteLine($"{b.Text} is disabled.");
   }
 
-  // Check <text> [on|off]: a check box by its text, or a row's lock by the row's caption.
+  // Check <text> [on|off]: a check box by its text, a row's lock by the row's caption, or a
+  // folding section by its heading.
   void Check(string args)
   {
     var words = args.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList();
     bool? want = words[^1].ToLowerInvariant() switch { "on" => true, "off" => false, _ => null };
     if (want != null) words.RemoveAt(words.Count - 1);
     string text = string.Join(" ", words);
-    var lockToggle = Leaves().FirstOrDefault(l => l.Control is Drawable d && d.GetType().GetProperty("Checked") != null && Same(l.Caption, text))?.Control;
+    var leaves = Leaves();
+    if (leaves.FirstOrDefault(l => l.Control is Expander x && Same((x.Header as Label)?.Text, text))?.Control is Expander section)
+    {
+      section.Expanded = want ?? !section.Expanded;
+      return;
+    }
+    var lockToggle = leaves.FirstOrDefault(l => l.Control is Drawable d && d.GetType().GetProperty("Checked") != null && Same(l.Caption, text))?.Control;
     if (lockToggle != null)
     {
       bool on = (bool)lockToggle.GetType().GetProperty("Checked").GetValue(lockToggle);
