@@ -158,6 +158,7 @@ public sealed partial class Host
         RhinoView.SendMouse(a[0].ToLowerInvariant(), int.Parse(a[1]), int.Parse(a[2]), a.Length > 3 && a[3].Equals("right", StringComparison.OrdinalIgnoreCase));
         break;
       case "redraw": foreach (var drawn in RhinoView.RedrawAndReport()) _out.WriteLine(drawn); break;
+      case "esc": RhinoApp.RaiseEscapeKeyPressed(); break;
       case "wait": return int.Parse(rest);
       default:
         if (!_commands.TryGetValue(line, out var command)) { _out.WriteLine($"Unknown command: {line}"); break; }
@@ -169,8 +170,8 @@ public sealed partial class Host
 
   void Open(string path)
   {
-    try { RhinoDoc.OpenFile(path); }
-    catch (Exception ex) { _out.WriteLine($"Could not open {path}: {ex.Message}"); }
+    if (FileIO.File3dm.Read(path) == null) _out.WriteLine($"Could not read {path}.");
+    else RhinoDoc.OpenFile(path);
   }
 
   static IEnumerable<RhinoObject> Named(string name) =>
