@@ -170,8 +170,7 @@ public sealed partial class Host
 
   void Open(string path)
   {
-    if (FileIO.File3dm.Read(path) == null) _out.WriteLine($"Could not read {path}.");
-    else RhinoDoc.OpenFile(path);
+    if (RhinoDoc.OpenFile(path) == null) _out.WriteLine($"Could not read {path}.");
   }
 
   static IEnumerable<RhinoObject> Named(string name) =>

@@ -46,7 +46,7 @@ public partial class ObjectAttributes : Rhino.Runtime.CommonObject
     if (ViewportId != Guid.Empty) node["viewport"] = ViewportId.ToString();
     return node;
   }
-  internal static ObjectAttributes FromJsonNode(JsonObject node)
+  internal static new ObjectAttributes FromJsonNode(JsonObject node)
   {
     var a = new ObjectAttributes
     {

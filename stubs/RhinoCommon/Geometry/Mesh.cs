@@ -330,7 +330,7 @@ public partial class Mesh : Rhino.Geometry.GeometryBase
     if (HasNormals) node["normals"] = new JsonArray(N.Select(n => (JsonNode)new JsonArray(Num(n.X), Num(n.Y), Num(n.Z))).ToArray());
     return node;
   }
-  internal static Mesh FromJsonNode(JsonObject node)
+  internal static new Mesh FromJsonNode(JsonObject node)
   {
     var m = new Mesh();
     foreach (var p in PointsFromJson(node["vertices"])) m.Vertices.Add(p);

@@ -162,7 +162,7 @@ public partial class SubD : Rhino.Geometry.GeometryBase
     ["faces"] = new JsonArray(FaceList.Select(f => (JsonNode)Mesh.Ints(f.Corners)).ToArray()),
     ["creases"] = new JsonArray(EdgeList.Where(e => e.Tag == SubDEdgeTag.Crease).Select(e => (JsonNode)Mesh.Ints(new[] { e.A, e.B })).ToArray()),
   };
-  internal static SubD FromJsonNode(JsonObject node)
+  internal static new SubD FromJsonNode(JsonObject node)
   {
     var subd = new SubD();
     subd.Points.AddRange(PointsFromJson(node["vertices"]));

@@ -100,7 +100,7 @@ public partial class TextureMapping : Rhino.DocObjects.ModelComponent
     if (!UvwTransform.IsIdentity) node["uvw"] = new JsonArray(Enumerable.Range(0, 16).Select(i => (JsonNode)UvwTransform[i / 4, i % 4]).ToArray());
     return node;
   }
-  internal static TextureMapping FromJsonNode(JsonObject node)
+  internal static new TextureMapping FromJsonNode(JsonObject node)
   {
     Interval Pair(string key) => node[key] is JsonArray a ? new((double)a[0], (double)a[1]) : new(0, 1);
     var uvw = Transform.Identity;

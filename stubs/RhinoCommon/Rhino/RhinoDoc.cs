@@ -138,9 +138,11 @@ public sealed partial class RhinoDoc
   internal static RhinoDoc New() => ActiveDoc = new RhinoDoc(false);
   internal static RhinoDoc OpenFile(string path)
   {
+    var model = File3dm.Read(path);
+    if (model == null) return null;
     var doc = new RhinoDoc(false);
     BeginOpenDocument?.Invoke(doc, new DocumentOpenEventArgs(false));
-    File3dm.Read(path).LoadInto(doc);
+    model.LoadInto(doc);
     doc.Modified = false;
     ActiveDoc = doc;
     EndOpenDocument?.Invoke(doc, new DocumentOpenEventArgs(false));
