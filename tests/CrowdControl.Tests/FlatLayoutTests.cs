@@ -22,29 +22,22 @@ public class FlatLayoutTests
 
     [Theory]
     // A 1-wide footprint with spacing 1 steps 2 along and across; points on the rim are not inside.
-    [InlineData(PackMode.Grid, 0.0, 8)]
-    [InlineData(PackMode.Brick, 0.0, 9)]
+    [InlineData(PackMode.Grid, 0.0, 8, 16)]
+    [InlineData(PackMode.Brick, 0.0, 9, 16)]
     // Round members nest: the hex row pitch shrinks to sqrt(3)/2 of the depth, plus the spacing.
-    [InlineData(PackMode.Hex, 1.0, 14)]
-    public void PackLaysItsLatticeInsideARectangle(PackMode mode, double roundness, int count)
+    [InlineData(PackMode.Hex, 1.0, 14, 19)]
+    public void PackLaysItsLatticeInsideARectangleAndACircle(PackMode mode, double roundness, int inRectangle, int inCircle)
     {
-        var input = Input(Rectangle);
-        input.Roundness = roundness;
-        var placed = new PackArrangement(mode).Generate(input);
+        foreach (var (region, count) in new[] { (Rectangle, inRectangle), (Disc, inCircle) })
+        {
+            var input = Input(region);
+            input.Roundness = roundness;
+            var placed = new PackArrangement(mode).Generate(input);
 
-        Assert.Equal(count, placed.Count);
-        Assert.All(placed, p => Assert.True(p.Frame.Origin.X > 0 && p.Frame.Origin.X < 10 && p.Frame.Origin.Y > 0 && p.Frame.Origin.Y < 6));
-        Assert.All(Enumerable.Range(0, placed.Count), i => Assert.Equal(2.0, Nearest(placed, i), 6));
-    }
-
-    [Fact]
-    public void PackLaysAGridInsideACircle()
-    {
-        var placed = new PackArrangement(PackMode.Grid).Generate(Input(Disc));
-
-        // Odd coordinates from -3 to 3 whose distance from the centre is under 5.
-        Assert.Equal(16, placed.Count);
-        Assert.All(placed, p => Assert.True(p.Frame.Origin.DistanceTo(Point3d.Origin) < 5));
+            Assert.Equal(count, placed.Count);
+            Assert.All(placed, p => Assert.Equal(PointContainment.Inside, region.Contains(p.Frame.Origin, Plane.WorldXY, 0.001)));
+            Assert.All(Enumerable.Range(0, placed.Count), i => Assert.Equal(2.0, Nearest(placed, i), 6));
+        }
     }
 
     [Fact]
