@@ -116,8 +116,6 @@ public sealed partial class Host
     return (T)leaf?.Control ?? throw new ArgumentException($"nothing called '{text}' in the panel");
   }
 
-  static Control.ICallback Callback(Control c) => (Control.ICallback)((ICallbackSource)c).Callback;
-
   void Click(string text)
   {
     var b = Find<Button>(text, b => b.Text);
@@ -143,7 +141,7 @@ public sealed partial class Host
     if (lockToggle != null)
     {
       bool on = (bool)lockToggle.GetType().GetProperty("Checked").GetValue(lockToggle);
-      if (want != on) Callback(lockToggle).OnMouseDown(lockToggle, new MouseEventArgs(MouseButtons.Primary, Keys.None, new Eto.Drawing.PointF(5, 5)));
+      if (want != on) HeadlessPlatform.Callback(lockToggle).OnMouseDown(lockToggle, new MouseEventArgs(MouseButtons.Primary, Keys.None, new Eto.Drawing.PointF(5, 5)));
       return;
     }
     var box = Find<CheckBox>(text, c => c.Text);
@@ -181,7 +179,7 @@ public sealed partial class Host
       (Same(l.Caption, caption) && (axis == null || Same(l.Before, axis)) || axis == null && Same(l.Before, caption)))?.Control
       ?? throw new ArgumentException($"no box for '{args}'");
     box.Text = value;
-    Callback(box).OnKeyDown(box, new KeyEventArgs(Keys.Enter, KeyEventType.KeyDown));
+    HeadlessPlatform.Key(box, Keys.Enter);
   }
 
   // Tree <item or folder>: opens the folders above it and selects it.

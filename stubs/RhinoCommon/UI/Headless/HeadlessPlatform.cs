@@ -122,37 +122,6 @@ public partial class HeadlessPlatform : Eto.Platform
     if (c != null) Callback(c).OnGotFocus(c, EventArgs.Empty);
   }
 
-  // A key pressed on a control; true when a listener handled it.
-  internal static bool Key(Control c, Keys key)
-  {
-    var e = new KeyEventArgs(key, KeyEventType.KeyDown);
-    Callback(c).OnKeyDown(c, e);
-    return e.Handled;
-  }
-
-  // A mouse button pressed (down) or released on a control, at a point in its own space.
-  internal static bool Mouse(Control c, MouseButtons buttons, PointF at, bool down)
-  {
-    MouseButtons = down ? buttons : MouseButtons.None;
-    var e = new MouseEventArgs(buttons, Keys.None, at);
-    if (down) Callback(c).OnMouseDown(c, e); else Callback(c).OnMouseUp(c, e);
-    return e.Handled;
-  }
-
-  // A drop-down pick as a user makes it: open, choose, close.
-  internal static void Pick(DropDown d, int index)
-  {
-    var cb = (DropDown.ICallback)((ICallbackSource)d).Callback;
-    cb.OnDropDownOpening(d, EventArgs.Empty);
-    d.SelectedIndex = index;
-    cb.OnDropDownClosed(d, EventArgs.Empty);
-  }
-
-  // A menu item clicked: nothing when disabled; a check item flips first.
-  internal static void Click(MenuItem item)
-  {
-    if (!item.Enabled) return;
-    if (item is CheckMenuItem check) check.Checked = !check.Checked;
-    item.PerformClick();
-  }
+  // A key pressed on a control.
+  internal static void Key(Control c, Keys key) => Callback(c).OnKeyDown(c, new KeyEventArgs(key, KeyEventType.KeyDown));
 }
