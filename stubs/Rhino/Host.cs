@@ -6,6 +6,7 @@ using Rhino.Commands;
 using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
+using Rhino.Input.Custom;
 using Rhino.PlugIns;
 using Rhino.Render;
 using Rhino.Runtime;
@@ -135,8 +136,7 @@ public sealed partial class Host
     {
       case "open": Open(rest); break;
       case "save": _out.WriteLine(Doc.SaveAs(rest) ? $"Saved {rest}." : $"Could not save {rest}."); break;
-      case "selname": SelectNamed(rest); break;
-      case "selid": Select(rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(id => Doc.Objects.FindId(Guid.Parse(id))).Where(o => o != null).ToList()); break;
+      case "selname" or "selid": Select(rest); break;
       case "selnone": Doc.Objects.UnselectAll(); break;
       case "what": What(); break;
       case "move": Transform(rest, false); break;
@@ -173,32 +173,15 @@ public sealed partial class Host
     if (RhinoDoc.OpenFile(path) == null) _out.WriteLine($"Could not read {path}.");
   }
 
-  static IEnumerable<RhinoObject> Named(string name) =>
-    Doc.Objects.Where(o => string.Equals(o.Attributes.Name, name, StringComparison.OrdinalIgnoreCase));
-
   static List<RhinoObject> Selected() => Doc.Objects.GetSelectedObjects(false, false).ToList();
 
-  void Select(List<RhinoObject> objects)
+  // SelName <names> [face indices], SelId <ids>: objects, or faces of an object, named as a pick answer names them.
+  void Select(string names)
   {
-    foreach (var o in objects) o.Select(true);
-    _out.WriteLine($"{objects.Count} object(s) selected.");
-  }
-
-  // SelName <name> [face indices]: the named objects, or those faces of the named object.
-  void SelectNamed(string args)
-  {
-    var words = args.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-    var found = Named(words[0]).ToList();
-    if (words.Length == 1) { Select(found); return; }
-    var o = found.FirstOrDefault() ?? throw new ArgumentException($"no object named {words[0]}");
-    var type = o.Geometry switch
-    {
-      Mesh => ComponentIndexType.MeshFace,
-      SubD => ComponentIndexType.SubdFace,
-      _ => ComponentIndexType.BrepFace,
-    };
-    foreach (var i in words.Skip(1)) o.SelectSubObject(new ComponentIndex(type, int.Parse(i)), true, true);
-    _out.WriteLine($"{words.Length - 1} face(s) of {o.Attributes.Name} selected.");
+    var picks = GetObject.Parse(Doc, names);
+    if (picks == null) return;
+    GetObject.Select(picks);
+    _out.WriteLine($"{picks.Count} selected.");
   }
 
   // One line per object: id, name, kind, layer, bounding box and user strings; * marks the selection.
@@ -231,10 +214,7 @@ public sealed partial class Host
   void Transform(string by, bool copy)
   {
     var objects = Selected();
-    var xform = Geometry.Transform.Translation(ParseVector(by));
-    var undo = Doc.BeginUndoRecord(copy ? "Copy" : "Move");
-    Doc.Objects.Transform(objects, xform, !copy);
-    Doc.EndUndoRecord(undo);
+    Doc.Objects.Transform(objects, Geometry.Transform.Translation(ParseVector(by)), !copy);
     _out.WriteLine($"{objects.Count} object(s) {(copy ? "copied" : "moved")}.");
   }
 
@@ -251,7 +231,8 @@ public sealed partial class Host
   void Mapping(string args)
   {
     var words = args.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-    var o = Named(words[0]).First();
+    if (GetObject.Parse(Doc, words[0]) is not { } picks) return;
+    var o = picks[0].o;
     var box = o.Geometry.GetBoundingBox(true);
     var plane = Plane.WorldXY;
     plane.Origin = box.Min;

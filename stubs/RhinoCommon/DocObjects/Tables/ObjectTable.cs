@@ -98,32 +98,31 @@ public sealed partial class ObjectTable : System.Collections.Generic.IEnumerable
   System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
   // Host side: Move, Copy and texture mapping edits, raising what the CAD program raises.
-  public Guid Transform(RhinoObject obj, Transform xform, bool deleteOriginal) => Transform(new[] { obj }, xform, deleteOriginal)[0];
   // Moves (replaces) or copies several objects as one transform; copies of grouped objects go into new groups.
-  internal Guid[] Transform(IReadOnlyList<RhinoObject> objects, Transform xform, bool deleteOriginal)
+  internal void Transform(IReadOnlyList<RhinoObject> objects, Transform xform, bool deleteOriginal)
   {
-    var live = objects.Select(o => o == null ? null : FindId(o.Id)).ToArray();
+    var live = objects.Select(o => FindId(o.Id)).Where(o => o != null).ToArray();
     uint id = ++_transforms;
-    _doc.RaiseBeforeTransform(new RhinoTransformObjectsEventArgs(live.Where(o => o != null).ToArray(), !deleteOriginal, xform, id));
+    _doc.RaiseBeforeTransform(new RhinoTransformObjectsEventArgs(live, !deleteOriginal, xform, id));
     var groups = new Dictionary<int, int>();
     var record = _doc.BeginUndoRecord("Transform");
     try
     {
-      return live.Select(o =>
+      foreach (var o in live)
       {
-        var g = o?.Geometry.Duplicate();
-        if (g == null || !g.Transform(xform)) return Guid.Empty;
+        var g = o.Geometry.Duplicate();
+        if (!g.Transform(xform)) continue;
         var moved = o.With(g, xform);
         if (deleteOriginal)
         {
           Replace(o, moved);
-          return o.Id;
+          continue;
         }
         moved.Id = Guid.NewGuid();
         moved.Selected = false;
         moved.Attributes.RemapGroups(i => groups.TryGetValue(i, out var n) ? n : groups[i] = _doc.Groups.Add());
-        return Added(moved);
-      }).ToArray();
+        Added(moved);
+      }
     }
     finally
     {

@@ -48,9 +48,7 @@ public partial class GetObject : Rhino.Input.Custom.GetBaseClass
         return null;
       }
       if (_deselectAll) doc.Objects.UnselectAll();
-      foreach (var (o, ci) in usable)
-        if (ci.ComponentIndexType == ComponentIndexType.InvalidType) o.Select(true);
-        else o.SelectSubObject(ci, true, true);
+      Select(usable);
       return Take(usable, max);
     });
   }
@@ -71,8 +69,16 @@ public partial class GetObject : Rhino.Input.Custom.GetBaseClass
     return (_filter == 0 || (_filter & wanted) != 0) && (_custom == null || _custom(o, o.Geometry, ci));
   }
 
+  // Selects the objects, or their components, as a pick does; the program's selection commands use it too.
+  internal static void Select(IEnumerable<(RhinoObject o, ComponentIndex ci)> picks)
+  {
+    foreach (var (o, ci) in picks)
+      if (ci.ComponentIndexType == ComponentIndexType.InvalidType) o.Select(true);
+      else o.SelectSubObject(ci, true, true);
+  }
+
   // The objects and components an answer names, or null when it names something not there.
-  static List<(RhinoObject, ComponentIndex)> Parse(RhinoDoc doc, string answer)
+  internal static List<(RhinoObject o, ComponentIndex ci)> Parse(RhinoDoc doc, string answer)
   {
     var picks = new List<(RhinoObject, ComponentIndex)>();
     List<RhinoObject> named = null;
