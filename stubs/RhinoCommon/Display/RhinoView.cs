@@ -4,7 +4,7 @@ namespace Rhino.Display;
 
 public partial class RhinoView
 {
-  internal RhinoView(DefinedViewportProjection projection) => ActiveViewport = new RhinoViewport(this, projection);
+  internal RhinoView() => ActiveViewport = new RhinoViewport(this);
 
   public void Redraw() => Draw();
   public RhinoViewport ActiveViewport { get; }

@@ -5,7 +5,6 @@ namespace Rhino;
 public sealed partial class RhinoDoc
 {
   static uint _docs;
-  ViewTable _views;
 
   RhinoDoc(bool headless)
   {
@@ -30,7 +29,7 @@ public sealed partial class RhinoDoc
   public ObjectTable Objects { get; }
   public uint RuntimeSerialNumber { get; }
   public StringTable Strings { get; }
-  public ViewTable Views => _views ??= new ViewTable(this);
+  public ViewTable Views { get; } = new();
 
   public string GetUnitSystemName(bool modelUnits, bool capitalize, bool singular, bool abbreviate)
   {

@@ -5,7 +5,7 @@ namespace Rhino.DocObjects.Tables;
 // One perspective view, always the active one.
 public sealed partial class ViewTable
 {
-  internal ViewTable(RhinoDoc doc) => ActiveView = new RhinoView(DefinedViewportProjection.Perspective);
+  internal ViewTable() => ActiveView = new RhinoView();
   public void Redraw() => ActiveView.Redraw();
   public RhinoView ActiveView { get; }
 }
