@@ -4,8 +4,8 @@ namespace Rhino;
 
 public static partial class RhinoApp
 {
-  // Idle work runs between the program's commands, not inside one.
-  public static void Wait() { }
+  // Lets the pending UI work run, as the CAD program's message loop would; idle passes wait for the program.
+  public static void Wait() => Rhino.UI.Headless.HeadlessPlatform.RunPending();
   public static void WriteLine(string message) => Console.WriteLine(message);
   public static event System.EventHandler EscapeKeyPressed;
   public static event System.EventHandler Idle;
