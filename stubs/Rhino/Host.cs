@@ -204,11 +204,7 @@ public sealed partial class Host
 
   static string Text(Point3d p) => string.Join(",", new[] { p.X, p.Y, p.Z }.Select(v => Math.Round(v, 3).ToString(CultureInfo.InvariantCulture)));
 
-  static Vector3d ParseVector(string text)
-  {
-    var v = text.Split(',').Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-    return new Vector3d(v[0], v[1], v.Length > 2 ? v[2] : 0);
-  }
+  static Vector3d ParseVector(string text) => HostInput.TryPoint(text, out var p) ? new Vector3d(p) : throw new FormatException("Type x,y,z.");
 
   // Move or Copy the selection by x,y,z, one undo step, as the CAD program's commands do.
   void Transform(string by, bool copy)

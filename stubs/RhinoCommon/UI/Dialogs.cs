@@ -9,7 +9,7 @@ public static partial class Dialogs
   {
     text = defaultText;
     string answer = HostInput.Ask($"{title}: {message} <{defaultText}>", null);
-    if (answer == null || answer.Trim().Equals("Esc", StringComparison.OrdinalIgnoreCase)) return false;
+    if (HostInput.IsEscape(answer)) return false;
     if (answer.Length > 0) text = multiline ? answer.Replace("\\n", "\n") : answer;
     return true;
   }

@@ -26,8 +26,8 @@ public abstract partial class GetBaseClass : System.IDisposable
   {
     while (true)
     {
-      string answer = HostInput.Ask(_prompt, _options.Select(o => o.EnglishName))?.Trim();
-      if (answer == null || answer.Equals("Esc", StringComparison.OrdinalIgnoreCase)) return GetResult.Cancel;
+      string answer = HostInput.Ask(_prompt, _options.Select(o => o.EnglishName));
+      if (HostInput.IsEscape(answer)) return GetResult.Cancel;
       if (answer.Length == 0) return _acceptNothing ? GetResult.Nothing : GetResult.Cancel;
       _picked = _options.FirstOrDefault(o => o.EnglishName.Equals(answer, StringComparison.OrdinalIgnoreCase));
       if (_picked != null) return GetResult.Option;

@@ -17,15 +17,11 @@ public partial class GetPoint : Rhino.Input.Custom.GetBaseClass
   }
   public GetResult Get() => Ask(answer =>
   {
-    var parts = answer.Split(',');
-    var xyz = new double[3];
-    for (int i = 0; i < 3; i++)
-      if (parts.Length != 3 || !double.TryParse(parts[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out xyz[i]))
-      {
-        Console.WriteLine("Type a point as x,y,z.");
-        return null;
-      }
-    _point = new Point3d(xyz[0], xyz[1], xyz[2]);
+    if (!HostInput.TryPoint(answer, out _point))
+    {
+      Console.WriteLine("Type a point as x,y,z.");
+      return null;
+    }
     if (_mesh != null && !_allowOff && _mesh.ClosestPoint(_point) is { IsValid: true } onMesh) _point = onMesh;
     return GetResult.Point;
   });

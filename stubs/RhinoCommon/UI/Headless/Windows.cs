@@ -105,7 +105,7 @@ class HDialog : HWindow<Dialog>, Dialog.IHandler
       var button = buttons.FirstOrDefault(b => string.Equals(b.Text, answer, StringComparison.OrdinalIgnoreCase));
       var list = controls.OfType<ListControl>().FirstOrDefault(l => l.Items.Any(i => i.Text == answer));
       var box = controls.OfType<TextBox>().FirstOrDefault();
-      if (answer == null || answer == "Esc")
+      if (HostInput.IsEscape(answer))
       {
         if (focused != null) HeadlessPlatform.Key(focused, Keys.Escape);
         if (Open) AbortButton?.PerformClick();
@@ -168,7 +168,7 @@ class HMessageBox : WidgetHandler<Widget>, MessageBox.IHandler
     while (true)
     {
       var answer = HostInput.Ask((string.IsNullOrEmpty(Caption) ? "" : Caption + ": ") + Text, names);
-      if (answer == null || answer == "Esc") return choices[^1];
+      if (HostInput.IsEscape(answer)) return choices[^1];
       if (answer == "") return choices.Contains(preferred) ? preferred : choices[0];
       int at = names.FindIndex(n => string.Equals(n, answer, StringComparison.OrdinalIgnoreCase));
       if (at >= 0) return choices[at];
@@ -185,7 +185,7 @@ class HSelectFolderDialog : WidgetHandler<SelectFolderDialog>, SelectFolderDialo
   public DialogResult ShowDialog(Window parent)
   {
     var answer = HostInput.Ask((Title ?? "Select folder") + (string.IsNullOrEmpty(Directory) ? "" : " <" + Directory + ">"), Array.Empty<string>());
-    if (answer == null || answer == "Esc" || answer == "" && string.IsNullOrEmpty(Directory)) return DialogResult.Cancel;
+    if (HostInput.IsEscape(answer) || answer == "" && string.IsNullOrEmpty(Directory)) return DialogResult.Cancel;
     if (answer != "") Directory = answer;
     return DialogResult.Ok;
   }
