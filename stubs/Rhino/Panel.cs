@@ -1,5 +1,4 @@
 // Stands in for the CAD program: the open panel read as text, and worked as a mouse and keyboard would.
-using Eto;
 using Eto.Forms;
 using Rhino.UI;
 using Rhino.UI.Headless;
@@ -66,10 +65,13 @@ public sealed partial class Host
       DropDown d => $"{Current(d)} v{off}",
       TextBox t => $"|{t.Text}|{off}",
       Expander x => $"{(x.Expanded ? "v" : ">")} {(x.Header as Label)?.Text}",
-      Drawable => c.GetType().GetProperty("Checked")?.GetValue(c) is bool on ? (on ? "(locked)" : "(unlocked)") : null,
+      Drawable => Locked(c) is bool on ? (on ? "(locked)" : "(unlocked)") : null,
       _ => null,
     };
   }
+
+  // A lock toggle's state (a drawn control with a Checked property), or null for any other control.
+  static bool? Locked(Control c) => c is Drawable ? c.GetType().GetProperty("Checked")?.GetValue(c) as bool? : null;
 
   static string Current(DropDown d) => d.SelectedIndex >= 0 && d.SelectedIndex < d.Items.Count ? d.Items[d.SelectedIndex].Text : "";
 
@@ -137,11 +139,10 @@ public sealed partial class Host
       section.Expanded = want ?? !section.Expanded;
       return;
     }
-    var lockToggle = leaves.FirstOrDefault(l => l.Control is Drawable d && d.GetType().GetProperty("Checked") != null && Same(l.Caption, text))?.Control;
+    var lockToggle = leaves.FirstOrDefault(l => Locked(l.Control) != null && Same(l.Caption, text))?.Control;
     if (lockToggle != null)
     {
-      bool on = (bool)lockToggle.GetType().GetProperty("Checked").GetValue(lockToggle);
-      if (want != on) HeadlessPlatform.Callback(lockToggle).OnMouseDown(lockToggle, new MouseEventArgs(MouseButtons.Primary, Keys.None, new Eto.Drawing.PointF(5, 5)));
+      if (want != Locked(lockToggle)) HeadlessPlatform.Callback(lockToggle).OnMouseDown(lockToggle, new MouseEventArgs(MouseButtons.Primary, Keys.None, new Eto.Drawing.PointF(5, 5)));
       return;
     }
     var box = Find<CheckBox>(text, c => c.Text);
@@ -158,7 +159,7 @@ public sealed partial class Host
       string caption = string.Join(" ", words[..k]), entry = string.Join(" ", words[k..]);
       var d = (DropDown)Leaves().FirstOrDefault(l => l.Control is DropDown d && (Same(l.Before, caption) || Same(Current(d), caption)))?.Control;
       if (d == null) continue;
-      var callback = (DropDown.ICallback)((ICallbackSource)d).Callback;
+      var callback = (DropDown.ICallback)HeadlessPlatform.Callback(d);
       callback.OnDropDownOpening(d, EventArgs.Empty);
       int i = d.Items.ToList().FindIndex(item => Starts(item.Text, entry));
       if (i >= 0) d.SelectedIndex = i;
