@@ -43,7 +43,7 @@ public partial class File3dm
   public File3dmSettings Settings { get; } = new();
 
   internal static JsonArray XformJson(Transform x) => new(Enumerable.Range(0, 16).Select(i => (JsonNode)x[i / 4, i % 4]).ToArray());
-  internal static Transform XformFrom(JsonNode node)
+  static Transform XformFrom(JsonNode node)
   {
     var x = Transform.Identity;
     for (int i = 0; i < 16; i++) x[i / 4, i % 4] = (double)node[i];
@@ -86,7 +86,7 @@ public partial class File3dm
     return node;
   }
 
-  internal static File3dm Parse(string path)
+  static File3dm Parse(string path)
   {
     var node = JsonNode.Parse(File.ReadAllText(path)).AsObject();
     var file = new File3dm();

@@ -7,7 +7,6 @@ public partial class MouseState : System.EventArgs
   internal MouseState(RhinoView view, System.Drawing.Point point, MouseButton button)
   {
     View = view;
-    Point = point;
     Button = button;
     view.ActiveViewport.GetFrustumLine(point.X, point.Y, out Line line);
     FrustumLine = line;
@@ -15,6 +14,4 @@ public partial class MouseState : System.EventArgs
   public MouseButton Button { get; }
   public Line FrustumLine { get; }
   public RhinoView View { get; }
-  // The cursor in the view's client pixels.
-  internal System.Drawing.Point Point { get; }
 }
