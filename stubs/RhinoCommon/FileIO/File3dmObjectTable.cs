@@ -6,19 +6,17 @@ public partial class File3dmObjectTable : System.Collections.Generic.IEnumerable
 {
   internal readonly List<File3dmObject> Items = new();
 
-  // A block instance is stored as the pieces of its block, placed: the file keeps no blocks of its own for it.
+  // A block instance is stored as the pieces of its block, placed: the file keeps no blocks of its
+  // own for it. The id returned is the first piece's.
   public Guid Add(GeometryBase item, ObjectAttributes attributes)
   {
     if (item is InstanceReferenceGeometry reference)
-    {
-      foreach (var piece in reference.Definition.GetObjects())
+      return reference.Definition.GetObjects().Select(piece =>
       {
         var placed = piece.Geometry.Duplicate();
         placed.Transform(reference.Xform);
-        Add(placed, attributes);
-      }
-      return Guid.NewGuid();
-    }
+        return Add(placed, attributes);
+      }).ToList().FirstOrDefault();
     if (item == null) return Guid.Empty;
     var added = new File3dmObject(item.Duplicate(), attributes?.Duplicate() ?? new ObjectAttributes(), Guid.NewGuid());
     Items.Add(added);
