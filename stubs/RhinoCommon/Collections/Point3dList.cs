@@ -4,8 +4,6 @@ namespace Rhino.Collections;
 
 public partial class Point3dList : RhinoList<Point3d>
 {
-  public Point3dList() { }
-  public Point3dList(int initialCapacity) : base(initialCapacity) { }
   public Point3dList(IEnumerable<Point3d> collection) : base(collection) { }
   public BoundingBox BoundingBox => new(this);
 
@@ -17,14 +15,5 @@ public partial class Point3dList : RhinoList<Point3d>
       p.Transform(xform);
       this[i] = p;
     }
-  }
-
-  public int ClosestIndex(Point3d testPoint)
-  {
-    int best = -1;
-    double d = double.MaxValue;
-    for (int i = 0; i < Count; i++)
-      if (this[i].DistanceToSquared(testPoint) < d) (best, d) = (i, this[i].DistanceToSquared(testPoint));
-    return best;
   }
 }

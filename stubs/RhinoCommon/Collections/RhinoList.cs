@@ -5,17 +5,11 @@ namespace Rhino.Collections;
 public partial class RhinoList<T> : IList<T>
 {
   readonly List<T> items;
-  public RhinoList() => items = new List<T>();
-  public RhinoList(int initialCapacity) => items = new List<T>(initialCapacity);
   public RhinoList(IEnumerable<T> collection) => items = new List<T>(collection ?? Array.Empty<T>());
   public int Count => items.Count;
-  public int Capacity { get => items.Capacity; set => items.Capacity = value; }
   public T this[int index] { get => items[index]; set => items[index] = value; }
-  public T First => items.Count > 0 ? items[0] : default;
-  public T Last => items.Count > 0 ? items[^1] : default;
   bool ICollection<T>.IsReadOnly => false;
   public void Add(T item) => items.Add(item);
-  public void AddRange(IEnumerable<T> collection) => items.AddRange(collection);
   public void Insert(int index, T item) => items.Insert(index, item);
   public void RemoveAt(int index) => items.RemoveAt(index);
   public bool Remove(T item) => items.Remove(item);

@@ -5,7 +5,6 @@ namespace Rhino.Geometry;
 public partial struct BoundingBox
 {
   public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
-  public BoundingBox(double minX, double minY, double minZ, double maxX, double maxY, double maxZ) : this(new Point3d(minX, minY, minZ), new Point3d(maxX, maxY, maxZ)) { }
 
   public BoundingBox(IEnumerable<Point3d> points)
   {
@@ -20,14 +19,9 @@ public partial struct BoundingBox
   public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
   public Point3d Center => (Min + Max) / 2;
   public Vector3d Diagonal => Max - Min;
-  public double Volume => IsValid ? Diagonal.X * Diagonal.Y * Diagonal.Z : 0;
 
   public bool Contains(Point3d point) => IsValid && point.IsValid &&
     Min.X <= point.X && point.X <= Max.X && Min.Y <= point.Y && point.Y <= Max.Y && Min.Z <= point.Z && point.Z <= Max.Z;
-
-  public bool Contains(BoundingBox box) => box.IsValid && Contains(box.Min) && Contains(box.Max);
-
-  public Point3d ClosestPoint(Point3d point) => new(Math.Clamp(point.X, Min.X, Max.X), Math.Clamp(point.Y, Min.Y, Max.Y), Math.Clamp(point.Z, Min.Z, Max.Z));
 
   public void Inflate(double amount)
   {
@@ -50,21 +44,6 @@ public partial struct BoundingBox
     if (!IsValid) { this = other; return; }
     Union(other.Min);
     Union(other.Max);
-  }
-
-  public static BoundingBox Union(BoundingBox a, BoundingBox b) { a.Union(b); return a; }
-
-  public Point3d[] GetCorners() => new[]
-  {
-    new Point3d(Min.X, Min.Y, Min.Z), new Point3d(Max.X, Min.Y, Min.Z), new Point3d(Max.X, Max.Y, Min.Z), new Point3d(Min.X, Max.Y, Min.Z),
-    new Point3d(Min.X, Min.Y, Max.Z), new Point3d(Max.X, Min.Y, Max.Z), new Point3d(Max.X, Max.Y, Max.Z), new Point3d(Min.X, Max.Y, Max.Z),
-  };
-
-  public bool Transform(Transform xform)
-  {
-    if (!IsValid) return false;
-    this = new BoundingBox(GetCorners().Select(p => { p.Transform(xform); return p; }));
-    return IsValid;
   }
 
   public override string ToString() => $"{Min} - {Max}";

@@ -8,7 +8,5 @@ public partial struct ComponentIndex
   public ComponentIndex(ComponentIndexType type, int index) { ComponentIndexType = type; Index = index; }
   public ComponentIndexType ComponentIndexType { get; }
   public int Index { get; }
-  public static ComponentIndex Unset => new();
-  public bool IsUnset => ComponentIndexType == ComponentIndexType.InvalidType && Index == -1;
   public override string ToString() => $"{ComponentIndexType}[{Index}]";
 }

@@ -4,7 +4,6 @@ namespace Rhino.Geometry;
 
 public enum CurveEnd
 {
-  None = 0,
   Start = 1,
   End = 2,
   Both = 3,

@@ -10,11 +10,4 @@ public partial struct Cylinder
   public double Radius { get; set; }
   public double Height1 { get; set; }
   public double Height2 { get; set; }
-  public double TotalHeight => Height2 - Height1;
-  public bool IsFinite => Height1 != Height2;
-  public Point3d Center => BasePlane.Origin;
-  public Vector3d Axis => BasePlane.ZAxis;
-  public static Cylinder Unset => new(new Circle(Plane.Unset, RhinoMath.UnsetValue));
-  public bool IsValid => BasePlane.IsValid && RhinoMath.IsValidDouble(Radius) && Radius > 0 && RhinoMath.IsValidDouble(Height1) && RhinoMath.IsValidDouble(Height2);
-  public Circle CircleAt(double linearParameter) => new(new Plane(BasePlane) { Origin = Center + Axis * linearParameter }, Radius);
 }

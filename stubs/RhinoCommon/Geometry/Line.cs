@@ -5,14 +5,11 @@ namespace Rhino.Geometry;
 public partial struct Line
 {
   public Line(Point3d from, Point3d to) { From = from; To = to; }
-  public Line(Point3d start, Vector3d span) : this(start, start + span) { }
   public Point3d From { get; set; }
   public Point3d To { get; set; }
   public Vector3d Direction => To - From;
   public double Length => From.DistanceTo(To);
   public bool IsValid => From.IsValid && To.IsValid && From != To;
-  public Vector3d UnitTangent { get { var d = Direction; d.Unitize(); return d; } }
-  public BoundingBox BoundingBox => new(new[] { From, To });
   public Point3d PointAt(double t) => From + (To - From) * t;
 
   public double ClosestParameter(Point3d testPoint)
@@ -27,16 +24,4 @@ public partial struct Line
     double t = ClosestParameter(testPoint);
     return PointAt(limitToFiniteSegment ? Math.Clamp(t, 0, 1) : t);
   }
-
-  public double DistanceTo(Point3d testPoint, bool limitToFiniteSegment) => ClosestPoint(testPoint, limitToFiniteSegment).DistanceTo(testPoint);
-
-  public bool Transform(Transform xform)
-  {
-    var a = From; var b = To;
-    a.Transform(xform); b.Transform(xform);
-    From = a; To = b;
-    return IsValid;
-  }
-
-  public void Flip() => (From, To) = (To, From);
 }

@@ -11,7 +11,6 @@ public partial struct MeshFace
   public int C { get; set; }
   public int D { get; set; }
   public bool IsQuad { get => C != D; }
-  public bool IsTriangle { get => C == D; }
   internal int[] Corners => IsQuad ? new[] { A, B, C, D } : new[] { A, B, C };
   internal MeshFace Flipped => IsQuad ? new(A, D, C, B) : new(A, C, B);
   internal MeshFace Map(int[] map) => new(map[A], map[B], map[C], map[D]);

@@ -18,14 +18,9 @@ public partial class NurbsCurve : Rhino.Geometry.Curve
     _weights = weights ?? points.Select(_ => 1.0).ToArray();
     _knots = knots ?? ClampedKnots(points.Length, degree);
   }
-  internal int Degree { get => _degree; }
-  internal Point3d[] Points { get => _points; }
-  internal double[] Weights { get => _weights; }
-  internal double[] Knots { get => _knots; }
 
   static double[] ClampedKnots(int n, int d) => Enumerable.Range(0, n + d - 1).Select(i => (double)Math.Clamp(i - d + 1, 0, n - d)).ToArray();
 
-  public static NurbsCurve Create(bool periodic, int degree, IEnumerable<Point3d> points) => Create(periodic, degree, points.ToList(), null);
   internal static NurbsCurve Create(bool periodic, int degree, List<Point3d> points, List<double> weights)
   {
     weights ??= points.Select(_ => 1.0).ToList();

@@ -23,15 +23,11 @@ public partial struct Plane : IEquatable<Plane>
   }
 
   public Plane(Plane other) => this = other;
-  public Plane(Point3d origin, Point3d xPoint, Point3d yPoint) : this(origin, xPoint - origin, yPoint - origin) { }
   public Point3d Origin { get; set; }
   public Vector3d XAxis { get; set; }
   public Vector3d YAxis { get; set; }
   public Vector3d ZAxis { get; set; }
-  public Vector3d Normal => ZAxis;
   public static Plane WorldXY => new(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
-  public static Plane WorldYZ => new(Point3d.Origin, Vector3d.YAxis, Vector3d.ZAxis);
-  public static Plane WorldZX => new(Point3d.Origin, Vector3d.ZAxis, Vector3d.XAxis);
   public static Plane Unset => new() { Origin = Point3d.Unset, XAxis = Vector3d.Unset, YAxis = Vector3d.Unset, ZAxis = Vector3d.Unset };
 
   public bool IsValid
@@ -47,7 +43,6 @@ public partial struct Plane : IEquatable<Plane>
   }
 
   public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
-  public Point3d PointAt(double u, double v, double w) => Origin + XAxis * u + YAxis * v + ZAxis * w;
 
   public bool ClosestParameter(Point3d testPoint, out double s, out double t)
   {
@@ -62,8 +57,6 @@ public partial struct Plane : IEquatable<Plane>
     return PointAt(s, t);
   }
 
-  public double DistanceTo(Point3d testPoint) => (testPoint - Origin) * ZAxis;
-
   public bool Transform(Transform xform)
   {
     var o = Origin; o.Transform(xform);
@@ -73,10 +66,7 @@ public partial struct Plane : IEquatable<Plane>
     return IsValid;
   }
 
-  public bool Rotate(double angle, Vector3d axis) => Rotate(angle, axis, Origin);
   public bool Rotate(double angle, Vector3d axis, Point3d centerOfRotation) => Transform(Geometry.Transform.Rotation(angle, axis, centerOfRotation));
-
-  public void Flip() => (XAxis, YAxis, ZAxis) = (YAxis, XAxis, -ZAxis);
 
   public static PlaneFitResult FitPlaneToPoints(IEnumerable<Point3d> points, out Plane plane)
   {
@@ -139,6 +129,4 @@ public partial struct Plane : IEquatable<Plane>
   public bool Equals(Plane other) => Origin == other.Origin && XAxis == other.XAxis && YAxis == other.YAxis && ZAxis == other.ZAxis;
   public override bool Equals(object obj) => obj is Plane p && Equals(p);
   public override int GetHashCode() => HashCode.Combine(Origin, XAxis, YAxis, ZAxis);
-  public static bool operator ==(Plane a, Plane b) => a.Equals(b);
-  public static bool operator !=(Plane a, Plane b) => !a.Equals(b);
 }

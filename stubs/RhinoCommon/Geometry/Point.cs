@@ -6,7 +6,6 @@ namespace Rhino.Geometry;
 public partial class Point : Rhino.Geometry.GeometryBase
 {
   public Point(Point3d location) { Location = location; }
-  internal Point() { }
   public Point3d Location { get; set; }
   public override GeometryBase Duplicate() => new Point(Location);
   internal override BoundingBox ComputeBoundingBox()

@@ -8,10 +8,7 @@ public partial struct Point2d
   public double X { get; set; }
   public double Y { get; set; }
   public static Point2d Unset => new(RhinoMath.UnsetValue, RhinoMath.UnsetValue);
-  public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y);
-  public double DistanceTo(Point2d other) => (this - other).Length;
   public override string ToString() => FormattableString.Invariant($"{X},{Y}");
   public static Point2d operator +(Point2d point, Vector2d vector) => new(point.X + vector.X, point.Y + vector.Y);
-  public static Point2d operator -(Point2d point, Vector2d vector) => new(point.X - vector.X, point.Y - vector.Y);
   public static Vector2d operator -(Point2d point1, Point2d point2) => new(point1.X - point2.X, point1.Y - point2.Y);
 }

@@ -7,6 +7,5 @@ public partial struct Point2f
   public Point2f(float x, float y) { X = x; Y = y; }
   public float X { get; set; }
   public float Y { get; set; }
-  public bool IsValid => RhinoMath.IsValidSingle(X) && RhinoMath.IsValidSingle(Y);
   public override string ToString() => FormattableString.Invariant($"{X},{Y}");
 }

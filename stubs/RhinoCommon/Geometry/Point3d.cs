@@ -35,8 +35,6 @@ public partial struct Point3d : IEquatable<Point3d>
   public static Point3d operator +(Point3d point, Vector3d vector) => new(point.X + vector.X, point.Y + vector.Y, point.Z + vector.Z);
   public static Point3d operator -(Point3d point, Vector3d vector) => new(point.X - vector.X, point.Y - vector.Y, point.Z - vector.Z);
   public static Vector3d operator -(Point3d point1, Point3d point2) => new(point1.X - point2.X, point1.Y - point2.Y, point1.Z - point2.Z);
-  public static Point3d operator *(Point3d point, double t) => new(point.X * t, point.Y * t, point.Z * t);
-  public static Point3d operator *(double t, Point3d point) => point * t;
   public static Point3d operator /(Point3d point, double t) => new(point.X / t, point.Y / t, point.Z / t);
   public static explicit operator Vector3d(Point3d point) => new(point);
   public static explicit operator Point3d(Vector3d vector) => new(vector);

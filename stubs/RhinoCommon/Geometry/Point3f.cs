@@ -8,7 +8,5 @@ public partial struct Point3f
   public float X { get; set; }
   public float Y { get; set; }
   public float Z { get; set; }
-  public static Point3f Unset => new(RhinoMath.UnsetSingle, RhinoMath.UnsetSingle, RhinoMath.UnsetSingle);
-  public bool IsValid => RhinoMath.IsValidSingle(X) && RhinoMath.IsValidSingle(Y) && RhinoMath.IsValidSingle(Z);
   public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
 }

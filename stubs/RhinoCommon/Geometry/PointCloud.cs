@@ -7,10 +7,7 @@ public partial class PointCloud : Rhino.Geometry.GeometryBase, System.Collection
 {
   List<Point3d> _points;
 
-  public PointCloud() : this(Array.Empty<Point3d>()) { }
   public PointCloud(IEnumerable<Point3d> points) { _points = points.ToList(); }
-  public void Add(Point3d point) => _points.Add(point);
-  public int Count { get => _points.Count; }
   public IEnumerator<Rhino.Geometry.PointCloudItem> GetEnumerator() => _points.Select(p => new PointCloudItem(p)).GetEnumerator();
   System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 

@@ -4,15 +4,11 @@ namespace Rhino.Geometry;
 
 public partial class Polyline : Rhino.Collections.Point3dList
 {
-  public Polyline() { }
-  public Polyline(int initialCapacity) : base(initialCapacity) { }
   public Polyline(IEnumerable<Point3d> collection) : base(collection) { }
   public int SegmentCount => Math.Max(0, Count - 1);
-  public bool IsValid => Count >= 2 && this.All(p => p.IsValid) && Length > 0;
   public bool IsClosed => Count >= 4 && this[0].DistanceTo(this[Count - 1]) <= RhinoMath.ZeroTolerance;
   public double Length => Enumerable.Range(0, SegmentCount).Sum(i => this[i].DistanceTo(this[i + 1]));
   public Line SegmentAt(int index) => new(this[index], this[index + 1]);
-  public Line[] GetSegments() => Enumerable.Range(0, SegmentCount).Select(SegmentAt).ToArray();
 
   public Point3d PointAt(double t)
   {
@@ -36,5 +32,4 @@ public partial class Polyline : Rhino.Collections.Point3dList
   }
 
   public Point3d ClosestPoint(Point3d testPoint) => PointAt(ClosestParameter(testPoint));
-  public Polyline Duplicate() => new(this);
 }

@@ -10,8 +10,6 @@ public partial class PolylineCurve : Rhino.Geometry.Curve
 
   public PolylineCurve(IEnumerable<Point3d> points) { _points = points.ToArray(); }
   public Polyline ToPolyline() => new(_points);
-  public int PointCount { get => _points.Length; }
-  public Point3d Point(int index) => _points[index];
 
   public override Interval Domain { get => new(0, Math.Max(0, _points.Length - 1)); }
   public override Point3d PointAt(double t)

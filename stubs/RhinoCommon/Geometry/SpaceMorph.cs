@@ -5,8 +5,6 @@ namespace Rhino.Geometry;
 // Moves every control point or vertex of a geometry through MorphPoint.
 public abstract partial class SpaceMorph
 {
-  protected SpaceMorph() { }
-
   // What Morph can move as it is; an extrusion or other surface kind has to become a brep first.
   public static bool IsMorphable(GeometryBase geometry) => geometry is Point or Curve or Mesh or Brep or NurbsSurface;
 

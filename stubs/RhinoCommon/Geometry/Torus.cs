@@ -8,6 +8,4 @@ public partial struct Torus
   public Plane Plane { get; set; }
   public double MajorRadius { get; set; }
   public double MinorRadius { get; set; }
-  public static Torus Unset => new(Plane.Unset, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
-  public bool IsValid => Plane.IsValid && RhinoMath.IsValidDouble(MajorRadius) && RhinoMath.IsValidDouble(MinorRadius) && MinorRadius > 0 && MajorRadius > 0;
 }

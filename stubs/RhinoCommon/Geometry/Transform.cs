@@ -52,10 +52,8 @@ public partial struct Transform : IEquatable<Transform>
     Affine(Vector3d.XAxis * scaleFactor, Vector3d.YAxis * scaleFactor, Vector3d.ZAxis * scaleFactor, (Vector3d)anchor * (1 - scaleFactor));
   public static Transform Scale(Plane plane, double xScaleFactor, double yScaleFactor, double zScaleFactor) =>
     InFrame(plane, Affine(Vector3d.XAxis * xScaleFactor, Vector3d.YAxis * yScaleFactor, Vector3d.ZAxis * zScaleFactor, Vector3d.Zero));
-  public static Transform PlanarProjection(Plane plane) => InFrame(plane, Affine(Vector3d.XAxis, Vector3d.YAxis, Vector3d.Zero, Vector3d.Zero));
   public static Transform PlaneToPlane(Plane plane0, Plane plane1) => Frame(plane1) * Inverse(Frame(plane0));
   public static Transform ChangeBasis(Plane plane0, Plane plane1) => Inverse(Frame(plane1)) * Frame(plane0);
-  public static Transform Rotation(double angleRadians, Point3d rotationCenter) => Rotation(angleRadians, Vector3d.ZAxis, rotationCenter);
 
   public static Transform Rotation(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter)
   {
@@ -65,18 +63,6 @@ public partial struct Transform : IEquatable<Transform>
     Vector3d Turn(Vector3d v) => v * c + Vector3d.CrossProduct(k, v) * s + k * (k * v * (1 - c));
     var o = (Vector3d)rotationCenter;
     return Affine(Turn(Vector3d.XAxis), Turn(Vector3d.YAxis), Turn(Vector3d.ZAxis), o - Turn(o));
-  }
-
-  public static Transform Rotation(Vector3d startDirection, Vector3d endDirection, Point3d rotationCenter)
-  {
-    if (!startDirection.Unitize() || !endDirection.Unitize()) return Identity;
-    var axis = Vector3d.CrossProduct(startDirection, endDirection);
-    if (axis.IsTiny(RhinoMath.SqrtEpsilon))
-    {
-      if (startDirection * endDirection > 0) return Identity;
-      axis = new Plane(rotationCenter, startDirection).XAxis;
-    }
-    return Rotation(Vector3d.VectorAngle(startDirection, endDirection), axis, rotationCenter);
   }
 
   public bool TryGetInverse(out Transform inverseTransform)
@@ -115,9 +101,6 @@ public partial struct Transform : IEquatable<Transform>
     return r;
   }
 
-  public static Point3d operator *(Transform m, Point3d p) { p.Transform(m); return p; }
-  public static Vector3d operator *(Transform m, Vector3d v) { v.Transform(m); return v; }
-
   public bool Equals(Transform other)
   {
     for (int i = 0; i < 16; i++)
@@ -126,8 +109,6 @@ public partial struct Transform : IEquatable<Transform>
   }
 
   public override bool Equals(object obj) => obj is Transform t && Equals(t);
-  public static bool operator ==(Transform a, Transform b) => a.Equals(b);
-  public static bool operator !=(Transform a, Transform b) => !a.Equals(b);
 
   public override int GetHashCode()
   {

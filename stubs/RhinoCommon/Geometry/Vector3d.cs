@@ -17,8 +17,6 @@ public partial struct Vector3d : IEquatable<Vector3d>
   public static Vector3d Unset => new(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
   public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
   public bool IsZero => X == 0 && Y == 0 && Z == 0;
-  public bool IsUnitVector => IsValid && Math.Abs(Length - 1) <= RhinoMath.SqrtEpsilon;
-  public bool IsTiny(double tolerance = RhinoMath.ZeroTolerance) => Math.Abs(X) <= tolerance && Math.Abs(Y) <= tolerance && Math.Abs(Z) <= tolerance;
   public double SquareLength => X * X + Y * Y + Z * Z;
   public double Length => Math.Sqrt(SquareLength);
 
@@ -27,13 +25,6 @@ public partial struct Vector3d : IEquatable<Vector3d>
     double length = Length;
     if (!IsValid || length == 0 || double.IsInfinity(length)) return false;
     this /= length;
-    return true;
-  }
-
-  public bool Reverse()
-  {
-    if (!IsValid) return false;
-    this = -this;
     return true;
   }
 

@@ -10,17 +10,7 @@ public partial struct Vector3f
   public float Z { get; set; }
   public bool IsValid => RhinoMath.IsValidSingle(X) && RhinoMath.IsValidSingle(Y) && RhinoMath.IsValidSingle(Z);
   public bool IsZero => X == 0 && Y == 0 && Z == 0;
-  public float Length => (float)Math.Sqrt((double)X * X + (double)Y * Y + (double)Z * Z);
-
-  public bool Unitize()
-  {
-    double length = Length;
-    if (!IsValid || length == 0) return false;
-    this = new Vector3f((float)(X / length), (float)(Y / length), (float)(Z / length));
-    return true;
-  }
 
   public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
   public static double operator *(Vector3f point1, Vector3f point2) => (double)point1.X * point2.X + (double)point1.Y * point2.Y + (double)point1.Z * point2.Z;
-  public static explicit operator Vector3f(Vector3d vector) => new((float)vector.X, (float)vector.Y, (float)vector.Z);
 }

@@ -7,12 +7,6 @@ public enum TextureMappingType
   None = 0,
   SurfaceParameters = 1,
   PlaneMapping = 2,
-  CylinderMapping = 3,
   SphereMapping = 4,
   BoxMapping = 5,
-  MeshMappingPrimitive = 6,
-  SurfaceMappingPrimitive = 7,
-  BrepMappingPrimitive = 8,
-  OcsMapping = 9,
-  FalseColors = 10,
 }

@@ -10,12 +10,8 @@ public static partial class RhinoMath
   public const double TwoPI = 6.283185307179586;
   public const double ZeroTolerance = 2.3283064365386963E-10;
   public static double ToRadians(double degrees) => degrees * Math.PI / 180;
-  public static double ToDegrees(double radians) => radians * 180 / Math.PI;
   public static bool IsValidDouble(double x) => x != UnsetValue && double.IsFinite(x);
   public static bool IsValidSingle(float x) => x != UnsetSingle && float.IsFinite(x);
-  public static double Clamp(double value, double bound1, double bound2) => Math.Min(Math.Max(value, Math.Min(bound1, bound2)), Math.Max(bound1, bound2));
-  public static int Clamp(int value, int bound1, int bound2) => Math.Min(Math.Max(value, Math.Min(bound1, bound2)), Math.Max(bound1, bound2));
-  public static bool EpsilonEquals(double x, double y, double epsilon) => Math.Abs(x - y) <= epsilon;
 
   public static double UnitScale(UnitSystem from, UnitSystem to)
   {

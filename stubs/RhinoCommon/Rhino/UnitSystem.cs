@@ -15,7 +15,6 @@ public enum UnitSystem
   Inches = 8,
   Feet = 9,
   Miles = 10,
-  CustomUnits = 11,
   Angstroms = 12,
   Nanometers = 13,
   Decimeters = 14,

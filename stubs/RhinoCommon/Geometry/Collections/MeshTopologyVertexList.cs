@@ -8,5 +8,4 @@ public partial class MeshTopologyVertexList
   internal MeshTopologyVertexList(Mesh mesh) { _m = mesh; }
   public int[] ConnectedFaces(int topologyVertexIndex) => _m.Topology.VertexFaces[topologyVertexIndex].ToArray();
   public int TopologyVertexIndex(int vertexIndex) => vertexIndex >= 0 && vertexIndex < _m.V.Count ? _m.Topology.VertexToTop[vertexIndex] : -1;
-  public int Count { get => _m.Topology.Points.Count; }
 }

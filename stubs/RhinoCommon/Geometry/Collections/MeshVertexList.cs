@@ -6,7 +6,6 @@ public partial class MeshVertexList : System.Collections.Generic.IEnumerable<Rhi
 {
   readonly Mesh _m;
   internal MeshVertexList(Mesh mesh) { _m = mesh; }
-  public int Add(float x, float y, float z) => Add(new Point3f(x, y, z));
   public int Add(double x, double y, double z) => Add(new Point3f((float)x, (float)y, (float)z));
   public int Add(Point3d vertex) => Add(vertex.X, vertex.Y, vertex.Z);
   public int Add(Point3f vertex) { _m.V.Add(vertex); _m.Changed(); return _m.V.Count - 1; }

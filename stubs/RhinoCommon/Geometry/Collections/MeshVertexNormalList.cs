@@ -6,7 +6,6 @@ public partial class MeshVertexNormalList
 {
   readonly Mesh _m;
   internal MeshVertexNormalList(Mesh mesh) { _m = mesh; }
-  public int Add(float x, float y, float z) => Add(new Vector3f(x, y, z));
   public int Add(Vector3d normal) => Add(Mesh.Vf(normal));
   public int Add(Vector3f normal) { _m.N.Add(normal); return _m.N.Count - 1; }
   public void Clear() => _m.N.Clear();

@@ -7,7 +7,6 @@ public partial class SubDEdgeList : System.Collections.Generic.IEnumerable<Rhino
   readonly SubD _subd;
   internal SubDEdgeList(SubD subd) { _subd = subd; }
   public SubDEdge Find(int id) => _subd.EdgeList.FirstOrDefault(e => e.Id == id);
-  public int Count { get => _subd.EdgeList.Count; }
   public IEnumerator<Rhino.Geometry.SubDEdge> GetEnumerator() => _subd.EdgeList.GetEnumerator();
   System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
