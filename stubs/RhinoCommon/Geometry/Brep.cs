@@ -107,17 +107,8 @@ public partial class Brep : Rhino.Geometry.GeometryBase
     }
   }
 
-  static double Off(Point3d p, Point3d[] line)
-  {
-    double best = line[0].DistanceTo(p);
-    for (int i = 0; i + 1 < line.Length; i++)
-    {
-      var d = line[i + 1] - line[i];
-      double f = d.SquareLength > 0 ? Math.Clamp((p - line[i]) * d / d.SquareLength, 0, 1) : 0;
-      best = Math.Min(best, (line[i] + d * f).DistanceTo(p));
-    }
-    return best;
-  }
+  static double Off(Point3d p, Point3d[] line) =>
+    Math.Sqrt(line.Zip(line.Skip(1)).Select(s => Curve.Nearest(s.First, s.Second, p).d2).Prepend(line[0].DistanceToSquared(p)).Min());
 
   static bool Same(Point3d[] a, Point3d[] b, double tol)
   {
@@ -135,8 +126,7 @@ public partial class Brep : Rhino.Geometry.GeometryBase
     foreach (var f in _faces.Items) f.Reset();
     var all = _faces.Items.SelectMany(f => f.Loop).ToList();
     var images = all.Select(t => t.Image()).ToList();
-    var box = BoundingBox.Empty;
-    foreach (var p in images.SelectMany(i => i)) box.Union(p);
+    var box = new BoundingBox(images.SelectMany(i => i));
     double tol = Math.Max(JoinTolerance, 1e-9 * (1 + (box.IsValid ? box.Diagonal.Length : 0)));
     for (int i = 0; i < all.Count; i++)
     {
@@ -268,8 +258,8 @@ public partial class Brep : Rhino.Geometry.GeometryBase
     return kept.Components();
   }
 
-  // The part of a polygon where a function linear over it is at most zero.
-  static List<Point2d> Clip(IList<Point2d> poly, Func<Point2d, double> f)
+  // The part of a polygon where a function linear over it is at most zero; onCut may adjust the cut points.
+  internal static List<Point2d> Clip(IList<Point2d> poly, Func<Point2d, double> f, Func<Point2d, Point2d> onCut = null)
   {
     var res = new List<Point2d>();
     for (int i = 0; i < poly.Count; i++)
@@ -280,7 +270,8 @@ public partial class Brep : Rhino.Geometry.GeometryBase
       if (fa <= 0 != fb <= 0)
       {
         double t = fa / (fa - fb);
-        res.Add(new Point2d(a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t));
+        var p = new Point2d(a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t);
+        res.Add(onCut == null ? p : onCut(p));
       }
     }
     return res;
@@ -328,13 +319,7 @@ public partial class Brep : Rhino.Geometry.GeometryBase
       var start = next.Keys.First();
       var loop = new List<Point2d>();
       for (var k = start; next.Remove(k, out var to); k = to) loop.Add(Cross(k));
-      double area = 0;
-      for (int i = 0; i < loop.Count; i++)
-      {
-        var (a, b) = (loop[i], loop[(i + 1) % loop.Count]);
-        area += a.X * b.Y - b.X * a.Y;
-      }
-      if (area > 0 && loop.Count >= 3) loops.Add(loop);
+      if (Mesh.Area(loop) > 0 && loop.Count >= 3) loops.Add(loop);
     }
     return loops;
   }

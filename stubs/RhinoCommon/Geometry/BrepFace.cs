@@ -56,19 +56,8 @@ public partial class BrepFace : Rhino.Geometry.Surface
   // Inside the loop, or on it within a hair.
   internal bool Contains(double u, double v)
   {
-    var p = Poly;
     var (bu, bv) = LoopBox();
-    double tiny = 1e-9 * (bu.Length + bv.Length), inside = 0;
-    for (int i = 0, j = p.Length - 1; i < p.Length; j = i++)
-    {
-      var (a, b) = (p[j], p[i]);
-      double dx = b.X - a.X, dy = b.Y - a.Y, l2 = dx * dx + dy * dy;
-      double f = l2 > 0 ? Math.Clamp(((u - a.X) * dx + (v - a.Y) * dy) / l2, 0, 1) : 0;
-      double ex = a.X + dx * f - u, ey = a.Y + dy * f - v;
-      if (ex * ex + ey * ey <= tiny * tiny) return true;
-      if ((a.Y > v) != (b.Y > v) && u < a.X + (v - a.Y) * dx / dy) inside++;
-    }
-    return inside % 2 == 1;
+    return Curve.InPolygon(Poly, u, v, 1e-9 * (bu.Length + bv.Length)) != PointContainment.Outside;
   }
 
   // Points of the face: samples inside the loop and along it.
@@ -84,13 +73,7 @@ public partial class BrepFace : Rhino.Geometry.Surface
     foreach (var r in Rim) yield return r.p;
   }
 
-  internal override BoundingBox ComputeBoundingBox()
-  {
-    if (_box.IsValid) return _box;
-    var box = BoundingBox.Empty;
-    foreach (var p in Spread()) box.Union(p);
-    return _box = box;
-  }
+  internal override BoundingBox ComputeBoundingBox() => _box.IsValid ? _box : _box = new BoundingBox(Spread());
 
   // The closest point of the face: of its surface when that lies inside the loop, else of its rim.
   internal double Closest(Point3d test, double within, out double u, out double v, out Point3d at)
@@ -108,8 +91,7 @@ public partial class BrepFace : Rhino.Geometry.Surface
       double best = double.MaxValue;
       for (int i = 0; i + 1 < rim.Length; i++)
       {
-        var d = rim[i + 1].p - rim[i].p;
-        double f = d.SquareLength > 0 ? Math.Clamp((test - rim[i].p) * d / d.SquareLength, 0, 1) : 0, e = (rim[i].p + d * f).DistanceTo(test);
+        var (f, e) = Curve.Nearest(rim[i].p, rim[i + 1].p, test);
         if (e < best) (best, u, v) = (e, rim[i].uv.X + (rim[i + 1].uv.X - rim[i].uv.X) * f, rim[i].uv.Y + (rim[i + 1].uv.Y - rim[i].uv.Y) * f);
       }
     }

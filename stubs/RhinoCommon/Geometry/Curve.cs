@@ -41,12 +41,7 @@ public partial class Curve : Rhino.Geometry.GeometryBase
   }
   internal override bool ApplyTransform(Transform xform) => ApplyMap(p => { p.Transform(xform); return p; });
   internal override void Changed() => _ts = null;
-  internal override BoundingBox ComputeBoundingBox()
-  {
-    var box = BoundingBox.Empty;
-    foreach (var p in Samples) box.Union(p);
-    return box;
-  }
+  internal override BoundingBox ComputeBoundingBox() => new(Samples);
   internal override bool CheckValid() => Domain.Length > 0 && GetLength() > 0;
 
   internal Point3d[] Samples { get { Sample(); return _ps; } }
@@ -78,7 +73,8 @@ public partial class Curve : Rhino.Geometry.GeometryBase
     return true;
   }
 
-  static (double f, double d2) Nearest(Point3d a, Point3d b, Point3d p)
+  // The fraction along segment ab of its point nearest p, and their squared distance.
+  internal static (double f, double d2) Nearest(Point3d a, Point3d b, Point3d p)
   {
     var v = b - a;
     var l2 = v * v;
@@ -115,16 +111,20 @@ public partial class Curve : Rhino.Geometry.GeometryBase
   public PointContainment Contains(Point3d testPoint, Plane plane, double tolerance)
   {
     if (!IsClosed) return PointContainment.Unset;
-    (double, double) Uv(Point3d q) { var d = q - plane.Origin; return (d * plane.XAxis, d * plane.YAxis); }
-    var (x, y) = Uv(testPoint);
-    var pts = Samples.Select(Uv).ToArray();
+    Point2d Uv(Point3d q) { var d = q - plane.Origin; return new Point2d(d * plane.XAxis, d * plane.YAxis); }
+    var p = Uv(testPoint);
+    return InPolygon(Samples.Select(Uv).ToArray(), p.X, p.Y, tolerance);
+  }
+
+  // Even-odd containment in a closed polygon, Coincident within the tolerance of a side.
+  internal static PointContainment InPolygon(IList<Point2d> poly, double x, double y, double tolerance)
+  {
     var inside = false;
-    for (int i = 0; i + 1 < pts.Length; i++)
+    for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++)
     {
-      var ((ax, ay), (bx, by)) = (pts[i], pts[i + 1]);
-      var (f, d2) = Nearest(new Point3d(ax, ay, 0), new Point3d(bx, by, 0), new Point3d(x, y, 0));
-      if (d2 <= tolerance * tolerance) return PointContainment.Coincident;
-      if ((ay > y) != (by > y) && x < ax + (y - ay) * (bx - ax) / (by - ay)) inside = !inside;
+      var (a, b) = (poly[j], poly[i]);
+      if (Nearest(new Point3d(a.X, a.Y, 0), new Point3d(b.X, b.Y, 0), new Point3d(x, y, 0)).d2 <= tolerance * tolerance) return PointContainment.Coincident;
+      if ((a.Y > y) != (b.Y > y) && x < a.X + (y - a.Y) * (b.X - a.X) / (b.Y - a.Y)) inside = !inside;
     }
     return inside ? PointContainment.Inside : PointContainment.Outside;
   }

@@ -80,12 +80,11 @@ public partial class Extrusion : Rhino.Geometry.Surface
 
   internal override JsonObject ToJsonNode() => new()
   {
-    ["type"] = "Extrusion", ["profile"] = _profile.ToJsonNode(), ["direction"] = JsonPoint(new Point3d(_direction.X, _direction.Y, _direction.Z)), ["cap"] = _capped,
+    ["type"] = "Extrusion", ["profile"] = _profile.ToJsonNode(), ["direction"] = JsonPoint((Point3d)_direction), ["cap"] = _capped,
   };
 
   internal static new Extrusion FromJsonNode(JsonObject node)
   {
-    var d = PointFromJson(node["direction"]);
-    return new Extrusion((Curve)CommonObject.FromJsonNode(node["profile"].AsObject()), new Vector3d(d.X, d.Y, d.Z), (bool?)node["cap"] ?? true);
+    return new Extrusion((Curve)CommonObject.FromJsonNode(node["profile"].AsObject()), (Vector3d)PointFromJson(node["direction"]), (bool?)node["cap"] ?? true);
   }
 }

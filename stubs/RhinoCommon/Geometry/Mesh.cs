@@ -57,12 +57,7 @@ public partial class Mesh : Rhino.Geometry.GeometryBase
     return m;
   }
   public override GeometryBase Duplicate() => DuplicateMesh();
-  internal override BoundingBox ComputeBoundingBox()
-  {
-    var box = BoundingBox.Empty;
-    foreach (var p in V) box.Union(p);
-    return box;
-  }
+  internal override BoundingBox ComputeBoundingBox() => new(V.Select(p => (Point3d)p));
   internal override bool ApplyTransform(Transform xform)
   {
     for (int i = 0; i < V.Count; i++) { var p = P(i); p.Transform(xform); V[i] = Pf(p); }
@@ -340,7 +335,7 @@ public partial class Mesh : Rhino.Geometry.GeometryBase
       m.Faces.AddFace(new MeshFace(c[0], c[1], c[2], c[^1]));
     }
     foreach (var t in node["uv"]?.AsArray() ?? new JsonArray()) m.TextureCoordinates.Add((double)t[0], (double)t[1]);
-    foreach (var n in node["normals"]?.AsArray() ?? new JsonArray()) m.Normals.Add(new Vector3d((double)n[0], (double)n[1], (double)n[2]));
+    foreach (var n in node["normals"]?.AsArray() ?? new JsonArray()) m.Normals.Add((Vector3d)PointFromJson(n));
     return m;
   }
 }

@@ -102,7 +102,7 @@ public partial class Mesh
     return (cu, cv, tu + tv < 1e-6);
   }
 
-  static double Area(IList<Point2d> p)
+  internal static double Area(IList<Point2d> p)
   {
     double a = 0;
     for (int i = 0; i < p.Count; i++) a += p[i].X * p[(i + 1) % p.Count].Y - p[(i + 1) % p.Count].X * p[i].Y;
@@ -117,19 +117,7 @@ public partial class Mesh
     foreach (var (axis, at, keepBelow) in new[] { (0, u0, false), (0, u1, true), (1, v0, false), (1, v1, true) })
     {
       double F(Point2d p) => keepBelow ? (axis == 0 ? p.X : p.Y) - at : at - (axis == 0 ? p.X : p.Y);
-      var res = new List<Point2d>();
-      for (int i = 0; i < poly.Count; i++)
-      {
-        var (a, b) = (poly[i], poly[(i + 1) % poly.Count]);
-        double fa = F(a), fb = F(b);
-        if (fa <= 0) res.Add(a);
-        if (fa <= 0 != fb <= 0)
-        {
-          double t = fa / (fa - fb), x = a.X + (b.X - a.X) * t, y = a.Y + (b.Y - a.Y) * t;
-          res.Add(axis == 0 ? new Point2d(at, y) : new Point2d(x, at));
-        }
-      }
-      poly = res;
+      poly = Brep.Clip(poly, F, p => axis == 0 ? new Point2d(at, p.Y) : new Point2d(p.X, at));
       if (poly.Count == 0) break;
     }
     return poly;

@@ -44,8 +44,7 @@ public partial class NurbsSurface : Rhino.Geometry.Surface
     var ps = new Point3d[nu + 1, nv + 1];
     for (int i = 0; i <= nu; i++)
       for (int j = 0; j <= nv; j++) ps[i, j] = s.At((double)i / nu, (double)j / nv);
-    double[] Knots(Interval d, int n) => Enumerable.Range(-1, n + 3).Select(i => d.ParameterAt(Math.Clamp(i, 0, n) / (double)n)).ToArray();
-    return new NurbsSurface(1, 1, ps, null, Knots(a, nu), Knots(b, nv));
+    return new NurbsSurface(1, 1, ps, null, Clamped(nu + 1, 1, a), Clamped(nv + 1, 1, b));
   }
 
   public override Interval Domain(int direction) => direction == 0

@@ -8,12 +8,7 @@ public partial class Point : Rhino.Geometry.GeometryBase
   public Point(Point3d location) { Location = location; }
   public Point3d Location { get; set; }
   public override GeometryBase Duplicate() => new Point(Location);
-  internal override BoundingBox ComputeBoundingBox()
-  {
-    var box = BoundingBox.Empty;
-    box.Union(Location);
-    return box;
-  }
+  internal override BoundingBox ComputeBoundingBox() => new(new[] { Location });
   internal override bool ApplyTransform(Transform xform)
   {
     var p = Location;

@@ -12,12 +12,7 @@ public partial class PointCloud : Rhino.Geometry.GeometryBase, System.Collection
   System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
   public override GeometryBase Duplicate() => new PointCloud(_points);
-  internal override BoundingBox ComputeBoundingBox()
-  {
-    var box = BoundingBox.Empty;
-    foreach (var p in _points) box.Union(p);
-    return box;
-  }
+  internal override BoundingBox ComputeBoundingBox() => new(_points);
   internal override bool ApplyTransform(Transform xform)
   {
     _points = _points.Select(p => { p.Transform(xform); return p; }).ToList();

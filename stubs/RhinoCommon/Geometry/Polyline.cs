@@ -23,9 +23,7 @@ public partial class Polyline : Rhino.Collections.Point3dList
     double best = 0, d = double.MaxValue;
     for (int i = 0; i < SegmentCount; i++)
     {
-      var line = SegmentAt(i);
-      double t = Math.Clamp(line.ClosestParameter(testPoint), 0, 1);
-      double e = line.PointAt(t).DistanceToSquared(testPoint);
+      var (t, e) = Curve.Nearest(this[i], this[i + 1], testPoint);
       if (e < d) (best, d) = (i + t, e);
     }
     return best;

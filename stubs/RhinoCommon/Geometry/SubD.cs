@@ -142,12 +142,7 @@ public partial class SubD : Rhino.Geometry.GeometryBase
     for (int i = 0; i < EdgeList.Count; i++) copy.EdgeList[i].Tag = EdgeList[i].Tag;
     return copy;
   }
-  internal override BoundingBox ComputeBoundingBox()
-  {
-    var box = BoundingBox.Empty;
-    foreach (var p in Points) box.Union(p);
-    return box;
-  }
+  internal override BoundingBox ComputeBoundingBox() => new(Points);
   internal override bool ApplyTransform(Transform xform)
   {
     for (int i = 0; i < Points.Count; i++) { var p = Points[i]; p.Transform(xform); Points[i] = p; }
