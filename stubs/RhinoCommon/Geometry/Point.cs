@@ -6,15 +6,9 @@ namespace Rhino.Geometry;
 public partial class Point : Rhino.Geometry.GeometryBase
 {
   public Point(Point3d location) { Location = location; }
-  internal Point() { }
   public Point3d Location { get; set; }
   public override GeometryBase Duplicate() => new Point(Location);
-  internal override BoundingBox ComputeBoundingBox()
-  {
-    var box = BoundingBox.Empty;
-    box.Union(Location);
-    return box;
-  }
+  internal override BoundingBox ComputeBoundingBox() => new(new[] { Location });
   internal override bool ApplyTransform(Transform xform)
   {
     var p = Location;
