@@ -29,13 +29,7 @@ public partial class Curve : Rhino.Geometry.GeometryBase
   internal virtual bool Reverse() => false;
   internal virtual Vector3d TangentAt(double t)
   {
-    // Central differences inside, second-order one-sided ones at the ends.
-    var d = Domain;
-    var h = d.Length * 1e-5;
-    var p = PointAt(t);
-    var v = t - h < d.Min ? (PointAt(t + h) - p) * 4 - (PointAt(t + 2 * h) - p)
-      : t + h > d.Max ? (p - PointAt(t - h)) * 4 - (p - PointAt(t - 2 * h))
-      : PointAt(t + h) - PointAt(t - h);
+    var v = Surface.Difference(PointAt, t, Domain);
     v.Unitize();
     return v;
   }

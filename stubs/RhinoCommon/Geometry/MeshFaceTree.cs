@@ -103,7 +103,7 @@ internal sealed class MeshFaceTree
   }
 
   // The point of triangle abc nearest p, with its barycentric weights.
-  internal static Point3d OnTriangle(Point3d p, Point3d a, Point3d b, Point3d c, out double u, out double v, out double w)
+  static Point3d OnTriangle(Point3d p, Point3d a, Point3d b, Point3d c, out double u, out double v, out double w)
   {
     Vector3d ab = b - a, ac = c - a, ap = p - a, bp = p - b, cp = p - c;
     double d1 = ab * ap, d2 = ac * ap, d3 = ab * bp, d4 = ac * bp, d5 = ab * cp, d6 = ac * cp;

@@ -2,10 +2,7 @@
 
 namespace Rhino.Geometry;
 
-// How finely a brep face is meshed: a grid over its domain whose cells keep the normal from turning
-// more than Angle, no longer than MaximumEdgeLength and no shorter than MinimumEdgeLength where those
-// are set, and no more out of square than GridAspectRatio. With SimplePlanes, or no maximum edge, a
-// planar face is triangulated from its loop alone.
+// How finely Mesh.CreateFromBrep meshes a face; Angle is the most the normal may turn across a cell.
 public partial class MeshingParameters
 {
   public MeshingParameters() { }

@@ -19,7 +19,7 @@ public abstract partial class Surface : Rhino.Geometry.GeometryBase
   }
 
   // Central differences, one-sided (second order) at the ends of the domain.
-  static Vector3d Difference(Func<double, Point3d> f, double x, Interval d)
+  internal static Vector3d Difference(Func<double, Point3d> f, double x, Interval d)
   {
     double h = d.Length * 1e-5;
     if (x - h < d.Min) return (f(x + h) - f(x)) * 2 / h - (f(x + 2 * h) - f(x)) / (2 * h);
@@ -117,13 +117,7 @@ public abstract partial class Surface : Rhino.Geometry.GeometryBase
     return false;
   }
 
-  internal override BoundingBox ComputeBoundingBox()
-  {
-    var box = BoundingBox.Empty;
-    for (int i = 0; i <= 32; i++)
-      for (int j = 0; j <= 32; j++) box.Union(At(i / 32.0, j / 32.0));
-    return box;
-  }
+  internal override BoundingBox ComputeBoundingBox() => new(Samples(32));
 
   internal override bool CheckValid() => Domain(0).Length > 0 && Domain(1).Length > 0 && At(0.5, 0.5).IsValid;
 

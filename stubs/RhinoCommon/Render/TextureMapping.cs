@@ -35,7 +35,7 @@ public partial class TextureMapping : Rhino.DocObjects.ModelComponent
   {
     if (MappingType == TextureMappingType.SurfaceParameters)
       return mesh.TextureCoordinates.Count == mesh.Vertices.Count ? mesh.TC.Select(t => new Point3d(t.X, t.Y, 0)).ToArray() : null;
-    if (MappingType is not (TextureMappingType.PlaneMapping or TextureMappingType.BoxMapping or TextureMappingType.SphereMapping)) return null;
+    if (MappingType == TextureMappingType.None) return null;
     // The frame is carried along with the object; a vertex's coordinates in it come by Cramer's rule.
     var o = _plane.Origin;
     var ends = new[] { o + _plane.XAxis, o + _plane.YAxis, o + _plane.ZAxis };
