@@ -174,7 +174,7 @@ class HFont : WidgetHandler<Font>, Font.IHandler
   public SizeF MeasureString(string text) => new((text ?? "").Length * Size * 0.6f, LineHeight);
 }
 
-// A bitmap is an ARGB pixel buffer; PNG and other files are read and written through System.Drawing.
+// A bitmap is an ARGB pixel buffer; PNG and other files are read through System.Drawing.
 class HBitmap : WidgetHandler<Bitmap>, Bitmap.IHandler
 {
   int _width, _height;
@@ -192,40 +192,11 @@ class HBitmap : WidgetHandler<Bitmap>, Bitmap.IHandler
     for (int y = 0; y < _height; y++) Marshal.Copy(data.Scan0 + y * data.Stride, _pixels, y * _width, _width);
     bmp.UnlockBits(data);
   }
-  public void Create(Image image, int width, int height, ImageInterpolation interpolation)
-  {
-    Create(width, height, PixelFormat.Format32bppRgba);
-    if (image?.Handler is not HBitmap source || source._width == 0 || source._height == 0) return;
-    for (int y = 0; y < height; y++)
-      for (int x = 0; x < width; x++)
-        _pixels[y * width + x] = source._pixels[y * source._height / height * source._width + x * source._width / width];
-  }
-
-  public void Save(string fileName, ImageFormat format) { using var s = File.Create(fileName); Save(s, format); }
-  public void Save(Stream stream, ImageFormat format)
-  {
-    using var bmp = new System.Drawing.Bitmap(Math.Max(1, _width), Math.Max(1, _height), System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-    var data = bmp.LockBits(new System.Drawing.Rectangle(0, 0, _width, _height), System.Drawing.Imaging.ImageLockMode.WriteOnly, bmp.PixelFormat);
-    for (int y = 0; y < _height; y++) Marshal.Copy(_pixels, y * _width, data.Scan0 + y * data.Stride, _width);
-    bmp.UnlockBits(data);
-    bmp.Save(stream, format switch
-    {
-      ImageFormat.Jpeg => System.Drawing.Imaging.ImageFormat.Jpeg,
-      ImageFormat.Bitmap => System.Drawing.Imaging.ImageFormat.Bmp,
-      ImageFormat.Gif => System.Drawing.Imaging.ImageFormat.Gif,
-      ImageFormat.Tiff => System.Drawing.Imaging.ImageFormat.Tiff,
-      _ => System.Drawing.Imaging.ImageFormat.Png,
-    });
-  }
-
-  public Bitmap Clone(Rectangle? rectangle)
-  {
-    var r = rectangle ?? new Rectangle(Size);
-    var copy = new Bitmap(r.Width, r.Height, PixelFormat.Format32bppRgba);
-    var target = (HBitmap)copy.Handler;
-    for (int y = 0; y < r.Height; y++) Array.Copy(_pixels, (r.Y + y) * _width + r.X, target._pixels, y * r.Width, r.Width);
-    return copy;
-  }
+  // Nothing resizes, clones or writes an image here.
+  public void Create(Image image, int width, int height, ImageInterpolation interpolation) => throw new NotSupportedException();
+  public void Save(string fileName, ImageFormat format) => throw new NotSupportedException();
+  public void Save(Stream stream, ImageFormat format) => throw new NotSupportedException();
+  public Bitmap Clone(Rectangle? rectangle) => throw new NotSupportedException();
 
   public Color GetPixel(int x, int y) => Color.FromArgb(_pixels[y * _width + x]);
   public BitmapData Lock() => new HBitmapData(Widget, this, GCHandle.Alloc(_pixels, GCHandleType.Pinned));
