@@ -188,13 +188,12 @@ public sealed partial class Host
   void What()
   {
     int n = 0;
-    var selected = Selected().Select(o => o.Id).ToHashSet();
     foreach (var o in Doc.Objects)
     {
       var box = o.Geometry.GetBoundingBox(true);
       var layer = o.Attributes.LayerIndex >= 0 ? Doc.Layers[o.Attributes.LayerIndex].Name : "";
       var strings = string.Concat(o.Attributes.UserStrings.Select(p => $" {p.Key}={p.Value}"));
-      _out.WriteLine($"{(selected.Contains(o.Id) ? "*" : " ")}{o.Id} {(string.IsNullOrEmpty(o.Attributes.Name) ? "-" : o.Attributes.Name)} {Kind(o)} layer={layer} box={Text(box.Min)}..{Text(box.Max)}{strings}");
+      _out.WriteLine($"{(o.Selected ? "*" : " ")}{o.Id} {(string.IsNullOrEmpty(o.Attributes.Name) ? "-" : o.Attributes.Name)} {Kind(o)} layer={layer} box={Text(box.Min)}..{Text(box.Max)}{strings}");
       n++;
     }
     _out.WriteLine($"{n} object(s).");
