@@ -18,7 +18,6 @@ public partial class Mesh : Rhino.Geometry.GeometryBase
   MeshTopology _topology;
   MeshFaceTree _tree;
 
-  public Mesh() { }
   public MeshVertexList Vertices { get => _vertices ??= new(this); }
   public MeshFaceList Faces { get => _faces ??= new(this); }
   public MeshVertexNormalList Normals { get => _normals ??= new(this); }

@@ -5,7 +5,6 @@ namespace Rhino.Geometry;
 // How finely Mesh.CreateFromBrep meshes a face; Angle is the most the normal may turn across a cell.
 public partial class MeshingParameters
 {
-  public MeshingParameters() { }
   public static MeshingParameters Default { get => new(); }
   public static MeshingParameters FastRenderMesh { get => new() { Angle = Math.PI / 9, GridAspectRatio = 0 }; }
   public double GridAspectRatio { internal get; set; } = 6;

@@ -97,20 +97,18 @@ public partial class TextureMapping : Rhino.DocObjects.ModelComponent
       ["origin"] = JsonPoint(_plane.Origin), ["xaxis"] = JsonPoint((Point3d)_plane.XAxis), ["yaxis"] = JsonPoint((Point3d)_plane.YAxis),
       ["dx"] = Pair(_dx), ["dy"] = Pair(_dy), ["dz"] = Pair(_dz),
     };
-    if (!UvwTransform.IsIdentity) node["uvw"] = new JsonArray(Enumerable.Range(0, 16).Select(i => (JsonNode)UvwTransform[i / 4, i % 4]).ToArray());
+    if (!UvwTransform.IsIdentity) node["uvw"] = File3dm.XformJson(UvwTransform);
     return node;
   }
   internal static new TextureMapping FromJsonNode(JsonObject node)
   {
     Interval Pair(string key) => node[key] is JsonArray a ? new((double)a[0], (double)a[1]) : new(0, 1);
-    var uvw = Transform.Identity;
-    if (node["uvw"] is JsonArray m) for (int i = 0; i < 16; i++) uvw[i / 4, i % 4] = (double)m[i];
     return new()
     {
       MappingType = Enum.Parse<TextureMappingType>((string)node["mapping"]),
       _id = node["id"] is JsonNode id ? Guid.Parse((string)id) : Guid.NewGuid(),
       _plane = node["origin"] is null ? Plane.WorldXY : new Plane(PointFromJson(node["origin"]), (Vector3d)PointFromJson(node["xaxis"]), (Vector3d)PointFromJson(node["yaxis"])),
-      _dx = Pair("dx"), _dy = Pair("dy"), _dz = Pair("dz"), UvwTransform = uvw,
+      _dx = Pair("dx"), _dy = Pair("dy"), _dz = Pair("dz"), UvwTransform = node["uvw"] is JsonNode m ? File3dm.XformFrom(m) : Transform.Identity,
     };
   }
 }
