@@ -43,7 +43,7 @@ public partial class File3dm
   public File3dmSettings Settings { get; } = new();
 
   internal static JsonArray XformJson(Transform x) => new(Enumerable.Range(0, 16).Select(i => (JsonNode)x[i / 4, i % 4]).ToArray());
-  static Transform XformFrom(JsonNode node)
+  internal static Transform XformFrom(JsonNode node)
   {
     var x = Transform.Identity;
     for (int i = 0; i < 16; i++) x[i / 4, i % 4] = (double)node[i];
