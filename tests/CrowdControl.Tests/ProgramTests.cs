@@ -21,7 +21,7 @@ public class ProgramTests
     }
 
     // Runs the lines with an application-data folder of their own. "{member}" stands for a crowd
-    // member listed by the last What before it.
+    // member listed by the last What before it, "{members}" for all of them.
     static string Run(string model, params string[] lines)
     {
         var folder = Directory.CreateDirectory(Path.Combine(AppData.Folder, Guid.NewGuid().ToString())).FullName;
@@ -36,7 +36,8 @@ public class ProgramTests
     {
         int _next;
         public override string ReadLine() =>
-            _next < lines.Length ? lines[_next++].Replace("{member}", Members(output.ToString()).LastOrDefault().Id) : null;
+            _next < lines.Length ? lines[_next++].Replace("{members}", string.Join(" ", Members(output.ToString()).Select(m => m.Id)))
+                .Replace("{member}", Members(output.ToString()).LastOrDefault().Id) : null;
     }
 
     // The crowd members the last What listed: id, crowd id and the lowest Y of its box.
@@ -99,5 +100,28 @@ public class ProgramTests
         var output = Run(Plan, [.. Populate, "Panel", "SelName Rectangle", "Move 0,20,0", "Wait 2000", "Panel", "What"]);
         Assert.Matches(@"Updated \d+ × 'Cube'\.", output[output.LastIndexOf("Command: Panel", StringComparison.Ordinal)..]);
         Assert.All(Members(output), m => Assert.True(m.MinY > 19.9));
+    }
+
+    [Fact]
+    public void FacesPickedByIndexMakeTheRegion()
+    {
+        var output = Run(Path.Combine(Root(), "stubs", "models", "box.3dm"), "CrowdControl", "SelName Subd 0 1 2", "Panel", "SelName Box 99");
+        Assert.Contains("3 faces of a SubD", output);
+        Assert.DoesNotContain("selected", output[output.LastIndexOf("Command: SelName", StringComparison.Ordinal)..]);
+    }
+
+    [Fact]
+    public void DeletingTheMembersTakesTheirBadgeAway()
+    {
+        var output = Run(Plan, [.. Populate, "CrowdControl", "SelNone", "What", "SelId {member}", "Redraw", "SelId {members}", "Delete", "Redraw"]);
+        Assert.Contains("Badge:", Before(output, "SelId"));
+        Assert.DoesNotContain("Badge:", output[output.LastIndexOf("Command: Redraw", StringComparison.Ordinal)..]);
+    }
+
+    [Fact]
+    public void UndoAfterCopyingTheCrowdTakesTheCopiesAway()
+    {
+        var output = Run(Plan, [.. Populate, "SelNone", "What", "SelId {members}", "Copy 0,10,0", "Undo", "What"]);
+        Assert.Equal(Members(Before(output, "SelId")), Members(output));
     }
 }

@@ -37,11 +37,11 @@ public sealed partial class ObjectTable : System.Collections.Generic.IEnumerable
     _live[o.Id] = o;
     _doc.RaiseAdd(o);
   }
+  // A selected object leaves the selection as it goes, with the deselect event.
   void Remove(RhinoObject o)
   {
+    if (o.Selected | o.ClearSubObjects()) { o.Selected = false; _doc.RaiseSelection(false, o); }
     o.IsDeleted = true;
-    o.Selected = false;
-    o.ClearSubObjects();
     _live.Remove(o.Id);
     _doc.RaiseDelete(o);
   }
@@ -126,8 +126,8 @@ public sealed partial class ObjectTable : System.Collections.Generic.IEnumerable
     }
     finally
     {
-      _doc.EndUndoRecord(record);
       _doc.RaiseAfterTransform(id);
+      _doc.EndUndoRecord(record);
     }
   }
   public bool ModifyTextureMapping(RhinoObject obj, int channel, TextureMapping mapping)

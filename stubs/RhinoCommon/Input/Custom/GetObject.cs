@@ -3,8 +3,8 @@
 namespace Rhino.Input.Custom;
 
 // Takes objects of the active document by name or id, each optionally followed by a face index
-// ("Sphere 3") or an edge index ("Sphere e2"); several are separated by spaces or commas. Objects
-// already selected are taken without asking when pre-selection is on.
+// ("Sphere 3": its fourth face) or an edge index ("Sphere e2"); several are separated by spaces or
+// commas. Objects already selected are taken without asking when pre-selection is on.
 public partial class GetObject : Rhino.Input.Custom.GetBaseClass
 {
   static readonly ComponentIndex Whole = new(ComponentIndexType.InvalidType, -1);
@@ -90,12 +90,17 @@ public partial class GetObject : Rhino.Input.Custom.GetBaseClass
       {
         foreach (var o in named)
         {
-          if (Part(o.Geometry, edge) is not { } kind)
+          if (Part(o.Geometry, edge) is not { } part)
           {
             Console.WriteLine($"That object has no {(edge ? "edges" : "faces")}.");
             return null;
           }
-          picks.Add((o, new ComponentIndex(kind, index)));
+          if (index < 0 || index >= part.Ids.Length)
+          {
+            Console.WriteLine($"That object has no {(edge ? "edge" : "face")} {index}.");
+            return null;
+          }
+          picks.Add((o, new ComponentIndex(part.Kind, part.Ids[index])));
         }
         parted = true;
         continue;
@@ -115,12 +120,14 @@ public partial class GetObject : Rhino.Input.Custom.GetBaseClass
     return picks;
   }
 
-  static ComponentIndexType? Part(GeometryBase geometry, bool edge) => geometry switch
+  // The kind of an object's faces or edges, and what each goes by in order: its position, or a SubD's ids.
+  static (ComponentIndexType Kind, int[] Ids)? Part(GeometryBase geometry, bool edge) => geometry switch
   {
-    Brep => edge ? ComponentIndexType.BrepEdge : ComponentIndexType.BrepFace,
-    Extrusion => edge ? ComponentIndexType.ExtrusionWallEdge : ComponentIndexType.BrepFace,
-    Mesh => edge ? ComponentIndexType.MeshTopologyEdge : ComponentIndexType.MeshFace,
-    SubD => edge ? ComponentIndexType.SubdEdge : ComponentIndexType.SubdFace,
+    Brep b => (edge ? ComponentIndexType.BrepEdge : ComponentIndexType.BrepFace, Count(edge ? b.Edges.Count : b.Faces.Count)),
+    Extrusion x => (edge ? ComponentIndexType.ExtrusionWallEdge : ComponentIndexType.BrepFace, Count(edge ? x.ToBrep().Edges.Count : x.ToBrep().Faces.Count)),
+    Mesh m => (edge ? ComponentIndexType.MeshTopologyEdge : ComponentIndexType.MeshFace, Count(edge ? m.TopologyEdges.Count : m.Faces.Count)),
+    SubD s => (edge ? ComponentIndexType.SubdEdge : ComponentIndexType.SubdFace, (edge ? s.EdgeList : s.FaceList.Cast<SubDComponent>()).Select(c => (int)c.Id).ToArray()),
     _ => null,
   };
+  static int[] Count(int n) => Enumerable.Range(0, n).ToArray();
 }
