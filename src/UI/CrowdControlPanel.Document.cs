@@ -422,7 +422,11 @@ namespace CrowdControl.UI
       var doc = Doc;
       if (doc == null || _guideId == Guid.Empty) { _guideSig = null; return; }
       var curve = doc.Objects.FindId(_guideId)?.Geometry as Curve;
-      if (curve == null) { _guideSig = null; return; }
+      bool missing = curve == null;
+      // Extract is offered only while the guide is gone, so the buttons follow it going and coming
+      // back.
+      if (missing != _guideWasMissing) { _guideWasMissing = missing; UpdateEnabled(); }
+      if (missing) { _guideSig = null; return; }
 
       string sig = Fingerprint(curve);
       if (sig == null) return;
@@ -502,6 +506,7 @@ namespace CrowdControl.UI
 
       _crowdId = id;
       _base = data.BaseId != Guid.Empty ? BaseSurface.FromObject(doc.Objects.FindId(data.BaseId)) : null;
+      _layoutSig = null;   // the adopted base's fingerprint is seen afresh
       var regionObj = data.RegionId != Guid.Empty ? doc.Objects.FindId(data.RegionId) : null;
       // This is read from the object before SetRegion runs, because SetRegion works out its own
       // base flags.

@@ -175,6 +175,7 @@ namespace CrowdControl.UI
     bool _loading;
     string _regionSig;
     bool _regionWasMissing;
+    bool _guideWasMissing;
     bool _regionUnlinked;
     readonly List<int> _regionFaces = new List<int>();
 

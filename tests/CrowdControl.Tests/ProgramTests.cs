@@ -10,7 +10,7 @@ namespace CrowdControl.Tests;
 // Issue 9: the jobs a user does first, typed into the program in-process as a user would type them.
 public class ProgramTests
 {
-    static readonly string Plan = Path.Combine(Root(), "stubs", "models", "plan.3dm");
+    internal static readonly string Plan = Path.Combine(Root(), "stubs", "models", "plan.3dm");
     static readonly string[] Populate = { "CrowdControl", "SelName Rectangle", "Tree Cube", "Click Populate" };
 
     static string Root()
@@ -22,7 +22,7 @@ public class ProgramTests
 
     // Runs the lines with an application-data folder of their own. "{member}" stands for a crowd
     // member listed by the last What before it.
-    static string Run(string model, params string[] lines)
+    internal static string Run(string model, params string[] lines)
     {
         var folder = Directory.CreateDirectory(Path.Combine(AppData.Folder, Guid.NewGuid().ToString())).FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
