@@ -60,7 +60,10 @@ namespace CrowdControl.Arrangement
         {
             dx = dy = rowOffset = 0.0;
 
-            if (input?.Region == null || !input.Region.IsClosed)
+            // Without a region curve, chosen faces of a base give the
+            // lattice its extent.
+            if (!(input?.Region?.IsClosed ?? (input?.Base != null &&
+                input.RegionFaces?.Count > 0)))
                 return false;
 
             if (!input.Plane.IsValid)
@@ -126,7 +129,9 @@ namespace CrowdControl.Arrangement
             Transform world = Transform.ChangeBasis(Plane.WorldXY,
                 input.Plane);
 
-            BoundingBox box = input.Region.GetBoundingBox(world);
+            BoundingBox box = input.Region?.GetBoundingBox(world) ??
+                Patch(input, out _)?.PatchMesh()?
+                    .GetBoundingBox(world) ?? BoundingBox.Empty;
 
             if (!box.IsValid)
                 return 0;
@@ -209,11 +214,6 @@ namespace CrowdControl.Arrangement
             Transform world = Transform.ChangeBasis(Plane.WorldXY,
                 plane);
 
-            BoundingBox box = region.GetBoundingBox(world);
-
-            if (!box.IsValid)
-                return placements;
-
             // On a base, members are draped onto the region's patch.
             Mesh target = null;
 
@@ -238,6 +238,13 @@ namespace CrowdControl.Arrangement
                     return placements;
                 }
             }
+
+            // Without a region curve, the faces' patch is measured.
+            BoundingBox box = region?.GetBoundingBox(world) ??
+                target.GetBoundingBox(world);
+
+            if (!box.IsValid)
+                return placements;
 
             // A zero or negative tolerance would make every containment test fail, so 1e-3 stands
             // in.
@@ -298,21 +305,30 @@ namespace CrowdControl.Arrangement
 
                     // Contains in the plane, not in the world:
                     // WorldXY would discard every member of a set
-                    // laid out off the world origin.
-                    if (region.Contains(pt, plane, tolerance) ==
+                    // laid out off the world origin. Without a
+                    // region curve, the drape onto the faces' patch
+                    // below is the inside test.
+                    if (region == null ||
+                        region.Contains(pt, plane, tolerance) ==
                         PointContainment.Inside)
                     {
                         // With KeepInside, a member closer to the
                         // region edge than the clearance is dropped.
                         if (!input.KeepInside ||
                             input.ClearanceRadius <= 0.0 || // Quick reject before ClosestPoint
+                            region == null || // faces: measured on the drape
                             !region.ClosestPoint(pt, out double edgeParam) ||
                             pt.DistanceTo(region.PointAt(edgeParam)) >=
                                 input.ClearanceRadius)
                         {
                             // A point that misses the patch on a base is skipped, not reported as
-                            // an error.
-                            if (TryFrame(input, plane, pt, target, out Plane frame))
+                            // an error; so is one draped onto the chosen faces' edges, or nearer
+                            // them than the clearance when kept inside.
+                            if (TryFrame(input, plane, pt, target, out Plane frame) &&
+                                (region != null || !input.IsWithinOfBoundary(
+                                    frame.Origin + frame.ZAxis * input.Depth,
+                                    System.Math.Max(tolerance, input.KeepInside ?
+                                        input.ClearanceRadius : 0.0))))
                             {
                                 double yaw = random != null ?
                                     random.NextDouble() * 2.0 * System.Math.PI :

@@ -10,20 +10,25 @@ namespace CrowdControl.Tests;
 
 public class PopulatorTests
 {
-    [Fact]
-    public void AClosedCurveFillsWithBlockInstancesThatOneUndoTakesAway()
+    static readonly Curve Rectangle = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 6, 0), new Point3d(0, 6, 0), new Point3d(0, 0, 0) });
+
+    // Populates with a unit cube written to a model of its own.
+    static PopulateResult Populate(RhinoDoc doc, Curve region, ArrangementPattern pattern, PopulateOptions options)
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".3dm");
         var model = new File3dm();
         model.Objects.AddBrep(new Box(Plane.WorldXY, new Interval(-0.5, 0.5), new Interval(-0.5, 0.5), new Interval(0, 1)).ToBrep());
         model.Write(path, new File3dmWriteOptions());
-        var item = new LibraryItem(path, "Test::Block");
-        var doc = RhinoDoc.New();
-        var region = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 6, 0), new Point3d(0, 6, 0), new Point3d(0, 0, 0) });
-
-        var result = Populator.Populate(doc, region, item, ArrangementChoice.Resolve(ArrangementPattern.Grid, ArrangementFit.Flat),
-            new PopulateOptions { SpacingX = 1, SpacingY = 1 });
+        var result = Populator.Populate(doc, region, new LibraryItem(path, "Test::Block"), ArrangementChoice.Resolve(pattern, ArrangementFit.Flat), options);
         File.Delete(path);
+        return result;
+    }
+
+    [Fact]
+    public void AClosedCurveFillsWithBlockInstancesThatOneUndoTakesAway()
+    {
+        var doc = RhinoDoc.New();
+        var result = Populate(doc, Rectangle, ArrangementPattern.Grid, new PopulateOptions { SpacingX = 1, SpacingY = 1 });
 
         Assert.True(result.Ok, result.Error);
         var block = doc.InstanceDefinitions.Find("CrowdControl_Test::Block");
@@ -42,5 +47,22 @@ public class PopulatorTests
         Assert.Empty(CrowdStore.FindMembers(doc, result.CrowdId));
         Assert.Empty(doc.Objects);
         Assert.NotNull(doc.InstanceDefinitions.Find("CrowdControl_Test::Block"));
+    }
+
+    // Issue 15: Flat on chosen faces lays its lattice over them and drapes it onto them.
+    [Fact]
+    public void FlatOnTheTopFaceOfABoxFillsItAsARectangleIsFilled()
+    {
+        var doc = RhinoDoc.New();
+        var box = doc.Objects.FindId(doc.Objects.Add(new Box(Plane.WorldXY, new Interval(0, 10), new Interval(0, 6), new Interval(0, 4)).ToBrep(), null));
+        foreach (var pattern in new[] { ArrangementPattern.Hex, ArrangementPattern.Grid, ArrangementPattern.Brick })
+        {
+            var faces = Populate(doc, null, pattern, new PopulateOptions { SpacingX = 1, SpacingY = 1, Base = BaseSurface.FromObject(box), RegionFaces = new[] { 1 } });
+            int flat = Populate(doc, Rectangle, pattern, new PopulateOptions { SpacingX = 1, SpacingY = 1 }).Ids.Count;
+            Assert.True(faces.Ok, faces.Error);
+            Assert.InRange(faces.Ids.Count, flat - 2, flat + 2);
+            Assert.All(faces.Ids.Select(id => doc.Objects.FindId(id).Geometry.GetBoundingBox(true)),
+                b => Assert.True(Math.Abs(b.Min.Z - 4) < 1e-6 && b.Min.X > -1e-6 && b.Min.Y > -1e-6 && b.Max.X < 10 + 1e-6 && b.Max.Y < 6 + 1e-6, $"{b}"));
+        }
     }
 }
