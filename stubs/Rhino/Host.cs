@@ -21,6 +21,8 @@ public sealed partial class Host
   readonly TextWriter _out;
   readonly bool _echo;
   readonly Dictionary<string, Command> _commands = new(StringComparer.OrdinalIgnoreCase);
+  // A line read ahead to see whether it is Esc, kept for the next read.
+  string _held;
 
   Host(TextReader input, TextWriter output)
   {
@@ -38,7 +40,7 @@ public sealed partial class Host
     try { new Host(input, output).Session(model); }
     finally
     {
-      HostInput.ReadLine = null;
+      HostInput.ReadLine = HostInput.PeekLine = null;
       output.Flush();
       Console.SetOut(console);
     }
@@ -53,10 +55,12 @@ public sealed partial class Host
     HeadlessPlatform.Start();
     HostInput.ReadLine = () =>
     {
-      var line = _in.ReadLine();
+      var line = Next();
       if (_echo && line != null) _out.WriteLine("> " + line);
       return line;
     };
+    // A script's next line is there at once; at the console, once the user has started typing it.
+    HostInput.PeekLine = () => _held ??= (_echo || Console.KeyAvailable ? _in.ReadLine() : null);
     RhinoDoc.New();
     if (model != null) Open(model);
     Try("Loading the plug-in", LoadPlugIn);
@@ -84,8 +88,15 @@ public sealed partial class Host
   string Prompt()
   {
     _out.Write("Command: ");
-    var line = _in.ReadLine();
+    var line = Next();
     if (_echo || line == null) _out.WriteLine(line ?? "Exit");
+    return line;
+  }
+
+  string Next()
+  {
+    var line = _held ?? _in.ReadLine();
+    _held = null;
     return line;
   }
 
@@ -142,6 +153,7 @@ public sealed partial class Host
       case "move": Transform(rest, false); break;
       case "copy": Transform(rest, true); break;
       case "delete": Delete(); break;
+      case "paste": Paste(); break;
       case "undo": if (!Doc.Undo()) _out.WriteLine("Nothing to undo."); break;
       case "redo": if (!Doc.Redo()) _out.WriteLine("Nothing to redo."); break;
       case "mapping": Mapping(rest); break;
@@ -152,6 +164,10 @@ public sealed partial class Host
       case "choose": Choose(rest); break;
       case "type": Type(rest); break;
       case "tree": Tree(rest); break;
+      case "text": Put(rest); break;
+      case "key": Key(rest); break;
+      case "spin": Spin(rest); break;
+      case "rightclick": RightClick(rest); break;
       case "menu": Menu(rest); break;
       case "mouse":
         var a = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -220,6 +236,14 @@ public sealed partial class Host
     foreach (var o in objects) Doc.Objects.Delete(o.Id, true);
     Doc.EndUndoRecord(undo);
     _out.WriteLine($"{objects.Count} object(s) deleted.");
+  }
+
+  // Paste: copies of the selection in place, as copying to the clipboard and pasting does.
+  void Paste()
+  {
+    var objects = Selected();
+    Doc.Objects.Paste(objects);
+    _out.WriteLine($"{objects.Count} object(s) pasted.");
   }
 
   // Mapping <name> planar|box|sphere|surface: the object's texture mapping, sized to its box.

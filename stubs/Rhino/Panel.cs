@@ -173,14 +173,22 @@ public sealed partial class Host
   // Type <caption> [X|Y|Z] <value>: the text goes into the box and Enter is pressed.
   void Type(string args)
   {
+    var (box, value) = Box(args);
+    box.Text = value;
+    HeadlessPlatform.Key(box, Keys.Enter);
+  }
+
+  // "<caption> [X|Y|Z] <word>": a box by its row's caption (and the axis label before it where the
+  // row has several), or by the label before it; and the last word.
+  static (TextBox, string) Box(string args)
+  {
     var words = args.Split(' ', StringSplitOptions.RemoveEmptyEntries);
     string value = words[^1], axis = words.Length > 2 && words[^2].Length == 1 && "XYZxyz".Contains(words[^2]) ? words[^2] : null;
     string caption = string.Join(" ", words[..^(axis == null ? 1 : 2)]);
     var box = (TextBox)Leaves().FirstOrDefault(l => l.Control is TextBox &&
       (Same(l.Caption, caption) && (axis == null || Same(l.Before, axis)) || axis == null && Same(l.Before, caption)))?.Control
       ?? throw new ArgumentException($"no box for '{args}'");
-    box.Text = value;
-    HeadlessPlatform.Key(box, Keys.Enter);
+    return (box, value);
   }
 
   // Tree <item or folder>: opens the folders above it and selects it.

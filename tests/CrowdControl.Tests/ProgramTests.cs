@@ -10,10 +10,10 @@ namespace CrowdControl.Tests;
 // Issue 9: the jobs a user does first, typed into the program in-process as a user would type them.
 public class ProgramTests
 {
-    static readonly string Plan = Path.Combine(Root(), "stubs", "models", "plan.3dm");
-    static readonly string[] Populate = { "CrowdControl", "SelName Rectangle", "Tree Cube", "Click Populate" };
+    internal static readonly string Plan = Path.Combine(Root(), "stubs", "models", "plan.3dm");
+    internal static readonly string[] Populate = { "CrowdControl", "SelName Rectangle", "Tree Cube", "Click Populate" };
 
-    static string Root()
+    internal static string Root()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "CrowdControl.sln"))) dir = dir.Parent;
@@ -22,7 +22,7 @@ public class ProgramTests
 
     // Runs the lines with an application-data folder of their own. "{member}" stands for a crowd
     // member listed by the last What before it.
-    static string Run(string model, params string[] lines)
+    internal static string Run(string model, params string[] lines)
     {
         var folder = Directory.CreateDirectory(Path.Combine(AppData.Folder, Guid.NewGuid().ToString())).FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
@@ -40,13 +40,13 @@ public class ProgramTests
     }
 
     // The crowd members the last What listed: id, crowd id and the lowest Y of its box.
-    static List<(string Id, string Crowd, double MinY)> Members(string output) =>
+    internal static List<(string Id, string Crowd, double MinY)> Members(string output) =>
         Regex.Matches(output[Math.Max(0, output.LastIndexOf("Command: What", StringComparison.Ordinal))..],
                 @"^[* ](\S+) .* box=[^,]+,([^,]+),\S+ .*CrowdControl_Crowd=(\S+)", RegexOptions.Multiline)
             .Select(m => (m.Groups[1].Value, m.Groups[3].Value, double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)))
             .ToList();
 
-    static string Before(string output, string line) => output[..output.LastIndexOf("Command: " + line, StringComparison.Ordinal)];
+    internal static string Before(string output, string line) => output[..output.LastIndexOf("Command: " + line, StringComparison.Ordinal)];
 
     [Fact]
     public void CommandOpensAndClosesThePanel()

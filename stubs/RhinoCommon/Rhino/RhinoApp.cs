@@ -4,8 +4,15 @@ namespace Rhino;
 
 public static partial class RhinoApp
 {
-  // Lets the pending UI work run, as the CAD program's message loop would; idle passes wait for the program.
-  public static void Wait() => Rhino.UI.Headless.HeadlessPlatform.RunPending();
+  // Lets the pending UI work run, as the CAD program's message loop would, and takes an Esc that is next
+  // in the input as the Escape key; idle passes wait for the program.
+  public static void Wait()
+  {
+    Rhino.UI.Headless.HeadlessPlatform.RunPending();
+    if (HostInput.PeekLine?.Invoke() is not { } next || !HostInput.IsEscape(next.Trim())) return;
+    HostInput.ReadLine();
+    RaiseEscapeKeyPressed();
+  }
   public static void WriteLine(string message) => Console.WriteLine(message);
   public static event System.EventHandler EscapeKeyPressed;
   public static event System.EventHandler Idle;

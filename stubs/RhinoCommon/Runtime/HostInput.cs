@@ -6,6 +6,8 @@ internal static partial class HostInput
 {
   // The next input line, or null at the end of input. An empty line is Enter, "Esc" is Escape.
   internal static Func<string> ReadLine;
+  // The next input line if one is ready, left to be read next; null at the end or when none is ready.
+  internal static Func<string> PeekLine;
   // Prints the prompt and its options, then returns the next input line trimmed (null at the end).
   internal static string Ask(string prompt, IEnumerable<string> options)
   {

@@ -4,13 +4,14 @@ namespace Rhino.UI;
 
 public static partial class Dialogs
 {
-  // Asks the program's input: an empty answer keeps the default, Esc or the end of input cancels.
+  // Asks the program's input: an empty answer keeps the default, "" gives an empty text, Esc or the end
+  // of input cancels.
   public static bool ShowEditBox(string title, string message, string defaultText, bool multiline, out string text)
   {
     text = defaultText;
     string answer = HostInput.Ask($"{title}: {message} <{defaultText}>", null);
     if (HostInput.IsEscape(answer)) return false;
-    if (answer.Length > 0) text = multiline ? answer.Replace("\\n", "\n") : answer;
+    if (answer.Length > 0) text = answer == "\"\"" ? "" : multiline ? answer.Replace("\\n", "\n") : answer;
     return true;
   }
 }

@@ -97,7 +97,7 @@ public sealed partial class ObjectTable : System.Collections.Generic.IEnumerable
   public IEnumerator<Rhino.DocObjects.RhinoObject> GetEnumerator() => _all.Where(o => !o.IsDeleted).ToList().GetEnumerator();
   System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
-  // Host side: Move, Copy and texture mapping edits, raising what the CAD program raises.
+  // Host side: Move, Copy, Paste and texture mapping edits, raising what the CAD program raises.
   // Moves (replaces) or copies several objects as one transform; copies of grouped objects go into new groups.
   internal void Transform(IReadOnlyList<RhinoObject> objects, Transform xform, bool deleteOriginal)
   {
@@ -118,10 +118,7 @@ public sealed partial class ObjectTable : System.Collections.Generic.IEnumerable
           Replace(o, moved);
           continue;
         }
-        moved.Id = Guid.NewGuid();
-        moved.Selected = false;
-        moved.Attributes.RemapGroups(i => groups.TryGetValue(i, out var n) ? n : groups[i] = _doc.Groups.Add());
-        Added(moved);
+        AddCopy(moved, groups);
       }
     }
     finally
@@ -129,6 +126,22 @@ public sealed partial class ObjectTable : System.Collections.Generic.IEnumerable
       _doc.EndUndoRecord(record);
       _doc.RaiseAfterTransform(id);
     }
+  }
+  // A copy added with a fresh id, unselected, each of its groups mapped to a new group.
+  void AddCopy(RhinoObject copy, Dictionary<int, int> groups)
+  {
+    copy.Id = Guid.NewGuid();
+    copy.Selected = false;
+    copy.Attributes.RemapGroups(i => groups.TryGetValue(i, out var n) ? n : groups[i] = _doc.Groups.Add());
+    Added(copy);
+  }
+  // Pastes copies of the objects in place, one undo step, added outside any transform as a paste is.
+  internal void Paste(IReadOnlyList<RhinoObject> objects)
+  {
+    var groups = new Dictionary<int, int>();
+    var record = _doc.BeginUndoRecord("Paste");
+    foreach (var o in objects) AddCopy(o.With(o.Geometry.Duplicate(), Rhino.Geometry.Transform.Identity), groups);
+    _doc.EndUndoRecord(record);
   }
   public bool ModifyTextureMapping(RhinoObject obj, int channel, TextureMapping mapping)
   {
