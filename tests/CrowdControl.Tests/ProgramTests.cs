@@ -20,11 +20,14 @@ public class ProgramTests
         return dir.FullName;
     }
 
+    // The application-data folder of the last run: the plug-in's settings and library.
+    internal static string Folder { get; private set; }
+
     // Runs the lines with an application-data folder of their own. "{member}" stands for a crowd
-    // member listed by the last What before it.
+    // member listed by the last What before it, "{members}" for all of them.
     internal static string Run(string model, params string[] lines)
     {
-        var folder = Directory.CreateDirectory(Path.Combine(AppData.Folder, Guid.NewGuid().ToString())).FullName;
+        var folder = Folder = Directory.CreateDirectory(Path.Combine(AppData.Folder, Guid.NewGuid().ToString())).FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
         var output = new StringWriter();
         try { Rhino.Host.Run(new Script(lines, output), output, model); }
@@ -35,8 +38,12 @@ public class ProgramTests
     sealed class Script(string[] lines, StringWriter output) : TextReader
     {
         int _next;
-        public override string ReadLine() =>
-            _next < lines.Length ? lines[_next++].Replace("{member}", Members(output.ToString()).LastOrDefault().Id) : null;
+        public override string ReadLine()
+        {
+            if (_next >= lines.Length) return null;
+            var ids = Members(output.ToString()).Select(m => m.Id).ToList();
+            return lines[_next++].Replace("{members}", string.Join(" ", ids)).Replace("{member}", ids.LastOrDefault());
+        }
     }
 
     // The crowd members the last What listed: id, crowd id and the lowest Y of its box.
@@ -47,6 +54,8 @@ public class ProgramTests
             .ToList();
 
     internal static string Before(string output, string line) => output[..output.LastIndexOf("Command: " + line, StringComparison.Ordinal)];
+
+    internal static string After(string output, string line) => output[output.LastIndexOf("Command: " + line, StringComparison.Ordinal)..];
 
     [Fact]
     public void CommandOpensAndClosesThePanel()
@@ -62,11 +71,17 @@ public class ProgramTests
     [Fact]
     public void SelectingAClosedCurveArmsTheRegionAndPopulateFillsIt()
     {
-        var output = Run(Plan, [.. Populate, "Panel", "What"]);
+        var saved = Path.Combine(AppData.Folder, Guid.NewGuid() + ".3dm");
+        var output = Run(Plan, [.. Populate, "Panel", "What", "Save " + saved]);
         Assert.Contains("Region: closed planar curve ✓ (from selection)", output);
         Assert.Matches(@"Placed \d+ × 'Cube'\.", output);
         Assert.True(Members(output).Count > 1);
         Assert.Single(Members(output).Select(m => m.Crowd).Distinct());
+        // Library: what Populate leaves: one block, on the region's layer, and the members in one group.
+        Assert.Equal("CrowdControl_Solids::Cube Default",
+            Assert.Single(Regex.Matches(output, @" block (\S+) layer=(\S+) .*CrowdControl_Crowd=").Select(m => m.Groups[1] + " " + m.Groups[2]).Distinct()));
+        Assert.Matches(@"""groups"":\[\d+\]", Assert.Single(File.ReadLines(saved)
+            .Where(l => l.Contains("CrowdControl_Crowd")).Select(l => Regex.Match(l, @"""groups"":\[\d+\]").Value).Distinct()));
     }
 
     [Fact]
@@ -97,7 +112,7 @@ public class ProgramTests
     public void MovingTheRegionRebuildsTheCrowd()
     {
         var output = Run(Plan, [.. Populate, "Panel", "SelName Rectangle", "Move 0,20,0", "Wait 2000", "Panel", "What"]);
-        Assert.Matches(@"Updated \d+ × 'Cube'\.", output[output.LastIndexOf("Command: Panel", StringComparison.Ordinal)..]);
+        Assert.Matches(@"Updated \d+ × 'Cube'\.", After(output, "Panel"));
         Assert.All(Members(output), m => Assert.True(m.MinY > 19.9));
     }
 }
