@@ -20,7 +20,7 @@ public class PanelFaultTests
         var output = ProgramTests.Run(path, "CrowdControl", "SelName Sphere", "Tree Cube", "Click Populate", "SelNone", "What",
             "SelName Box", "Click Populate", "SelNone", "SelId {member}", "Wait 500", "Panel");
         File.Delete(path);
-        var panel = output[output.LastIndexOf("Command: Panel", StringComparison.Ordinal)..];
+        var panel = ProgramTests.After(output, "Panel");
         Assert.Matches(@"Editing crowd of \d+ × 'Cube'\.", panel);
         Assert.DoesNotContain("Updated", panel);
     }
@@ -30,6 +30,6 @@ public class PanelFaultTests
     {
         var output = ProgramTests.Run(ProgramTests.Plan, "CrowdControl", "SelName Rectangle", "Tree Cube",
             "SelNone", "Check Values on", "Click Guide Set", "Guide", "Click Populate", "SelName Guide", "Delete", "Click Guide Extract", "What");
-        Assert.Matches(@"\n \S+ - NurbsCurve layer=Default box=0,-3.577,0\.\.10,-2.423,0", output[output.LastIndexOf("Command: What", StringComparison.Ordinal)..]);
+        Assert.Matches(@"\n \S+ - NurbsCurve layer=Default box=0,-3.577,0\.\.10,-2.423,0", ProgramTests.After(output, "What"));
     }
 }

@@ -14,7 +14,7 @@ public class ProgramKeysTests
             "Spin Scale drag40", "RightClick Scale field", "Menu 0.5", "Spin Scale down",
             "RightClick Scale spinner", "Menu Custom", "0.25", "OK", "Spin Scale up", "Panel"]);
         Assert.Matches(@"Updated \d+ × 'Cube'\.", output);
-        Assert.Contains("Scale  |1.85|", output[output.LastIndexOf("Command: Panel", StringComparison.Ordinal)..]);
+        Assert.Contains("Scale  |1.85|", After(output, "Panel"));
     }
 
     [Fact]
@@ -25,7 +25,7 @@ public class ProgramKeysTests
             "Check Deform to surface on", "OK", "Esc", "Panel", "What");
         Assert.Contains("Stopped — the crowd is unchanged.", output);
         Assert.Contains("[ ] Deform to surface", output);
-        Assert.All(Regex.Matches(output[output.LastIndexOf("Command: What", StringComparison.Ordinal)..], ".* CrowdControl_Crowd=.*"),
+        Assert.All(Regex.Matches(After(output, "What"), ".* CrowdControl_Crowd=.*"),
             m => Assert.Contains(" block ", m.Value));
     }
 
