@@ -13,9 +13,9 @@ public class RegionJobTests
     [Fact]
     public void AWholeObjectAndFacesOfOneArmAndAnOpenCurveIsRefused()
     {
-        var output = Run(Plan, "CrowdControl", "SelName Rectangle", "SelNone", "SelName Guide", "Panel",
+        var output = Run(Plan, "CrowdControl", "SelName Guide", "Panel",
             "Open " + Sphere, "SelName Sphere", "Panel", "SelNone", "SelName Sphere 0", "Panel");
-        Assert.Contains("ignoring selection: curve is not closed", Before(output, "Open " + Sphere));
+        Assert.Contains("No region — curve is not closed.", Before(output, "Open " + Sphere));
         Assert.Contains("Region: whole surface ✓ (from selection)", Before(output, "SelNone"));
         Assert.Contains("Region: 1 face of a surface ✓ (from selection)", After(output, "SelNone"));
     }

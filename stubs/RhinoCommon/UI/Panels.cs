@@ -28,8 +28,12 @@ public static partial class Panels
     Visible.Add(panelType);
     Rhino.UI.Headless.HeadlessPlatform.Load(panel);
   }
-  public static void RegisterPanel(PlugIn plugIn, Type panelType, string caption, Assembly iconAssembly, string iconResourceId, PanelType panelType2) =>
+  // A plug-in loaded afresh (a new start of the program) gets panels of its own.
+  public static void RegisterPanel(PlugIn plugIn, Type panelType, string caption, Assembly iconAssembly, string iconResourceId, PanelType panelType2)
+  {
     Registered.Add(panelType);
+    Created.Remove(panelType);
+  }
   // Host side: the panels that are open now, for the program to print and click.
   internal static IReadOnlyList<Eto.Forms.Panel> OpenPanels => Visible.Select(t => Created[t]).ToList();
 }
