@@ -71,8 +71,9 @@ public sealed partial class Host
       Try(line, () => wait = Do(line));
       Idle(wait);
     }
-    // Leaving the program closes its panels, as the CAD program does when it quits.
+    // Leaving the program closes its panels and windows, as the CAD program does when it quits.
     Try("Closing the panels", () => { foreach (var panel in Panels.OpenPanels.ToList()) Panels.ClosePanel(panel.GetType()); });
+    Try("Closing the windows", () => { foreach (var form in HeadlessPlatform.OpenForms.ToList()) form.Close(); });
   }
 
   void Try(string what, Action act)
@@ -132,6 +133,8 @@ public sealed partial class Host
   {
     int space = line.IndexOf(' ');
     string verb = space < 0 ? line : line[..space], rest = space < 0 ? "" : line[(space + 1)..].Trim();
+    // A context menu stays open for the next line only if that line picks from it.
+    if (!verb.Equals("menu", StringComparison.OrdinalIgnoreCase)) HeadlessPlatform.LastShownMenu = null;
     switch (verb.ToLowerInvariant())
     {
       case "open": Open(rest); break;

@@ -1,4 +1,6 @@
-// Stands in for the CAD program: the open panel read as text, and worked as a mouse and keyboard would.
+// Stands in for the CAD program: the open panel and windows read as text, and worked as a mouse and
+// keyboard would.
+using System.Globalization;
 using Eto.Forms;
 using Rhino.UI;
 using Rhino.UI.Headless;
@@ -24,7 +26,13 @@ public sealed partial class Host
         Add(x, inRow);
         if (x.Expanded) Walk(x.Content, inRow);
       }
-      else if (c is StackLayout { Orientation: Orientation.Horizontal } row && !inRow)
+      else if (c is Window w)
+      {
+        Add(w, inRow);
+        Walk(w.Content, inRow);
+      }
+      // A row inside a row (a window's columns of rows) is a row of its own.
+      else if (c is StackLayout { Orientation: Orientation.Horizontal } row)
       {
         _line++;
         _before = "";
@@ -51,6 +59,7 @@ public sealed partial class Host
   {
     var walker = new Walker();
     foreach (var panel in Panels.OpenPanels) walker.Walk(panel, false);
+    lock (HeadlessPlatform.OpenForms) foreach (var form in HeadlessPlatform.OpenForms) walker.Walk(form, false);
     return walker.Leaves;
   }
 
@@ -64,10 +73,21 @@ public sealed partial class Host
       CheckBox b => $"[{(b.Checked == true ? "x" : " ")}] {b.Text}{off}",
       DropDown d => $"{Current(d)} v{off}",
       TextBox t => $"|{t.Text}|{off}",
+      NumericStepper s => s.Value.ToString("F" + s.DecimalPlaces, CultureInfo.InvariantCulture) + off,
+      ColorPicker p => $"#{p.Value.ToArgb():X8}{off}",
       Expander x => $"{(x.Expanded ? "v" : ">")} {(x.Header as Label)?.Text}",
-      Drawable => Locked(c) is bool on ? (on ? "(locked)" : "(unlocked)") : null,
+      Window w => w.Title,
+      Drawable d => Drawn(d),
       _ => null,
     };
+  }
+
+  // A drawn control painted once: a lock toggle's state, then the texts and images it drew.
+  static string Drawn(Drawable d)
+  {
+    var drawn = HeadlessPlatform.Paint(d);
+    if (Locked(d) is bool on) drawn.Insert(0, on ? "(locked)" : "(unlocked)");
+    return drawn.Count > 0 ? string.Join("  ", drawn) : null;
   }
 
   // A lock toggle's state (a drawn control with a Checked property), or null for any other control.
@@ -106,8 +126,13 @@ public sealed partial class Host
 
   static bool Same(string a, string b) => string.Equals(Plain(a), Plain(b), StringComparison.OrdinalIgnoreCase);
 
-  // An entry matches by its text, or by its first words: "Grid" matches "Grid (rows aligned)".
-  static bool Starts(string text, string entry) => Same(text, entry) || Plain(text).StartsWith(Plain(entry) + " ", StringComparison.OrdinalIgnoreCase);
+  // An entry matches by its text, or by its first words up to a space, a colon or "…": "Grid"
+  // matches "Grid (rows aligned)", "Custom" matches "Custom: 0.25…".
+  static bool Starts(string text, string entry)
+  {
+    string t = Plain(text), e = Plain(entry);
+    return Same(t, e) || t.Length > e.Length && t.StartsWith(e, StringComparison.OrdinalIgnoreCase) && " :".Contains(t[e.Length]);
+  }
 
   // A control by its text, or by its row's caption and its text ("Guide Set…").
   static T Find<T>(string text, Func<T, string> textOf) where T : Control
@@ -170,17 +195,26 @@ public sealed partial class Host
     throw new ArgumentException($"no drop-down for '{args}'");
   }
 
-  // Type <caption> [X|Y|Z] <value>: the text goes into the box and Enter is pressed.
+  // Type <caption> [X|Y|Z] <value>: the text goes into the box and Enter is pressed; a stepper takes
+  // the number; a value #RRGGBB or #AARRGGBB goes to a colour picker. A caption may itself end in
+  // X, Y or Z ("Spacing X").
   void Type(string args)
   {
     var words = args.Split(' ', StringSplitOptions.RemoveEmptyEntries);
     string value = words[^1], axis = words.Length > 2 && words[^2].Length == 1 && "XYZxyz".Contains(words[^2]) ? words[^2] : null;
-    string caption = string.Join(" ", words[..^(axis == null ? 1 : 2)]);
-    var box = (TextBox)Leaves().FirstOrDefault(l => l.Control is TextBox &&
-      (Same(l.Caption, caption) && (axis == null || Same(l.Before, axis)) || axis == null && Same(l.Before, caption)))?.Control
-      ?? throw new ArgumentException($"no box for '{args}'");
-    box.Text = value;
-    HeadlessPlatform.Key(box, Keys.Enter);
+    string caption = string.Join(" ", words[..^(axis == null ? 1 : 2)]), whole = string.Join(" ", words[..^1]);
+    bool Fits(Leaf l, string caption, string axis) => Same(l.Caption, caption) && (axis == null || Same(l.Before, axis)) || axis == null && Same(l.Before, caption);
+    var fields = Leaves().Where(l => value.StartsWith('#') ? l.Control is ColorPicker : l.Control is TextBox or NumericStepper).ToList();
+    switch (fields.FirstOrDefault(l => Fits(l, caption, axis))?.Control ?? fields.FirstOrDefault(l => Fits(l, whole, null))?.Control)
+    {
+      case TextBox box:
+        box.Text = value;
+        HeadlessPlatform.Key(box, Keys.Enter);
+        break;
+      case NumericStepper stepper: stepper.Value = double.Parse(value, CultureInfo.InvariantCulture); break;
+      case ColorPicker picker: picker.Value = Eto.Drawing.Color.Parse(value); break;
+      default: throw new ArgumentException($"no box for '{args}'");
+    }
   }
 
   // Tree <item or folder>: opens the folders above it and selects it.
@@ -206,7 +240,8 @@ public sealed partial class Host
     tree.SelectedItem = path[^1];
   }
 
-  // Menu <item>: an item of the context menu shown last, or of the panel's own context menus.
+  // Menu <item>: an item of the context menu still open, or of the panel's own context menus; a
+  // pick closes the open one.
   void Menu(string text)
   {
     MenuItem Seek(IEnumerable<MenuItem> items) =>
@@ -215,6 +250,7 @@ public sealed partial class Host
     var item = Seek(HeadlessPlatform.LastShownMenu?.Items)
       ?? Leaves().Select(l => Seek(l.Control.ContextMenu?.Items)).FirstOrDefault(i => i != null)
       ?? throw new ArgumentException($"no menu item '{text}'");
+    HeadlessPlatform.LastShownMenu = null;
     if (item.Enabled) item.PerformClick();
     else _out.WriteLine($"{item.Text} is disabled.");
   }

@@ -10,8 +10,8 @@ namespace CrowdControl.Tests;
 // Issue 9: the jobs a user does first, typed into the program in-process as a user would type them.
 public class ProgramTests
 {
-    static readonly string Plan = Path.Combine(Root(), "stubs", "models", "plan.3dm");
-    static readonly string[] Populate = { "CrowdControl", "SelName Rectangle", "Tree Cube", "Click Populate" };
+    internal static readonly string Plan = Path.Combine(Root(), "stubs", "models", "plan.3dm");
+    internal static readonly string[] Populate = { "CrowdControl", "SelName Rectangle", "Tree Cube", "Click Populate" };
 
     static string Root()
     {
@@ -20,11 +20,14 @@ public class ProgramTests
         return dir.FullName;
     }
 
+    // The application-data folder of the last Run.
+    internal static string Folder { get; private set; }
+
     // Runs the lines with an application-data folder of their own. "{member}" stands for a crowd
     // member listed by the last What before it.
-    static string Run(string model, params string[] lines)
+    internal static string Run(string model, params string[] lines)
     {
-        var folder = Directory.CreateDirectory(Path.Combine(AppData.Folder, Guid.NewGuid().ToString())).FullName;
+        var folder = Folder = Directory.CreateDirectory(Path.Combine(AppData.Folder, Guid.NewGuid().ToString())).FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
         var output = new StringWriter();
         try { Rhino.Host.Run(new Script(lines, output), output, model); }
@@ -46,7 +49,7 @@ public class ProgramTests
             .Select(m => (m.Groups[1].Value, m.Groups[3].Value, double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)))
             .ToList();
 
-    static string Before(string output, string line) => output[..output.LastIndexOf("Command: " + line, StringComparison.Ordinal)];
+    internal static string Before(string output, string line) => output[..output.LastIndexOf("Command: " + line, StringComparison.Ordinal)];
 
     [Fact]
     public void CommandOpensAndClosesThePanel()

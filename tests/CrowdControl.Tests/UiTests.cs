@@ -38,20 +38,4 @@ public class UiTests
         HeadlessPlatform.Key(box, Keys.Enter);
         Assert.Equal((10.0, "10", 2), (box.Value, box.Text, commits));
     }
-
-    [Fact]
-    public void AppearanceFormChangesAColourAndRestorePutsItBack()
-    {
-        var settings = new ControlSettings();
-        var handle = Enum.GetValues<ControlHandle>()[0];
-        AppearanceForm.Show(settings);
-        var form = HeadlessPlatform.OpenForms.OfType<AppearanceForm>().Single();
-
-        form.Children.OfType<ColorPicker>().First().Value = Eto.Drawing.Color.FromArgb(10, 20, 30);
-        Assert.Equal(System.Drawing.Color.FromArgb(10, 20, 30).ToArgb(), settings.Colour(handle).ToArgb());
-
-        form.Children.OfType<Button>().Single(b => b.Text == "Restore defaults").PerformClick();
-        form.Close();
-        Assert.Equal(ControlSettings.Defaults[handle].ToArgb(), settings.Colour(handle).ToArgb());
-    }
 }

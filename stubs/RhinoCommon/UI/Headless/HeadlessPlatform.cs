@@ -1,5 +1,5 @@
 // Stand-in for the CAD program's Eto platform: a headless one whose handlers keep their state in
-// memory and raise the events the plug-in listens to. Nothing is drawn.
+// memory and raise the events the plug-in listens to. Nothing is drawn; a paint is only recorded.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using Eto;
@@ -7,7 +7,12 @@ using Eto.Drawing;
 using Eto.Forms;
 using Bitmap = Eto.Drawing.Bitmap;
 using Font = Eto.Drawing.Font;
+using Graphics = Eto.Drawing.Graphics;
+using Pen = Eto.Drawing.Pen;
 using PointF = Eto.Drawing.PointF;
+using RectangleF = Eto.Drawing.RectangleF;
+using Size = Eto.Drawing.Size;
+using SolidBrush = Eto.Drawing.SolidBrush;
 using SystemColors = Eto.Drawing.SystemColors;
 
 namespace Rhino.UI.Headless;
@@ -55,6 +60,9 @@ public partial class HeadlessPlatform : Eto.Platform
     Add<SystemColors.IHandler>(() => new HSystemColors());
     Add<Font.IHandler>(() => new HFont());
     Add<Bitmap.IHandler>(() => new HBitmap());
+    Add<GraphicsPath.IHandler>(() => new HGraphicsPath());
+    Add<SolidBrush.IHandler>(() => new HSolidBrush());
+    Add<Pen.IHandler>(() => new HPen());
   }
 
   static readonly object s_lock = new();
@@ -96,7 +104,7 @@ public partial class HeadlessPlatform : Eto.Platform
     foreach (var t in timers) t.Tick(Now);
   }
 
-  // Host side: the context menu shown last, for the program's Menu command.
+  // Host side: the context menu shown last and still open, for the program's Menu command.
   internal static ContextMenu LastShownMenu { get; set; }
 
   // Host side: a control shown in its host: PreLoad, Load, then LoadComplete from the queue.
@@ -124,4 +132,15 @@ public partial class HeadlessPlatform : Eto.Platform
 
   // A key pressed on a control.
   internal static void Key(Control c, Keys key) => Callback(c).OnKeyDown(c, new KeyEventArgs(key, KeyEventType.KeyDown));
+
+  // Host side: a drawn control painted once through its paint callback, at its size or, where it
+  // has none, at 200 × 190; gives the texts and images it drew.
+  internal static List<string> Paint(Drawable d)
+  {
+    if (d.Width < 0 || d.Height < 0) d.Size = new Size(d.Width < 0 ? 200 : d.Width, d.Height < 0 ? 190 : d.Height);
+    var recorder = new HGraphics();
+    using (var graphics = new Graphics(recorder))
+      ((Drawable.ICallback)Callback(d)).OnPaint(d, new PaintEventArgs(graphics, new RectangleF(d.Size)));
+    return recorder.Drawn;
+  }
 }

@@ -1,11 +1,13 @@
 // Stand-in for the CAD program's Eto platform: the application, timers, menus and the drawing
-// services (fonts, cursors, screens, colours, in-memory bitmaps).
+// services (fonts, cursors, screens, colours, in-memory bitmaps, a graphics that records what is
+// painted).
 using System.IO;
 using System.Runtime.InteropServices;
 using Eto;
 using Eto.Drawing;
 using Eto.Forms;
 using Bitmap = Eto.Drawing.Bitmap;
+using Brush = Eto.Drawing.Brush;
 using Color = Eto.Drawing.Color;
 using Command = Eto.Forms.Command;
 using Font = Eto.Drawing.Font;
@@ -13,12 +15,14 @@ using FontFamily = Eto.Drawing.FontFamily;
 using FontStyle = Eto.Drawing.FontStyle;
 using Graphics = Eto.Drawing.Graphics;
 using Image = Eto.Drawing.Image;
+using Pen = Eto.Drawing.Pen;
 using PixelFormat = Eto.Drawing.PixelFormat;
 using PointF = Eto.Drawing.PointF;
 using Rectangle = Eto.Drawing.Rectangle;
 using RectangleF = Eto.Drawing.RectangleF;
 using Size = Eto.Drawing.Size;
 using SizeF = Eto.Drawing.SizeF;
+using SolidBrush = Eto.Drawing.SolidBrush;
 using SystemFonts = Eto.Drawing.SystemFonts;
 using SystemColors = Eto.Drawing.SystemColors;
 
@@ -63,10 +67,25 @@ class HUITimer : WidgetHandler<UITimer>, UITimer.IHandler
   }
 }
 
+// Showing prints the items one a line, ticked ones [x], disabled ones so marked, a sub-menu's items
+// indented under it, and keeps the menu open for the program's Menu command.
 class HContextMenu : WidgetHandler<ContextMenu>, ContextMenu.IHandler
 {
   public ContextMenuSystemItems IncludeSystemItems { get; set; }
-  public void Show(Control relativeTo, PointF? location) => HeadlessPlatform.LastShownMenu = Widget;
+  public void Show(Control relativeTo, PointF? location)
+  {
+    Print(Widget.Items, 1);
+    HeadlessPlatform.LastShownMenu = Widget;
+  }
+  static void Print(IEnumerable<MenuItem> items, int depth)
+  {
+    foreach (var i in items.Where(i => i.Visible))
+    {
+      Console.WriteLine(new string(' ', 2 * depth) + (i is SeparatorMenuItem ? "-"
+        : $"{(i is CheckMenuItem { Checked: true } ? "[x] " : "")}{i.Text}{(i.Enabled ? "" : " (disabled)")}"));
+      if (i is ButtonMenuItem b) Print(b.Items, depth + 1);
+    }
+  }
   public void AddMenu(int index, MenuItem item) { }
   public void RemoveMenu(MenuItem item) { }
   public void Clear() { }
@@ -211,4 +230,97 @@ class HBitmap : WidgetHandler<Bitmap>, Bitmap.IHandler
     public override Color GetPixel(int x, int y) => Color.FromArgb(bitmap._pixels[y * bitmap._width + x]);
     public override void SetPixel(int x, int y, Color color) => bitmap._pixels[y * bitmap._width + x] = color.ToArgb();
   }
+}
+
+// Paints nothing: records each text drawn (in quotes) and each image (as its drawn size) in Drawn.
+// Shapes are taken and dropped; what no OnPaint of the plug-in calls is not supported.
+class HGraphics : WidgetHandler<Graphics>, Graphics.IHandler
+{
+  internal readonly List<string> Drawn = new();
+  public bool AntiAlias { get; set; }
+  public void DrawText(Font font, Brush brush, float x, float y, string text) => Drawn.Add($"\"{text}\"");
+  public void DrawImage(Image image, float x, float y, float width, float height) => Drawn.Add($"image {width:0}x{height:0}");
+  public SizeF MeasureString(Font font, string text) => font.MeasureString(text);
+  public void DrawLine(Pen pen, float startx, float starty, float endx, float endy) { }
+  public void DrawRectangle(Pen pen, float x, float y, float width, float height) { }
+  public void FillRectangle(Brush brush, float x, float y, float width, float height) { }
+  public void DrawArc(Pen pen, float x, float y, float width, float height, float startAngle, float sweepAngle) { }
+  public void FillPath(Brush brush, IGraphicsPath path) { }
+  public float PointsPerPixel => throw new NotSupportedException();
+  public PixelOffsetMode PixelOffsetMode { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+  public ImageInterpolation ImageInterpolation { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+  public bool IsRetained => throw new NotSupportedException();
+  public IMatrix CurrentTransform => throw new NotSupportedException();
+  public RectangleF ClipBounds => throw new NotSupportedException();
+  public void CreateFromImage(Bitmap image) => throw new NotSupportedException();
+  public void DrawLines(Pen pen, IEnumerable<PointF> points) => throw new NotSupportedException();
+  public void DrawPolygon(Pen pen, IEnumerable<PointF> points) => throw new NotSupportedException();
+  public void FillEllipse(Brush brush, float x, float y, float width, float height) => throw new NotSupportedException();
+  public void DrawEllipse(Pen pen, float x, float y, float width, float height) => throw new NotSupportedException();
+  public void FillPie(Brush brush, float x, float y, float width, float height, float startAngle, float sweepAngle) => throw new NotSupportedException();
+  public void DrawPath(Pen pen, IGraphicsPath path) => throw new NotSupportedException();
+  public void DrawImage(Image image, float x, float y) => throw new NotSupportedException();
+  public void DrawImage(Image image, RectangleF source, RectangleF destination) => throw new NotSupportedException();
+  public void DrawText(FormattedText formattedText, PointF location) => throw new NotSupportedException();
+  public void Flush() => throw new NotSupportedException();
+  public void TranslateTransform(float offsetX, float offsetY) => throw new NotSupportedException();
+  public void RotateTransform(float angle) => throw new NotSupportedException();
+  public void ScaleTransform(float scaleX, float scaleY) => throw new NotSupportedException();
+  public void MultiplyTransform(IMatrix matrix) => throw new NotSupportedException();
+  public void SaveTransform() => throw new NotSupportedException();
+  public void RestoreTransform() => throw new NotSupportedException();
+  public void SetClip(RectangleF rectangle) => throw new NotSupportedException();
+  public void SetClip(IGraphicsPath path) => throw new NotSupportedException();
+  public void ResetClip() => throw new NotSupportedException();
+  public void Clear(SolidBrush brush) => throw new NotSupportedException();
+}
+
+// A filled polygon is painted as a path of lines; the path keeps nothing, as the graphics draws none.
+class HGraphicsPath : GraphicsPath.IHandler
+{
+  public object ControlObject => this;
+  public void AddLines(IEnumerable<PointF> points) { }
+  public void Dispose() { }
+  public RectangleF Bounds => throw new NotSupportedException();
+  public FillMode FillMode { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+  public bool IsEmpty => throw new NotSupportedException();
+  public PointF CurrentPoint => throw new NotSupportedException();
+  public void AddLine(float startX, float startY, float endX, float endY) => throw new NotSupportedException();
+  public void LineTo(float x, float y) => throw new NotSupportedException();
+  public void MoveTo(float x, float y) => throw new NotSupportedException();
+  public void AddArc(float x, float y, float width, float height, float startAngle, float sweepAngle) => throw new NotSupportedException();
+  public void AddBezier(PointF start, PointF control1, PointF control2, PointF end) => throw new NotSupportedException();
+  public void AddCurve(IEnumerable<PointF> points, float tension) => throw new NotSupportedException();
+  public void AddEllipse(float x, float y, float width, float height) => throw new NotSupportedException();
+  public void AddRectangle(float x, float y, float width, float height) => throw new NotSupportedException();
+  public void AddPath(IGraphicsPath path, bool connect) => throw new NotSupportedException();
+  public void Transform(IMatrix matrix) => throw new NotSupportedException();
+  public void StartFigure() => throw new NotSupportedException();
+  public void CloseFigure() => throw new NotSupportedException();
+  public IGraphicsPath Clone() => throw new NotSupportedException();
+  public bool FillContains(PointF point) => throw new NotSupportedException();
+  public bool StrokeContains(Pen pen, PointF point) => throw new NotSupportedException();
+}
+
+// A brush is its colour and a pen its brush and thickness; nothing reads them back.
+class HSolidBrush : SolidBrush.IHandler
+{
+  public object Create(Color color) => color;
+  public Color GetColor(SolidBrush widget) => throw new NotSupportedException();
+  public void SetColor(SolidBrush widget, Color color) => throw new NotSupportedException();
+}
+
+class HPen : Pen.IHandler
+{
+  public object Create(Brush brush, float thickness) => (brush, thickness);
+  public Brush GetBrush(Pen widget) => throw new NotSupportedException();
+  public float GetThickness(Pen widget) => throw new NotSupportedException();
+  public void SetThickness(Pen widget, float thickness) => throw new NotSupportedException();
+  public PenLineJoin GetLineJoin(Pen widget) => throw new NotSupportedException();
+  public void SetLineJoin(Pen widget, PenLineJoin lineJoin) => throw new NotSupportedException();
+  public PenLineCap GetLineCap(Pen widget) => throw new NotSupportedException();
+  public void SetLineCap(Pen widget, PenLineCap lineCap) => throw new NotSupportedException();
+  public float GetMiterLimit(Pen widget) => throw new NotSupportedException();
+  public void SetMiterLimit(Pen widget, float miterLimit) => throw new NotSupportedException();
+  public void SetDashStyle(Pen widget, DashStyle dashStyle) => throw new NotSupportedException();
 }
