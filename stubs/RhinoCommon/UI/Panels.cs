@@ -2,7 +2,8 @@
 
 namespace Rhino.UI;
 
-// Registered panel classes are created on first open, loaded when shown and unloaded when closed.
+// Registered panel classes are created on first open, loaded when shown and unloaded when closed. A
+// plug-in loaded again (the program run again in-process) registers afresh and gets a new panel.
 public static partial class Panels
 {
   static readonly HashSet<Type> Registered = new();
@@ -28,8 +29,11 @@ public static partial class Panels
     Visible.Add(panelType);
     Rhino.UI.Headless.HeadlessPlatform.Load(panel);
   }
-  public static void RegisterPanel(PlugIn plugIn, Type panelType, string caption, Assembly iconAssembly, string iconResourceId, PanelType panelType2) =>
+  public static void RegisterPanel(PlugIn plugIn, Type panelType, string caption, Assembly iconAssembly, string iconResourceId, PanelType panelType2)
+  {
     Registered.Add(panelType);
+    Created.Remove(panelType);
+  }
   // Host side: the panels that are open now, for the program to print and click.
   internal static IReadOnlyList<Eto.Forms.Panel> OpenPanels => Visible.Select(t => Created[t]).ToList();
 }
