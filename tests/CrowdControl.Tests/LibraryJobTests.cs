@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Xunit;
 using static CrowdControl.Tests.ProgramTests;
 
@@ -26,7 +25,6 @@ public class LibraryJobTests
             "Save " + Path.Combine(library, "Dropped.3dm"), "Click Refresh", "Panel");
         Assert.Matches(@"(?m)^[> ] +Dropped$", output);
         Assert.Contains(">   Trees  (0)", output);
-        var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(Folder, "StandInHost", "PlugIns", "CrowdControlPlugin.json")));
-        Assert.Equal(library, (string)settings["LibraryFolder"]);
+        Assert.Equal(library, (string)Settings()["LibraryFolder"]);
     }
 }

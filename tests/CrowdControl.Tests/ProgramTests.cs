@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -52,6 +53,9 @@ public class ProgramTests
                 @"^[* ](\S+) .* box=[^,]+,([^,]+),\S+ .*CrowdControl_Crowd=(\S+)", RegexOptions.Multiline)
             .Select(m => (m.Groups[1].Value, m.Groups[3].Value, double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)))
             .ToList();
+
+    // The plug-in's settings file as the last run left it.
+    internal static JsonNode Settings() => JsonNode.Parse(File.ReadAllText(Path.Combine(Folder, "StandInHost", "PlugIns", "CrowdControlPlugin.json")));
 
     internal static string Before(string output, string line) => output[..output.LastIndexOf("Command: " + line, StringComparison.Ordinal)];
 
