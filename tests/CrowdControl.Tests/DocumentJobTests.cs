@@ -47,15 +47,12 @@ public class DocumentJobTests
     }
 
     // A block edit asks; Update writes the library object, closing the question keeps the edit in the
-    // document, New library object… saves the edit as a new object that the crowd then uses. The new
-    // object is deleted at the end, as the program keeps its panel, and the panel its library list,
-    // from one run to the next.
+    // document, New library object… saves the edit as a new object that the crowd then uses.
     [Fact]
     public void ABlockEditAsksAndEachAnswerIsCarriedOut()
     {
         const string edit = "BlockEdit CrowdControl_Solids::Cube 0,0,1";
-        var output = Run(Plan, [.. Populate, edit, "Update 'Cube'", edit, "Esc", "Panel", edit, "New library object…", "", "Panel",
-            "Menu Delete", "Yes"]);
+        var output = Run(Plan, [.. Populate, edit, "Update 'Cube'", edit, "Esc", "Panel", edit, "New library object…", "", "Panel"]);
         Assert.Contains("Block edit kept in this document only — library 'Cube' unchanged.", Before(output, "BlockEdit"));
         Assert.Contains("Saved as 'Cube 01'; this crowd now uses it.", After(output, "Panel"));
         // The library's cube was raised once, by Update, and not by the edit kept in the document.
