@@ -8,7 +8,6 @@ namespace CrowdControl.Tests;
 // Issue 16: the arrangement settings, each by its effect on the members.
 public class ArrangementJobTests
 {
-    static readonly string Sphere = Path.Combine(Root(), "stubs", "models", "sphere.3dm");
     static readonly string[] PopulateRing = { "CrowdControl", "SelName Ring", "Tree Cube", "Click Populate" };
 
     // The crowd members the last What listed: kind and box (min x, y, z, max x, y, z).

@@ -30,7 +30,7 @@ public class DocumentJobTests
     [Fact]
     public void AMappingChangeRebuildsAUvCrowd()
     {
-        var output = Run(Path.Combine(Root(), "stubs", "models", "mesh.3dm"),
+        var output = Run(Path.Combine(Models, "mesh.3dm"),
             "CrowdControl", "SelName Terrain", "Tree Cube", "Choose Fit UV", "Click Populate", "What", "Mapping Terrain sphere", "What");
         Assert.NotEmpty(Members(output));
         Assert.NotEqual(Members(Before(output, "Mapping")).Count, Members(output).Count);

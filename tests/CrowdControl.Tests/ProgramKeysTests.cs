@@ -20,8 +20,7 @@ public class ProgramKeysTests
     [Fact]
     public void EscapeStopsADeformAndLeavesTheCrowd()
     {
-        var sphere = Path.Combine(Root(), "stubs", "models", "sphere.3dm");
-        var output = Run(sphere, "CrowdControl", "SelName Ring", "Tree Cube", "Check Values on", "Type Scale 3", "Click Populate",
+        var output = Run(Sphere, "CrowdControl", "SelName Ring", "Tree Cube", "Check Values on", "Type Scale 3", "Click Populate",
             "Check Deform to surface on", "OK", "Esc", "Panel", "What");
         Assert.Contains("Stopped — the crowd is unchanged.", output);
         Assert.Contains("[ ] Deform to surface", output);

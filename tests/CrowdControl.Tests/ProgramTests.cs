@@ -11,7 +11,7 @@ namespace CrowdControl.Tests;
 // Issue 9: the jobs a user does first, typed into the program in-process as a user would type them.
 public class ProgramTests
 {
-    internal static readonly string Plan = Path.Combine(Root(), "stubs", "models", "plan.3dm");
+    internal static readonly string Models = Path.Combine(Root(), "stubs", "models"), Plan = Path.Combine(Models, "plan.3dm"), Sphere = Path.Combine(Models, "sphere.3dm");
     internal static readonly string[] Populate = { "CrowdControl", "SelName Rectangle", "Tree Cube", "Click Populate" };
 
     internal static string Root()
@@ -123,7 +123,7 @@ public class ProgramTests
     [Fact]
     public void FacesPickedByIndexMakeTheRegion()
     {
-        var output = Run(Path.Combine(Root(), "stubs", "models", "box.3dm"), "CrowdControl", "SelName Subd 0 1 2", "Panel", "SelName Box 99");
+        var output = Run(Path.Combine(Models, "box.3dm"), "CrowdControl", "SelName Subd 0 1 2", "Panel", "SelName Box 99");
         Assert.Contains("3 faces of a SubD", output);
         Assert.DoesNotContain("selected", After(output, "SelName"));
     }

@@ -7,8 +7,6 @@ namespace CrowdControl.Tests;
 // Issue 16: arming, picking, extracting and linking the region, typed into the program as a user would type them.
 public class RegionJobTests
 {
-    static readonly string Sphere = Path.Combine(Root(), "stubs", "models", "sphere.3dm");
-
     // An open curve is refused; a whole object and faces of an object arm.
     [Fact]
     public void AWholeObjectAndFacesOfOneArmAndAnOpenCurveIsRefused()
