@@ -1,7 +1,6 @@
-using System.Globalization;
-using System.Text.RegularExpressions;
 using Xunit;
 using static CrowdControl.Tests.ProgramTests;
+using Member = (string Id, string Crowd, string Kind, double[] Box);
 
 namespace CrowdControl.Tests;
 
@@ -10,18 +9,11 @@ public class ArrangementJobTests
 {
     static readonly string[] PopulateRing = { "CrowdControl", "SelName Ring", "Tree Cube", "Click Populate" };
 
-    // The crowd members the last What listed: kind and box (min x, y, z, max x, y, z).
-    static List<(string Kind, double[] Box)> Listed(string output) =>
-        Regex.Matches(output[Math.Max(0, output.LastIndexOf("Command: What", StringComparison.Ordinal))..],
-                @"^[* ]\S+ \S+ (\S+) .*? box=(\S+)\.\.(\S+) .*CrowdControl_Crowd=", RegexOptions.Multiline)
-            .Select(m => (m.Groups[1].Value, $"{m.Groups[2]},{m.Groups[3]}".Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray()))
-            .ToList();
-
     // The x each row of members starts at: one for aligned rows, two for staggered ones.
-    static List<double> RowStarts(IEnumerable<(string Kind, double[] Box)> members) =>
+    static List<double> RowStarts(IEnumerable<Member> members) =>
         members.GroupBy(m => m.Box[1]).Select(row => row.Min(m => m.Box[0])).Distinct().ToList();
 
-    static double Height((string Kind, double[] Box) m) => m.Box[5] - m.Box[2];
+    static double Height(Member m) => m.Box[5] - m.Box[2];
 
     // Pattern: Hex staggers the rows, Grid aligns them.
     [Fact]
@@ -72,7 +64,7 @@ public class ArrangementJobTests
     public void SpacingSetsTheGapsAndTheLockCarriesXToY()
     {
         var output = Run(Plan, [.. Populate, "Check Values on", "Type Spacing X 0.5", "What", "Check Spacing off", "Type Spacing Y 1", "What"]);
-        static (double X, double Y) Pitch(List<(string Kind, double[] Box)> members)
+        static (double X, double Y) Pitch(List<Member> members)
         {
             var rows = members.Select(m => m.Box[1]).Distinct().Order().ToList();
             var row = members.Where(m => m.Box[1] == rows[0]).Select(m => m.Box[0]).Order().ToList();
@@ -154,7 +146,7 @@ public class ArrangementJobTests
     {
         var output = Run(Plan, [.. Populate, "What", "SelId {member}", "Redraw", "Check Viewport handles off", "Redraw"]);
         Assert.Contains("Badge: ", Before(output, "Check Viewport handles off"));
-        Assert.DoesNotContain("Badge", output[output.LastIndexOf("Command: Redraw", StringComparison.Ordinal)..]);
+        Assert.DoesNotContain("Badge", After(output, "Redraw"));
     }
 
     // Match…: the Rectangle's crowd, turned to Grid, takes the Circle crowd's Hex (the Circle lies past x = 17).

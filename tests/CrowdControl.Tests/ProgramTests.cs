@@ -47,12 +47,17 @@ public class ProgramTests
         }
     }
 
-    // The crowd members the last What listed: id, crowd id and the lowest Y of its box.
-    internal static List<(string Id, string Crowd, double MinY)> Members(string output) =>
+    // The crowd members the last What listed: id, crowd id, kind and box (min x, y, z, max x, y, z).
+    internal static List<(string Id, string Crowd, string Kind, double[] Box)> Listed(string output) =>
         Regex.Matches(output[Math.Max(0, output.LastIndexOf("Command: What", StringComparison.Ordinal))..],
-                @"^[* ](\S+) .* box=[^,]+,([^,]+),\S+ .*CrowdControl_Crowd=(\S+)", RegexOptions.Multiline)
-            .Select(m => (m.Groups[1].Value, m.Groups[3].Value, double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)))
+                @"^[* ](\S+) \S+ (\S+) .*? box=(\S+)\.\.(\S+) .*CrowdControl_Crowd=(\S+)", RegexOptions.Multiline)
+            .Select(m => (m.Groups[1].Value, m.Groups[5].Value, m.Groups[2].Value,
+                $"{m.Groups[3]},{m.Groups[4]}".Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray()))
             .ToList();
+
+    // The same members by id, crowd id and the lowest Y of its box.
+    internal static List<(string Id, string Crowd, double MinY)> Members(string output) =>
+        Listed(output).Select(m => (m.Id, m.Crowd, m.Box[1])).ToList();
 
     // The plug-in's settings file as the last run left it.
     internal static JsonNode Settings() => JsonNode.Parse(File.ReadAllText(Path.Combine(Folder, "StandInHost", "PlugIns", "CrowdControlPlugin.json")));
