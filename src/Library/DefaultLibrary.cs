@@ -396,7 +396,7 @@ internal static class DefaultLibrary
 
       // No unit system is set, so readers that convert units apply a factor of 1 and the
       // unit-sized default keeps its size in any model.
-      var file = new File3dm { Settings = { ModelUnitSystem = UnitSystem.None } };
+      using var file = new File3dm { Settings = { ModelUnitSystem = UnitSystem.None } };
       add(file);
       file.Write(path, new File3dmWriteOptions());
     }

@@ -93,7 +93,7 @@ public sealed class LibraryItem
       return result;
     }
 
-    var file = File3dm.Read(FilePath);
+    using var file = File3dm.Read(FilePath);
     if (file == null)
     {
       return result;

@@ -380,7 +380,7 @@ namespace CrowdControl.Library
 
                 // The document's unit system travels with the file, so the item keeps its real
                 // size when read back.
-                var file = new File3dm { Settings = { ModelUnitSystem = doc.ModelUnitSystem } };
+                using var file = new File3dm { Settings = { ModelUnitSystem = doc.ModelUnitSystem } };
                 foreach (var obj in selected)
                 {
                     var geom = obj?.Geometry;
@@ -423,7 +423,7 @@ namespace CrowdControl.Library
                 if (File.Exists(path) && !overwrite) { error = $"An object named '{safeName}' already exists."; return null; }
 
                 var attrs = attributes?.ToList();
-                var file = new File3dm { Settings = { ModelUnitSystem = units } };
+                using var file = new File3dm { Settings = { ModelUnitSystem = units } };
                 // i advances only for non-null geometry, so attributes pair with the non-null
                 // geometries in order; a null entry does not use up an attribute.
                 int i = 0;

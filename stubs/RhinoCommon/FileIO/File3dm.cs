@@ -12,13 +12,15 @@ namespace Rhino.FileIO;
 //    "mappings":{"1":{"mapping":{"type":"TextureMapping",..},"xform":[16 numbers, row by row; what the object went through since]}}}],
 //  "strings":{"section":{"entry":"value"}}}
 // A block instance's geometry is {"type":"InstanceReference","definition":"Block","xform":[..]}.
-public partial class File3dm
+public partial class File3dm : IDisposable
 {
   internal readonly List<Layer> Layers = new();
   internal readonly List<InstanceDefinition> Definitions = new();
   internal readonly Dictionary<string, Dictionary<string, string>> Strings = new();
 
   public File3dm() { }
+  // The stand-in holds no native memory, so there is nothing to release.
+  public void Dispose() { }
   public static File3dm Read(string path)
   {
     try { return Parse(path); }
