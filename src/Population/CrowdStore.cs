@@ -145,14 +145,12 @@ namespace CrowdControl.Population
       Set(doc, s, "WholeBase", d.WholeBase ? "1" : "0");
       Set(doc, s, "RegionUnlinked", d.RegionUnlinked ? "1" : "0");
       Set(doc, s, "RegionId", d.RegionId.ToString());
-      // With no curve the old RegionCurve string is left in place, unlike GuideCurve, which is
-      // cleared to empty.
-      if (d.RegionCurve != null)
-        try
-        {
-          Set(doc, s, "RegionCurve", d.RegionCurve.ToJSON(new SerializationOptions()));
-        }
-        catch { }
+      // With no curve the old RegionCurve string is cleared to empty, as GuideCurve's is.
+      try
+      {
+        Set(doc, s, "RegionCurve", d.RegionCurve != null ? d.RegionCurve.ToJSON(new SerializationOptions()) : "");
+      }
+      catch { }
     }
 
     public static CrowdData Load(RhinoDoc doc, Guid crowdId)

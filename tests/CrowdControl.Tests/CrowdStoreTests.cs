@@ -36,6 +36,18 @@ public class CrowdStoreTests
     }
 
     [Fact]
+    public void ARegionCurveTakenAwayStaysAwayWhenSavedAgain()
+    {
+        var doc = RhinoDoc.CreateHeadless(null);
+        var data = new CrowdData { CrowdId = Guid.NewGuid(), ItemKey = "Cube", RegionCurve = new LineCurve(Point3d.Origin, new Point3d(3, 4, 0)) };
+        CrowdStore.Save(doc, data);
+        data.RegionCurve = null;
+        CrowdStore.Save(doc, data);
+
+        Assert.Null(CrowdStore.Load(doc, data.CrowdId).RegionCurve);
+    }
+
+    [Fact]
     public void SweepForgetsACrowdWhoseMembersAreGone()
     {
         var doc = RhinoDoc.CreateHeadless(null);
