@@ -590,8 +590,9 @@ namespace CrowdControl.Population
                     if (face.IsQuad)
                         projected += ProjectedTriangleArea(vertices[face.A], vertices[face.C], vertices[face.D]);
                 }
-                // A closed body projects both its top and its underside.
-                total += projected * 0.5;
+                // A closed body projects both its top and its underside; an open sheet only once.
+                bool closed = g is Brep brep ? brep.IsSolid : g is Extrusion extrusion ? extrusion.IsSolid : mesh.IsClosed;
+                total += closed ? projected * 0.5 : projected;
             }
             return total;
         }

@@ -12,12 +12,12 @@ public class PopulatorTests
 {
     static readonly Curve Rectangle = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 6, 0), new Point3d(0, 6, 0), new Point3d(0, 0, 0) });
 
-    // Populates with a unit cube written to a model of its own.
-    static PopulateResult Populate(RhinoDoc doc, Curve region, ArrangementPattern pattern, PopulateOptions options)
+    // Populates with a unit cube (or the item given) written to a model of its own.
+    static PopulateResult Populate(RhinoDoc doc, Curve region, ArrangementPattern pattern, PopulateOptions options, Brep item = null)
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".3dm");
         var model = new File3dm();
-        model.Objects.AddBrep(new Box(Plane.WorldXY, new Interval(-0.5, 0.5), new Interval(-0.5, 0.5), new Interval(0, 1)).ToBrep());
+        model.Objects.AddBrep(item ?? new Box(Plane.WorldXY, new Interval(-0.5, 0.5), new Interval(-0.5, 0.5), new Interval(0, 1)).ToBrep());
         model.Write(path, new File3dmWriteOptions());
         var result = Populator.Populate(doc, region, new LibraryItem(path, "Test::Block"), ArrangementChoice.Resolve(pattern, ArrangementFit.Flat), options);
         File.Delete(path);
@@ -47,6 +47,18 @@ public class PopulatorTests
         Assert.Empty(CrowdStore.FindMembers(doc, result.CrowdId));
         Assert.Empty(doc.Objects);
         Assert.NotNull(doc.InstanceDefinitions.Find("CrowdControl_Test::Block"));
+    }
+
+    // An open flat sheet covers its footprint once, so a square one is as boxy as the cube: hex rows as far apart.
+    [Fact]
+    public void AFlatSquareSheetPacksAsTheCubeDoes()
+    {
+        var doc = RhinoDoc.New();
+        var square = new PolylineCurve(new[] { new Point3d(-0.5, -0.5, 0), new Point3d(0.5, -0.5, 0), new Point3d(0.5, 0.5, 0), new Point3d(-0.5, 0.5, 0), new Point3d(-0.5, -0.5, 0) });
+        int cubes = Populate(doc, Rectangle, ArrangementPattern.Hex, new PopulateOptions()).Ids.Count;
+        var sheets = Populate(doc, Rectangle, ArrangementPattern.Hex, new PopulateOptions(), Brep.CreatePlanarBreps(square, 1e-6)[0]);
+        Assert.True(sheets.Ok, sheets.Error);
+        Assert.Equal(cubes, sheets.Ids.Count);
     }
 
     // Issue 15: Flat on chosen faces lays its lattice over them and drapes it onto them.
