@@ -460,9 +460,11 @@ namespace CrowdControl.Arrangement
                     {
                         var extrusionParts = Mesh.CreateFromBrep(extrusion.ToBrep(), MeshingParameters.FastRenderMesh);
                         if (extrusionParts is null) return null;
-                        // Only the first part of the brep mesh is used, so an extrusion meshed
-                        // this way may be left with part of its faces.
-                        rendered = extrusionParts.FirstOrDefault();
+                        rendered = new Mesh();
+                        foreach (var part in extrusionParts)
+                        {
+                            if (part is not null) rendered.Append(part);
+                        }
                     }
                     return rendered;
                 }

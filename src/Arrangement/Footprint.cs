@@ -51,7 +51,7 @@ internal static class Footprint
 
             bestDepth = gap;
             // The push points from A toward B, moving B away from A.
-            bestAxis = delta * axis >= 0 ? -axis : axis;
+            bestAxis = delta * axis >= 0 ? axis : -axis;
         }
 
         if (bestDepth >= double.MaxValue || bestAxis.IsZero)

@@ -560,12 +560,13 @@ namespace CrowdControl.Arrangement
             var meshBox = surface.Mesh?.GetBoundingBox(true) ?? BoundingBox.Empty;
 
             return string.Format(CultureInfo.InvariantCulture,
-                "{0}|{1}|{2:F4}|{3:F4}|{4:F4},{5:F4},{6:F4}|{7:F4},{8:F4},{9:F4}|{10}|{11}|{12:F4},{13:F4},{14:F4}|{15}|{16}",
+                "{0}|{1}|{2:F4}|{3:F4}|{4:F4},{5:F4},{6:F4}|{7:F4},{8:F4},{9:F4}|{10}|{11}|{12:F4},{13:F4},{14:F4}|{15}|{16}|{17:F4},{18:F4},{19:F4}",
                 surface.ObjectId, surface.SourceSerial, maxEdge, region.GetLength(),
                 box.Min.X, box.Min.Y, box.Min.Z, box.Max.X, box.Max.Y, box.Max.Z,
                 region.SpanCount, surface.Mesh?.Vertices.Count ?? 0,
                 meshBox.Max.X - meshBox.Min.X, meshBox.Max.Y - meshBox.Min.Y, meshBox.Max.Z - meshBox.Min.Z,
-                seed.IsValid ? $"{seed.X:F4},{seed.Y:F4},{seed.Z:F4}" : "auto", Facing(surface));
+                seed.IsValid ? $"{seed.X:F4},{seed.Y:F4},{seed.Z:F4}" : "auto", Facing(surface),
+                meshBox.Min.X, meshBox.Min.Y, meshBox.Min.Z);
         }
 
         /// <summary>Whether the filled region's border is far longer than the curve — so the fill found its way out.</summary>

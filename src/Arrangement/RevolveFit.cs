@@ -282,9 +282,9 @@ namespace CrowdControl.Arrangement
                 {
                     // The stagger only shifts rings on a full turn; an open sweep keeps its ends
                     // at the sweep limits.
-                    double angle = wraps ?
+                    double angle = revolved.Sweep.T0 + (wraps ?
                         sweep * (i + phase) / count :
-                        sweep * i / count;
+                        sweep * i / count);
 
                     Point3d p = point;
 

@@ -183,7 +183,7 @@ namespace CrowdControl.Arrangement
             MeshRegion region = Region(input, stepX, out string regionError);
             if (region == null && !input.WholeBase)
             {
-                bool chosen = input.RegionOnSurface != null || input.Region != null;
+                bool chosen = input.RegionFaces?.Count > 0 || input.RegionOnSurface != null || input.Region != null;
                 if (chosen)
                 {
                     LastError = regionError ?? "Could not work out which side of the region curve to fill.";

@@ -13,13 +13,13 @@ public class PopulatorTests
     static readonly Curve Rectangle = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 6, 0), new Point3d(0, 6, 0), new Point3d(0, 0, 0) });
 
     // Populates with a unit cube written to a model of its own.
-    static PopulateResult Populate(RhinoDoc doc, Curve region, ArrangementPattern pattern, PopulateOptions options)
+    static PopulateResult Populate(RhinoDoc doc, Curve region, ArrangementPattern pattern, PopulateOptions options, ArrangementFit fit = ArrangementFit.Flat)
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".3dm");
         var model = new File3dm();
         model.Objects.AddBrep(new Box(Plane.WorldXY, new Interval(-0.5, 0.5), new Interval(-0.5, 0.5), new Interval(0, 1)).ToBrep());
         model.Write(path, new File3dmWriteOptions());
-        var result = Populator.Populate(doc, region, new LibraryItem(path, "Test::Block"), ArrangementChoice.Resolve(pattern, ArrangementFit.Flat), options);
+        var result = Populator.Populate(doc, region, new LibraryItem(path, "Test::Block"), ArrangementChoice.Resolve(pattern, fit), options);
         File.Delete(path);
         return result;
     }
@@ -64,5 +64,17 @@ public class PopulatorTests
             Assert.All(faces.Ids.Select(id => doc.Objects.FindId(id).Geometry.GetBoundingBox(true)),
                 b => Assert.True(Math.Abs(b.Min.Z - 4) < 1e-6 && b.Min.X > -1e-6 && b.Min.Y > -1e-6 && b.Max.X < 10 + 1e-6 && b.Max.Y < 6 + 1e-6, $"{b}"));
         }
+    }
+
+    // A UV fit on faces the box no longer has says so, rather than covering the whole box.
+    [Fact]
+    public void UvOnFacesTheBoxNoLongerHasFailsWithTheRegionsError()
+    {
+        var doc = RhinoDoc.New();
+        var box = doc.Objects.FindId(doc.Objects.Add(new Box(Plane.WorldXY, new Interval(0, 10), new Interval(0, 6), new Interval(0, 4)).ToBrep(), null));
+        var result = Populate(doc, null, ArrangementPattern.Grid,
+            new PopulateOptions { SpacingX = 1, SpacingY = 1, Base = BaseSurface.FromObject(box), RegionFaces = new[] { 6 }, UseSurfaceUv = true }, ArrangementFit.Uv);
+        Assert.False(result.Ok);
+        Assert.Contains("no longer part of this object", result.Error);
     }
 }

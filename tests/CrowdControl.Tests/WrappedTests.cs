@@ -72,4 +72,23 @@ public class WrappedTests
         Assert.True(revolved.Axis.ClosestPoint(new Point3d(1, 2, 5), false).DistanceTo(new Point3d(1, 2, 5)) < 0.2);
         Assert.True(RevolveFit.RadiusVaries(revolved));
     }
+
+    [Fact]
+    public void UvBandsFillAPartRevolutionFromItsStartAngle()
+    {
+        // A wall of radius 5 turned from a quarter turn to a half turn: it lies where x < 0 < y.
+        var wall = RevSurface.Create(new LineCurve(new Point3d(5, 0, 0), new Point3d(5, 0, 6)), new Line(Point3d.Origin, new Point3d(0, 0, 1)), Math.PI / 2, Math.PI);
+        var doc = RhinoDoc.CreateHeadless(null);
+        var based = BaseSurface.FromObject(doc.Objects.FindId(doc.Objects.Add(Brep.CreateFromRevSurface(wall, false, false), null)));
+        var input = new ArrangementInput
+        {
+            Base = based, WholeBase = true, Plane = Plane.WorldXY, GuideUvMesh = based.UvMesh(doc), UseSurfaceUv = true,
+            FootprintWidth = 1, FootprintDepth = 1, SpacingX = 0.5, SpacingY = 0.5,
+        };
+        var uv = new UvArrangement(PackMode.Grid);
+        var placed = uv.Generate(input).Select(p => p.Frame.Origin).ToList();
+        Assert.True(uv.LastBanded);
+        Assert.All(placed, p => Assert.True(p.X < 1e-6 && p.Y > -1e-6, $"{p}"));
+        Assert.Contains(placed, p => p.X < -2 && p.Y > 2);
+    }
 }
