@@ -138,6 +138,9 @@ namespace CrowdControl.UI
         return;
       }
       SetRegion(id, how, chooseDefaultFit);
+      // An object that could not be meshed leaves the region unarmed, with SetRegion's label
+      // saying why.
+      if (_base == null) return;
       // SetRegion clears _regionFaces and sets _wholeBase, so the faces are added and the flag
       // cleared after it.
       _regionFaces.AddRange(faces);
@@ -344,6 +347,8 @@ namespace CrowdControl.UI
         }
         if (faces.Count > 0)
         {
+          // Sorted as the auto-arm sorts them, so the faces left selected compare as the same region.
+          faces.Sort();
           SetFaceRegion(owner, faces, "picked", true);
           return;
         }
@@ -375,7 +380,8 @@ namespace CrowdControl.UI
         CrowdStore.Save(doc, data);
       }
       _crowdRegion = curve;
-      SetRegion(added, "extracted");
+      // The crowd's own region comes back, so its fit, seed and values are kept.
+      SetRegion(added, "extracted", false);
       doc.Views.Redraw();
       SetStatus("Region curve restored from the crowd.");
     }

@@ -147,7 +147,7 @@ namespace CrowdControl.UI
     // 0: keep the edit in the document only; 1: update the library object; 2: a new library object.
     int AskBlockEditChoice(string itemName, bool exists)
     {
-      var dlg = new Dialog<int>
+      using var dlg = new Dialog<int>
       {
         Title = "Block edited",
         Padding = new Padding(14),

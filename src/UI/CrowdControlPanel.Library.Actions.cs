@@ -109,7 +109,7 @@ namespace CrowdControl.UI
       CollectFolders(lib.BuildTree(), destinations);
       var labels = destinations.Select(f => RelativeLabel(lib.Folder, f)).ToArray();
 
-      var pick = new Dialog<bool>
+      using var pick = new Dialog<bool>
       {
         Title = "Move to folder",
         Padding = new Padding(10),

@@ -431,6 +431,9 @@ namespace CrowdControl.UI
                 if (_data.RegionUnlinked)
                 {
                     RhinoApp.WriteLine("Crowd Control: region unlinked — the crowd stays as it is. Open the panel and press Link to follow the region again, or Update to rebuild it now with these settings.");
+                    // Saved without rebuilding, as the menu path does, so the dragged values are
+                    // kept for when the region is linked again.
+                    CrowdStore.Save(doc, _data);
                     return;
                 }
 

@@ -75,7 +75,7 @@ namespace CrowdControl.UI
       if (_checked) { g.FillRectangle(line, body); }
       else { g.DrawRectangle(line, body); }
 
-      Pen pen = new Pen(line, _checked ? 1.6f : 1.4f);
+      using Pen pen = new Pen(line, _checked ? 1.6f : 1.4f);
       float r = 3.2f;   // shackle radius
       if (_checked)
       {

@@ -1005,7 +1005,12 @@ namespace CrowdControl.UI
                     // The offset keeps the point under the cursor fixed relative to the anchor, so
                     // the badge does not jump to centre on the cursor when grabbed.
                     _grabOffset = new PointF(frame.Anchor.X - cursor.X, frame.Anchor.Y - cursor.Y);
-                    _grabbedAnchor = _owner.Anchor;
+                    // The anchor as drawn, clamped clear of the edges, so a click on a badge pulled
+                    // in from the stored anchor is not taken for a move.
+                    Size size = m.View?.ActiveViewport?.Size ?? new Size(0, 0);
+                    _grabbedAnchor = size.Width > 0 && size.Height > 0
+                        ? new PointF(frame.Anchor.X / size.Width, frame.Anchor.Y / size.Height)
+                        : _owner.Anchor;
                     _dragging = true;
                 }
 

@@ -29,6 +29,16 @@ public class HandleJobTests
         Assert.True(Members(output).Count < Members(Before(output, "Mouse down")).Count);
     }
 
+    // Dragging a grip on an unlinked crowd keeps the crowd as it is but saves the value with it (panel closed).
+    [Fact]
+    public void DraggingAGripOnAnUnlinkedCrowdSavesItsValue()
+    {
+        var saved = Path.Combine(AppData.Folder, Guid.NewGuid() + ".3dm");
+        Run(Plan, [.. Populate, "Click Unlink", "CrowdControl", .. Member, "Mouse down 865 618", "Mouse move 900 638", "Mouse up 900 638", "Save " + saved]);
+        var spacing = Regex.Match(File.ReadAllText(saved), @"""SpacingX"":""([^""]+)""").Groups[1].Value;
+        Assert.True(double.Parse(spacing, CultureInfo.InvariantCulture) > 0);
+    }
+
     // Hovering a grip shows its value.
     [Fact]
     public void HoveringAGripShowsItsValue()
