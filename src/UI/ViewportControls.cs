@@ -1210,6 +1210,8 @@ namespace CrowdControl.UI
                     }
 
                     large.Dispose();
+                    // The sprite of the old size is released as this one replaces it.
+                    _sprite?.Dispose();
                     _sprite = new DisplayBitmap(small);
                     _spritePixels = pixels;
                 }

@@ -2,8 +2,9 @@
 
 namespace Rhino.Display;
 
-public partial class DisplayBitmap
+public partial class DisplayBitmap : IDisposable
 {
   public DisplayBitmap(Bitmap bitmap) => Bitmap = bitmap;
   internal Bitmap Bitmap { get; }
+  public void Dispose() => Bitmap.Dispose();
 }
