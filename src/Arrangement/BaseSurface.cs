@@ -458,13 +458,8 @@ namespace CrowdControl.Arrangement
                     var rendered = extrusion.GetMesh(MeshType.Render);
                     if (rendered is null)
                     {
-                        var extrusionParts = Mesh.CreateFromBrep(extrusion.ToBrep(), MeshingParameters.FastRenderMesh);
-                        if (extrusionParts is null) return null;
-                        rendered = new Mesh();
-                        foreach (var part in extrusionParts)
-                        {
-                            if (part is not null) rendered.Append(part);
-                        }
+                        // Meshed as its brep is, every face joined into one mesh.
+                        rendered = MeshGeometry(extrusion.ToBrep());
                     }
                     return rendered;
                 }
