@@ -98,15 +98,15 @@ internal static class DefaultLibrary
     // falls away before capping.
     const double z = 0.03;
     var arc = new Arc(new Point3d(-0.5, 0, 0), new Point3d(0, 0.5, 0), new Point3d(0.5, 0, 0)).ToNurbsCurve();
-    var meridian = new Line(new Point3d(-1, 0, 0), new Point3d(1, 0, 0));
+    var axis = new Line(new Point3d(-1, 0, 0), new Point3d(1, 0, 0));
 
-    var axial = RevSurface.Create(arc, meridian, 0, Math.PI);
-    if (axial == null)
+    var surface = RevSurface.Create(arc, axis, 0, Math.PI);
+    if (surface == null)
     {
       return null;
     }
 
-    var full = Brep.CreateFromRevSurface(axial, false, false);
+    var full = Brep.CreateFromRevSurface(surface, false, false);
     if (full == null)
     {
       return null;
