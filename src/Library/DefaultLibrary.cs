@@ -221,7 +221,7 @@ internal static class DefaultLibrary
 
     // This is the tolerance for matching coordinates to the box bounds. It is relative to the size
     // of the control net, with the zero tolerance as a floor.
-    var scale = Math.Max(bounds.Diagonal.Length * 1e-6, RhinoMath.ZeroTolerance);
+    var tolerance = Math.Max(bounds.Diagonal.Length * 1e-6, RhinoMath.ZeroTolerance);
     foreach (var edge in subd.Edges)
     {
       if (edge == null)
@@ -231,18 +231,18 @@ internal static class DefaultLibrary
 
       var line = edge.ControlNetLine;
       // Edges with either end above the lowest z are skipped.
-      if (Math.Abs(line.From.Z - bounds.Min.Z) > scale ||
-          Math.Abs(line.To.Z - bounds.Min.Z) > scale)
+      if (Math.Abs(line.From.Z - bounds.Min.Z) > tolerance ||
+          Math.Abs(line.To.Z - bounds.Min.Z) > tolerance)
       {
         continue;
       }
 
       // Only the bottom rim is marked, along its outer edges.
       var middle = line.PointAt(0.5);
-      if (Math.Abs(middle.X - bounds.Min.X) < scale ||
-          Math.Abs(middle.X - bounds.Max.X) < scale ||
-          Math.Abs(middle.Y - bounds.Min.Y) < scale ||
-          Math.Abs(middle.Y - bounds.Max.Y) < scale)
+      if (Math.Abs(middle.X - bounds.Min.X) < tolerance ||
+          Math.Abs(middle.X - bounds.Max.X) < tolerance ||
+          Math.Abs(middle.Y - bounds.Min.Y) < tolerance ||
+          Math.Abs(middle.Y - bounds.Max.Y) < tolerance)
       {
         edge.Tag = SubDEdgeTag.Crease;
       }
