@@ -433,8 +433,7 @@ namespace CrowdControl.Library
                     // Geometry beyond the end of the attribute list, or with no attribute list at
                     // all, is added with null attributes.
                     Rhino.DocObjects.ObjectAttributes a = (attrs != null && i < attrs.Count) ? attrs[i] : null;
-                    if (a != null) file.Objects.Add(g, a);
-                    else file.Objects.Add(g, null);
+                    file.Objects.Add(g, a);
                     i++;
                 }
                 // If every entry was null, no file is written.
