@@ -88,7 +88,7 @@ namespace CrowdControl.Population
       // Undo and Redo restore stamped members as they were, so those are not noted.
       if (doc is null || doc.UndoActive || doc.RedoActive) return;
 
-      var stamp = e.TheObject?.Attributes.GetUserString("CrowdControl_Crowd");
+      var stamp = e.TheObject?.Attributes.GetUserString(CrowdStore.CrowdKey);
       if (string.IsNullOrEmpty(stamp)) return;
       if (Guid.TryParse(stamp, out var crowd) && crowd != Guid.Empty)
         _arrived.Add(crowd);
@@ -147,7 +147,7 @@ namespace CrowdControl.Population
       foreach (var id in batch.Added)
       {
         var o = doc.Objects.FindId(id);
-        var value = o?.Attributes.GetUserString("CrowdControl_Crowd");
+        var value = o?.Attributes.GetUserString(CrowdStore.CrowdKey);
         if (string.IsNullOrEmpty(value)) continue;
         if (!Guid.TryParse(value, out var crowdId) || crowdId == Guid.Empty) continue;
 
@@ -312,7 +312,7 @@ namespace CrowdControl.Population
       // The attributes are changed on a duplicate, and that duplicate is then handed to
       // ModifyAttributes.
       var attrs = o.Attributes.Duplicate();
-      attrs.SetUserString("CrowdControl_Crowd", crowdId.ToString());
+      attrs.SetUserString(CrowdStore.CrowdKey, crowdId.ToString());
       doc.Objects.ModifyAttributes(o, attrs, true);
     }
   }

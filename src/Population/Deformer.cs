@@ -240,7 +240,7 @@ namespace CrowdControl.Population
                 a.LayerIndex = layerIndex;
                 a.AddToGroup(group);
                 // tags the object with the crowd it belongs to
-                a.SetUserString("CrowdControl_Crowd", crowdId.ToString());
+                a.SetUserString(CrowdStore.CrowdKey, crowdId.ToString());
                 // the crowd is laid out in model space, whichever space the base was showing in
                 a.Space = ActiveSpace.ModelSpace;
                 // Cleared along with the move to model space, since a viewport id only applies to

@@ -343,7 +343,7 @@ namespace CrowdControl.Population
                     var attr = new ObjectAttributes { LayerIndex = layerIndex };
                     attr.AddToGroup(grp);
                     // An object that carries this is a member of the crowd.
-                    attr.SetUserString("CrowdControl_Crowd", crowdId.ToString());
+                    attr.SetUserString(CrowdStore.CrowdKey, crowdId.ToString());
                     // Each member's attributes are set to model space before the add. The pass
                     // after the loop moves back any object that still landed elsewhere.
                     InModelSpace(attr);
