@@ -382,13 +382,13 @@ namespace CrowdControl.Population
         private static IReadOnlyList<Placement> SizedToFit(IReadOnlyList<Placement> placements, double reach, double spacing)
         {
             // With fewer than two placements no member can have a neighbour. A reach of zero or
-            // less would make halfReach zero and the division meaningless.
+            // less would make fitDistance zero and the division meaningless.
             if (placements.Count < 2 || reach <= 1e-12)
                 return placements;
 
-            // Despite its name this is twice the reach. For a 2 × 2 footprint, reach is 0.25 × (2
+            // This is twice the reach. For a 2 × 2 footprint, reach is 0.25 × (2
             // + 2) = 1, so this value is 2 and the search radius below is 2.5 × 2 = 5.
-            double halfReach = 2.0 * reach;
+            double fitDistance = 2.0 * reach;
             var tree = new RTree();
             for (int i = 0; i < placements.Count; i++)
                 tree.Insert(placements[i].Frame.Origin, i);
@@ -399,7 +399,7 @@ namespace CrowdControl.Population
                 Point3d here = placements[i].Frame.Origin;
 
                 // Any other arranged centre within this of this one.
-                double near = SizeReach * halfReach;
+                double near = SizeReach * fitDistance;
                 double nearest = double.MaxValue;
                 // The search callback compares tree ids against this index so that the member's
                 // own entry is skipped.
@@ -418,9 +418,9 @@ namespace CrowdControl.Population
                 // None in reach leaves the member its arranged size.
                 double factor = nearest == double.MaxValue
                     ? 1.0
-                    : Math.Max(SmallestSize, Math.Min(LargestSize, (nearest - spacing) / halfReach));
-                // The factor is (nearest − spacing) / halfReach, clamped to the range 0.5–1.5.
-                // With halfReach 2 and spacing 1, a neighbour at 3 gives 1.0 (unchanged), one at
+                    : Math.Max(SmallestSize, Math.Min(LargestSize, (nearest - spacing) / fitDistance));
+                // The factor is (nearest − spacing) / fitDistance, clamped to the range 0.5–1.5.
+                // With fitDistance 2 and spacing 1, a neighbour at 3 gives 1.0 (unchanged), one at
                 // 1.5 gives 0.25 and is clamped up to 0.5, and one at 5 gives 2 and is clamped
                 // down to 1.5.
                 resized.Add(placements[i].Scaled(factor));
