@@ -804,7 +804,7 @@ namespace CrowdControl.Population
             if (members == null || members.Length == 0)
                 return;
 
-            bool settled = false;
+            bool unsettled = false;
             foreach (var member in members)
             {
                 int index = member.Attributes.LayerIndex;
@@ -812,9 +812,9 @@ namespace CrowdControl.Population
                 // One hidden or misplaced piece is enough to rewrite every piece onto the crowd's
                 // layer.
                 if (layer == null || layer.IsDeleted || !layer.IsVisible || !member.Visible)
-                { settled = true; break; }
+                { unsettled = true; break; }
             }
-            if (!settled)
+            if (!unsettled)
                 return;
 
             var geometry = new List<GeometryBase>(members.Length);
