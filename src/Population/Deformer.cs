@@ -260,7 +260,7 @@ namespace CrowdControl.Population
         {
             // Applied right to left: the anchor is moved to the origin, then scaled about WorldXY,
             // then carried onto the build plane.
-            Transform status = Transform.Translation(-(Vector3d)anchor);
+            Transform shift = Transform.Translation(-(Vector3d)anchor);
 
             // Exactly unit sizes within 1e-12 skip the scale; sizes 2, 2, 1 scale X and Y about
             // the origin and leave Z.
@@ -268,7 +268,7 @@ namespace CrowdControl.Population
                 ? Transform.Scale(Plane.WorldXY, sizeX, sizeY, sizeZ)
                 : Transform.Identity;
 
-            return Transform.PlaneToPlane(Plane.WorldXY, build) * size * status;
+            return Transform.PlaneToPlane(Plane.WorldXY, build) * size * shift;
         }
 
         /// <summary>Returns a morphable copy of the geometry, converting it to a polysurface or a mesh where the wrap cannot morph it as it is.</summary>
