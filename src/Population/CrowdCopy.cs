@@ -156,9 +156,9 @@ namespace CrowdControl.Population
         var list = o.Attributes.GetGroupList();
         // Members with no group share the key -1, so all ungrouped copies of one crowd become a
         // single new crowd.
-        int cid = list is { Length: > 0 } ? list[0] : -1;
-        if (!groups.TryGetValue(cid, out var members))
-          groups[cid] = members = new List<Guid>();
+        int groupId = list is { Length: > 0 } ? list[0] : -1;
+        if (!groups.TryGetValue(groupId, out var members))
+          groups[groupId] = members = new List<Guid>();
         members.Add(id);
       }
       if (copied.Count == 0) return;
