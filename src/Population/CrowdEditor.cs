@@ -145,13 +145,13 @@ namespace CrowdControl.Population
             // removed from the document drops out and its part turns to "-".
             var guide = data.GuideId != Guid.Empty ? (doc.Objects.FindId(data.GuideId)?.Geometry as Curve) : null;
             var guides = CurveFingerprint(guide);
-            var known = AttractorFingerprint(doc, data.AttractorRefs);
+            var attractors = AttractorFingerprint(doc, data.AttractorRefs);
             var region = RegionFingerprint(doc, data.RegionId);
             var surface = BaseOfCrowdFingerprint(doc, data);
             // Null only when all four inputs are absent; otherwise each absent part reads as "-",
             // so the "||" separators stay put and one input cannot pass for another.
-            return guides is null && known is null && region is null && surface is null ? null
-                : $"{region ?? "-"}||{surface ?? "-"}||{guides ?? "-"}||{known ?? "-"}";
+            return guides is null && attractors is null && region is null && surface is null ? null
+                : $"{region ?? "-"}||{surface ?? "-"}||{guides ?? "-"}||{attractors ?? "-"}";
         }
 
         /// <summary>The live region's fingerprint, so a change to the region itself is noticed too.</summary>
