@@ -88,7 +88,7 @@ namespace CrowdControl.Population
       // Undo and Redo restore stamped members as they were, so those are not noted.
       if (doc is null || doc.UndoActive || doc.RedoActive) return;
 
-      var stamp = e.TheObject?.Attributes.GetUserString("CrowdControl_Crowd");
+      var stamp = e.TheObject?.Attributes.GetUserString(CrowdStore.CrowdKey);
       if (string.IsNullOrEmpty(stamp)) return;
       if (Guid.TryParse(stamp, out var crowd) && crowd != Guid.Empty)
         _arrived.Add(crowd);
@@ -147,7 +147,7 @@ namespace CrowdControl.Population
       foreach (var id in batch.Added)
       {
         var o = doc.Objects.FindId(id);
-        var value = o?.Attributes.GetUserString("CrowdControl_Crowd");
+        var value = o?.Attributes.GetUserString(CrowdStore.CrowdKey);
         if (string.IsNullOrEmpty(value)) continue;
         if (!Guid.TryParse(value, out var crowdId) || crowdId == Guid.Empty) continue;
 
@@ -156,9 +156,9 @@ namespace CrowdControl.Population
         var list = o.Attributes.GetGroupList();
         // Members with no group share the key -1, so all ungrouped copies of one crowd become a
         // single new crowd.
-        int cid = list is { Length: > 0 } ? list[0] : -1;
-        if (!groups.TryGetValue(cid, out var members))
-          groups[cid] = members = new List<Guid>();
+        int groupId = list is { Length: > 0 } ? list[0] : -1;
+        if (!groups.TryGetValue(groupId, out var members))
+          groups[groupId] = members = new List<Guid>();
         members.Add(id);
       }
       if (copied.Count == 0) return;
@@ -312,7 +312,7 @@ namespace CrowdControl.Population
       // The attributes are changed on a duplicate, and that duplicate is then handed to
       // ModifyAttributes.
       var attrs = o.Attributes.Duplicate();
-      attrs.SetUserString("CrowdControl_Crowd", crowdId.ToString());
+      attrs.SetUserString(CrowdStore.CrowdKey, crowdId.ToString());
       doc.Objects.ModifyAttributes(o, attrs, true);
     }
   }
