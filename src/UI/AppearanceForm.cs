@@ -105,14 +105,14 @@ namespace CrowdControl.UI
       close.Click += (_, _) => Close();
 
       // Restore on the left, Close on the right.
-      var footer = new DynamicLayout { DefaultSpacing = new Size(8, 8) };
-      footer.AddRow(new Label
+      var layout = new DynamicLayout { DefaultSpacing = new Size(8, 8) };
+      layout.AddRow(new Label
       {
         Text = "Applies to the handles on every crowd.",
         TextColor = SystemColors.DisabledText
       });
-      footer.AddRow(body);
-      footer.AddRow(new StackLayout
+      layout.AddRow(body);
+      layout.AddRow(new StackLayout
       {
         Orientation = Orientation.Horizontal,
         Spacing = 6,
@@ -120,7 +120,7 @@ namespace CrowdControl.UI
         Items = { RestoreControl(), new StackLayoutItem(null, true), close }
       });
 
-      Content = footer;
+      Content = layout;
       // Fields start empty until this runs; every Stepper and Picker above must already have
       // registered its reload action.
       LoadFromSettings();
@@ -283,7 +283,7 @@ namespace CrowdControl.UI
         var scale = 1f;
         try { scale = Screen.PrimaryScreen.LogicalPixelSize; } catch { }
         // At scale 1.5 this gives 24 px; scales below 1 never drop under 16 px.
-        var px = Math.Max(IconPoints, (int)Math.Round(16 * scale));
+        var px = Math.Max(IconPoints, (int)Math.Round(IconPoints * scale));
 
         foreach (var name in names)
         {
