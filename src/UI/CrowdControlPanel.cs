@@ -547,7 +547,7 @@ namespace CrowdControl.UI
       _attractorValueRow = attractorValues;
       _attractorReachRow = Row("Reach", AxisGap(), Spun(_attractorReach));
 
-      var button = new DynamicLayout { Padding = new Padding(6, 5), DefaultSpacing = new Size(6, 5) };
+      var layout = new DynamicLayout { Padding = new Padding(6, 5), DefaultSpacing = new Size(6, 5) };
 
       // A Mac panel gives the preview no size of its own, so there it sits in a scroller
       // that stretches it over the whole pane.
@@ -564,7 +564,7 @@ namespace CrowdControl.UI
         };
       }
 
-      button.AddRow(SectionLabel("Library"));
+      layout.AddRow(SectionLabel("Library"));
       _librarySplit = new Splitter
       {
         Orientation = Orientation.Horizontal,
@@ -579,16 +579,16 @@ namespace CrowdControl.UI
       _librarySplit.SizeChanged += (s, e) => CentreLibrarySplitIfCollapsed();
       _librarySplit.LoadComplete += (s, e) => CentreLibrarySplitIfCollapsed();
 
-      button.AddRow(_librarySplit);
-      button.AddRow(libraryButtonRow);
-      button.AddRow(_folderLabel);
+      layout.AddRow(_librarySplit);
+      layout.AddRow(libraryButtonRow);
+      layout.AddRow(_folderLabel);
       // An empty row here is a spacer between sections.
-      button.AddRow((Control[])null);
+      layout.AddRow((Control[])null);
 
-      button.AddRow(SectionLabel("Region"));
-      button.AddRow(regionButtonRow);
-      button.AddRow(_regionLabel);
-      button.AddRow((Control[])null);
+      layout.AddRow(SectionLabel("Region"));
+      layout.AddRow(regionButtonRow);
+      layout.AddRow(_regionLabel);
+      layout.AddRow((Control[])null);
 
       var actionRow = new StackLayout
       {
@@ -653,21 +653,21 @@ namespace CrowdControl.UI
         Items = { arrangementRow, optionsRow, _mirroredSection, _deformRow },
       };
 
-      button.AddRow(SectionLabel("Arrangement"));
-      button.AddRow(arrangementContent);
-      button.AddRow(handlesRow);
-      button.AddRow(Gap(10));
+      layout.AddRow(SectionLabel("Arrangement"));
+      layout.AddRow(arrangementContent);
+      layout.AddRow(handlesRow);
+      layout.AddRow(Gap(10));
 
-      button.AddRow(Divider());
-      button.AddRow(Gap(8));
+      layout.AddRow(Divider());
+      layout.AddRow(Gap(8));
 
-      button.AddRow(actionRow);
-      button.AddRow(_status);
+      layout.AddRow(actionRow);
+      layout.AddRow(_status);
 
       // A null control at the end takes up the spare height, so the rows stay at the top.
-      button.Add((Control)null);
+      layout.Add((Control)null);
 
-      var scroll = new Scrollable { Border = BorderType.None, ExpandContentWidth = true, ExpandContentHeight = true, Content = button };
+      var scroll = new Scrollable { Border = BorderType.None, ExpandContentWidth = true, ExpandContentHeight = true, Content = layout };
 
       // The panel only scrolls vertically; a horizontal offset is put back to zero.
       scroll.Scroll += (s, e) =>
