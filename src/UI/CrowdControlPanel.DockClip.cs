@@ -33,7 +33,7 @@ namespace CrowdControl.UI
         AutoDetect = _autoDetect.Checked != false,
         SpacingLocked = _spacingLock.Checked,
         AttractorLocked = _attractorLock.Checked,
-        ValuesExpanded = _mirroredSection.Expanded,
+        ValuesExpanded = _valuesSection.Expanded,
         HandlesUp = _showControls.Checked != false,
       };
     }
@@ -53,7 +53,7 @@ namespace CrowdControl.UI
           _autoDetect.Checked = preferences.AutoDetect;
           _spacingLock.Checked = preferences.SpacingLocked;
           _attractorLock.Checked = preferences.AttractorLocked;
-          _mirroredSection.Expanded = preferences.ValuesExpanded;
+          _valuesSection.Expanded = preferences.ValuesExpanded;
           _showControls.Checked = preferences.HandlesUp;
           // The object is selected by key because the file path may have changed between runs.
           SelectByKey(preferences.ItemKey);
@@ -91,7 +91,7 @@ namespace CrowdControl.UI
       _rotationMode.SelectedIndexChanged += (s, e) => RememberPreferences();
       _pattern.SelectedIndexChanged += (s, e) => RememberPreferences();
       _fit.SelectedIndexChanged += (s, e) => RememberPreferences();
-      _mirroredSection.ExpandedChanged += (s, e) => RememberPreferences();
+      _valuesSection.ExpandedChanged += (s, e) => RememberPreferences();
       _tree.SelectedItemChanged += (s, e) => RememberPreferences();
     }
   }

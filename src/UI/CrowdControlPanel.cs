@@ -42,7 +42,7 @@ namespace CrowdControl.UI
     readonly Control _spacingYGroup, _depthGroup;
     readonly Label _spacingXLabel, _spacingYLabel;
     readonly Control _offsetRow, _depthRow, _guideRow, _seedRow, _orderRow;
-    readonly Expander _mirroredSection;
+    readonly Expander _valuesSection;
     readonly CheckBox _showControls;
     /// <summary>
     /// Unset until the handles are first placed; after that they stay anchored here, so a change of
@@ -630,7 +630,7 @@ namespace CrowdControl.UI
       };
 
       // The value fields fold away under one heading; the pattern and the options stay in view.
-      _mirroredSection = new Expander
+      _valuesSection = new Expander
       {
         Header = new Label { Text = "Values", Font = SystemFonts.Default() },
         Content = formContent,
@@ -650,7 +650,7 @@ namespace CrowdControl.UI
         Orientation = Orientation.Vertical,
         Spacing = 5,
         HorizontalContentAlignment = HorizontalAlignment.Stretch,
-        Items = { arrangementRow, optionsRow, _mirroredSection, _deformRow },
+        Items = { arrangementRow, optionsRow, _valuesSection, _deformRow },
       };
 
       layout.AddRow(SectionLabel("Arrangement"));
