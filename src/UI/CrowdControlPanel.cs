@@ -31,7 +31,7 @@ namespace CrowdControl.UI
     const int LibraryPaneMinimum = 70;
     readonly Label _folderLabel;
     readonly Button _addBtn, _refreshBtn, _folderBtn;
-    readonly Button _setRegionBtn, _extractRegionBtn, _unlinkRegionBtn, _populateBtn, _reseedBtn, _updateBtn, _matchBtn, _setContourBtn, _extractGuideBtn;
+    readonly Button _setRegionBtn, _extractRegionBtn, _unlinkRegionBtn, _populateBtn, _reseedBtn, _updateBtn, _matchBtn, _setGuideBtn, _extractGuideBtn;
     readonly CheckBox _autoDetect;
     readonly Label _regionLabel;
     readonly Label _status;
@@ -351,9 +351,9 @@ namespace CrowdControl.UI
       _matchBtn.ToolTip = "Copy the arrangement settings from another crowd — pick one of its members.";
       _matchBtn.Click += (s, e) => OnMatchSettings();
 
-      _setContourBtn = new Button { Text = "Set…", Width = 60 };
-      _setContourBtn.ToolTip = "Pick a curve — or one or more edges of a surface, polysurface, SubD or mesh — for the rows to follow. A straight pick sets their direction; a curved one shapes them, so a wave in the guide waves every row. Select several edges (or an edge loop) and they are joined into one guide. Choose Automatic in the prompt to let Crowd Control decide again. A UV fit has no guide — its rows follow the object's texture mapping, so turn them by turning the mapping.";
-      _setContourBtn.Click += (s, e) => OnSetGuideCurve();
+      _setGuideBtn = new Button { Text = "Set…", Width = 60 };
+      _setGuideBtn.ToolTip = "Pick a curve — or one or more edges of a surface, polysurface, SubD or mesh — for the rows to follow. A straight pick sets their direction; a curved one shapes them, so a wave in the guide waves every row. Select several edges (or an edge loop) and they are joined into one guide. Choose Automatic in the prompt to let Crowd Control decide again. A UV fit has no guide — its rows follow the object's texture mapping, so turn them by turning the mapping.";
+      _setGuideBtn.Click += (s, e) => OnSetGuideCurve();
 
       _guideStatus = new Label { Text = "Automatic", VerticalAlignment = VerticalAlignment.Center };
       _extractGuideBtn = new Button { Text = "Extract", Width = 70, Enabled = false };
@@ -530,7 +530,7 @@ namespace CrowdControl.UI
       _depthRow = Row("Depth", AxisGap(), _depthGroup);
       var rotationRow = Row("Rotation", AxisGap(), _rotationMode, _rotationAngleLabel, _rotationAngleGroup, _reseedBtn);
       _orderRow = Row("Order", AxisGap(), Spun(_order));
-      _guideRow = Row("Guide", AxisGap(), _guideStatus, _setContourBtn, _extractGuideBtn);
+      _guideRow = Row("Guide", AxisGap(), _guideStatus, _setGuideBtn, _extractGuideBtn);
       _seedRow = Row("Side", AxisGap(), _seedStatus, _setSeedBtn);
       _attractorRow = Row("Attract", AxisGap(), _attractorStatus, _setAttractorBtn, _clearAttractorBtn);
       var attractorValues = new StackLayout
