@@ -2,7 +2,7 @@ namespace CrowdControl.UI
 {
   public partial class CrowdControlPanel
   {
-    const string _keepInsideTooltip = "Only place members whose whole footprint fits inside the region — no overhang.";
+    const string KeepInsideTip = "Only place members whose whole footprint fits inside the region — no overhang.";
     const string UnlinkTip = "Stop this crowd following its region and the object it stands on. Editing, trimming, capping, joining or deleting them no longer rebuilds it, and the members stay exactly as they are. Populate still rebuilds when pressed — this governs the automatic link, not the button. Press Link to follow again.";
 
     // Points, curves and edges, picked together; a failure is reported and the attractors

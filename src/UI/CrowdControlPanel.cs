@@ -476,7 +476,7 @@ namespace CrowdControl.UI
         if (_showControls.Checked != false) _controls?.Show();
       };
 
-      _keepInside = new CheckBox { Text = "Keep inside region", Checked = true, ToolTip = _keepInsideTooltip };
+      _keepInside = new CheckBox { Text = "Keep inside region", Checked = true, ToolTip = KeepInsideTip };
       _keepInside.CheckedChanged += (s, e) => RequestRegen();
 
       _rotationMode = new DropDown { ToolTip = "How each member is turned about the region normal." };
