@@ -533,7 +533,7 @@ namespace CrowdControl.UI
       _guideRow = Row("Guide", AxisGap(), _guideStatus, _setGuideBtn, _extractGuideBtn);
       _seedRow = Row("Side", AxisGap(), _seedStatus, _setSeedBtn);
       _attractorRow = Row("Attract", AxisGap(), _attractorStatus, _setAttractorBtn, _clearAttractorBtn);
-      var attractorValues = new StackLayout
+      _attractorValueRow = new StackLayout
       {
         Orientation = Orientation.Vertical,
         Spacing = RowGap,
@@ -544,7 +544,6 @@ namespace CrowdControl.UI
           Row(string.Empty, _attractorZLabel, Spun(_attractorScaleZ), _attractorLock),
         },
       };
-      _attractorValueRow = attractorValues;
       _attractorReachRow = Row("Reach", AxisGap(), Spun(_attractorReach));
 
       var layout = new DynamicLayout { Padding = new Padding(6, 5), DefaultSpacing = new Size(6, 5) };
