@@ -608,7 +608,7 @@ namespace CrowdControl.UI
       var formContent = new StackLayout
       {
         Orientation = Orientation.Vertical,
-        Spacing = 5,
+        Spacing = RowGap,
         Padding = new Padding(2, 4, 0, 4),
         HorizontalContentAlignment = HorizontalAlignment.Stretch,
         Items =
@@ -647,7 +647,7 @@ namespace CrowdControl.UI
       var arrangementContent = new StackLayout
       {
         Orientation = Orientation.Vertical,
-        Spacing = 5,
+        Spacing = RowGap,
         HorizontalContentAlignment = HorizontalAlignment.Stretch,
         Items = { arrangementRow, optionsRow, _valuesSection, _deformRow },
       };
@@ -837,7 +837,7 @@ namespace CrowdControl.UI
       var row = new StackLayout
       {
         Orientation = Orientation.Horizontal,
-        Spacing = 3,
+        Spacing = LabelFieldGap,
         VerticalContentAlignment = VerticalAlignment.Center,
       };
       var label = new Label { Text = caption, TextAlignment = TextAlignment.Left, VerticalAlignment = VerticalAlignment.Center };
