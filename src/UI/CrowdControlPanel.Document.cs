@@ -405,7 +405,7 @@ namespace CrowdControl.UI
 
       // A curve is fingerprinted by its shape; a surface, mesh or similar region by its base
       // shape.
-      string sig = region.Geometry is Curve c ? Fingerprint(c) : FingerprintBase(region.Geometry);
+      string sig = region.Geometry is Curve c ? Fingerprint(c) : ShapeOfBase(region.Geometry);
       if (sig == null) return;
 
       // The first fingerprint seen is only stored; a crowd is rebuilt only when that fingerprint
@@ -471,7 +471,7 @@ namespace CrowdControl.UI
 
     static string BaseFingerprint(RhinoObject obj) => CrowdEditor.BaseFingerprint(obj);
 
-    static string FingerprintBase(GeometryBase geometry) => CrowdEditor.ShapeOfBase(geometry);
+    static string ShapeOfBase(GeometryBase geometry) => CrowdEditor.ShapeOfBase(geometry);
 
     static string Fingerprint(Curve c) => CrowdEditor.CurveFingerprint(c);
 
