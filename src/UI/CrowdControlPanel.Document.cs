@@ -561,7 +561,7 @@ namespace CrowdControl.UI
       double apart = Apart(data.RegionCurve, now);
       // The tolerance has a floor of about 1.49e-8 (2^-26), so a document tolerance of zero never
       // reports a drift.
-      double tolerance = Math.Max(doc.ModelAbsoluteTolerance, 1.490116119385e-08);
+      double tolerance = Math.Max(doc.ModelAbsoluteTolerance, RhinoMath.SqrtEpsilon);
       if (apart <= tolerance) return "";
       return " Its region has been edited since the crowd was built — press Update to follow it.";
     }
