@@ -658,14 +658,14 @@ namespace CrowdControl.UI
           go.SubObjectSelect = false;
           go.EnablePreSelect(false, true);
           go.SetCustomGeometryFilter((rhObj, geo, ci) =>
-            rhObj != null && !string.IsNullOrEmpty(rhObj.Attributes.GetUserString("CrowdControl_Crowd")));
+            rhObj != null && !string.IsNullOrEmpty(rhObj.Attributes.GetUserString(CrowdStore.CrowdKey)));
           if (go.Get() != GetResult.Object)
           {
             SetStatus("Match cancelled.");
             return;
           }
           var member = go.Object(0).Object();
-          if (!Guid.TryParse(member?.Attributes.GetUserString("CrowdControl_Crowd"), out source))
+          if (!Guid.TryParse(member?.Attributes.GetUserString(CrowdStore.CrowdKey), out source))
           {
             SetStatus("That object isn't part of a crowd.");
             return;

@@ -201,7 +201,7 @@ namespace CrowdControl.UI
       catch { return crowds; }
       foreach (var obj in references)
       {
-        var stamped = obj?.Attributes?.GetUserString("CrowdControl_Crowd");
+        var stamped = obj?.Attributes?.GetUserString(CrowdStore.CrowdKey);
         if (!string.IsNullOrEmpty(stamped) && Guid.TryParse(stamped, out var id) && !crowds.Contains(id))
           crowds.Add(id);
       }

@@ -297,7 +297,7 @@ namespace CrowdControl.UI
     {
       if (_applying || _crowdId == Guid.Empty) return;
 
-      var stamped = e?.TheObject?.Attributes?.GetUserString("CrowdControl_Crowd");
+      var stamped = e?.TheObject?.Attributes?.GetUserString(CrowdStore.CrowdKey);
       if (string.IsNullOrEmpty(stamped)) return;
       // The value compared is the crowd id stamped on the member as a string.
       if (stamped != _crowdId.ToString()) return;

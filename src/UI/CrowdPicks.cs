@@ -205,7 +205,7 @@ namespace CrowdControl.UI
           // Members of the crowd being edited are tagged with its id and cannot attract that same
           // crowd's size.
           if (crowdId != System.Guid.Empty &&
-              ro.Attributes.GetUserString("CrowdControl_Crowd") == crowdId.ToString()) { continue; }
+              ro.Attributes.GetUserString(CrowdControl.Population.CrowdStore.CrowdKey) == crowdId.ToString()) { continue; }
 
           AttractorRef a = EdgeCurves.IsEdge(ci) ? new AttractorRef(ro.Id, ci.ComponentIndexType, ci.Index) : new AttractorRef(ro.Id);
           // Attractors that no longer resolve in the document, and ones already in the list, are
