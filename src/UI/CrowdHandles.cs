@@ -47,10 +47,10 @@ namespace CrowdControl.UI
 
         private object _driver;
         private ICrowdValues _driverValues;
-        private Func<System.Collections.Generic.IEnumerable<ControlCommand>> _driverCommands;
+        private Func<IEnumerable<ControlCommand>> _driverCommands;
         private Action<Point3d> _driverAnchor;
 
-        public void Drive(object driver, ICrowdValues values, Func<System.Collections.Generic.IEnumerable<ControlCommand>> commands, Action<Point3d> anchorMoved, Guid crowdId)
+        public void Drive(object driver, ICrowdValues values, Func<IEnumerable<ControlCommand>> commands, Action<Point3d> anchorMoved, Guid crowdId)
         {
             _driver = driver;
             _driverValues = values;
@@ -563,7 +563,7 @@ namespace CrowdControl.UI
 
             bool hasBase = _data.BaseId != Guid.Empty;
 
-            CrowdControl.Arrangement.ArrangementPattern pattern;
+            ArrangementPattern pattern;
             ArrangementFit fit;
             CrowdEditor.ChoiceOf(_data, out pattern, out fit);
 
@@ -592,7 +592,7 @@ namespace CrowdControl.UI
                 _data.KeepInside = !_data.KeepInside;
                 ApplyFromMenu();
             });
-            if (pattern != CrowdControl.Arrangement.ArrangementPattern.Random)
+            if (pattern != ArrangementPattern.Random)
             {
                 // Gap filling is offered only for the wrapped and UV fits of a non-random pattern.
                 if (fit == ArrangementFit.Wrapped || fit == ArrangementFit.Uv)
@@ -620,7 +620,7 @@ namespace CrowdControl.UI
                     ToggleDeform);
             }
 
-            if (pattern != CrowdControl.Arrangement.ArrangementPattern.Random && !ArrangementChoice.IsUv(fit))
+            if (pattern != ArrangementPattern.Random && !ArrangementChoice.IsUv(fit))
             {
                 yield return new ControlCommand("Set guide curve…", SetGuide);
             }
@@ -792,7 +792,7 @@ namespace CrowdControl.UI
         /// Picks the pattern and keeps the current fit where the new pattern
         /// allows it, otherwise the first one it allows.
         /// </summary>
-        private void ChoosePattern(CrowdControl.Arrangement.ArrangementPattern pattern)
+        private void ChoosePattern(ArrangementPattern pattern)
         {
             if (_data == null)
             {
@@ -800,7 +800,7 @@ namespace CrowdControl.UI
             }
 
             ArrangementFit keep;
-            CrowdControl.Arrangement.ArrangementPattern current;
+            ArrangementPattern current;
             CrowdEditor.ChoiceOf(_data, out current, out keep);
 
             var fits = ArrangementChoice.FitsFor(pattern, _data.BaseId != Guid.Empty, _data.WholeBase);
@@ -822,7 +822,7 @@ namespace CrowdControl.UI
                 return;
             }
 
-            CrowdControl.Arrangement.ArrangementPattern pattern;
+            ArrangementPattern pattern;
             ArrangementFit _;
             // Only the pattern is needed; the current fit is replaced by the chosen one.
             CrowdEditor.ChoiceOf(_data, out pattern, out _);
