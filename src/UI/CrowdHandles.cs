@@ -823,7 +823,6 @@ namespace CrowdControl.UI
             }
 
             ArrangementPattern pattern;
-            ArrangementFit _;
             // Only the pattern is needed; the current fit is replaced by the chosen one.
             CrowdEditor.ChoiceOf(_data, out pattern, out _);
 
