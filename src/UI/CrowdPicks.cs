@@ -198,13 +198,13 @@ namespace CrowdControl.UI
         {
           ObjRef obj = go.Object(i);
           RhinoObject ro = obj?.Object();
-          if (ro == null || ro.Id == System.Guid.Empty) { continue; }
+          if (ro == null || ro.Id == Guid.Empty) { continue; }
 
           ComponentIndex ci = EdgeCurves.AsEdge(ro.Geometry, obj.GeometryComponentIndex);
           if (IsBlock(ro, ci)) { continue; }
           // Members of the crowd being edited are tagged with its id and cannot attract that same
           // crowd's size.
-          if (crowdId != System.Guid.Empty &&
+          if (crowdId != Guid.Empty &&
               ro.Attributes.GetUserString(CrowdControl.Population.CrowdStore.CrowdKey) == crowdId.ToString()) { continue; }
 
           AttractorRef a = EdgeCurves.IsEdge(ci) ? new AttractorRef(ro.Id, ci.ComponentIndexType, ci.Index) : new AttractorRef(ro.Id);
@@ -304,9 +304,9 @@ namespace CrowdControl.UI
     }
 
     /// <summary>A block instance, block definition geometry, or a part of a block definition.</summary>
-    public static bool IsBlock(Rhino.DocObjects.RhinoObject obj, ComponentIndex component)
+    public static bool IsBlock(RhinoObject obj, ComponentIndex component)
     {
-      return obj is Rhino.DocObjects.InstanceObject
+      return obj is InstanceObject
         || obj?.IsInstanceDefinitionGeometry == true
         || component.ComponentIndexType == ComponentIndexType.InstanceDefinitionPart;
     }
