@@ -46,14 +46,14 @@ namespace CrowdControl.UI
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            Eto.Drawing.Graphics g = e.Graphics;
+            Graphics g = e.Graphics;
 
             // A zero alpha here means Eto handed over its sentinel rather than a
             // real colour, so fall back to the platform wash the controls beside
             // these use rather than drawing a transparent triangle.
             Color bg = BackgroundColor.A > 0
                 ? BackgroundColor
-                : Eto.Drawing.SystemColors.ControlBackground;
+                : SystemColors.ControlBackground;
             // Eto colour channels run from 0 to 1, so this weighted luminance is compared against
             // the midpoint 0.5; a mid grey of 0.4 on every channel scores 0.4 and counts as dark.
             bool dark = 0.299 * bg.R + 0.587 * bg.G + 0.114 * bg.B < 0.5;
@@ -64,7 +64,7 @@ namespace CrowdControl.UI
             Color idle = Enabled
                 ? (dark ? Color.FromGrayscale(0.80f) : Color.FromGrayscale(0.35f))
                 : (dark ? Color.FromGrayscale(0.45f) : Color.FromGrayscale(0.70f));
-            Color active = Eto.Drawing.SystemColors.Highlight;
+            Color active = SystemColors.Highlight;
 
             float h = Height;
             float cx = Width / 2f;
