@@ -107,7 +107,7 @@ namespace CrowdControl.UI
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            Eto.Drawing.Graphics g = e.Graphics;
+            Graphics g = e.Graphics;
             // Eto reports a zero alpha for a colour it could not resolve, so
             // the sentinel must not be used raw or the caption goes transparent.
             Color bg = BackgroundColor.A > 0 ? BackgroundColor : SystemColors.Control;
@@ -143,7 +143,7 @@ namespace CrowdControl.UI
             // when 1024 is scaled by 4.
             int render = Math.Min(2048, Math.Max(MinRender, (int)Math.Round(shown * ScreenScale())));
 
-            var image = CrowdControl.Library.ThumbnailRenderer.Get(_item, render);
+            var image = ThumbnailRenderer.Get(_item, render);
             // With no thumbnail to show, the name is drawn in its place and the caption is left
             // off.
             if (image == null) { g.DrawText(font, fg, new PointF(Pad, Pad), _item.Name); return; }
