@@ -297,7 +297,7 @@ namespace CrowdControl.UI
     {
       if (_applying || _crowdId == Guid.Empty) return;
 
-      var stamped = e?.TheObject?.Attributes?.GetUserString("CrowdControl_Crowd");
+      var stamped = e?.TheObject?.Attributes?.GetUserString(CrowdStore.CrowdKey);
       if (string.IsNullOrEmpty(stamped)) return;
       // The value compared is the crowd id stamped on the member as a string.
       if (stamped != _crowdId.ToString()) return;
@@ -405,7 +405,7 @@ namespace CrowdControl.UI
 
       // A curve is fingerprinted by its shape; a surface, mesh or similar region by its base
       // shape.
-      string sig = region.Geometry is Curve c ? Fingerprint(c) : FingerprintBase(region.Geometry);
+      string sig = region.Geometry is Curve c ? Fingerprint(c) : ShapeOfBase(region.Geometry);
       if (sig == null) return;
 
       // The first fingerprint seen is only stored; a crowd is rebuilt only when that fingerprint
@@ -471,7 +471,7 @@ namespace CrowdControl.UI
 
     static string BaseFingerprint(RhinoObject obj) => CrowdEditor.BaseFingerprint(obj);
 
-    static string FingerprintBase(GeometryBase geometry) => CrowdEditor.ShapeOfBase(geometry);
+    static string ShapeOfBase(GeometryBase geometry) => CrowdEditor.ShapeOfBase(geometry);
 
     static string Fingerprint(Curve c) => CrowdEditor.CurveFingerprint(c);
 
@@ -561,7 +561,7 @@ namespace CrowdControl.UI
       double apart = Apart(data.RegionCurve, now);
       // The tolerance has a floor of about 1.49e-8 (2^-26), so a document tolerance of zero never
       // reports a drift.
-      double tolerance = Math.Max(doc.ModelAbsoluteTolerance, 1.490116119385e-08);
+      double tolerance = Math.Max(doc.ModelAbsoluteTolerance, RhinoMath.SqrtEpsilon);
       if (apart <= tolerance) return "";
       return " Its region has been edited since the crowd was built — press Update to follow it.";
     }

@@ -31,7 +31,7 @@ namespace CrowdControl.UI
     const int LibraryPaneMinimum = 70;
     readonly Label _folderLabel;
     readonly Button _addBtn, _refreshBtn, _folderBtn;
-    readonly Button _setRegionBtn, _extractRegionBtn, _unlinkRegionBtn, _populateBtn, _reseedBtn, _updateBtn, _matchBtn, _setContourBtn, _extractGuideBtn;
+    readonly Button _setRegionBtn, _extractRegionBtn, _unlinkRegionBtn, _populateBtn, _reseedBtn, _updateBtn, _matchBtn, _setGuideBtn, _extractGuideBtn;
     readonly CheckBox _autoDetect;
     readonly Label _regionLabel;
     readonly Label _status;
@@ -42,7 +42,7 @@ namespace CrowdControl.UI
     readonly Control _spacingYGroup, _depthGroup;
     readonly Label _spacingXLabel, _spacingYLabel;
     readonly Control _offsetRow, _depthRow, _guideRow, _seedRow, _orderRow;
-    readonly Expander _mirroredSection;
+    readonly Expander _valuesSection;
     readonly CheckBox _showControls;
     /// <summary>
     /// Unset until the handles are first placed; after that they stay anchored here, so a change of
@@ -351,9 +351,9 @@ namespace CrowdControl.UI
       _matchBtn.ToolTip = "Copy the arrangement settings from another crowd — pick one of its members.";
       _matchBtn.Click += (s, e) => OnMatchSettings();
 
-      _setContourBtn = new Button { Text = "Set…", Width = 60 };
-      _setContourBtn.ToolTip = "Pick a curve — or one or more edges of a surface, polysurface, SubD or mesh — for the rows to follow. A straight pick sets their direction; a curved one shapes them, so a wave in the guide waves every row. Select several edges (or an edge loop) and they are joined into one guide. Choose Automatic in the prompt to let Crowd Control decide again. A UV fit has no guide — its rows follow the object's texture mapping, so turn them by turning the mapping.";
-      _setContourBtn.Click += (s, e) => OnSetGuideCurve();
+      _setGuideBtn = new Button { Text = "Set…", Width = 60 };
+      _setGuideBtn.ToolTip = "Pick a curve — or one or more edges of a surface, polysurface, SubD or mesh — for the rows to follow. A straight pick sets their direction; a curved one shapes them, so a wave in the guide waves every row. Select several edges (or an edge loop) and they are joined into one guide. Choose Automatic in the prompt to let Crowd Control decide again. A UV fit has no guide — its rows follow the object's texture mapping, so turn them by turning the mapping.";
+      _setGuideBtn.Click += (s, e) => OnSetGuideCurve();
 
       _guideStatus = new Label { Text = "Automatic", VerticalAlignment = VerticalAlignment.Center };
       _extractGuideBtn = new Button { Text = "Extract", Width = 70, Enabled = false };
@@ -476,7 +476,7 @@ namespace CrowdControl.UI
         if (_showControls.Checked != false) _controls?.Show();
       };
 
-      _keepInside = new CheckBox { Text = "Keep inside region", Checked = true, ToolTip = _keepInsideTooltip };
+      _keepInside = new CheckBox { Text = "Keep inside region", Checked = true, ToolTip = KeepInsideTip };
       _keepInside.CheckedChanged += (s, e) => RequestRegen();
 
       _rotationMode = new DropDown { ToolTip = "How each member is turned about the region normal." };
@@ -530,10 +530,10 @@ namespace CrowdControl.UI
       _depthRow = Row("Depth", AxisGap(), _depthGroup);
       var rotationRow = Row("Rotation", AxisGap(), _rotationMode, _rotationAngleLabel, _rotationAngleGroup, _reseedBtn);
       _orderRow = Row("Order", AxisGap(), Spun(_order));
-      _guideRow = Row("Guide", AxisGap(), _guideStatus, _setContourBtn, _extractGuideBtn);
+      _guideRow = Row("Guide", AxisGap(), _guideStatus, _setGuideBtn, _extractGuideBtn);
       _seedRow = Row("Side", AxisGap(), _seedStatus, _setSeedBtn);
       _attractorRow = Row("Attract", AxisGap(), _attractorStatus, _setAttractorBtn, _clearAttractorBtn);
-      var attractorValues = new StackLayout
+      _attractorValueRow = new StackLayout
       {
         Orientation = Orientation.Vertical,
         Spacing = RowGap,
@@ -544,10 +544,9 @@ namespace CrowdControl.UI
           Row(string.Empty, _attractorZLabel, Spun(_attractorScaleZ), _attractorLock),
         },
       };
-      _attractorValueRow = attractorValues;
       _attractorReachRow = Row("Reach", AxisGap(), Spun(_attractorReach));
 
-      var button = new DynamicLayout { Padding = new Padding(6, 5), DefaultSpacing = new Size(6, 5) };
+      var layout = new DynamicLayout { Padding = new Padding(6, 5), DefaultSpacing = new Size(6, 5) };
 
       // A Mac panel gives the preview no size of its own, so there it sits in a scroller
       // that stretches it over the whole pane.
@@ -564,7 +563,7 @@ namespace CrowdControl.UI
         };
       }
 
-      button.AddRow(SectionLabel("Library"));
+      layout.AddRow(SectionLabel("Library"));
       _librarySplit = new Splitter
       {
         Orientation = Orientation.Horizontal,
@@ -579,16 +578,16 @@ namespace CrowdControl.UI
       _librarySplit.SizeChanged += (s, e) => CentreLibrarySplitIfCollapsed();
       _librarySplit.LoadComplete += (s, e) => CentreLibrarySplitIfCollapsed();
 
-      button.AddRow(_librarySplit);
-      button.AddRow(libraryButtonRow);
-      button.AddRow(_folderLabel);
+      layout.AddRow(_librarySplit);
+      layout.AddRow(libraryButtonRow);
+      layout.AddRow(_folderLabel);
       // An empty row here is a spacer between sections.
-      button.AddRow((Control[])null);
+      layout.AddRow((Control[])null);
 
-      button.AddRow(SectionLabel("Region"));
-      button.AddRow(regionButtonRow);
-      button.AddRow(_regionLabel);
-      button.AddRow((Control[])null);
+      layout.AddRow(SectionLabel("Region"));
+      layout.AddRow(regionButtonRow);
+      layout.AddRow(_regionLabel);
+      layout.AddRow((Control[])null);
 
       var actionRow = new StackLayout
       {
@@ -609,7 +608,7 @@ namespace CrowdControl.UI
       var formContent = new StackLayout
       {
         Orientation = Orientation.Vertical,
-        Spacing = 5,
+        Spacing = RowGap,
         Padding = new Padding(2, 4, 0, 4),
         HorizontalContentAlignment = HorizontalAlignment.Stretch,
         Items =
@@ -630,7 +629,7 @@ namespace CrowdControl.UI
       };
 
       // The value fields fold away under one heading; the pattern and the options stay in view.
-      _mirroredSection = new Expander
+      _valuesSection = new Expander
       {
         Header = new Label { Text = "Values", Font = SystemFonts.Default() },
         Content = formContent,
@@ -648,26 +647,26 @@ namespace CrowdControl.UI
       var arrangementContent = new StackLayout
       {
         Orientation = Orientation.Vertical,
-        Spacing = 5,
+        Spacing = RowGap,
         HorizontalContentAlignment = HorizontalAlignment.Stretch,
-        Items = { arrangementRow, optionsRow, _mirroredSection, _deformRow },
+        Items = { arrangementRow, optionsRow, _valuesSection, _deformRow },
       };
 
-      button.AddRow(SectionLabel("Arrangement"));
-      button.AddRow(arrangementContent);
-      button.AddRow(handlesRow);
-      button.AddRow(Gap(10));
+      layout.AddRow(SectionLabel("Arrangement"));
+      layout.AddRow(arrangementContent);
+      layout.AddRow(handlesRow);
+      layout.AddRow(Gap(10));
 
-      button.AddRow(Divider());
-      button.AddRow(Gap(8));
+      layout.AddRow(Divider());
+      layout.AddRow(Gap(8));
 
-      button.AddRow(actionRow);
-      button.AddRow(_status);
+      layout.AddRow(actionRow);
+      layout.AddRow(_status);
 
       // A null control at the end takes up the spare height, so the rows stay at the top.
-      button.Add((Control)null);
+      layout.Add((Control)null);
 
-      var scroll = new Scrollable { Border = BorderType.None, ExpandContentWidth = true, ExpandContentHeight = true, Content = button };
+      var scroll = new Scrollable { Border = BorderType.None, ExpandContentWidth = true, ExpandContentHeight = true, Content = layout };
 
       // The panel only scrolls vertically; a horizontal offset is put back to zero.
       scroll.Scroll += (s, e) =>
@@ -838,7 +837,7 @@ namespace CrowdControl.UI
       var row = new StackLayout
       {
         Orientation = Orientation.Horizontal,
-        Spacing = 3,
+        Spacing = LabelFieldGap,
         VerticalContentAlignment = VerticalAlignment.Center,
       };
       var label = new Label { Text = caption, TextAlignment = TextAlignment.Left, VerticalAlignment = VerticalAlignment.Center };
