@@ -44,7 +44,7 @@ namespace CrowdControl.Arrangement
                 : System.Array.Empty<Curve>());
 
         /// <summary>True if a point falls within <paramref name="clearance"/> of ANY boundary.</summary>
-        public bool IsWithinOfBoundary(Point3d point, double clearance)
+        public bool IsNearBoundary(Point3d point, double clearance)
         {
             // Null boundaries are skipped, so a list containing nulls still tests the rest.
             foreach (var c in EffectiveBoundaries)

@@ -325,7 +325,7 @@ namespace CrowdControl.Arrangement
                             // an error; so is one draped onto the chosen faces' edges, or nearer
                             // them than the clearance when kept inside.
                             if (TryFrame(input, plane, pt, target, out Plane frame) &&
-                                (region != null || !input.IsWithinOfBoundary(
+                                (region != null || !input.IsNearBoundary(
                                     frame.Origin + frame.ZAxis * input.Depth,
                                     System.Math.Max(tolerance, input.KeepInside ?
                                         input.ClearanceRadius : 0.0))))

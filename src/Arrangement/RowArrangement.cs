@@ -193,7 +193,7 @@ namespace CrowdControl.Arrangement
 
                     // This skips points within the clearance radius of the region boundary when
                     // copies must stay inside.
-                    if (input.KeepInside && input.ClearanceRadius > 0 && input.IsWithinOfBoundary(point, input.ClearanceRadius))
+                    if (input.KeepInside && input.ClearanceRadius > 0 && input.IsNearBoundary(point, input.ClearanceRadius))
                         continue;
                     // Main rows (level 0) are never tested against the level hash; only filler
                     // rows are.

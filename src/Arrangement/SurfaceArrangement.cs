@@ -219,7 +219,7 @@ namespace CrowdControl.Arrangement
                 // Keep clear of the region's boundary when asked to.
                 if (input.KeepInside
                     && input.ClearanceRadius > 0.0
-                    && input.IsWithinOfBoundary(sample, input.ClearanceRadius))
+                    && input.IsNearBoundary(sample, input.ClearanceRadius))
                 {
                     dry++;
                     continue;

@@ -573,7 +573,7 @@ namespace CrowdControl.Arrangement
             if (clearance > 0
                 && patch != null
                 && drape.TryOnSurface(spot, out onBase)
-                && input.IsWithinOfBoundary(onBase, clearance))
+                && input.IsNearBoundary(onBase, clearance))
             {
                 return false;
             }
