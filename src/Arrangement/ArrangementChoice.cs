@@ -115,9 +115,9 @@ namespace CrowdControl.Arrangement
             {
                 fit = ArrangementFit.Uv;
                 // "UV:Flat:hex" — the fit part precedes the layout.
-                var f2 = rest.IndexOf(':');
+                var fitEnd = rest.IndexOf(':');
                 // "UV:Flat:hex" leaves "hex", while "UV:hex" is kept as it is.
-                if (f2 > 0) rest = rest.Substring(f2 + 1);
+                if (fitEnd > 0) rest = rest.Substring(fitEnd + 1);
             }
             else return false;
 
