@@ -111,7 +111,7 @@ public sealed class Attractors
 
     public static Attractors? From(IEnumerable<GeometryBase> geometry, double reach)
     {
-        // A reach of zero or less would make One divide by zero, so no set is built for it.
+        // A reach of zero or less would make Pull divide by zero, so no set is built for it.
         if (geometry is null || reach <= 1e-12) return null;
 
         var attractors = new Attractors(reach);
@@ -178,20 +178,20 @@ public sealed class Attractors
     /// </summary>
     public double Ease(Point3d at)
     {
-        var nearest = 0d;
+        var strongest = 0d;
         foreach (var point in _points)
         {
             // Ease keeps the strongest single pull, so two attractors that overlap never push it
             // above 1.
-            var e = One(point.DistanceTo(at));
-            if (e > nearest) nearest = e;
+            var e = Pull(point.DistanceTo(at));
+            if (e > strongest) strongest = e;
         }
         foreach (var line in _lines)
         {
-            var e = One(line.ClosestPoint(at).DistanceTo(at));
-            if (e > nearest) nearest = e;
+            var e = Pull(line.ClosestPoint(at).DistanceTo(at));
+            if (e > strongest) strongest = e;
         }
-        return nearest;
+        return strongest;
     }
 
     /// <summary>Lower and upper bound of the factor a tile can be scaled by.</summary>
@@ -221,8 +221,8 @@ public sealed class Attractors
     public static bool Bites(double wanted)
         => wanted > 0 && Math.Abs(wanted - 1) > 1e-9;
 
-    /// <summary>One is 1 right at the feature and 0 at the reach, with zero slope at both.</summary>
-    private double One(double distance)
+    /// <summary>Pull is 1 right at the feature and 0 at the reach, with zero slope at both.</summary>
+    private double Pull(double distance)
     {
         // At or beyond the reach there is no pull at all, which also keeps t from going above 1.
         if (distance >= _reach) return 0;
