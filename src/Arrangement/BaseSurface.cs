@@ -494,7 +494,7 @@ namespace CrowdControl.Arrangement
             var box = region.GetBoundingBox(true);
             // Half the box diagonal is both the distance an object's box is inflated by and the
             // most the average distance may be.
-            double reach = box.IsValid ? box.Min.DistanceTo(box.Max) * 0.5 : 0;
+            double reach = box.IsValid ? box.Min.DistanceTo(box.Max) * NearFactor : 0;
             // A curve with no usable box, or a single point, falls back to a thousand document
             // tolerances.
             if (reach <= 0) reach = doc.ModelAbsoluteTolerance * 1000;
@@ -614,7 +614,7 @@ namespace CrowdControl.Arrangement
             if (pts.Count == 0) return false;
             double radiusSquared = radius * radius;
 
-            var face = new List<Vector3d>();
+            var normals = new List<Vector3d>();
             for (int i = 0; i < Mesh.Faces.Count; i++)
             {
                 var centre = Mesh.Faces.GetFaceCenter(i);
@@ -622,17 +622,17 @@ namespace CrowdControl.Arrangement
                 var normal = Mesh.FaceNormals.Count > i ? Mesh.FaceNormals[i] : Vector3d.Unset;
                 // Faces with a missing or zero normal are left out so they do not skew the
                 // average.
-                if (normal.IsValid && normal.Unitize()) face.Add(normal);
+                if (normal.IsValid && normal.Unitize()) normals.Add(normal);
             }
             // Fewer than two usable normals cannot show a bend, so the area counts as flat.
-            if (face.Count < 2) return false;
+            if (normals.Count < 2) return false;
 
             var total = Vector3d.Zero;
-            foreach (var normal in face) total += normal;
+            foreach (var normal in normals) total += normal;
             // Normals that cancel to a zero sum point in opposite directions, so the area counts
             // as curved.
             if (!total.Unitize()) return true;
-            foreach (var normal in face)
+            foreach (var normal in normals)
             {
                 if (Vector3d.VectorAngle(normal, total) > RhinoMath.ToRadians(5.0))
                     return true;
