@@ -86,13 +86,13 @@ public sealed class FaceMap
             return component.Index;
 
         // The index carries a SubD face id, which is unsigned, so it is compared as uint.
-        var position = (uint)component.Index;
+        var id = (uint)component.Index;
         var index = 0;
         foreach (var candidate in subd.Faces)
         {
             // The position counts faces in enumeration order, which must match the order the
             // preview meshed them in.
-            if (candidate.Id == position)
+            if (candidate.Id == id)
                 return index;
             index++;
         }
