@@ -149,10 +149,9 @@ internal static class GapFill
         if (footprint <= 1e-9)
             return 0;
 
-        var furthest = footprint;
-        var with_gap = footprint + 0.5 * (input.SpacingX + input.SpacingY);
+        var withGap = footprint + 0.5 * (input.SpacingX + input.SpacingY);
         // Example: footprint 3, spacings 1 and 3, factor 1.5: max(4.5, 5) gives 5.
-        return Math.Max(furthest * minFactor, with_gap);
+        return Math.Max(footprint * minFactor, withGap);
     }
 
     /// <summary>
