@@ -74,27 +74,27 @@ namespace CrowdControl.Arrangement
         /// </summary>
         public static double ResolutionFor(double footprint, double regionSpan)
         {
-            // Without this guard the floor and ceiling would both be zero or negative and the edge
-            // length would collapse.
+            // Without this guard the coarsest and finest edges would both be zero or negative and
+            // the edge length would collapse.
             if (regionSpan <= 1e-09)
             {
                 // No usable extent — a degenerate region, or one whose size cannot be read.
                 return Math.Max(1e-06, footprint * 0.5);
             }
 
-            // The coarsest allowed edge: 100 faces across the span. For a span of 50, floor = 0.5
-            // and ceiling = 0.125.
-            var floor = regionSpan / FacesAcrossRegion;
-            var ceiling = regionSpan / MaxFacesAcrossRegion;
+            // The coarsest allowed edge: 100 faces across the span. For a span of 50, coarsest =
+            // 0.5 and finest = 0.125.
+            var coarsest = regionSpan / FacesAcrossRegion;
+            var finest = regionSpan / MaxFacesAcrossRegion;
 
             var target = footprint > 1e-09
-                ? Math.Min(footprint * 0.5, floor)
-                : floor;
+                ? Math.Min(footprint * 0.5, coarsest)
+                : coarsest;
 
-            // The target is never above floor, so this clamps it to [ceiling, floor]. Footprint
-            // 0.6 on a span of 50 gives min(0.3, 0.5) = 0.3, kept; footprint 0.1 gives 0.05,
-            // raised to 0.125.
-            return Math.Max(ceiling, target);
+            // The target is never above coarsest, so this clamps it to [finest, coarsest].
+            // Footprint 0.6 on a span of 50 gives min(0.3, 0.5) = 0.3, kept; footprint 0.1 gives
+            // 0.05, raised to 0.125.
+            return Math.Max(finest, target);
         }
 
         /// <summary>The cached answer of <see cref="GuideDirection()"/>.</summary>
