@@ -600,7 +600,7 @@ namespace CrowdControl.Arrangement
 
             // Past several times the curve's own length — the region was drawn somewhere the
             // base does not close around it.
-            return cut > span * 4.0;
+            return cut > span * PerimeterSlack;
         }
 
         /// <summary>
