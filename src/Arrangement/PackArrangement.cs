@@ -82,14 +82,14 @@ namespace CrowdControl.Arrangement
             // towards HexRowFactor of it as the roundness goes from 0
             // to 1, so round members nest between those of the row
             // before.
-            double across = 1.0;
+            double rowFactor = 1.0;
 
             if (_mode == PackMode.Hex)
             {
                 double roundness = System.Math.Max(0.0,
                     System.Math.Min(1.0, input.Roundness));
 
-                across = 1.0 - roundness *
+                rowFactor = 1.0 - roundness *
                     (1.0 - HexRowFactor);
             }
 
@@ -100,10 +100,10 @@ namespace CrowdControl.Arrangement
 
             // The row pitch: the depth, times the hex factor when
             // the lattice uses one.
-            double wide = depth * across;
+            double rowHeight = depth * rowFactor;
 
-            dy = System.Math.Max(wide * MinStepFactor,
-                wide + input.SpacingY);
+            dy = System.Math.Max(rowHeight * MinStepFactor,
+                rowHeight + input.SpacingY);
 
             // Grid rows line up; brick and hex rows are shifted by
             // half a step.
