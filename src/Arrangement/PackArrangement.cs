@@ -181,14 +181,14 @@ namespace CrowdControl.Arrangement
             {
                 // When the region cannot be made into a base surface, the flat lattice below is
                 // used instead.
-                BaseSurface wider = BaseSurface.FromRegion(
+                BaseSurface regionBase = BaseSurface.FromRegion(
                     input.Region, input.Tolerance);
 
-                if (wider != null)
+                if (regionBase != null)
                 {
                     ArrangementInput whole = input.Copy();
 
-                    whole.Base = wider;
+                    whole.Base = regionBase;
                     whole.WholeBase = true;
 
                     var laid = new RowArrangement(_mode);
