@@ -96,8 +96,8 @@ namespace CrowdControl.Arrangement
             // Only single-face Breps are read; a multi-face Brep returns false.
             if (geometry is Brep brep && brep.Faces.Count == 1)
                 surface = brep.Faces[0].UnderlyingSurface();
-            else if (geometry is Surface surface1)
-                surface = surface1;
+            else if (geometry is Surface bareSurface)
+                surface = bareSurface;
 
             if (surface == null)
                 return false;
@@ -299,17 +299,17 @@ namespace CrowdControl.Arrangement
         // the test turns, lands from the surface.
         private static double Wobble(Surface surface, List<Point3d> points, Line axis)
         {
-            Vector3d ext = axis.Direction;
+            Vector3d direction = axis.Direction;
 
             // A zero axis cannot be spun about, so the worst miss is reported to reject it.
-            if (!ext.Unitize())
+            if (!direction.Unitize())
                 return double.MaxValue;
 
             double off = 0.0;
 
             foreach (double turn in FitTurns)
             {
-                Transform spin = Transform.Rotation(RhinoMath.ToRadians(turn), ext, axis.From);
+                Transform spin = Transform.Rotation(RhinoMath.ToRadians(turn), direction, axis.From);
 
                 foreach (Point3d point in points)
                 {
@@ -469,16 +469,16 @@ namespace CrowdControl.Arrangement
         {
             var points = new List<Point3d>(FitSamples * FitSamples);
 
-            Interval uv = surface.Domain(0);
-            Interval vu = surface.Domain(1);
+            Interval uDomain = surface.Domain(0);
+            Interval vDomain = surface.Domain(1);
 
             for (int u = 0; u < FitSamples; u++)
             {
                 for (int v = 0; v < FitSamples; v++)
                 {
                     Point3d point = surface.PointAt(
-                        uv.ParameterAt(u / (double)(FitSamples - 1)),
-                        vu.ParameterAt(v / (double)(FitSamples - 1)));
+                        uDomain.ParameterAt(u / (double)(FitSamples - 1)),
+                        vDomain.ParameterAt(v / (double)(FitSamples - 1)));
 
                     if (point.IsValid)
                         points.Add(point);
@@ -541,7 +541,7 @@ namespace CrowdControl.Arrangement
                 { xz, yz, zz }
             };
 
-            var vortex = new double[,]
+            var eigenvectors = new double[,]
             {
                 { 1.0, 0.0, 0.0 },
                 { 0.0, 1.0, 0.0 },
@@ -601,19 +601,19 @@ namespace CrowdControl.Arrangement
 
                 for (int k = 0; k < 3; k++)
                 {
-                    double vik = vortex[k, row];
-                    double vjk = vortex[k, col];
+                    double vik = eigenvectors[k, row];
+                    double vjk = eigenvectors[k, col];
                     
-                    vortex[k, row] = cos * vik - sin * vjk;
-                    vortex[k, col] = sin * vik + cos * vjk;
+                    eigenvectors[k, row] = cos * vik - sin * vjk;
+                    eigenvectors[k, col] = sin * vik + cos * vjk;
                 }
             }
 
-            var ranked = new List<(double Tip, Vector3d Direction)>(3);
+            var ranked = new List<(double Moment, Vector3d Direction)>(3);
 
             for (int i = 0; i < 3; i++)
             {
-                var direction = new Vector3d(vortex[0, i], vortex[1, i], vortex[2, i]);
+                var direction = new Vector3d(eigenvectors[0, i], eigenvectors[1, i], eigenvectors[2, i]);
 
                 if (direction.Unitize())
                     ranked.Add((m[i, i], direction));
@@ -624,7 +624,7 @@ namespace CrowdControl.Arrangement
 
             // Sorted by diagonal moment, largest first, so the axis tried first is the one along
             // which the points spread most.
-            ranked.Sort((one, other) => other.Tip.CompareTo(one.Tip));
+            ranked.Sort((one, other) => other.Moment.CompareTo(one.Moment));
             
             directions = new Vector3d[ranked.Count];
             
