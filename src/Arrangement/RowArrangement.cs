@@ -74,10 +74,10 @@ namespace CrowdControl.Arrangement
                 return 0;
             // This counts one copy per step cell over the region's area, so it is an estimate and
             // ignores row ends, clearance and gap filling.
-            var rows = patch.Area / (dx * dy);
+            var cells = patch.Area / (dx * dy);
             // The comparison is done in double before the cast, because casting a larger value to
             // int would overflow.
-            return rows >= int.MaxValue ? int.MaxValue : (int)Math.Ceiling(rows);
+            return cells >= int.MaxValue ? int.MaxValue : (int)Math.Ceiling(cells);
         }
 
         public IReadOnlyList<Placement> Generate(ArrangementInput input)
@@ -428,16 +428,16 @@ namespace CrowdControl.Arrangement
             double target = low;
             while (target < high && levels.Count < 20000)
             {
-                double width2 = width;
+                double levelStride = width;
                 // fixed-point iteration: the level step follows the tightest stretch in its own range
                 for (int pass = 0; pass < 3; pass++)
                 {
                     double tightest = Tightest(
                         table, steepest, bandLow, bandHigh, low, width, bands,
-                        target, target + width2);
+                        target, target + levelStride);
                     if (tightest >= double.MaxValue)
                     {
-                        width2 = width;
+                        levelStride = width;
                         break;
                     }
                     // The stride in field value equals the row step divided by the smallest
@@ -446,14 +446,14 @@ namespace CrowdControl.Arrangement
                     double stride = Math.Max(floor, step / tightest);
                     // If the new stride is within 2% of the last one, the iteration has settled
                     // and stops; otherwise at most three passes run.
-                    if (Math.Abs(stride - width2) <= width2 * 0.02)
+                    if (Math.Abs(stride - levelStride) <= levelStride * 0.02)
                     {
-                        width2 = stride;
+                        levelStride = stride;
                         break;
                     }
-                    width2 = stride;
+                    levelStride = stride;
                 }
-                target += Math.Max(floor, width2);
+                target += Math.Max(floor, levelStride);
                 levels.Add(target);
             }
 
