@@ -177,8 +177,7 @@ namespace CrowdControl.Arrangement
             var grid = new SpatialHash(cell);
             var frames = new List<Plane>();
             var near = new List<int>();
-            // Both sides cast to int, so the mode is compared by its underlying value.
-            var spin = (int)input.Rotation == (int)RotationMode.Fixed
+            var spin = input.Rotation == RotationMode.Fixed
                 ? RhinoMath.ToRadians(input.RotationAngle)
                 : 0.0;
 
@@ -345,7 +344,7 @@ namespace CrowdControl.Arrangement
             Random rng,
             List<Placement> result)
         {
-            var angle = (int)input.Rotation == (int)RotationMode.Fixed
+            var angle = input.Rotation == RotationMode.Fixed
                 ? RhinoMath.ToRadians(input.RotationAngle)
                 : 0.0;
 
