@@ -294,11 +294,11 @@ namespace CrowdControl.Arrangement
             var plane = input.Plane;
             // The bounding box is taken in the region plane's own coordinates, so px and py below
             // are plane coordinates.
-            var box0 = curve.GetBoundingBox(Transform.ChangeBasis(Plane.WorldXY, plane));
-            if (!box0.IsValid) return false;
+            var box = curve.GetBoundingBox(Transform.ChangeBasis(Plane.WorldXY, plane));
+            if (!box.IsValid) return false;
 
-            var px = box0.Min.X + (rng.NextDouble() * (box0.Max.X - box0.Min.X));
-            var py = box0.Min.Y + (rng.NextDouble() * (box0.Max.Y - box0.Min.Y));
+            var px = box.Min.X + (rng.NextDouble() * (box.Max.X - box.Min.X));
+            var py = box.Min.Y + (rng.NextDouble() * (box.Max.Y - box.Min.Y));
             var candidate = plane.PointAt(px, py);
             var tolerance = input.Tolerance > 0.0 ? input.Tolerance : 0.001;
             // Rejection sampling: points on or outside the curve are discarded, which keeps
