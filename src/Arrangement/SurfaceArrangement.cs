@@ -157,10 +157,10 @@ namespace CrowdControl.Arrangement
         {
             // Pad the footprint a little, so objects whose edges meet exactly are not tipped
             // either way by floating-point noise.
-            var halfW = 0.5 * ((input.FootprintWidth * 1.04) + input.SpacingX);
+            var halfW = 0.5 * ((input.FootprintWidth * (1 + TiltAllowance)) + input.SpacingX);
             // Example: a footprint width of 10 with spacing 2 gives halfW = 0.5 × (10.4 + 2) =
             // 6.2.
-            var halfD = 0.5 * ((input.FootprintDepth * 1.04) + input.SpacingY);
+            var halfD = 0.5 * ((input.FootprintDepth * (1 + TiltAllowance)) + input.SpacingY);
             if (halfW <= 1e-9 || halfD <= 1e-9) return 0;
 
             // Under random rotation a circle of one separation covers any orientation, so a
