@@ -63,10 +63,10 @@ namespace CrowdControl.Arrangement
             var across = relative * _anchor.YAxis;
             var above = relative * _anchor.ZAxis;
 
-            var space = _anchor.Origin + (_anchor.XAxis * along) + (_anchor.YAxis * across);
+            var inPlane = _anchor.Origin + (_anchor.XAxis * along) + (_anchor.YAxis * across);
             // A limit of 0 asks for the closest point without a distance cap; if none is found,
             // the point stays where it was.
-            if (!TryBase(space, 0.0, out var foot, out var normal))
+            if (!TryBase(inPlane, 0.0, out var foot, out var normal))
                 return point;
 
             // The normal is flipped to the anchor's side, so a positive height always lifts away
@@ -106,11 +106,11 @@ namespace CrowdControl.Arrangement
                 var point = hit.Point;
                 if (limit > 0.0 && point.DistanceTo(at) > limit) return false;
 
-                var free = _mesh.NormalAt(hit);
-                if (!free.Unitize()) return false;
+                var meshNormal = _mesh.NormalAt(hit);
+                if (!meshNormal.Unitize()) return false;
 
                 on = point;
-                normal = free;
+                normal = meshNormal;
                 return true;
             }
             catch
