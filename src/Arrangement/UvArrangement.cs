@@ -97,7 +97,7 @@ namespace CrowdControl.Arrangement
                 return 0;
             }
 
-            double torusRadius = Rotation(input);
+            double rotation = Rotation(input);
             string error;
             MeshRegion region = Region(input, stepX, out error);
             double driven = 0;
@@ -110,7 +110,7 @@ namespace CrowdControl.Arrangement
             {
                 foreach (Mesh drive in drives)
                 {
-                    UvDrape drape = UvDrape.For(drive, torusRadius, out error, guide);
+                    UvDrape drape = UvDrape.For(drive, rotation, out error, guide);
                     if (drape != null)
                     {
                         driven += drape.SurfaceArea;
@@ -158,7 +158,7 @@ namespace CrowdControl.Arrangement
                 return placements;
             }
 
-            double torusRadius = Rotation(input);
+            double rotation = Rotation(input);
 
             System.Random orderRng = null;
             if (input.Rotation == RotationMode.Random)
@@ -199,7 +199,7 @@ namespace CrowdControl.Arrangement
             double distortionWeight = 0;
             foreach (Mesh drive in drives)
             {
-                UvDrape drape = UvDrape.For(drive, torusRadius, out string refused, guide);
+                UvDrape drape = UvDrape.For(drive, rotation, out string refused, guide);
                 if (drape == null)
                 {
                     failure = failure ?? refused;
