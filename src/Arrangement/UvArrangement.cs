@@ -284,19 +284,19 @@ namespace CrowdControl.Arrangement
             List<Point3d> spots = new List<Point3d>();
             if (revolved.IsValid)
             {
-                double axial = Math.Min(dx, input.FootprintWidth);
+                double minChord = Math.Min(dx, input.FootprintWidth);
                 double beyond = dx * OffSurfaceShare + revolved.Slack;
-                foreach (Point3d flat in RevolveFit.Bands(revolved, dx, dy, (rowOffset + input.Offset) / dx, axial))
+                foreach (Point3d ringPoint in RevolveFit.Bands(revolved, dx, dy, (rowOffset + input.Offset) / dx, minChord))
                 {
                     // A band centre that does not map back onto the surface near itself is skipped.
-                    if (!drape.TryInLayout(flat, out Point3d on)
-                        || !drape.TryOnSurface(on, out Point3d onPull)
-                        || onPull.DistanceTo(flat) > beyond)
+                    if (!drape.TryInLayout(ringPoint, out Point3d inLayout)
+                        || !drape.TryOnSurface(inLayout, out Point3d onSurface)
+                        || onSurface.DistanceTo(ringPoint) > beyond)
                     {
                         continue;
                     }
 
-                    spots.Add(on);
+                    spots.Add(inLayout);
                 }
 
                 if (spots.Count == 0)
