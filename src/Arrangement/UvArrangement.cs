@@ -309,19 +309,19 @@ namespace CrowdControl.Arrangement
             {
                 // The layout's own grid: minU..maxU, minV..maxV in steps of dx and dy, with every
                 // other row shifted by rowOffset.
-                int marginV = (int)Math.Ceiling((maxV - minV) / dy) + 3;
-                int marginU = (int)Math.Ceiling((maxU - minU) / dx) + 3;
-                if ((long)marginV * marginU > MaxMembers)
+                int rowCount = (int)Math.Ceiling((maxV - minV) / dy) + 3;
+                int columnCount = (int)Math.Ceiling((maxU - minU) / dx) + 3;
+                if ((long)rowCount * columnCount > MaxMembers)
                 {
                     LastError = "That spacing would place far too many members.";
                     return;
                 }
 
-                for (int i = -1; i < marginV; i++)
+                for (int i = -1; i < rowCount; i++)
                 {
                     double v = minV + i * dy;
                     double shift = (i & 1) == 0 ? 0 : rowOffset + input.Offset;
-                    for (int j = -1; j < marginU; j++)
+                    for (int j = -1; j < columnCount; j++)
                     {
                         spots.Add(new Point3d(minU + shift + j * dx, v, 0));
                     }
