@@ -390,11 +390,11 @@ namespace CrowdControl.Arrangement
             // Two copies may not sit closer than this.
             double apart = step * GapShare;
 
-            double samples = step * GapSampleShare;
+            double sampleStep = step * GapSampleShare;
 
             BoundingBox bounds = drape.Flat.GetBoundingBox(accurate: true);
-            int columns = (int)Math.Ceiling(bounds.Diagonal.X / samples);
-            int rows = (int)Math.Ceiling(bounds.Diagonal.Y / samples);
+            int columns = (int)Math.Ceiling(bounds.Diagonal.X / sampleStep);
+            int rows = (int)Math.Ceiling(bounds.Diagonal.Y / sampleStep);
             if ((long)columns * rows > MaxMembers)
             {
                 // Too fine to walk: leave the layout as it stands.
@@ -407,7 +407,7 @@ namespace CrowdControl.Arrangement
             {
                 for (int column = 0; column <= columns; column++)
                 {
-                    var flat = new Point3d(bounds.Min.X + column * samples, bounds.Min.Y + row * samples, 0);
+                    var flat = new Point3d(bounds.Min.X + column * sampleStep, bounds.Min.Y + row * sampleStep, 0);
                     if (!Allowed(drape, input, patch, flat, step, probe, clearance) || !drape.TryOnSurface(flat, out Point3d at))
                     {
                         continue;
