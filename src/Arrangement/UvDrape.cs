@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Rhino;
 using Rhino.Collections;
 using Rhino.Geometry;
 using Rhino.Geometry.Collections;
@@ -253,7 +254,7 @@ namespace CrowdControl.Arrangement
             double band = Math.Max(box.Diagonal.Length * 1e-4, BaseSurface.AverageEdgeLength(flat) * 0.5);
             // The tolerance for counting a point as on the layout is much tighter than the mapping
             // band.
-            double inside = Math.Max(box.Diagonal.Length * 1e-6, 2.3283064365386963e-10);
+            double inside = Math.Max(box.Diagonal.Length * 1e-6, RhinoMath.ZeroTolerance);
 
             var boundary = Outline(flat, surface, whole ?? surface);
             var drape = new UvDrape(flat, surface, residual, band, inside, surfaceArea, boundary);
@@ -325,7 +326,7 @@ namespace CrowdControl.Arrangement
                 var fixes = new List<Polyline>(bounds.GetNakedEdges() ?? Array.Empty<Polyline>());
                 fixes.AddRange(Creases(whole ?? surface));
 
-                double tolerance = Math.Max(BaseSurface.AverageEdgeLength(surface), 2.3283064365386963e-10);
+                double tolerance = Math.Max(BaseSurface.AverageEdgeLength(surface), RhinoMath.ZeroTolerance);
 
                 // Open loops with a bounding diagonal under 5% of the layout's diagonal are
                 // skipped.
@@ -338,7 +339,7 @@ namespace CrowdControl.Arrangement
                 {
                     if (line == null || line.Count < 2) continue;
                     var stretch = line.ToPolylineCurve();
-                    if (stretch == null || stretch.GetLength() <= 2.3283064365386963e-10) continue;
+                    if (stretch == null || stretch.GetLength() <= RhinoMath.ZeroTolerance) continue;
                     if (stretch.GetBoundingBox(true).Diagonal.Length < near) continue;
 
                     outline.AddRange(EndRuns(line, flat, surface, fixes, tolerance, near));
@@ -355,7 +356,7 @@ namespace CrowdControl.Arrangement
             int n = line.Count;
             // A closed polyline repeats its first point at the end; it is dropped so the loop has
             // n distinct points.
-            if (n > 2 && line[0].DistanceTo(line[n - 1]) <= 2.3283064365386963e-10) n--;
+            if (n > 2 && line[0].DistanceTo(line[n - 1]) <= RhinoMath.ZeroTolerance) n--;
             if (n < 2) yield break;
 
             var onEnd = new bool[n];
@@ -369,7 +370,7 @@ namespace CrowdControl.Arrangement
             if (all)
             {
                 var loop = line.ToPolylineCurve();
-                if (loop != null && loop.GetLength() > 2.3283064365386963e-10) yield return loop;
+                if (loop != null && loop.GetLength() > RhinoMath.ZeroTolerance) yield return loop;
                 yield break;
             }
 
@@ -470,7 +471,7 @@ namespace CrowdControl.Arrangement
                     if (a * b > cos) continue;
 
                     var line = edges.EdgeLine(e);
-                    if (line.Length <= 2.3283064365386963e-10) continue;
+                    if (line.Length <= RhinoMath.ZeroTolerance) continue;
                     found.Add(new Polyline(new[] { line.From, line.To }));
                 }
                 // Past MostCreases the body is treated as too finely creased, and none are
