@@ -330,7 +330,7 @@ namespace CrowdControl.Arrangement
 
                 // Open loops with a bounding diagonal under 5% of the layout's diagonal are
                 // skipped.
-                double near = flat.GetBoundingBox(true).Diagonal.Length * 0.05;
+                double near = flat.GetBoundingBox(true).Diagonal.Length * PinholeShare;
                 // With no open edges or creases on the object, no layout edge can lie on one, so
                 // the result is empty.
                 if (fixes.Count == 0) return outline;
