@@ -310,11 +310,11 @@ namespace CrowdControl.Arrangement
 
             try
             {
-                var edge = flat.DuplicateMesh();
+                var welded = flat.DuplicateMesh();
                 // Welding coincident layout vertices keeps open edges only where the layout is
                 // truly cut.
-                edge.Vertices.CombineIdentical(true, true);
-                var strands = edge.GetNakedEdges();
+                welded.Vertices.CombineIdentical(true, true);
+                var strands = welded.GetNakedEdges();
                 if (strands == null) return outline;
 
                 var bounds = (whole ?? surface).DuplicateMesh();
@@ -323,26 +323,26 @@ namespace CrowdControl.Arrangement
                 bounds.Weld(Math.PI);
                 bounds.Compact();
 
-                var fixes = new List<Polyline>(bounds.GetNakedEdges() ?? Array.Empty<Polyline>());
-                fixes.AddRange(Creases(whole ?? surface));
+                var ends = new List<Polyline>(bounds.GetNakedEdges() ?? Array.Empty<Polyline>());
+                ends.AddRange(Creases(whole ?? surface));
 
                 double tolerance = Math.Max(BaseSurface.AverageEdgeLength(surface), RhinoMath.ZeroTolerance);
 
                 // Open loops with a bounding diagonal under 5% of the layout's diagonal are
                 // skipped.
-                double near = flat.GetBoundingBox(true).Diagonal.Length * PinholeShare;
+                double smallest = flat.GetBoundingBox(true).Diagonal.Length * PinholeShare;
                 // With no open edges or creases on the object, no layout edge can lie on one, so
                 // the result is empty.
-                if (fixes.Count == 0) return outline;
+                if (ends.Count == 0) return outline;
 
                 foreach (var line in strands)
                 {
                     if (line == null || line.Count < 2) continue;
-                    var stretch = line.ToPolylineCurve();
-                    if (stretch == null || stretch.GetLength() <= RhinoMath.ZeroTolerance) continue;
-                    if (stretch.GetBoundingBox(true).Diagonal.Length < near) continue;
+                    var curve = line.ToPolylineCurve();
+                    if (curve == null || curve.GetLength() <= RhinoMath.ZeroTolerance) continue;
+                    if (curve.GetBoundingBox(true).Diagonal.Length < smallest) continue;
 
-                    outline.AddRange(EndRuns(line, flat, surface, fixes, tolerance, near));
+                    outline.AddRange(EndRuns(line, flat, surface, ends, tolerance, smallest));
                 }
             }
             catch { }
@@ -449,22 +449,22 @@ namespace CrowdControl.Arrangement
 
             try
             {
-                var edge = mesh.DuplicateMesh();
-                edge.Vertices.CombineIdentical(true, true);
+                var welded = mesh.DuplicateMesh();
+                welded.Vertices.CombineIdentical(true, true);
                 // Normals are unified first so that facing alone does not make flat neighbours
                 // look like a crease.
-                edge.UnifyNormals();
-                edge.FaceNormals.ComputeFaceNormals();
+                welded.UnifyNormals();
+                welded.FaceNormals.ComputeFaceNormals();
 
-                var edges = edge.TopologyEdges;
+                var edges = welded.TopologyEdges;
                 double cos = Math.Cos(CreaseAngle);
                 for (int e = 0; e < edges.Count && found.Count < MostCreases; e++)
                 {
                     var faces = edges.GetConnectedFaces(e);
                     if (faces == null || faces.Length != 2) continue;
 
-                    var a = edge.FaceNormals[faces[0]];
-                    var b = edge.FaceNormals[faces[1]];
+                    var a = welded.FaceNormals[faces[0]];
+                    var b = welded.FaceNormals[faces[1]];
                     if (!a.IsValid || !b.IsValid || a.IsZero || b.IsZero) continue;
                     // A dot product above cos(60°) means the faces bend by less than the crease
                     // angle.
