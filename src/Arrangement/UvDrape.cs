@@ -154,11 +154,11 @@ namespace CrowdControl.Arrangement
              || !TryOnSurface(new Point3d(flatPoint.X, yu, 0), out var up)) return false;
 
             // The two samples lie a whole step apart, half a step each side of the point.
-            var dUdX = (right - left) / step;
-            var dVdX = (up - down) / step;
-            e = dUdX * dUdX;
-            f = dUdX * dVdX;
-            g = dVdX * dVdX;
+            var dPdX = (right - left) / step;
+            var dPdY = (up - down) / step;
+            e = dPdX * dPdX;
+            f = dPdX * dPdY;
+            g = dPdY * dPdY;
             // The result fails if either direction collapses on the surface.
             return e > 1e-12 && g > 1e-12;
         }
