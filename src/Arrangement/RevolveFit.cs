@@ -422,9 +422,7 @@ namespace CrowdControl.Arrangement
 
             foreach ((double tip, double width) in sectioned)
             {
-                Point3d at = centre + axial * tip + across * width;
-
-                repaired.Add(at);
+                repaired.Add(centre + axial * tip + across * width);
             }
 
             if (repaired.Count < 2)
