@@ -82,14 +82,14 @@ namespace CrowdControl.Arrangement
             // towards HexRowFactor of it as the roundness goes from 0
             // to 1, so round members nest between those of the row
             // before.
-            double across = 1.0;
+            double rowFactor = 1.0;
 
             if (_mode == PackMode.Hex)
             {
                 double roundness = System.Math.Max(0.0,
                     System.Math.Min(1.0, input.Roundness));
 
-                across = 1.0 - roundness *
+                rowFactor = 1.0 - roundness *
                     (1.0 - HexRowFactor);
             }
 
@@ -100,10 +100,10 @@ namespace CrowdControl.Arrangement
 
             // The row pitch: the depth, times the hex factor when
             // the lattice uses one.
-            double wide = depth * across;
+            double rowHeight = depth * rowFactor;
 
-            dy = System.Math.Max(wide * MinStepFactor,
-                wide + input.SpacingY);
+            dy = System.Math.Max(rowHeight * MinStepFactor,
+                rowHeight + input.SpacingY);
 
             // Grid rows line up; brick and hex rows are shifted by
             // half a step.
@@ -181,14 +181,14 @@ namespace CrowdControl.Arrangement
             {
                 // When the region cannot be made into a base surface, the flat lattice below is
                 // used instead.
-                BaseSurface wider = BaseSurface.FromRegion(
+                BaseSurface regionBase = BaseSurface.FromRegion(
                     input.Region, input.Tolerance);
 
-                if (wider != null)
+                if (regionBase != null)
                 {
                     ArrangementInput whole = input.Copy();
 
-                    whole.Base = wider;
+                    whole.Base = regionBase;
                     whole.WholeBase = true;
 
                     var laid = new RowArrangement(_mode);
@@ -325,7 +325,7 @@ namespace CrowdControl.Arrangement
                             // an error; so is one draped onto the chosen faces' edges, or nearer
                             // them than the clearance when kept inside.
                             if (TryFrame(input, plane, pt, target, out Plane frame) &&
-                                (region != null || !input.IsWithinOfBoundary(
+                                (region != null || !input.IsNearBoundary(
                                     frame.Origin + frame.ZAxis * input.Depth,
                                     System.Math.Max(tolerance, input.KeepInside ?
                                         input.ClearanceRadius : 0.0))))

@@ -157,10 +157,10 @@ namespace CrowdControl.Arrangement
         {
             // Pad the footprint a little, so objects whose edges meet exactly are not tipped
             // either way by floating-point noise.
-            var halfW = 0.5 * ((input.FootprintWidth * 1.04) + input.SpacingX);
+            var halfW = 0.5 * ((input.FootprintWidth * (1 + TiltAllowance)) + input.SpacingX);
             // Example: a footprint width of 10 with spacing 2 gives halfW = 0.5 × (10.4 + 2) =
             // 6.2.
-            var halfD = 0.5 * ((input.FootprintDepth * 1.04) + input.SpacingY);
+            var halfD = 0.5 * ((input.FootprintDepth * (1 + TiltAllowance)) + input.SpacingY);
             if (halfW <= 1e-9 || halfD <= 1e-9) return 0;
 
             // Under random rotation a circle of one separation covers any orientation, so a
@@ -177,8 +177,7 @@ namespace CrowdControl.Arrangement
             var grid = new SpatialHash(cell);
             var frames = new List<Plane>();
             var near = new List<int>();
-            // Both sides cast to int, so the mode is compared by its underlying value.
-            var spin = (int)input.Rotation == (int)RotationMode.Fixed
+            var spin = input.Rotation == RotationMode.Fixed
                 ? RhinoMath.ToRadians(input.RotationAngle)
                 : 0.0;
 
@@ -219,7 +218,7 @@ namespace CrowdControl.Arrangement
                 // Keep clear of the region's boundary when asked to.
                 if (input.KeepInside
                     && input.ClearanceRadius > 0.0
-                    && input.IsWithinOfBoundary(sample, input.ClearanceRadius))
+                    && input.IsNearBoundary(sample, input.ClearanceRadius))
                 {
                     dry++;
                     continue;
@@ -295,11 +294,11 @@ namespace CrowdControl.Arrangement
             var plane = input.Plane;
             // The bounding box is taken in the region plane's own coordinates, so px and py below
             // are plane coordinates.
-            var box0 = curve.GetBoundingBox(Transform.ChangeBasis(Plane.WorldXY, plane));
-            if (!box0.IsValid) return false;
+            var box = curve.GetBoundingBox(Transform.ChangeBasis(Plane.WorldXY, plane));
+            if (!box.IsValid) return false;
 
-            var px = box0.Min.X + (rng.NextDouble() * (box0.Max.X - box0.Min.X));
-            var py = box0.Min.Y + (rng.NextDouble() * (box0.Max.Y - box0.Min.Y));
+            var px = box.Min.X + (rng.NextDouble() * (box.Max.X - box.Min.X));
+            var py = box.Min.Y + (rng.NextDouble() * (box.Max.Y - box.Min.Y));
             var candidate = plane.PointAt(px, py);
             var tolerance = input.Tolerance > 0.0 ? input.Tolerance : 0.001;
             // Rejection sampling: points on or outside the curve are discarded, which keeps
@@ -345,7 +344,7 @@ namespace CrowdControl.Arrangement
             Random rng,
             List<Placement> result)
         {
-            var angle = (int)input.Rotation == (int)RotationMode.Fixed
+            var angle = input.Rotation == RotationMode.Fixed
                 ? RhinoMath.ToRadians(input.RotationAngle)
                 : 0.0;
 

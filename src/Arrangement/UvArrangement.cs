@@ -97,7 +97,7 @@ namespace CrowdControl.Arrangement
                 return 0;
             }
 
-            double torusRadius = Rotation(input);
+            double rotation = Rotation(input);
             string error;
             MeshRegion region = Region(input, stepX, out error);
             double driven = 0;
@@ -110,7 +110,7 @@ namespace CrowdControl.Arrangement
             {
                 foreach (Mesh drive in drives)
                 {
-                    UvDrape drape = UvDrape.For(drive, torusRadius, out error, guide);
+                    UvDrape drape = UvDrape.For(drive, rotation, out error, guide);
                     if (drape != null)
                     {
                         driven += drape.SurfaceArea;
@@ -158,7 +158,7 @@ namespace CrowdControl.Arrangement
                 return placements;
             }
 
-            double torusRadius = Rotation(input);
+            double rotation = Rotation(input);
 
             System.Random orderRng = null;
             if (input.Rotation == RotationMode.Random)
@@ -199,7 +199,7 @@ namespace CrowdControl.Arrangement
             double distortionWeight = 0;
             foreach (Mesh drive in drives)
             {
-                UvDrape drape = UvDrape.For(drive, torusRadius, out string refused, guide);
+                UvDrape drape = UvDrape.For(drive, rotation, out string refused, guide);
                 if (drape == null)
                 {
                     failure = failure ?? refused;
@@ -284,19 +284,19 @@ namespace CrowdControl.Arrangement
             List<Point3d> spots = new List<Point3d>();
             if (revolved.IsValid)
             {
-                double axial = Math.Min(dx, input.FootprintWidth);
+                double minChord = Math.Min(dx, input.FootprintWidth);
                 double beyond = dx * OffSurfaceShare + revolved.Slack;
-                foreach (Point3d flat in RevolveFit.Bands(revolved, dx, dy, (rowOffset + input.Offset) / dx, axial))
+                foreach (Point3d ringPoint in RevolveFit.Bands(revolved, dx, dy, (rowOffset + input.Offset) / dx, minChord))
                 {
                     // A band centre that does not map back onto the surface near itself is skipped.
-                    if (!drape.TryInLayout(flat, out Point3d on)
-                        || !drape.TryOnSurface(on, out Point3d onPull)
-                        || onPull.DistanceTo(flat) > beyond)
+                    if (!drape.TryInLayout(ringPoint, out Point3d inLayout)
+                        || !drape.TryOnSurface(inLayout, out Point3d onSurface)
+                        || onSurface.DistanceTo(ringPoint) > beyond)
                     {
                         continue;
                     }
 
-                    spots.Add(on);
+                    spots.Add(inLayout);
                 }
 
                 if (spots.Count == 0)
@@ -309,19 +309,19 @@ namespace CrowdControl.Arrangement
             {
                 // The layout's own grid: minU..maxU, minV..maxV in steps of dx and dy, with every
                 // other row shifted by rowOffset.
-                int marginV = (int)Math.Ceiling((maxV - minV) / dy) + 3;
-                int marginU = (int)Math.Ceiling((maxU - minU) / dx) + 3;
-                if ((long)marginV * marginU > MaxMembers)
+                int rowCount = (int)Math.Ceiling((maxV - minV) / dy) + 3;
+                int columnCount = (int)Math.Ceiling((maxU - minU) / dx) + 3;
+                if ((long)rowCount * columnCount > MaxMembers)
                 {
                     LastError = "That spacing would place far too many members.";
                     return;
                 }
 
-                for (int i = -1; i < marginV; i++)
+                for (int i = -1; i < rowCount; i++)
                 {
                     double v = minV + i * dy;
                     double shift = (i & 1) == 0 ? 0 : rowOffset + input.Offset;
-                    for (int j = -1; j < marginU; j++)
+                    for (int j = -1; j < columnCount; j++)
                     {
                         spots.Add(new Point3d(minU + shift + j * dx, v, 0));
                     }
@@ -390,11 +390,11 @@ namespace CrowdControl.Arrangement
             // Two copies may not sit closer than this.
             double apart = step * GapShare;
 
-            double samples = step * GapSampleShare;
+            double sampleStep = step * GapSampleShare;
 
             BoundingBox bounds = drape.Flat.GetBoundingBox(accurate: true);
-            int columns = (int)Math.Ceiling(bounds.Diagonal.X / samples);
-            int rows = (int)Math.Ceiling(bounds.Diagonal.Y / samples);
+            int columns = (int)Math.Ceiling(bounds.Diagonal.X / sampleStep);
+            int rows = (int)Math.Ceiling(bounds.Diagonal.Y / sampleStep);
             if ((long)columns * rows > MaxMembers)
             {
                 // Too fine to walk: leave the layout as it stands.
@@ -407,7 +407,7 @@ namespace CrowdControl.Arrangement
             {
                 for (int column = 0; column <= columns; column++)
                 {
-                    var flat = new Point3d(bounds.Min.X + column * samples, bounds.Min.Y + row * samples, 0);
+                    var flat = new Point3d(bounds.Min.X + column * sampleStep, bounds.Min.Y + row * sampleStep, 0);
                     if (!Allowed(drape, input, patch, flat, step, probe, clearance) || !drape.TryOnSurface(flat, out Point3d at))
                     {
                         continue;
@@ -573,7 +573,7 @@ namespace CrowdControl.Arrangement
             if (clearance > 0
                 && patch != null
                 && drape.TryOnSurface(spot, out onBase)
-                && input.IsWithinOfBoundary(onBase, clearance))
+                && input.IsNearBoundary(onBase, clearance))
             {
                 return false;
             }

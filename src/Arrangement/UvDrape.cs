@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Rhino;
 using Rhino.Collections;
 using Rhino.Geometry;
 using Rhino.Geometry.Collections;
@@ -153,11 +154,11 @@ namespace CrowdControl.Arrangement
              || !TryOnSurface(new Point3d(flatPoint.X, yu, 0), out var up)) return false;
 
             // The two samples lie a whole step apart, half a step each side of the point.
-            var dUdX = (right - left) / step;
-            var dVdX = (up - down) / step;
-            e = dUdX * dUdX;
-            f = dUdX * dVdX;
-            g = dVdX * dVdX;
+            var dPdX = (right - left) / step;
+            var dPdY = (up - down) / step;
+            e = dPdX * dPdX;
+            f = dPdX * dPdY;
+            g = dPdY * dPdY;
             // The result fails if either direction collapses on the surface.
             return e > 1e-12 && g > 1e-12;
         }
@@ -253,7 +254,7 @@ namespace CrowdControl.Arrangement
             double band = Math.Max(box.Diagonal.Length * 1e-4, BaseSurface.AverageEdgeLength(flat) * 0.5);
             // The tolerance for counting a point as on the layout is much tighter than the mapping
             // band.
-            double inside = Math.Max(box.Diagonal.Length * 1e-6, 2.3283064365386963e-10);
+            double inside = Math.Max(box.Diagonal.Length * 1e-6, RhinoMath.ZeroTolerance);
 
             var boundary = Outline(flat, surface, whole ?? surface);
             var drape = new UvDrape(flat, surface, residual, band, inside, surfaceArea, boundary);
@@ -309,11 +310,11 @@ namespace CrowdControl.Arrangement
 
             try
             {
-                var edge = flat.DuplicateMesh();
+                var welded = flat.DuplicateMesh();
                 // Welding coincident layout vertices keeps open edges only where the layout is
                 // truly cut.
-                edge.Vertices.CombineIdentical(true, true);
-                var strands = edge.GetNakedEdges();
+                welded.Vertices.CombineIdentical(true, true);
+                var strands = welded.GetNakedEdges();
                 if (strands == null) return outline;
 
                 var bounds = (whole ?? surface).DuplicateMesh();
@@ -322,26 +323,26 @@ namespace CrowdControl.Arrangement
                 bounds.Weld(Math.PI);
                 bounds.Compact();
 
-                var fixes = new List<Polyline>(bounds.GetNakedEdges() ?? Array.Empty<Polyline>());
-                fixes.AddRange(Creases(whole ?? surface));
+                var ends = new List<Polyline>(bounds.GetNakedEdges() ?? Array.Empty<Polyline>());
+                ends.AddRange(Creases(whole ?? surface));
 
-                double tolerance = Math.Max(BaseSurface.AverageEdgeLength(surface), 2.3283064365386963e-10);
+                double tolerance = Math.Max(BaseSurface.AverageEdgeLength(surface), RhinoMath.ZeroTolerance);
 
                 // Open loops with a bounding diagonal under 5% of the layout's diagonal are
                 // skipped.
-                double near = ((GeometryBase)flat).GetBoundingBox(true).Diagonal.Length * 0.05;
+                double smallest = flat.GetBoundingBox(true).Diagonal.Length * PinholeShare;
                 // With no open edges or creases on the object, no layout edge can lie on one, so
                 // the result is empty.
-                if (fixes.Count == 0) return outline;
+                if (ends.Count == 0) return outline;
 
                 foreach (var line in strands)
                 {
                     if (line == null || line.Count < 2) continue;
-                    var stretch = line.ToPolylineCurve();
-                    if (stretch == null || stretch.GetLength() <= 2.3283064365386963e-10) continue;
-                    if (stretch.GetBoundingBox(true).Diagonal.Length < near) continue;
+                    var curve = line.ToPolylineCurve();
+                    if (curve == null || curve.GetLength() <= RhinoMath.ZeroTolerance) continue;
+                    if (curve.GetBoundingBox(true).Diagonal.Length < smallest) continue;
 
-                    outline.AddRange(EndRuns(line, flat, surface, fixes, tolerance, near));
+                    outline.AddRange(EndRuns(line, flat, surface, ends, tolerance, smallest));
                 }
             }
             catch { }
@@ -355,7 +356,7 @@ namespace CrowdControl.Arrangement
             int n = line.Count;
             // A closed polyline repeats its first point at the end; it is dropped so the loop has
             // n distinct points.
-            if (n > 2 && line[0].DistanceTo(line[n - 1]) <= 2.3283064365386963e-10) n--;
+            if (n > 2 && line[0].DistanceTo(line[n - 1]) <= RhinoMath.ZeroTolerance) n--;
             if (n < 2) yield break;
 
             var onEnd = new bool[n];
@@ -369,7 +370,7 @@ namespace CrowdControl.Arrangement
             if (all)
             {
                 var loop = line.ToPolylineCurve();
-                if (loop != null && loop.GetLength() > 2.3283064365386963e-10) yield return loop;
+                if (loop != null && loop.GetLength() > RhinoMath.ZeroTolerance) yield return loop;
                 yield break;
             }
 
@@ -448,29 +449,29 @@ namespace CrowdControl.Arrangement
 
             try
             {
-                var edge = mesh.DuplicateMesh();
-                edge.Vertices.CombineIdentical(true, true);
+                var welded = mesh.DuplicateMesh();
+                welded.Vertices.CombineIdentical(true, true);
                 // Normals are unified first so that facing alone does not make flat neighbours
                 // look like a crease.
-                edge.UnifyNormals();
-                edge.FaceNormals.ComputeFaceNormals();
+                welded.UnifyNormals();
+                welded.FaceNormals.ComputeFaceNormals();
 
-                var edges = edge.TopologyEdges;
+                var edges = welded.TopologyEdges;
                 double cos = Math.Cos(CreaseAngle);
                 for (int e = 0; e < edges.Count && found.Count < MostCreases; e++)
                 {
                     var faces = edges.GetConnectedFaces(e);
                     if (faces == null || faces.Length != 2) continue;
 
-                    var a = edge.FaceNormals[faces[0]];
-                    var b = edge.FaceNormals[faces[1]];
+                    var a = welded.FaceNormals[faces[0]];
+                    var b = welded.FaceNormals[faces[1]];
                     if (!a.IsValid || !b.IsValid || a.IsZero || b.IsZero) continue;
                     // A dot product above cos(60°) means the faces bend by less than the crease
                     // angle.
                     if (a * b > cos) continue;
 
                     var line = edges.EdgeLine(e);
-                    if (line.Length <= 2.3283064365386963e-10) continue;
+                    if (line.Length <= RhinoMath.ZeroTolerance) continue;
                     found.Add(new Polyline(new[] { line.From, line.To }));
                 }
                 // Past MostCreases the body is treated as too finely creased, and none are
